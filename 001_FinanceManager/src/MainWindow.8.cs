@@ -1,0 +1,813 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Security;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using FinTs;
+using FinTs.Client;
+using FinTs.Core;
+using FinTs.Protocol;
+using FinTs.Transport.Http;
+using FinDS.Core;
+using LiveChartsCore;
+using LiveChartsCore.Kernel.Events;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore.SkiaSharpView.Avalonia;
+using Microsoft.Data.Sqlite;
+using SkiaSharp;
+
+namespace Finance.Manager;
+
+/// <summary>
+/// Hauptfenster der Anwendung „IXBAN“.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private async void CopyWorkspace_OnClick(object? sender, RoutedEventArgs e)
+    {
+        var source = await PickFolderAsync("Leeren Zielordner für die Workspace-Kopie auswählen");
+        if (source is null)
+        {
+            return;
+        }
+
+        // The chosen folder is the target of the copy. The result path is shown, and switching to
+        // it takes effect after a restart.
+        ExecuteWorkspaceAction(() => _workspaceManager.CopyCurrent(_workspace, source), "Der aktuelle Workspace wurde vollständig kopiert.");
+    }
+
+    private void ExecuteWorkspaceAction(Func<WorkspaceInfo> action, string message)
+    {
+        try
+        {
+            var result = action();
+            WorkspaceChangeStatusText.Text = message + "\nNeuer Pfad: " + result.RootPath + "\nDer Wechsel wird nach einem Neustart von IXBAN wirksam.";
+            WorkspaceChangeStatusBorder.IsVisible = true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or SqliteException)
+        {
+            new InformationWindow("Workspace", "Workspace konnte nicht übernommen werden", exception.Message).ShowDialog(this);
+        }
+    }
+
+    private async Task<string?> PickFolderAsync(string title)
+    {
+        var selection = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = title,
+            AllowMultiple = false
+        });
+        // Null is returned when nothing was picked or the folder has no local path.
+        return selection.Count == 0 ? null : selection[0].TryGetLocalPath();
+    }
+
+    private void CloseUserMenu()
+    {
+        UserMenuPanel.IsVisible = false;
+        UserMenuChevron.Text = "⌃";
+    }
+
+    private async void ContactsNavigation_OnClick(object? sender, RoutedEventArgs e)
+    {
+        ShowContactsPage();
+        await LoadContactsPageAsync();
+    }
+
+    private void ShowContactsPage()
+    {
+        CloseUserMenu();
+        SettingsShell.IsVisible = false;
+        AppShell.IsVisible = true;
+        AccountCreationPage.IsVisible = false;
+        AccountsOverviewPage.IsVisible = false;
+        TransactionsPage.IsVisible = false;
+        TransactionsView2Page.IsVisible = false;
+        IncomeExpenseReportPage.IsVisible = false;
+        SepaTransferPage.IsVisible = false;
+        HidePaymentBasket();
+        PaymentOrdersPage.IsVisible = false;
+        FinTsProtocolPage.IsVisible = false;
+        ContactsPage.IsVisible = true;
+        AccountCreationNavigationButton.Classes.Set("selected", false);
+        AccountsOverviewNavigationButton.Classes.Set("selected", false);
+        TransactionsNavigationButton.Classes.Set("selected", false);
+        TransactionsView2NavigationButton.Classes.Set("selected", false);
+        IncomeExpenseReportNavigationButton.Classes.Set("selected", false);
+        SepaTransferNavigationButton.Classes.Set("selected", false);
+        PaymentOrdersNavigationButton.Classes.Set("selected", false);
+        ProtocolNavigationButton.Classes.Set("selected", false);
+        ContactsNavigationButton.Classes.Set("selected", true);
+    }
+
+    private async Task LoadContactsPageAsync()
+    {
+        try
+        {
+            IReadOnlyList<StoredPaymentContact> contacts = await _dataStore.LoadPaymentContactsAsync();
+            ContactsGrid.ItemsSource = contacts;
+            // The empty hint is shown only after a successful load. On failure the previous grid
+            // contents stay.
+            ContactsEmptyText.IsVisible = contacts.Count == 0;
+        }
+        catch (Exception)
+        {
+            ContactsStatusText.Text = "Die Kontakte konnten nicht geladen werden.";
+        }
+    }
+
+    private async void CreateContactFromTransaction_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_savingContact || TransactionsView2Grid.SelectedItem is not TransactionListRow row)
+        {
+            return;
+        }
+
+        ShowContactsPage();
+        // SetContactEditor clears the status text, so the IBAN hint has to be set after it.
+        SetContactEditor(null);
+        ContactNameBox.Text = row.Transaction.PartnerName;
+        ContactIbanBox.Text = row.Transaction.PartnerIban;
+        ContactsStatusText.Text = string.IsNullOrWhiteSpace(row.Transaction.PartnerIban)
+            ? "Für diesen Umsatz wurde keine Gegenkonto-IBAN übernommen. Ergänze die IBAN, um den Kontakt zu speichern."
+            : string.Empty;
+        await LoadContactsPageAsync();
+    }
+
+    private void EditContact_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_savingContact || sender is not Button { DataContext: StoredPaymentContact contact })
+        {
+            return;
+        }
+
+        SetContactEditor(contact);
+        ContactEditor.BringIntoView();
+        ContactNameBox.Focus();
+    }
+
+    private void CancelContactEdit_OnClick(object? sender, RoutedEventArgs e)
+    {
+        SetContactEditor(null);
+    }
+
+    private void SetContactEditor(StoredPaymentContact? contact)
+    {
+        _editingContactId = contact?.Id;
+        ContactEditorTitle.Text = contact is null ? "Kontakt anlegen" : "Kontakt bearbeiten";
+        SaveContactButton.Content = contact is null ? "Kontakt speichern" : "Kontakt aktualisieren";
+        CancelContactEditButton.IsVisible = contact is not null;
+        ContactNameBox.Text = contact?.Name ?? string.Empty;
+        ContactIbanBox.Text = contact?.Iban ?? string.Empty;
+        ContactStreetBox.Text = contact?.Address?.StreetAddress ?? string.Empty;
+        ContactPostalCodeBox.Text = contact?.Address?.PostalCode ?? string.Empty;
+        ContactCityBox.Text = contact?.Address?.City ?? string.Empty;
+        ContactCountryBox.Text = contact?.Address?.Country ?? string.Empty;
+        ContactsStatusText.Text = string.Empty;
+    }
+
+    private async void SaveContact_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_savingContact)
+        {
+            return;
+        }
+
+        string name = ContactNameBox.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            ContactsStatusText.Text = "Bitte gib einen Namen ein.";
+            return;
+        }
+
+        // All whitespace is removed, so a grouped IBAN such as "DE12 3456 …" is accepted. A German
+        // IBAN has exactly 22 characters, and the bank code check runs only at that length.
+        string iban = new((ContactIbanBox.Text ?? string.Empty).Where(character => !char.IsWhiteSpace(character)).ToArray());
+        if (iban.Length != 22)
+        {
+            ContactsStatusText.Text = "Bitte gib eine vollständige deutsche IBAN mit 22 Stellen ein.";
+            return;
+        }
+
+        if (!GermanIban.TryGetBankCode(iban, out string bankCode, out string reason))
+        {
+            ContactsStatusText.Text = reason;
+            return;
+        }
+
+        // The edit id is captured before any await, so a later change of the editor cannot
+        // redirect this save.
+        long? contactId = _editingContactId;
+        ContactAddress address = new(ContactStreetBox.Text, ContactPostalCodeBox.Text, ContactCityBox.Text, ContactCountryBox.Text);
+        // `_savingContact` and the disabled editor block a second save, an edit switch or a
+        // transaction import while the store call runs. The finally block always resets both.
+        _savingContact = true;
+        ContactEditor.IsEnabled = false;
+        try
+        {
+            bool saved = contactId is { } editingId
+                ? await _dataStore.TryUpdatePaymentContactAsync(editingId, name, iban, address)
+                : await _dataStore.TryAddPaymentContactAsync(name, iban, address);
+            // False covers both a duplicate IBAN and a contact removed in the meantime, and the
+            // message names both causes.
+            if (!saved)
+            {
+                ContactsStatusText.Text = "Diese IBAN ist bereits einem anderen Kontakt zugeordnet oder der Kontakt ist nicht mehr vorhanden.";
+                return;
+            }
+
+            SetContactEditor(null);
+            ContactsStatusText.Text = contactId is null ? "Kontakt gespeichert." : "Kontakt aktualisiert.";
+            await LoadContactsPageAsync();
+        }
+        catch (Exception)
+        {
+            ContactsStatusText.Text = "Der Kontakt konnte nicht gespeichert werden.";
+        }
+        finally
+        {
+            ContactEditor.IsEnabled = true;
+            _savingContact = false;
+        }
+    }
+
+    private async Task SendFinTsBasketAsync(IReadOnlyList<PaymentBasketDraft> selection, Dictionary<string, StoredBankAccess> accesses)
+    {
+        int sent = 0;
+        // Drafts are sent in one group per connection, each with its own PIN prompt. `accesses`
+        // must contain every ConnectionId, because a missing key throws KeyNotFoundException,
+        // which neither catch clause handles.
+        foreach (var group in selection.GroupBy(draft => draft.ConnectionId))
+        {
+            StoredBankAccess access = accesses[group.Key];
+            try
+            {
+                // The callback increments `sent` once per accepted order across all groups, so the
+                // status text shows the total accepted before a stop.
+                await SendFinTsBasketAccessAsync(access, group.ToArray(), () => sent++);
+            }
+            catch (OperationCanceledException)
+            {
+                // The first cancelled or failed group ends the whole run, and later groups are not
+                // attempted.
+                BasketStatusText.Text = "Versand abgebrochen · " + BasketCount(sent) + " von der Bank angenommen.";
+                return;
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or FormatException or HttpRequestException or IOException or SqliteException)
+            {
+                BasketStatusText.Text = "Versand pausiert · " + BasketCount(sent) + " von der Bank angenommen. " + exception.Message;
+                return;
+            }
+        }
+
+        BasketStatusText.Text = BasketCount(sent) + " von der Bank angenommen und ins Auftragsbuch übernommen.";
+    }
+
+    private async Task SendFinTsBasketAccessAsync(StoredBankAccess access, PaymentBasketDraft[] drafts, Action onAccepted)
+    {
+        FinTsBankAccessProfile profile = FinTsBankAccessProfile.Load(access.TanMethod) ?? throw new InvalidOperationException("Das gespeicherte FinTS-Profil fehlt. Trage das Zugangsprofil für „" + access.InstitutionName + "“ erneut ein.");
+        var credentialsService = LocalWorkspaceCredentialsService();
+        if (credentialsService is null)
+        {
+            throw new InvalidOperationException("Der FinTS-Zugang ist nur im lokalen Arbeitsbereich verfügbar. Ohne PIN kann „" + access.InstitutionName + "“ nicht bei der Bank abgefragt werden.");
+        }
+
+        FinTsBankAccessProfile reserved = FinTsPaymentAccessGuard.Reserve(profile);
+        string requestText = drafts.Length == 1 ? "eine Zahlung" : drafts.Length + " Zahlungen";
+        PinPromptWindow pinPrompt = new(access.InstitutionName, requestText + " bei " + access.InstitutionName + " einreichen", PinPromptPurpose.PaymentSubmission);
+        char[]? pin = await pinPrompt.ShowDialogAsync(this);
+        if (pin is null)
+        {
+            // The PIN was declined, so the reserved profile is written back against the stored
+            // one. A null result means the stored profile no longer matches `profile`, and the
+            // send stops there instead of continuing with a stale reservation.
+            var currentReserved = await _dataStore.TryUpdateFinTsBankAccessProfileAsync(access.Id, profile, reserved, default);
+            if (currentReserved is null)
+            {
+                throw new InvalidOperationException("STORED_ACCESS_TAMPERED");
+            }
+            LogProtocol("APP pin-cancel; checkpoint=before-server-response; payment-submission=unknown-do-not-resend", new(access.Id, access.InstitutionName));
+            throw new OperationCanceledException("PIN-Eingabe abgebrochen. Das Profil bleibt wiederherstellbar, und der bestehende Auftrag wird nicht von IXBAN erneut abgesendet.");
+        }
+
+        LogProtocol("APP basket-preflight; client=FinTs4Net direct client; operation=BalanceMatching; reservedProfile=same; acceptedOnly=Successful; orders=" + drafts.Length, new(access.Id, access.InstitutionName));
+        using var transport = _workspace.CreateFinTsMediatedHttpMessageHandler(new(access.Id, access.InstitutionName), CreateOldbanksConformanceHttpHandler());
+        var probe = FinTsClientFactory.CreateMatchingBalanceProbe(transport, reserved, AccountMatchingMode.Any);
+        // A single order is probed in VopOnly mode; a basket of two or more uses None.
+        FinTsKnownAccessProbeResult initial = await probe.ProbeAsync(pin, drafts.Length == 1 ? FinTsMatchingBalanceProbeMode.VopOnly : FinTsMatchingBalanceProbeMode.None);
+        if (!string.IsNullOrWhiteSpace(access.Bic))
+        {
+            initial = initial with { BankIdentifier = access.Bic };
+        }
+
+        // When the access has a BIC, it replaces the identifier from the probe, so this check can
+        // only fail when the stored BIC is blank and the dialog reported a different identifier.
+        if (!string.Equals(initial.BankIdentifier, access.Bic, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException("Die Bankkennung des Zugangs stimmt nicht mit dem FinTS-Dialog überein.");
+        }
+
+        await PersistReservedPaymentProfileAsync(initial.BankAccessProfile, reserved, access.TanMethod);
+        // Each draft's instant or standard capability is ANDed into the running value, so one
+        // draft whose type the bank cannot submit blocks the whole group. The error message below
+        // names only the first draft's type.
+        var paymentAvailability = drafts.Aggregate(FinTsBankPaymentAvailability.Unknown, (aggregate, draft) =>
+        {
+            FinTsBankPaymentAvailability availability = draft.IsInstant
+                ? initial.BankPaymentCapabilities.Instant
+                : initial.BankPaymentCapabilities.StandardSepaCreditTransfer;
+            return new FinTsBankPaymentAvailability(
+                aggregate.CanSubmit && availability.CanSubmit,
+                aggregate.CanPrepare && availability.CanPrepare,
+                MergeBasketAvailabilityConfidence(aggregate.Confidence, availability.Confidence));
+        });
+        if (!paymentAvailability.CanSubmit)
+        {
+            throw new InvalidOperationException(
+                $"Die Bank bestätigt für diesen Auftragsversand nicht genau die {BasketPaymentType(drafts[0])}. Der Auftrag wurde nicht gesendet.");
+        }
+
+        FinTsKnownAccessProbeResult current = initial;
+        try
+        {
+            for (int index = 0; index < drafts.Length; index++)
+            {
+                PaymentBasketDraft draft = drafts[index];
+                // A submission state row is created and attached before the dialog is persisted.
+                // If either step throws, the row is disposed and the exception is rethrown, so no
+                // orphaned state remains for this access.
+                if (current.PaymentDialog is not null)
+                {
+                    long state = await _dataStore.CreateFinTsPaymentSubmissionStateAsync(access.Id, current.PaymentDialog);
+                    try
+                    {
+                        current.PaymentDialog.AttachState(new(async (_, content, cancellationToken) =>
+                        {
+                            try
+                            {
+                                return await _dataStore.TryUpdateFinTsPaymentSubmissionStateAsync(
+                                    state,
+                                    access.Id,
+                                    content,
+                                    cancellationToken).ConfigureAwait(false);
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                // Returning false reports a failed state update to the dialog
+                                // instead of letting the exception escape from inside the FinTS
+                                // client callback.
+                                return false;
+                            }
+                        }));
+                        await PersistFinTsPaymentDialogAsync(current.PaymentDialog);
+                    }
+                    catch
+                    {
+                        await _dataStore.DisposeFinTsPaymentSubmissionStateAsync(state, access.Id);
+                        throw;
+                    }
+                }
+
+                var currentDialog = current.PaymentDialog;
+                var sender = FinTsClientFactory.CreatePaymentSender(transport, current.BankAccessProfile);
+                var preparation = PrepareFinTsBasketPayment(access, draft, current.BankAccessProfile, current.BankPaymentCapabilities, current.TanMethod);
+                FinTsPaymentSubmissionResult submission = await sender.SubmitPreparedAsync(preparation.Preparation, pin, new(new Uri(access.Bic.Trim() + ":test")), currentDialog);
+                // Both Rejected and NotAttempted end the group. Earlier drafts in this group stay
+                // recorded in the order book, and later drafts are not sent.
+                if (submission.Status == FinTsPaymentSubmissionStatus.Rejected)
+                {
+                    throw new InvalidOperationException(FinTsProtocolRecords.BasketDispatchOutcome(access.InstitutionName, submission));
+                }
+                if (submission.Status == FinTsPaymentSubmissionStatus.NotAttempted)
+                {
+                    throw new InvalidOperationException(FinTsProtocolRecords.BasketDispatchOutcome(access.InstitutionName, submission));
+                }
+
+                // The order is recorded before the balance is checked. If the balance check below
+                // throws, the order is already in the book, but onAccepted has not run, so the
+                // count reported to the user leaves it out.
+                OutboundPayment stored = await _dataStore.TryRecordPaymentSubmissionByConnectionIdAsync(preparation.Preparation, submission, access.Id)
+                    ?? throw new InvalidOperationException("Der gesendete Auftrag konnte nicht eindeutig ins Auftragsbuch übernommen werden.");
+                await _dataStore.SetPaymentSubmissionTransferReferenceAsync(stored.Id, preparation.TransferReference);
+                FinTsMatchingBalanceResponse balance = submission.MatchingBalance
+                    ?? throw new InvalidOperationException("Die Bank hat keinen Saldo zur freigegebenen SEPA-Einreichung gemeldet.");
+                string remainingBalanceReview = BuildFinTsBasketBalanceReview(
+                    preparation.Account.DisplayName,
+                    draft.Amount,
+                    balance);
+                string dispatchMessage = submission.Status == FinTsPaymentSubmissionStatus.DELVORAutomaticallyConfirmed
+                    ? $"„{preparation.Account.DisplayName}“: {FinTsClient.CurrentPaymentSubmissionBoundaryMessage} FinTS4Net hat den bankeigenen DELVOR-Kontext erstmals bestätigt und den autorisierten finalen Einreichungsnachweis erhalten."
+                    : $"„{preparation.Account.DisplayName}“: {FinTsClient.CurrentPaymentSubmissionBoundaryMessage} Der bankbestätigte SEPA-Auftrag bleibt im Auftragsbuch.";
+                BasketStatusText.Text = index + 1 == drafts.Length
+                    ? $"{dispatchMessage} {remainingBalanceReview}"
+                    : $"{index + 1} von {drafts.Length} bankbestätigt und ins Auftragsbuch übernommen. {dispatchMessage} {remainingBalanceReview}";
+                // This runs only after recording and the balance review succeed, so the caller's
+                // count covers only orders that got this far.
+                onAccepted();
+            }
+        }
+        finally
+        {
+            // The dialog is disposed and then persisted once more so the stored state reflects the
+            // closed dialog. An InvalidOperationException from that persist is swallowed, so any
+            // exception already thrown from the loop is the one that propagates.
+            if (current.PaymentDialog is not null)
+            {
+                current.PaymentDialog.Dispose();
+                try
+                {
+                    await PersistFinTsPaymentDialogAsync(current.PaymentDialog);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+        }
+    }
+
+    private async Task<FinTsKnownAccessProbeResult> VerifyBasketInstantPaymentAsync(FinTsKnownAccessProbe probe, FinTsKnownAccessProbeResult initial, char[] pin, FinTsBankAccessProfile reserved, StoredBankAccess access, long orderId)
+    {
+        FinTsInstantPaymentVerificationContinuation? continuation = initial.InstantPaymentVerificationContinuation;
+        try
+        {
+            // If the initial probe already sent a status request, counting starts at 2. There are
+            // at most 13 attempts, and every attempt after the first waits 5 s, so the waiting
+            // adds up to at most 60 s (12 × 5 s).
+            int attempt = initial.InstantPaymentStatusRequestSent ? 2 : 1;
+            while (attempt <= 13 && continuation is not null)
+            {
+                BasketStatusText.Text = $"IXBAN prüft den Status der Echtzeitüberweisung bei {access.InstitutionName} (Abfrage {attempt}) …";
+                if (attempt > 1)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5));
+                }
+
+                FinTsKnownAccessProbeResult result = await probe.ContinueInstantPaymentStatusAsync(continuation, pin);
+                continuation = result.InstantPaymentVerificationContinuation;
+                LogProtocol($"APP instant-payment-status-poll; attempt={attempt}; state={result.VopAuthorizationState}; payment-resubmission=false", new(orderId, access.InstitutionName));
+                // A payment dialog in the result ends polling at once and is returned to the
+                // caller unchanged.
+                if (result.PaymentDialog is not null)
+                {
+                    return result;
+                }
+
+                await PersistReservedPaymentProfileAsync(result.BankAccessProfile, reserved, access.TanMethod);
+                // Any state other than ApprovalPending stops polling. The method then falls
+                // through and returns `initial` marked as ApprovalPending.
+                if (result.VopAuthorizationState is not FinTsVopDecoupledAuthorizationState.ApprovalPending)
+                {
+                    break;
+                }
+                attempt++;
+            }
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or FormatException or InvalidOperationException or OperationCanceledException)
+        {
+            LogProtocol("APP instant-payment-status-poll; source=basket; status=failed; type=" + exception.GetType().Name, new(orderId, access.InstitutionName));
+        }
+        finally
+        {
+            // A continuation that is still open is closed, and the profile is persisted again.
+            // Close failures are only logged, so the pending result below is still returned.
+            if (continuation is not null && !continuation.IsConsumed)
+            {
+                try
+                {
+                    FinTsKnownAccessProbeResult closed = await probe.CloseInstantPaymentVerificationAsync(continuation, pin);
+                    await PersistReservedPaymentProfileAsync(closed.BankAccessProfile, reserved, access.TanMethod);
+                }
+                catch (Exception exception) when (exception is HttpRequestException or IOException or FormatException or InvalidOperationException or OperationCanceledException)
+                {
+                    LogProtocol("APP basket-dialog-close-failed; type=" + exception.GetType().Name, new(orderId, access.InstitutionName));
+                }
+            }
+        }
+
+        // Every path except an early dialog return ends here, and the result always reports
+        // ApprovalPending with no continuation.
+        return initial with
+        {
+            VopAuthorizationState = FinTsVopDecoupledAuthorizationState.ApprovalPending,
+            InstantPaymentVerificationContinuation = null
+        };
+    }
+
+    /// <summary>
+    /// The available amount takes priority, and the booked balance is used only when the bank
+    /// reports none. Either must be in EUR and at least the selected amount, and an equal amount is
+    /// allowed. Example: 1,250.00 available with 300.00 selected gives "950.00 € verbleiben". The
+    /// N2 formatting follows the current culture.
+    /// </summary>
+    internal static string BuildFinTsBasketBalanceReview(string accountName, decimal selectedAmount, FinTsBalanceResponse balance)
+    {
+        if (balance is null)
+        {
+            throw new InvalidOperationException("Die Bankantwort enthält keinen passenden Saldo für „" + accountName + "“.");
+        }
+
+        if (balance.AvailableAmount is { } available)
+        {
+            if (available.Currency != "EUR")
+            {
+                throw new InvalidOperationException("Die Bank hat für „" + accountName + "“ keinen verfügbaren Betrag in EUR gemeldet.");
+            }
+            if (available.Value < selectedAmount)
+            {
+                throw new InvalidOperationException($"„{accountName}“: {available.Value:N2} € verfügbar · {selectedAmount:N2} € ausgewählt.");
+            }
+            return $"{accountName}: {available.Value:N2} € verfügbar · {selectedAmount:N2} € ausgewählt · {available.Value - selectedAmount:N2} € verbleiben";
+        }
+
+        FinTsMoney booked = balance.BookedBalance.Amount;
+        if (booked.Currency != "EUR")
+        {
+            throw new InvalidOperationException("Die Bank hat für „" + accountName + "“ keinen Buchsaldo in EUR gemeldet.");
+        }
+        if (booked.Value < selectedAmount)
+        {
+            throw new InvalidOperationException($"„{accountName}“: Buchsaldo {booked.Value:N2} € · {selectedAmount:N2} € ausgewählt. Der Buchsaldo reicht nicht aus.");
+        }
+        return $"{accountName}: Buchsaldo {booked.Value:N2} € · {selectedAmount:N2} € ausgewählt. "
+            + "Die Bank meldet keinen verfügbaren Betrag. Vormerkungen können die tatsächliche Deckung verringern.";
+    }
+
+    private static SepaPreparedPayment PrepareFinTsBasketPayment(
+        StoredBankAccess access,
+        PaymentBasketDraft draft,
+        FinTsBankAccessProfile profile,
+        FinTsPaymentCapabilityReport report,
+        FinTsTanMethodCapability method)
+    {
+        // The sender account must match by Id, must not be archived, and must still have the
+        // draft's debtor IBAN after normalisation. Any change since the draft was made stops the
+        // send.
+        StoredAccount account = access.Accounts.FirstOrDefault(item =>
+                item.Id == draft.AccountId
+                && !item.IsArchived
+                && NormalizePaymentIban(item.Iban) == NormalizePaymentIban(draft.DebtorIban))
+            ?? throw new InvalidOperationException("Ein Absenderkonto hat sich geändert. Öffne den Auftrag zur Prüfung.");
+        FinTsAccountPaymentCapabilities accountCapabilities = ResolvePaymentAccountCapabilities(report, account);
+        FinTsPaymentOperationType operation = draft.IsInstant ? FinTsPaymentOperationType.InstantCreditTransfer : FinTsPaymentOperationType.SepaCreditTransfer;
+        FinTsPaymentCapability capability = accountCapabilities.Get(operation);
+        if (!capability.CanPrepare)
+        {
+            throw new InvalidOperationException($"Für „{account.Name}“ ist der Auftragstyp „{BasketPaymentType(draft)}“ bei der Bank nicht verfügbar.");
+        }
+
+        DateTimeOffset createdAt = DateTimeOffset.Now;
+        // An 8-character upper-case hex nonce taken from a new GUID. The message, payment and
+        // end-to-end IDs share the timestamp and nonce, e.g. "MSG-yyyyMMddHHmmss-XXXXXXXX", so two
+        // payments prepared in the same second still differ.
+        string nonce = Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture)[..8].ToUpperInvariant();
+        FinTsSepaCreditTransferDocumentContext documentContext = new(
+            $"MSG-{createdAt:yyyyMMddHHmmss}-{nonce}",
+            $"PMT-{createdAt:yyyyMMddHHmmss}-{nonce}",
+            $"E2E-{createdAt:yyyyMMddHHmmss}-{nonce}",
+            createdAt);
+        // Execution is requested for today's local date.
+        DateOnly requestedExecutionDate = DateOnly.FromDateTime(createdAt.LocalDateTime);
+        FinTsSepaCreditTransferPreparationResult result = FinTsSepaCreditTransferPreparer.Prepare(
+            new FinTsSepaCreditTransferDraft(
+                account.Iban,
+                access.Bic,
+                account.FinTsInformation?.PrimaryName,
+                draft.CreditorName,
+                draft.CreditorIban,
+                draft.Amount,
+                Purpose: draft.Purpose),
+            capability,
+            requestedExecutionDate,
+            documentContext);
+        FinTsSepaCreditTransferPreparation? preparation = result.Preparation;
+        if (preparation is null)
+        {
+            // With no preparation, every issue message is joined into one error text.
+            throw new InvalidOperationException(string.Join(" ", result.Issues.Select(issue => issue.Message)));
+        }
+        FinTsFrozenPaymentEnvelope envelope = FinTsFrozenPaymentEnvelope.Freeze(
+            preparation,
+            documentContext,
+            accountCapabilities.Account.LegacyAccount);
+
+        return new SepaPreparedPayment(new SepaSourceAccountOption(access, account), profile, capability, method, preparation.Transfer, envelope, requestedExecutionDate);
+    }
+    private void InitializeLocalUserSettings(string name, string initials)
+    {
+        ProfileInitialsText.Text = ManagedUserInitialsText.Text = initials;
+        ProfileNameText.Text = ManagedUserNameText.Text = name;
+        ProfileUserNameText.Text = "Benutzername: " + name;
+        ManagedUserDetailsText.Text = "Lokales Profil · Benutzername: " + name;
+        // Local authentication is set up only when the workspace database file exists. Without a
+        // user, both security sections stay hidden.
+        if (File.Exists(_workspace.DatabasePath))
+        {
+            _localAuthentication = new LocalAuthenticationService(_workspace);
+            _localUser = _localAuthentication.ReadUser();
+            if (_localUser is not null)
+            {
+                _localLoginCredentials = LocalLoginCredentials.ForCurrentPlatform(_workspace, _localUser);
+            }
+        }
+        LocalSecuritySection.IsVisible = _localUser is not null;
+        LocalKeychainSection.IsVisible = _localLoginCredentials is not null;
+        // Password boxes are emptied when the window closes so their text does not outlive it.
+        Closed += (_, _) => ClearPasswordFields();
+    }
+
+    private void RefreshLocalKeychainStatus()
+    {
+        if (_localLoginCredentials is null)
+        {
+            return;
+        }
+
+        try
+        {
+            // Reading the keychain can throw InvalidOperationException, and in that case removal
+            // is disabled.
+            bool hasPassword = _localLoginCredentials.HasSavedPassword;
+            LocalKeychainStatusText.Text = hasPassword
+                ? "Passwort im Schlüsselbund gespeichert."
+                : "Kein Passwort im Schlüsselbund gespeichert.";
+            RemoveSavedPasswordButton.IsEnabled = hasPassword;
+        }
+        catch (InvalidOperationException)
+        {
+            LocalKeychainStatusText.Text = "Der Schlüsselbund ist gerade nicht verfügbar.";
+            RemoveSavedPasswordButton.IsEnabled = false;
+        }
+    }
+
+    private void OpenPasswordChange_OnClick(object? sender, RoutedEventArgs e)
+    {
+        PasswordChangeStatusText.Text = "";
+        PasswordChangePanel.IsVisible = true;
+        CurrentLocalPasswordBox.Focus();
+    }
+
+    private void CancelPasswordChange_OnClick(object? sender, RoutedEventArgs e)
+    {
+        ClosePasswordChange();
+    }
+
+    private void ClosePasswordChange()
+    {
+        ClearPasswordFields();
+        PasswordChangePanel.IsVisible = false;
+        PasswordChangeStatusText.Text = "";
+    }
+
+    private void ClearPasswordFields()
+    {
+        CurrentLocalPasswordBox.Text = "";
+        NewLocalPasswordBox.Text = "";
+        ConfirmLocalPasswordBox.Text = "";
+    }
+
+    private void SaveChangedPassword_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_localAuthentication is null || _localUser is null)
+        {
+            return;
+        }
+
+        string currentPassword = CurrentLocalPasswordBox.Text ?? "";
+        string newPassword = NewLocalPasswordBox.Text ?? "";
+        // The checks run from cheapest to costliest: length, confirmation, then sameness, before
+        // the stored password is touched.
+        if (!LocalAuthenticationService.IsValidPassword(newPassword))
+        {
+            PasswordChangeStatusText.Text = "Das neue Passwort muss 12 bis 256 Zeichen lang sein.";
+            return;
+        }
+        if (newPassword != ConfirmLocalPasswordBox.Text)
+        {
+            PasswordChangeStatusText.Text = "Die neuen Passwörter stimmen nicht überein.";
+            return;
+        }
+        if (currentPassword == newPassword)
+        {
+            PasswordChangeStatusText.Text = "Wähle ein neues Passwort, das sich vom aktuellen unterscheidet.";
+            return;
+        }
+
+        try
+        {
+            if (!_localAuthentication.TryChangePassword(_localUser, currentPassword, newPassword))
+            {
+                PasswordChangeStatusText.Text = "Das aktuelle Passwort ist nicht korrekt. Prüfe deine Eingabe.";
+                return;
+            }
+        }
+        catch (SqliteException)
+        {
+            PasswordChangeStatusText.Text = "Das Passwort konnte im Arbeitsbereich nicht gespeichert werden.";
+            return;
+        }
+
+        // The panel is closed before the keychain step, because closing clears the status text
+        // that is set below.
+        ClosePasswordChange();
+        try
+        {
+            // The keychain is updated only if it already holds a password, and a new password is
+            // never added there.
+            if (_localLoginCredentials?.HasSavedPassword == true)
+            {
+                _localLoginCredentials.Save(newPassword);
+            }
+            PasswordChangeStatusText.Text = "Das Passwort wurde geändert.";
+        }
+        catch (InvalidOperationException)
+        {
+            // The workspace password has already changed at this point. Only the keychain copy is
+            // stale.
+            PasswordChangeStatusText.Text = "Das Passwort wurde geändert. Der Schlüsselbund konnte nicht aktualisiert werden. Melde dich mit dem neuen Passwort an, um es erneut zu speichern.";
+        }
+        RefreshLocalKeychainStatus();
+    }
+
+    private void RemoveSavedPassword_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_localLoginCredentials is null)
+        {
+            return;
+        }
+
+        try
+        {
+            _localLoginCredentials.Delete();
+            RefreshLocalKeychainStatus();
+        }
+        catch (InvalidOperationException)
+        {
+            LocalKeychainStatusText.Text = "Das Passwort konnte nicht aus dem Schlüsselbund entfernt werden.";
+        }
+    }
+
+    private void HidePaymentBasket()
+    {
+        PaymentBasketPage.IsVisible = false;
+        // Leaving the basket drops the current review, so the page has to be rendered again on
+        // return.
+        _basketReview = null;
+        PaymentBasketNavigationButton.Classes.Set("selected", false);
+    }
+
+    private async void PaymentBasketNavigation_OnClick(object? sender, RoutedEventArgs e)
+    {
+        // Navigation is blocked while a payment or basket operation runs, so the page cannot be
+        // re-rendered mid-send.
+        if (_sepaPaymentRunning || _basketBusy)
+        {
+            return;
+        }
+        CloseUserMenu();
+        SettingsShell.IsVisible = false;
+        AppShell.IsVisible = true;
+        AccountCreationPage.IsVisible = false;
+        AccountsOverviewPage.IsVisible = false;
+        TransactionsPage.IsVisible = false;
+        TransactionsView2Page.IsVisible = false;
+        IncomeExpenseReportPage.IsVisible = false;
+        SepaTransferPage.IsVisible = false;
+        PaymentOrdersPage.IsVisible = false;
+        FinTsProtocolPage.IsVisible = false;
+        ContactsPage.IsVisible = false;
+        foreach (Button navigationButton in new[]
+        {
+            AccountCreationNavigationButton,
+            AccountsOverviewNavigationButton,
+            TransactionsNavigationButton,
+            TransactionsView2NavigationButton,
+            IncomeExpenseReportNavigationButton,
+            SepaTransferNavigationButton,
+            PaymentOrdersNavigationButton,
+            ProtocolNavigationButton,
+            ContactsNavigationButton
+        })
+        {
+            navigationButton.Classes.Set("selected", false);
+        }
+        PaymentBasketNavigationButton.Classes.Set("selected", true);
+        PaymentBasketPage.IsVisible = true;
+        await RenderPaymentBasketAsync();
+    }
+}
