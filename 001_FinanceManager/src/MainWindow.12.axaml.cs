@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using FinTs.Configuration;
 using FinTs.Core;
 using FinTs.Client;
 using FinTs.Protocol;
@@ -18,7 +17,6 @@ using System.Data.Common;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using FinDs.Core;
 using Microsoft.Data.Sqlite;
 
 namespace Finance.Manager;

@@ -13,7 +13,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Valtero.Theme.Avalonia;
 using FinTs.Protocol;
 
 namespace Finance.Manager;

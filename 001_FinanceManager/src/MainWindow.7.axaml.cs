@@ -9,8 +9,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FinTs.Client;
 using FinTs.Protocol;
-using FinTs.Protocol.Fields;
-using FinTs.Protocol.Formats;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;

@@ -15,13 +15,11 @@ using FinDS.Core;
 
 using FinTs.Client;
 using FinTs.Core;
-using FinTs.Dkb.Statements;
 using FinTs.Protocol;
 using FinTs.Transport.Http;
 
 using Microsoft.Data.Sqlite;
 
-using XmlMapping.Fints.Communication;
 
 namespace Finance.Manager;
 

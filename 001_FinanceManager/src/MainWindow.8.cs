@@ -20,7 +20,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using FinTs;
 using FinTs.Client;
 using FinTs.Core;
 using FinTs.Protocol;

@@ -30,14 +30,14 @@ public partial class MainWindow : Window
 
         var dialog = new BankScaWindow(
             method,
-            dedicatedChallengeDialog: false,
-            challengeIssuedAt: null,
-            challengeText: continuation.ChallengeText,
+            decoupled: false,
+            nextStatusAt: null,
+            bankInstruction: continuation.ChallengeText,
             challengeImage: continuation.ChallengeImage,
-            validityDuration: TimeSpan.FromMinutes(3),
-            actionText: "Zahlung mit photoTAN freigeben",
-            notifyBankUserApp: false,
-            retryWaitTime: null);
+            interactionTimeout: TimeSpan.FromMinutes(3),
+            heading: "Zahlung mit photoTAN freigeben",
+            automaticDecoupledCheck: false,
+            decoupledPollInterval: null);
         var tan = await dialog.ShowDialog<string?>(this);
         // A null result means the dialog was closed without a TAN, either by the user or by the
         // timeout. The continuation is cancelled on the client side only. The journal shows
@@ -114,14 +114,14 @@ public partial class MainWindow : Window
                 SetSepaPaymentBusy(false, null);
             var dialog = new BankScaWindow(
                 method,
-                dedicatedChallengeDialog: true,
-                challengeIssuedAt: current.NextStatusRequestAt,
-                challengeText: current.ChallengeText,
+                decoupled: true,
+                nextStatusAt: current.NextStatusRequestAt,
+                bankInstruction: current.ChallengeText,
                 challengeImage: null,
-                validityDuration: TimeSpan.FromMinutes(2),
-                actionText: "Zahlung in der Banking-App freigeben",
-                notifyBankUserApp: true,
-                retryWaitTime: TimeSpan.FromSeconds(10));
+                interactionTimeout: TimeSpan.FromMinutes(2),
+                heading: "Zahlung in der Banking-App freigeben",
+                automaticDecoupledCheck: true,
+                decoupledPollInterval: TimeSpan.FromSeconds(10));
             var dialogConfirmation = await dialog.ShowDialog<string?>(this);
             if (dialogConfirmation is null)
             {

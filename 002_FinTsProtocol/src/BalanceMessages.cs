@@ -133,7 +133,7 @@ public static class FinTsBalanceResponseCodec
         if (field.Elements.Count is < 3 or > 4) throw new FinTsSyntaxException("Invalid national account", field.Offset);
         return new FinTsBalanceAccountReference(new FinTsLegacyAccountIdentifier(field.Elements[0].DecodeText(),
             field.Elements[1].IsEmpty ? null : field.Elements[1].DecodeText(),
-            new FinTsBankIdentifier(field.Elements[2].DecodeText(), field.Elements.Count == 4 && !field.Elements[3].IsEmpty ? field.Elements[3].DecodeText() : null)));
+            new FinTsBankIdentifier(field.Elements[2].DecodeText(), field.Elements.Count == 4 && !field.Elements[3].IsEmpty ? field.Elements[3].DecodeText() : null)), null, null);
     }
 
     private static FinTsBalanceAccountReference DecodeInternational(FinTsDataElementGroup field)

@@ -1,18 +1,5 @@
 namespace FinTs.Protocol;
 
-/// <summary>Codes advertised as dialog languages in HIBPA.</summary>
-public enum FinTsDialogLanguage
-{
-    /// <summary>German.</summary>
-    German = 1,
-
-    /// <summary>English.</summary>
-    English = 2,
-
-    /// <summary>French.</summary>
-    French = 3
-}
-
 /// <summary>
 /// Numeric identifier of a German credit or financial institution used in account-data addressing.
 /// The exact three-digit country code is part of the identifier's value.

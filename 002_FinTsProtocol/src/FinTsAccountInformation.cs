@@ -322,3 +322,56 @@ public sealed record FinTsAllowedTransaction
     public int RequiredSignatures { get; }
     public FinTsTransactionLimit? Limit { get; }
 }
+
+/// <summary>HIUPD: one account of the user, its holder names, limit and the transactions allowed on it.</summary>
+public sealed record FinTsAccountInformation
+{
+    public FinTsAccountInformation(
+        int segmentNumber,
+        int segmentVersion,
+        FinTsLegacyAccountIdentifier? legacyAccount,
+        string? iban,
+        string customerId,
+        int? accountType,
+        string? currency,
+        string primaryName,
+        string? secondaryName,
+        string? accountProductName,
+        FinTsTransactionLimit? accountLimit,
+        IEnumerable<FinTsAllowedTransaction> allowedTransactions,
+        string? accountData = null)
+    {
+        // Segment numbers start at one.
+        ArgumentOutOfRangeException.ThrowIfLessThan(segmentNumber, 1);
+        FinTsValueValidation.RequireText(customerId, 30, nameof(customerId));
+        FinTsValueValidation.RequireText(primaryName, 27, nameof(primaryName));
+        ArgumentNullException.ThrowIfNull(allowedTransactions);
+        SegmentNumber = segmentNumber;
+        SegmentVersion = segmentVersion;
+        LegacyAccount = legacyAccount;
+        Iban = iban;
+        CustomerId = customerId;
+        AccountType = accountType;
+        Currency = currency;
+        PrimaryName = primaryName;
+        SecondaryName = secondaryName;
+        AccountProductName = accountProductName;
+        AccountLimit = accountLimit;
+        AllowedTransactions = allowedTransactions.ToArray();
+        AccountData = accountData;
+    }
+
+    public int SegmentNumber { get; }
+    public int SegmentVersion { get; }
+    public FinTsLegacyAccountIdentifier? LegacyAccount { get; }
+    public string? Iban { get; }
+    public string CustomerId { get; }
+    public int? AccountType { get; }
+    public string? Currency { get; }
+    public string PrimaryName { get; }
+    public string? SecondaryName { get; }
+    public string? AccountProductName { get; }
+    public FinTsTransactionLimit? AccountLimit { get; }
+    public IReadOnlyList<FinTsAllowedTransaction> AllowedTransactions { get; }
+    public string? AccountData { get; }
+}

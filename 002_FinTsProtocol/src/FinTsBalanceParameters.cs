@@ -131,7 +131,7 @@ public static class FinTsBalanceParametersCodec
     {
         ArgumentNullException.ThrowIfNull(value);
 
-        FinTsSegmentBuilder builder = new(
+        var builder = new FinTsSegmentBuilder(
             new SegmentHeader(Code, value.SegmentNumber, value.SegmentVersion))
             .AddField(FinTsWireValue.Number(value.MaximumOrdersPerMessage))
             .AddField(FinTsWireValue.Number(value.MinimumSignatures));

@@ -8,20 +8,20 @@ public enum FinTsDialogLanguage
     /// <summary>
     /// Institute default language.
     /// </summary>
-    Default,
+    Default = 0,
 
     /// <summary>
     /// German.
     /// </summary>
-    German,
+    German = 1,
 
     /// <summary>
     /// English.
     /// </summary>
-    English,
+    English = 2,
 
     /// <summary>
     /// French.
     /// </summary>
-    French
+    French = 3
 }

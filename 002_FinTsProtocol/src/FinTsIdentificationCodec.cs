@@ -62,8 +62,8 @@ public static class FinTsIdentificationCodec
 
     public static FinTsIdentification Decode(FinTsParsedSegment segment)
     {
-        // At least four fields are required, so the fixed indexes 0 through 3 below always exist.
-        FinTsCodecReader.RequireSegment(segment, Code, FinTsIdentification.SegmentVersion, minimumFields: 4);
+        // Exactly four fields are required, so the fixed indexes 0 through 3 below always exist.
+        FinTsCodecReader.RequireSegment(segment, Code, FinTsIdentification.SegmentVersion, fieldCount: 4);
         var bankField = segment.Fields[0];
         if (bankField.Elements.Count is < 1 or > 2)
         {

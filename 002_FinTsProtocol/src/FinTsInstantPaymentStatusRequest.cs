@@ -75,7 +75,7 @@ public static class FinTsInstantPaymentStatusRequestCodec
         }
     }
 
-    private static FinTsBalanceAccountReference DecodeInternationalAccount(FinTsDataElementGroup field)
+    internal static FinTsBalanceAccountReference DecodeInternationalAccount(FinTsDataElementGroup field)
     {
         // The group has two to six elements: two leading elements, then account number,
         // subaccount, country code and bank code.

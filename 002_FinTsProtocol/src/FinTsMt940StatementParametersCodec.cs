@@ -11,7 +11,7 @@ public static class FinTsMt940StatementParametersCodec
     public static FinTsEncodedSegment Encode(FinTsMt940StatementParameters value)
     {
         ArgumentNullException.ThrowIfNull(value);
-        FinTsSegmentBuilder builder = new(new SegmentHeader(Code, value.SegmentNumber, value.SegmentVersion))
+        var builder = new FinTsSegmentBuilder(new SegmentHeader(Code, value.SegmentNumber, value.SegmentVersion))
             .AddField(FinTsWireValue.Number(value.MaximumOrdersPerMessage))
             .AddField(FinTsWireValue.Number(value.MinimumSignatures));
         // v6 and v7 insert the security class as the third field, which moves the statement

@@ -26,6 +26,19 @@ public sealed record FinDsBankLoginProfile(
     string SourceUrl,
     DateTimeOffset VerifiedAt);
 
+/// <summary>Zuordnungsregeln eines Profils; jede Liste darf leer sein.</summary>
+public sealed record FinDsBankLoginMatch(
+    IReadOnlyList<string> BankCodes,
+    IReadOnlyList<string> BicPrefixes,
+    IReadOnlyList<string> HostSuffixes,
+    IReadOnlyList<string> InstitutionTerms);
+
+/// <summary>Bezeichnung und Hilfetext eines Anmeldefelds.</summary>
+public sealed record FinDsLoginField(string Label, string? HelpText);
+
+/// <summary>Verwendung, Bezeichnung und Hilfetext der Kundenkennung.</summary>
+public sealed record FinDsCustomerIdField(FinDsCustomerIdMode Mode, string? Label, string? HelpText);
+
 /// <summary>FinDS-Katalog mit banknahen PIN/TAN-Zugangsmetadaten.</summary>
 /// <param name="FormatVersion">Unterstützte Katalogformatversion.</param>
 /// <param name="CatalogVersion">Freigegebene Katalogversion.</param>

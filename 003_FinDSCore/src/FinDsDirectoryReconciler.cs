@@ -167,7 +167,7 @@ public static class FinDsDirectoryReconciler
                     ? "PIN/TAN-URL wurde über BLZ und BIC eindeutig zugeordnet."
                     : "PIN/TAN-URL wurde über die BLZ eindeutig zugeordnet.";
 
-        var mappingKind = hasConflict ? FinDsDirectoryMappingKind.Conflict
+        var mappingKind = hasConflict ? FinDsDirectoryMappingKind.Ambiguous
             : profile == null ? FinDsDirectoryMappingKind.NoUrl
             : profile.MatchedByBic ? FinDsDirectoryMappingKind.BankCodeAndBic
             : FinDsDirectoryMappingKind.BankCodeOnly;

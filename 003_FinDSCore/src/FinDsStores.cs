@@ -35,4 +35,7 @@ public enum FinDsCustomerIdMode
     Collapsed,
     Required,
     SameAsUserId,
+    // Names the app and the catalog use for the same modes: an optional field is shown collapsed.
+    Optional = Collapsed,
+    NotUsed = Hidden,
 }
