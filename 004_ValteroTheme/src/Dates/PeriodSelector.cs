@@ -33,7 +33,7 @@ public sealed class PeriodSelector : UserControl
     public PeriodSelector()
     {
         _period = new ComboBox { Name = "PeriodChoice", ItemsSource = Labels, HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 42 };
-        _year = new TextBox { Name = "PeriodYear", Classes = { "valtero" }, PlaceholderText = "JJJJ", Width = 140 };
+        _year = new TextBox { Name = "PeriodYear", Classes = { "valtero" }, Watermark = "JJJJ", Width = 140 };
         _month = new ComboBox { Name = "PeriodMonth", ItemsSource = DateRules.German.DateTimeFormat.MonthNames.Take(12).ToArray(), Width = 180 };
         _quarter = new ComboBox { Name = "PeriodQuarter", ItemsSource = new[] { "1. Quartal", "2. Quartal", "3. Quartal", "4. Quartal" }, Width = 180 };
         _custom = new DateRangeInput { Name = "CustomPeriod", IsRequired = true };
