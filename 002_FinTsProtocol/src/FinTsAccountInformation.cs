@@ -374,4 +374,7 @@ public sealed record FinTsAccountInformation
     public FinTsTransactionLimit? AccountLimit { get; }
     public IReadOnlyList<FinTsAllowedTransaction> AllowedTransactions { get; }
     public string? AccountData { get; }
+
+    /// <summary>False for a HIUPD without account or IBAN, which only lists non-account-bound transactions.</summary>
+    public bool IsAccountBound => LegacyAccount is not null || Iban is not null;
 }

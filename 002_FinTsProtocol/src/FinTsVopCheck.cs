@@ -36,7 +36,7 @@ public sealed record FinTsVopCheckRequest
         SupportedPaymentStatusReportDescriptors = descriptors;
         // The polling ID bytes are copied so that a caller reusing its buffer cannot change a
         // request after it is built.
-        PollingId = pollingId is { } value ? new ReadOnlyMemory<byte>(value.ToArray()) : null;
+        PollingId = pollingId is { } value ? new ReadOnlyMemory<byte>(value.ToArray()) : (ReadOnlyMemory<byte>?)null;
         MaximumEntries = maximumEntries;
         ContinuationToken = continuationToken;
     }

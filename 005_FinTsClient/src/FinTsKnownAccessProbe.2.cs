@@ -27,14 +27,14 @@ public sealed partial class FinTsKnownAccessProbe
         var paymentResponses = responses.Where(response => response.ReferencedSegmentNumber == paymentSegmentNumber).ToArray();
         // More than one response referencing the same segment is ambiguous and is treated as
         // unexpected, not as success.
-        if (authorizationResponses.Length > 1 || paymentResponses.Length > 1) return FinTsVopDecoupledAuthorizationState.UnexpectedState;
-        if (paymentResponses.Length == 1 && paymentResponses[0].Messages.Any(item => item.MessageClass == FinTsReturnMessageClass.Success)) return FinTsVopDecoupledAuthorizationState.Confirmed;
+        if (authorizationResponses.Length > 1 || paymentResponses.Length > 1) return FinTsVopDecoupledAuthorizationState.Blocked;
+        if (paymentResponses.Length == 1 && paymentResponses[0].Messages.Any(item => item.MessageClass == FinTsReturnMessageClass.Success)) return FinTsVopDecoupledAuthorizationState.Completed;
         var paymentSegment = message.Body.Where(segment => paymentRequestCode.Value == "HKIPZ" && segment.Header.Code.Value == "HIIPZ" && segment.Header.Reference == paymentSegmentNumber).ToArray();
         var statusEnforcementReason = allMessages.Any(item => item.Code == "3045");
         // A waiting state needs both exactly one HIIPZ for the payment and a 3045 somewhere. This
         // applies only when the request was HKIPZ.
-        if (paymentSegment.Length == 1 && statusEnforcementReason) return FinTsVopDecoupledAuthorizationState.StatusRequestRequired;
-        return FinTsVopDecoupledAuthorizationState.UnexpectedState;
+        if (paymentSegment.Length == 1 && statusEnforcementReason) return FinTsVopDecoupledAuthorizationState.Pending;
+        return FinTsVopDecoupledAuthorizationState.Blocked;
     }
     private static string? TryDecodeInstantPaymentOrderId(FinTsDecodedMessage message, int paymentSegmentNumber)
     {
@@ -49,16 +49,16 @@ public sealed partial class FinTsKnownAccessProbe
     private static FinTsVopDecoupledAuthorizationState EvaluateInstantPaymentStatusResponse(FinTsDecodedMessage message, int statusRequestSegmentNumber, bool requireScopedSuccess = false)
     {
         var returnMessages = DecodeReturnMessages(message);
-        if (returnMessages.Any(item => item.IsError)) return FinTsVopDecoupledAuthorizationState.UnexpectedState;
+        if (returnMessages.Any(item => item.IsError)) return FinTsVopDecoupledAuthorizationState.Blocked;
         var response = message.Body.Where(segment => segment.Header.Code.Value == "HIIPS" && segment.Header.Reference == statusRequestSegmentNumber).ToArray();
-        if (response.Length > 1) return FinTsVopDecoupledAuthorizationState.UnexpectedState;
+        if (response.Length > 1) return FinTsVopDecoupledAuthorizationState.Blocked;
         // With requireScopedSuccess, the 0020 must reference the status request itself, and any
         // 3045 blocks confirmation.
         if (response.Length == 1 && returnMessages.Any(item => item.Code == "0020" && (!requireScopedSuccess || item.ReferencedSegmentNumber == statusRequestSegmentNumber))
-            && (!requireScopedSuccess || !returnMessages.Any(item => item.Code == "3045"))) return FinTsVopDecoupledAuthorizationState.Confirmed;
+            && (!requireScopedSuccess || !returnMessages.Any(item => item.Code == "3045"))) return FinTsVopDecoupledAuthorizationState.Completed;
         // These codes mean the bank has not finished. The caller may ask again later.
-        if (returnMessages.Any(item => item.Code is "3010" or "3045" or "3046" or "3070")) return FinTsVopDecoupledAuthorizationState.StatusRequestRequired;
-        return FinTsVopDecoupledAuthorizationState.UnexpectedState;
+        if (returnMessages.Any(item => item.Code is "3010" or "3045" or "3046" or "3070")) return FinTsVopDecoupledAuthorizationState.Pending;
+        return FinTsVopDecoupledAuthorizationState.Blocked;
     }
 
     private static bool SameIban(string? first, string second)
@@ -92,13 +92,13 @@ public sealed partial class FinTsKnownAccessProbe
         var signatureId = checked(continuation.LastSignatureId + 1);
         var securityContext = CreateSecurityContext(continuation.Options, continuation.BankAccessProfile.SystemId, signatureId, continuation.TanMethod.SecurityFunction);
         using var request = FinTsPinTanEnvelopeBuilder.Build(continuation.DialogSession.DialogId, continuation.DialogSession.NextMessageNumber, securityContext, [encodedStatus], pin);
-        bs("APP live-vop process-S; payment-bound=true; status-request=" + (continuation.StatusRequestsSent + 1) + "; HKVPA=false; payment-segment=false");
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog("APP live-vop process-S; payment-bound=true; status-request=" + (continuation.StatusRequestsSent + 1) + "; HKVPA=false; payment-segment=false");
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         // The request is recorded as sent before the network call. A failed or cancelled send
         // still counts, and the authorization session never believes a sent request went unsent.
         continuation.AuthorizationSession.MarkStatusRequestSent(encodedStatus);
-        using var response = await br.SendAsync(continuation.Options.Endpoint, request.Bytes, cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        using var response = await transport.SendAsync(continuation.Options.Endpoint, request.Bytes, cancellationToken).ConfigureAwait(false);
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         var decodedEnvelope = FinTsPinTanEnvelopeDecoder.Decode(response.Bytes);
         var decodedMessage = new FinTsDecodedMessage(decodedEnvelope.Header, decodedEnvelope.BusinessSegments, decodedEnvelope.Trailer);
         continuation.DialogSession.ApplyAuthenticatedMessageResult(decodedMessage.Header.DialogId, decodedMessage.Header.MessageNumber);
@@ -109,39 +109,39 @@ public sealed partial class FinTsKnownAccessProbe
         // The security control reference for the follow-up is one past the signature used here.
         // With signature 42 it is 43.
         var statusContinuationSecurityControlReference = checked(signatureId + 1);
-        var statusContinuationBankAccessProfile = continuation.BankAccessProfile.ApplyInitialization(null, continuation.TanMethod.SecurityFunction, statusContinuationSecurityControlReference, false, state == FinTsVopDecoupledAuthorizationState.Confirmed, DateTimeOffset.UtcNow);
-        if (state == FinTsVopDecoupledAuthorizationState.StatusRequestRequired)
+        var statusContinuationBankAccessProfile = continuation.BankAccessProfile.ApplyInitialization(null, continuation.TanMethod.SecurityFunction, statusContinuationSecurityControlReference, false, state == FinTsVopDecoupledAuthorizationState.Completed, DateTimeOffset.UtcNow);
+        if (state == FinTsVopDecoupledAuthorizationState.Pending)
         {
             // The waiting continuation stores signatureId as its last id, so the next call signs
             // with signatureId + 1. It also carries the transport count plus this one request.
             var waitingContinuation = new FinTsVopDecoupledContinuation(this, continuation.Options, statusContinuationBankAccessProfile, continuation.DialogSession, continuation.AuthorizationSession, continuation.TanMethod, continuation.InitializationStatus, continuation.CapabilityProfile, continuation.Payment, signatureId, continuation.TransportRequests + 1);
-            bs($"APP live-vop process-S-response=pending; next-status-at={waitingContinuation.NextStatusRequestAt:O}; continuation=ready");
-            return new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, statusContinuationBankAccessProfile, continuation.TransportRequests + 1, true, flowControlMessagesRequired: false, vopDecoupledAuthorizationState: state, vopDecoupledContinuation: waitingContinuation, vopDecoupledStatusResponseMessages: returnMessages);
+            protocolLog($"APP live-vop process-S-response=pending; next-status-at={waitingContinuation.NextStatusRequestAt:O}; continuation=ready");
+            return new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, statusContinuationBankAccessProfile, continuation.TransportRequests + 1, true, StrongCustomerAuthenticationCompleted: false, VopAuthorizationState: state, VopDecoupledContinuation: waitingContinuation, VopAuthorizationReturnMessages: returnMessages);
         }
 
         // This path applies only to an instant payment (HKIPZ) whose dialog is registered in
         // paymentDialogs. A confirmed approval there is not final until the bank's verification
         // step finishes.
         var isScaExemptExecution = continuation.Payment.RequestCode.Value == "HKIPZ" && paymentDialogs.TryGetValue(continuation.DialogSession, out _);
-        if (isScaExemptExecution && state == FinTsVopDecoupledAuthorizationState.Confirmed)
+        if (isScaExemptExecution && state == FinTsVopDecoupledAuthorizationState.Completed)
         {
             // The confirmed state is downgraded first. If no order id can be decoded, the code
             // falls through and closes the dialog as not confirmed rather than reporting success.
-            state = FinTsVopDecoupledAuthorizationState.StatusRequestRequired;
+            state = FinTsVopDecoupledAuthorizationState.Pending;
             var orderIdentifier = TryDecodeInstantPaymentOrderId(decodedMessage, encodedStatus.Header.Number);
             if (orderIdentifier is not null)
             {
                 var verification = new FinTsInstantPaymentVerificationContinuation(this, continuation.Options, statusContinuationBankAccessProfile, continuation.DialogSession, continuation.TanMethod, continuation.InitializationStatus, continuation.CapabilityProfile, continuation.Payment, orderIdentifier, signatureId, continuation.TransportRequests + 1, true);
                 // The dialog stays open: the result is not marked resumable for VoP and requires
                 // flow-control messages, and the verification continuation carries the dialog on.
-                return new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, statusContinuationBankAccessProfile, verification.TransportRequests, false, flowControlMessagesRequired: true, vopDecoupledAuthorizationState: state, vopDecoupledStatusResponseMessages: returnMessages, sepaVerificationContinuation: verification, paymentVerificationOrderId: orderIdentifier);
+                return new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, statusContinuationBankAccessProfile, verification.TransportRequests, false, StrongCustomerAuthenticationCompleted: true, VopAuthorizationState: state, VopAuthorizationReturnMessages: returnMessages, InstantPaymentVerificationContinuation: verification, InstantPaymentOrderId: orderIdentifier);
             }
         }
 
-        var finalBankAccessProfile = statusContinuationBankAccessProfile.ApplyInitialization(null, continuation.TanMethod.SecurityFunction, checked(signatureId + 1), true, state == FinTsVopDecoupledAuthorizationState.Confirmed, DateTimeOffset.UtcNow);
-        var result = new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, finalBankAccessProfile, continuation.TransportRequests + 1, false, flowControlMessagesRequired: state == FinTsVopDecoupledAuthorizationState.Confirmed, vopDecoupledAuthorizationState: state, vopDecoupledStatusResponseMessages: returnMessages);
+        var finalBankAccessProfile = statusContinuationBankAccessProfile.ApplyInitialization(null, continuation.TanMethod.SecurityFunction, checked(signatureId + 1), true, state == FinTsVopDecoupledAuthorizationState.Completed, DateTimeOffset.UtcNow);
+        var result = new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, finalBankAccessProfile, continuation.TransportRequests + 1, false, StrongCustomerAuthenticationCompleted: state == FinTsVopDecoupledAuthorizationState.Completed, VopAuthorizationState: state, VopAuthorizationReturnMessages: returnMessages);
         // The last argument asks for the payment dialog to be closed normally, except on the
         // SCA-exempt path, where it is false.
-        return await FinishPaymentDialogOperationAsync(continuation.Options, continuation.DialogSession, continuation.TanMethod, pin, result, state == FinTsVopDecoupledAuthorizationState.Confirmed, !isScaExemptExecution, cancellationToken).ConfigureAwait(false);
+        return await FinishPaymentDialogOperationAsync(continuation.Options, continuation.DialogSession, continuation.TanMethod, pin, result, state == FinTsVopDecoupledAuthorizationState.Completed, !isScaExemptExecution, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -46,20 +46,20 @@ public sealed partial class FinTsKnownAccessProbe
                 pin);
         // Only a summary line is written here; the PIN-bearing request bytes appear only through
         // the redacted inspector below.
-        bs(
+        protocolLog(
             "APP instant-payment-verification-status; "
             + "segments=HKIPS; payment-segment=false; "
             + "order-id-bound=true; resubmission=false");
         // The outgoing envelope contains the PIN, so it is written only in its redacted form.
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                 continuation.Options.Endpoint,
                 request.Bytes,
                 cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("IN", response.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         // A response that fails to decode throws here, before the dialog session is touched. The
@@ -94,7 +94,7 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 continuation.TanMethod.SecurityFunction,
                 checked(statusSignatureId + 1),
-                resetOrderNumbers: false,
+                completed: false,
                 continuation.StrongCustomerAuthenticationCompleted,
                 DateTimeOffset.UtcNow);
         // The new continuation records statusSignatureId as its last id, so the next call signs
@@ -113,17 +113,17 @@ public sealed partial class FinTsKnownAccessProbe
                 statusSignatureId,
                 continuation.TransportRequests + 1,
                 continuation.StrongCustomerAuthenticationCompleted);
-        bs(
+        protocolLog(
             $"APP instant-payment-verification-status-response={status}; "
             + "dialog=open; payment-segment=false; resubmission=false");
         var result =
             new FinTsKnownAccessProbeResult(
                 continuation.InitializationStatus,
-                DialogEndEvaluationStatus: null,
+                DialogEndStatus: null,
                 continuation.CapabilityProfile,
                 effectiveProfile,
                 updatedContinuation.TransportRequests,
-                InitializationRecoveryUsed: false,
+                StrongCustomerAuthenticationRequired: false,
                 TanContinuation: null,
                 continuation.StrongCustomerAuthenticationCompleted,
                 null,
@@ -158,7 +158,7 @@ public sealed partial class FinTsKnownAccessProbe
         // kept result is built from a copy with the instant-payment continuation cleared, so the
         // returned result never carries both. If TryKeepPaymentDialog declines, the plain result
         // keeps the continuation.
-        if (status == FinTsVopDecoupledAuthorizationState.DecoupledConfirmationRequired &&
+        if (status == FinTsVopDecoupledAuthorizationState.Pending &&
             TryKeepPaymentDialog(
                 continuation.Options,
                 continuation.DialogSession,
@@ -184,7 +184,7 @@ public sealed partial class FinTsKnownAccessProbe
         ValidateInstantPaymentVerificationContinuation(continuation, pin);
         // accountIndex is 1-based and must lie in 1..Count of the UPD accounts. With no accounts,
         // every index throws.
-        if (accountIndex is < 1 or >
+        if (accountIndex < 1 || accountIndex >
             continuation.CapabilityProfile.Accounts.Count)
         {
             throw new ArgumentOutOfRangeException(
@@ -197,7 +197,7 @@ public sealed partial class FinTsKnownAccessProbe
         // Only an explicit NotAuthorized status blocks the request; any other authorization status
         // lets HKCAZ through.
         if (account.GetAuthorization(camtSegment) ==
-            FinTsAuthorizationStatus.NotAuthorized)
+            FinTsAuthorizationStatus.NotAllowed)
         {
             throw new InvalidOperationException(
                 "UPD does not authorize HKCAZ for the selected account.");
@@ -247,8 +247,10 @@ public sealed partial class FinTsKnownAccessProbe
                 new FinTsTanRequest(
                     4,
                     continuation.TanMethod.HitansVersion,
-                    FinTsTanProcess.ProcessS,
-                    camtSegment));
+                    FinTsTanProcess.Status,
+                    camtSegment,
+                    orderReference: continuation.OrderId,
+                    notLastTan: false));
         FinTsPinTanSecurityContext securityContext =
             CreateSecurityContext(
                 continuation.Options,
@@ -262,18 +264,18 @@ public sealed partial class FinTsKnownAccessProbe
                 securityContext,
                 [statementSegment, tanSegment],
                 pin);
-        bs(
+        protocolLog(
             $"APP instant-payment-verification-statements; account-index={accountIndex}; "
             + "segments=HKCAZ,HKTAN; payment-segment=false; resubmission=false");
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("OUT", authenticatedRequest.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                 continuation.Options.Endpoint,
                 authenticatedRequest.Bytes,
                 cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("IN", response.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         FinTsDecodedPinTanEnvelope envelope =
@@ -296,7 +298,7 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 continuation.TanMethod.SecurityFunction,
                 checked(requestSignatureId + 1),
-                resetOrderNumbers: false,
+                completed: false,
                 continuation.StrongCustomerAuthenticationCompleted,
                 DateTimeOffset.UtcNow);
         // The signature id and transport count move on exactly as in the status call. The dialog
@@ -315,7 +317,7 @@ public sealed partial class FinTsKnownAccessProbe
                 requestSignatureId,
                 continuation.TransportRequests + 1,
                 continuation.StrongCustomerAuthenticationCompleted);
-        bs(
+        protocolLog(
             $"APP instant-payment-verification-statements-response={statements.Status}; "
             + "dialog=open; payment-segment=false; resubmission=false");
         // The sixth argument is true only on a successful statement retrieval. The error count is
@@ -326,7 +328,7 @@ public sealed partial class FinTsKnownAccessProbe
             continuation.CapabilityProfile,
             effectiveProfile,
             updatedContinuation.TransportRequests,
-            statements.Status == FinTsCamtStatementEvaluationStatus.Success,
+            statements.Status == FinTsCamtStatementEvaluationStatus.Succeeded,
             null,
             continuation.StrongCustomerAuthenticationCompleted,
             null,
@@ -334,7 +336,7 @@ public sealed partial class FinTsKnownAccessProbe
             statements.Status,
             statements.Statements,
             statements.Status !=
-                FinTsCamtStatementEvaluationStatus.Success ? 1 : 0,
+                FinTsCamtStatementEvaluationStatus.Succeeded ? 1 : 0,
             null,
             null,
             0,
@@ -347,7 +349,7 @@ public sealed partial class FinTsKnownAccessProbe
             null,
             null,
             null,
-            FinTsVopDecoupledAuthorizationState.Succeeded,
+            FinTsVopDecoupledAuthorizationState.Completed,
             null,
             false,
             false,
@@ -387,21 +389,21 @@ public sealed partial class FinTsKnownAccessProbe
                 [FinTsDialogEndCodec.Encode(
                     new FinTsDialogEnd(3, closingPlan.DialogId))],
                 pin);
-        bs(
+        protocolLog(
             "APP instant-payment-verification-close; "
             + "segments=HKEND; payment-segment=false; resubmission=false");
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         // The session is marked as ending before the send is awaited, so a transport failure still
         // leaves it in the closing state rather than open.
         continuation.DialogSession.MarkDialogEndSent(closingPlan);
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                 continuation.Options.Endpoint,
                 request.Bytes,
                 cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector
+        protocolLog(FinTsRedactedProtocolInspector
             .Inspect("IN", response.Bytes, DateTimeOffset.UtcNow)
             .ToCopyableText());
         FinTsDecodedPinTanEnvelope envelope =
@@ -424,7 +426,7 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 continuation.TanMethod.SecurityFunction,
                 checked(closeSignatureId + 1),
-                resetOrderNumbers: true,
+                completed: true,
                 continuation.StrongCustomerAuthenticationCompleted,
                 DateTimeOffset.UtcNow);
         // No continuation is returned: after HKEND this dialog cannot be continued.
@@ -454,7 +456,7 @@ public sealed partial class FinTsKnownAccessProbe
             null,
             null,
             null,
-            FinTsVopDecoupledAuthorizationState.Succeeded,
+            FinTsVopDecoupledAuthorizationState.Completed,
             null,
             false,
             false,
@@ -531,10 +533,10 @@ public sealed partial class FinTsKnownAccessProbe
                 [FinTsDialogEndCodec.Encode(
                     new FinTsDialogEnd(3, closingPlan.DialogId))],
                 pin);
-        bs(
+        protocolLog(
             "APP live-vop cancellation; process-S=false; HKVPA=false; " +
             "payment-segment=false; dialog=closing");
-        bs(
+        protocolLog(
             FinTsRedactedProtocolInspector.Inspect(
                 "OUT",
                 request.Bytes,
@@ -542,11 +544,11 @@ public sealed partial class FinTsKnownAccessProbe
         // As with the normal close, the session is marked as ending before the send is awaited.
         continuation.DialogSession.MarkDialogEndSent(closingPlan);
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                 continuation.Options.Endpoint,
                 request.Bytes,
                 cancellationToken).ConfigureAwait(false);
-        bs(
+        protocolLog(
             FinTsRedactedProtocolInspector.Inspect(
                 "IN",
                 response.Bytes,
@@ -563,16 +565,16 @@ public sealed partial class FinTsKnownAccessProbe
                 continuation.DialogSession,
                 rawResponse);
         IReadOnlyList<FinTsReturnMessage> returnMessages =
-            dialogEnd.ReturnMessages;
+            dialogEnd.ReturnMessages.ToArray();
         LogReturnCodes(returnMessages);
         // The strong-customer-authentication flag is passed as false here, unlike the plain close,
         // which keeps the continuation's value.
         FinTsBankAccessProfile effectiveProfile =
             continuation.BankAccessProfile.ApplyInitialization(
-                parameters: null,
+                parameterUpdate: null,
                 continuation.TanMethod.SecurityFunction,
                 checked(cancelSignatureId + 1),
-                resetOrderNumbers: true,
+                completed: true,
                 false,
                 DateTimeOffset.UtcNow);
         // The state is always reported as Cancelled, whatever dialogEnd.Status says about the
@@ -583,7 +585,7 @@ public sealed partial class FinTsKnownAccessProbe
             continuation.CapabilityProfile,
             effectiveProfile,
             continuation.TransportRequests + 1,
-            InitializationRecoveryUsed: false,
+            StrongCustomerAuthenticationRequired: false,
             TanContinuation: null,
             false,
             null,

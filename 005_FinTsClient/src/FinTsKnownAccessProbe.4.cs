@@ -50,21 +50,21 @@ public sealed partial class FinTsKnownAccessProbe
             [FinTsDialogEndCodec.Encode(
                 new FinTsDialogEnd(3, dialogEndPlan.DialogId))],
             pin);
-        bs(
+        protocolLog(
             "APP TAN continuation cancelled; TAN=false; payment-segment=false; " +
             "dialog=closing");
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "OUT",
             request.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
         // The session is marked as having a dialog end sent before the await, so it already counts
         // as closing if the send throws or is cancelled.
         continuation.DialogSession.MarkDialogEndSent(dialogEndPlan);
-        using var response = await br
+        using var response = await transport
             .SendAsync(options.Endpoint, request.Bytes, cancellationToken)
             .ConfigureAwait(false);
 
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "IN",
             response.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
@@ -80,12 +80,12 @@ public sealed partial class FinTsKnownAccessProbe
         // The profile's next signature id is one past the id used here, so the following dialog
         // does not reuse it; SCA is reported as not completed because the TAN was never confirmed.
         var finalProfile = continuation.BankAccessProfile.ApplyInitialization(
-            parameters: null,
-            securityFunction: continuation.TanMethod.SecurityFunction,
-            nextClientSystemSignatureId: checked(signatureId + 1L),
-            includeSegmentVersionGrants: true,
-            strongCustomerAuthenticationCompleted: false,
-            currentTime: DateTimeOffset.UtcNow);
+            parameterUpdate: null,
+            selectedTanSecurityFunction: continuation.TanMethod.SecurityFunction,
+            nextSignatureId: checked(signatureId + 1L),
+            completed: true,
+            strongCustomerAuthenticationSucceeded: false,
+            receivedAt: DateTimeOffset.UtcNow);
         // One more transport request is counted for the dialog end on top of those made before the
         // continuation.
         return new FinTsKnownAccessProbeResult(
@@ -115,7 +115,7 @@ public sealed partial class FinTsKnownAccessProbe
             null,
             null,
             continuation.Purpose == FinTsTanContinuationPurpose.VopPayment
-                ? FinTsVopDecoupledAuthorizationState.BankRejected : null);
+                ? FinTsVopDecoupledAuthorizationState.Rejected : null);
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public sealed partial class FinTsKnownAccessProbe
         var account = capabilities.Accounts[accountIndex - 1];
         // Only an explicit NotAuthorized stops here; any other authorization status lets the
         // request go ahead.
-        if (account.GetAuthorization(segmentCode) is FinTsAuthorizationStatus.NotAuthorized)
+        if (account.GetAuthorization(segmentCode) is FinTsAuthorizationStatus.NotAllowed)
         {
             throw new InvalidOperationException("UPD does not authorize HKWPD for the selected account.");
         }
@@ -180,7 +180,7 @@ public sealed partial class FinTsKnownAccessProbe
             null,
             0,
             []);
-        bs(
+        protocolLog(
             $"APP portfolio request; account-index={accountIndex}; HKWPD=v{version.Value}; " +
             $"account-addressing=national; authorization={account.GetAuthorization(segmentCode)}");
         return await SendPortfolioPageAsync(
@@ -232,17 +232,17 @@ public sealed partial class FinTsKnownAccessProbe
         };
         // HKTAN is added whenever PIN/TAN is required or its requirement is not NotRequired, so an
         // unknown requirement still sends the TAN step.
-        if (requirement is not FinTsPinTanRequirement.NotRequired)
+        if (requirement is not FinTsPinTanRequirement.PinOnly)
         {
             business.Add(FinTsTanRequestCodec.Encode(new FinTsTanRequest(
                 4,
                 method.HitansVersion,
-                FinTsTanProcess.Prepare,
+                FinTsTanProcess.Step4,
                 segmentCode)));
         }
-        bs(
+        protocolLog(
             $"APP portfolio PIN/TAN requirement={requirement}; " +
-            $"HKTAN-included={(requirement is not FinTsPinTanRequirement.NotRequired).ToString().ToLowerInvariant()}");
+            $"HKTAN-included={(requirement is not FinTsPinTanRequirement.PinOnly).ToString().ToLowerInvariant()}");
         var security = CreateSecurityContext(
             options,
             profile.SystemId,
@@ -254,14 +254,14 @@ public sealed partial class FinTsKnownAccessProbe
             security,
             business,
             pin);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "OUT",
             request.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
-        using var response = await br
+        using var response = await transport
             .SendAsync(options.Endpoint, request.Bytes, cancellationToken)
             .ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "IN",
             response.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
@@ -277,19 +277,19 @@ public sealed partial class FinTsKnownAccessProbe
         // kept or merged.
         ValidatePortfolioIdentity(requestContext.Depot, evaluation.Portfolios);
         var finalProfile = profile.ApplyInitialization(
-            parameters: null,
-            securityFunction: method.SecurityFunction,
-            nextClientSystemSignatureId: checked(signatureId + 1L),
-            includeSegmentVersionGrants: false,
-            strongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            currentTime: DateTimeOffset.UtcNow);
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method.SecurityFunction,
+            nextSignatureId: checked(signatureId + 1L),
+            completed: false,
+            strongCustomerAuthenticationSucceeded: strongCustomerAuthenticationCompleted,
+            receivedAt: DateTimeOffset.UtcNow);
         // Counts this page's request on top of all earlier ones, e.g. 1 before the first page
         // gives 2.
         var requestsCompleted = checked(requestsBeforePage + 1);
         // On TanRequired the dialog stays open and the request context is stored in the
         // continuation, so paging can resume after TAN; the result carries only pages already
         // completed.
-        if (evaluation.Status is FinTsPortfolioEvaluationStatus.TanRequired)
+        if (evaluation.Status is FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired)
         {
             session.ApplyAuthenticatedMessageResult(
                 decoded.Header.DialogId,
@@ -305,8 +305,6 @@ public sealed partial class FinTsKnownAccessProbe
                 decoded,
                 FinTsTanContinuationPurpose.Portfolio,
                 requestsCompleted,
-                retryMessage: null,
-                startingRequests: null,
                 portfolioRequestContext: requestContext);
             return new FinTsKnownAccessProbeResult(
                 initializationStatus,
@@ -373,14 +371,14 @@ public sealed partial class FinTsKnownAccessProbe
         // A TanRequired evaluation adds no page; any other status counts this one, e.g. 2
         // completed becomes 3.
         var pages = checked(requestContext.PagesCompleted +
-            (evaluation.Status is FinTsPortfolioEvaluationStatus.TanRequired ? 0 : 1));
+            (evaluation.Status is FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired ? 0 : 1));
         // Paging continues only while the bank signals more data, returns a token and fewer than
         // 10 pages are done, so a bank that keeps returning tokens stops after page 10.
-        if (evaluation.Status is FinTsPortfolioEvaluationStatus.Continuable &&
+        if (evaluation.Status is FinTsPortfolioEvaluationStatus.Partial &&
             evaluation.ContinuationToken is not null &&
             pages < 10)
         {
-            bs(
+            protocolLog(
                 $"APP portfolio continuation; completed-pages={pages}; " +
                 "continuation-token-present=true; local-page-limit=10");
             return await SendPortfolioPageAsync(
@@ -405,9 +403,9 @@ public sealed partial class FinTsKnownAccessProbe
         }
         // Reaching here while still continuable means the local page limit or a missing token cut
         // paging short, and the holdings are partial.
-        if (evaluation.Status is FinTsPortfolioEvaluationStatus.Continuable)
+        if (evaluation.Status is FinTsPortfolioEvaluationStatus.Partial)
         {
-            bs(
+            protocolLog(
                 $"APP portfolio continuation stopped; completed-pages={pages}; " +
                 "local-page-limit=10");
         }
@@ -462,17 +460,17 @@ public sealed partial class FinTsKnownAccessProbe
             [FinTsDialogEndCodec.Encode(
                 new FinTsDialogEnd(3, dialogEndPlan.DialogId))],
             pin);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "OUT",
             request.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
         // Marked as sent before the await, as in CancelTanContinuationAsync, so the session never
         // expects further business messages.
         session.MarkDialogEndSent(dialogEndPlan);
-        using var response = await br
+        using var response = await transport
             .SendAsync(options.Endpoint, request.Bytes, cancellationToken)
             .ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "IN",
             response.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
@@ -484,12 +482,12 @@ public sealed partial class FinTsKnownAccessProbe
         var evaluation = FinTsDialogEndResponseEvaluator.Evaluate(session, decoded);
         LogReturnCodes(evaluation.ReturnMessages);
         var finalProfile = profile.ApplyInitialization(
-            parameters: null,
-            securityFunction: method.SecurityFunction,
-            nextClientSystemSignatureId: checked(signatureId + 1L),
-            includeSegmentVersionGrants: true,
-            strongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            currentTime: DateTimeOffset.UtcNow);
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method.SecurityFunction,
+            nextSignatureId: checked(signatureId + 1L),
+            completed: true,
+            strongCustomerAuthenticationSucceeded: strongCustomerAuthenticationCompleted,
+            receivedAt: DateTimeOffset.UtcNow);
         return new FinTsKnownAccessProbeResult(
             initializationStatus,
             evaluation.Status,

@@ -42,15 +42,15 @@ public sealed partial class FinTsKnownAccessProbe
         return
         [
             new FinTsPortfolioSummary(
-                depotAccount: merged.Select(static item => item.DepotAccount)
+                DepotAccount: merged.Select(static item => item.DepotAccount)
                     .FirstOrDefault(static value => !string.IsNullOrWhiteSpace(value)),
-                statementDate: merged.Select(static item => item.StatementDate)
+                StatementDate: merged.Select(static item => item.StatementDate)
                     .Where(static value => value.HasValue)
                     .Max(),
-                hasHoldings: hasHoldings,
-                totalValue: totalSummary?.TotalValue,
-                positions: merged.SelectMany(static item => item.Positions).ToArray(),
-                totalValueIsStatementTotal: statementTotalSummary is not null)
+                HasHoldings: hasHoldings,
+                TotalValue: totalSummary?.TotalValue,
+                Positions: merged.SelectMany(static item => item.Positions).ToArray(),
+                TotalValueIsStatementTotal: statementTotalSummary is not null)
         ];
     }
 
@@ -97,7 +97,7 @@ public sealed partial class FinTsKnownAccessProbe
         // Only an explicit Denied stops the request; any other authorization state is allowed
         // through and shows up in the log line below.
         if (selectedAccount.GetAuthorization(new SegmentCode("HKSAL"))
-            == FinTsAuthorizationStatus.Denied)
+            == FinTsAuthorizationStatus.NotAllowed)
         {
             throw new InvalidOperationException("UPD does not authorize HKSAL for the selected account.");
         }
@@ -110,7 +110,7 @@ public sealed partial class FinTsKnownAccessProbe
             selectedAccount.Account.LegacyAccount,
             hasInternationalAddressing ? selectedAccount.Account.Iban : null,
             hasInternationalAddressing ? options.Bic : null);
-        bs(
+        protocolLog(
             $"APP balance request; account-index={accountIndex}; " +
             $"HKSAL=v{balanceInformationSegmentVersion}; " +
             $"account-addressing={(hasInternationalAddressing ? "international" : "national")}; " +
@@ -122,17 +122,17 @@ public sealed partial class FinTsKnownAccessProbe
         FinTsEncodedSegment[] businessSegments =
         [
             FinTsBalanceRequestCodec.Encode(new FinTsBalanceRequest(
-                messageNumber: 3,
-                segmentVersion: balanceInformationSegmentVersion,
-                account: accountReference,
-                includePending: false,
-                minimumMarkedUsage: null,
-                currency: null)),
+                SegmentNumber: 3,
+                SegmentVersion: balanceInformationSegmentVersion,
+                Account: accountReference,
+                AllAccounts: false,
+                MaximumEntries: null,
+                ContinuationToken: null)),
             FinTsTanRequestCodec.Encode(new FinTsTanRequest(
                 segmentNumber: 4,
-                hitansSegmentVersion: method.HitansVersion,
-                tanProcess: FinTsTanProcess.Process4,
-                referencedSegment: new SegmentCode("HKSAL")))
+                segmentVersion: method.HitansVersion,
+                process: FinTsTanProcess.Step4,
+                orderSegmentCode: new SegmentCode("HKSAL")))
         ];
 
         FinTsPinTanSecurityContext security = CreateSecurityContext(
@@ -147,12 +147,12 @@ public sealed partial class FinTsKnownAccessProbe
             businessSegments: businessSegments,
             pin: pin);
         // Traffic is logged through the redacting inspector because the request carries the PIN.
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
-        using FinTsSensitiveBuffer response = await br.SendAsync(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        using FinTsSensitiveBuffer response = await transport.SendAsync(
             options.Endpoint,
             request.Bytes,
             cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         FinTsDecodedPinTanEnvelope decoded = FinTsPinTanEnvelopeDecoder.Decode(response.Bytes);
         FinTsDecodedMessage decodedMessage = new(
             decoded.Header,
@@ -165,16 +165,16 @@ public sealed partial class FinTsKnownAccessProbe
         // as the next unused value. checked turns an overflow into an exception instead of
         // wrapping.
         FinTsBankAccessProfile profileAfterBalanceExchange = profile.ApplyInitialization(
-            initialization: null,
-            securityFunction: method.SecurityFunction,
-            nextUnusedControlReference: checked(signatureId + 1),
-            isDialogEnded: false,
-            strongCustomerAuthenticationCompleted: false,
-            observedAt: DateTimeOffset.UtcNow);
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method.SecurityFunction,
+            nextSignatureId: checked(signatureId + 1),
+            completed: false,
+            strongCustomerAuthenticationSucceeded: false,
+            receivedAt: DateTimeOffset.UtcNow);
 
         // When the bank asks for a TAN, the dialogue is left open and a continuation is returned;
         // ending it here would drop the pending order.
-        if (balance.Status == FinTsBalanceEvaluationStatus.RequestRequiredChallenge)
+        if (balance.Status == FinTsBalanceEvaluationStatus.StrongCustomerAuthenticationRequired)
         {
             // The bank's dialog ID and message number are taken over before the continuation is
             // built, so the next message continues the same numbering.
@@ -195,15 +195,15 @@ public sealed partial class FinTsKnownAccessProbe
             // requestsSent counts the initialization and this balance request.
             return new FinTsKnownAccessProbeResult(
                 initializationStatus,
-                endStatus: null,
+                DialogEndStatus: null,
                 capabilities,
                 profileAfterBalanceExchange,
-                requestsSent: 2,
-                dialogEndAttempted: true,
-                pendingTanContinuation: continuation,
-                strongCustomerAuthenticationCompleted: false,
-                balanceStatus: balance.Status,
-                balances: []);
+                TransportRequests: 2,
+                StrongCustomerAuthenticationRequired: true,
+                TanContinuation: continuation,
+                StrongCustomerAuthenticationCompleted: false,
+                BalanceStatus: balance.Status,
+                Balances: []);
         }
         session.ApplyAuthenticatedMessageResult(
             decodedMessage.Header.DialogId,
@@ -242,21 +242,21 @@ public sealed partial class FinTsKnownAccessProbe
     {
         // A technical-TAN status may keep the dialogue open for a payment instead of ending it; in
         // that case no end message is sent and dialogEndAttempted stays false.
-        if (balanceEvaluation.Status == FinTsBalanceEvaluationStatus.RequestRequiredTechnicalTan
+        if (balanceEvaluation.Status == FinTsBalanceEvaluationStatus.Succeeded
             && TryKeepPaymentDialog(
                 options,
                 session,
                 method,
                 new FinTsKnownAccessProbeResult(
                     initializationStatus,
-                    endStatus: null,
+                    DialogEndStatus: null,
                     capabilities,
                     profile,
                     requestsBeforeEnd,
-                    dialogEndAttempted: false,
-                    pendingTanContinuation: null,
+                    StrongCustomerAuthenticationRequired: false,
+                    TanContinuation: null,
                     strongCustomerAuthenticationCompleted,
-                    balanceStatus: balanceEvaluation.Status,
+                    BalanceStatus: balanceEvaluation.Status,
                     balanceEvaluation.Balances),
                 out FinTsKnownAccessProbeResult keptPaymentDialog))
         {
@@ -277,16 +277,16 @@ public sealed partial class FinTsKnownAccessProbe
             security,
             [FinTsDialogEndCodec.Encode(new FinTsDialogEnd(3, endPlan.DialogId))],
             pin);
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         // The end is marked as sent before awaiting the reply, so the session treats the dialogue
         // as closing even if sending fails or is cancelled.
         session.MarkDialogEndSent(endPlan);
 
-        using FinTsSensitiveBuffer response = await br.SendAsync(
+        using FinTsSensitiveBuffer response = await transport.SendAsync(
             options.Endpoint,
             request.Bytes,
             cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         FinTsDecodedPinTanEnvelope decodedResponse = FinTsPinTanEnvelopeDecoder.Decode(response.Bytes);
         FinTsDecodedMessage decodedMessage = new(
             decodedResponse.Header,
@@ -298,24 +298,24 @@ public sealed partial class FinTsKnownAccessProbe
         LogReturnCodes(endEvaluation.ReturnMessages);
 
         FinTsBankAccessProfile profileAfterEnd = profile.ApplyInitialization(
-            initialization: null,
-            securityFunction: method.SecurityFunction,
-            nextUnusedControlReference: checked(signatureId + 1),
-            isDialogEnded: true,
-            strongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            observedAt: DateTimeOffset.UtcNow);
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method.SecurityFunction,
+            nextSignatureId: checked(signatureId + 1),
+            completed: true,
+            strongCustomerAuthenticationSucceeded: strongCustomerAuthenticationCompleted,
+            receivedAt: DateTimeOffset.UtcNow);
         // The dialogue end adds one request to the count carried in from earlier steps.
         return new FinTsKnownAccessProbeResult(
             initializationStatus,
             endEvaluation.Status,
             capabilities,
             profileAfterEnd,
-            requestsSent: requestsBeforeEnd + 1,
-            dialogEndAttempted: false,
-            pendingTanContinuation: null,
-            strongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            balanceStatus: balanceEvaluation.Status,
-            balances: balanceEvaluation.Balances);
+            TransportRequests: requestsBeforeEnd + 1,
+            StrongCustomerAuthenticationRequired: false,
+            TanContinuation: null,
+            StrongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
+            BalanceStatus: balanceEvaluation.Status,
+            Balances: balanceEvaluation.Balances);
     }
 
     private async Task<FinTsKnownAccessProbeResult> ExecuteStatementsAsync(
@@ -347,7 +347,7 @@ public sealed partial class FinTsKnownAccessProbe
         SegmentCode archiveSupportedBusinessTransaction = new("HKCAZ");
         FinTsAccountCapability selectedAccount = capabilities.Accounts[query.AccountIndex - 1];
         if (selectedAccount.GetAuthorization(archiveSupportedBusinessTransaction)
-            == FinTsAuthorizationStatus.Denied)
+            == FinTsAuthorizationStatus.NotAllowed)
         {
             throw new InvalidOperationException("UPD does not authorize HKCAZ for the selected account.");
         }
@@ -366,9 +366,9 @@ public sealed partial class FinTsKnownAccessProbe
         // HKCAZ addresses the account by IBAN and BIC only, never by the legacy national account
         // number.
         FinTsBalanceAccountReference accountReference = new(
-            legacyAccount: null,
-            iban: hasInternationalAddressing ? selectedAccount.Account.Iban : null,
-            bic: hasInternationalAddressing ? options.Bic : null);
+            LegacyAccount: null,
+            Iban: hasInternationalAddressing ? selectedAccount.Account.Iban : null,
+            Bic: hasInternationalAddressing ? options.Bic : null);
         // The reference is built first, but without both IBAN and BIC the request cannot be
         // addressed at all, so it stops here.
         if (!hasInternationalAddressing)
@@ -391,7 +391,7 @@ public sealed partial class FinTsKnownAccessProbe
             null,
             0,
             Array.Empty<FinTsCamtStatementSummary>());
-        bs(
+        protocolLog(
             $"APP statement request; account-index={query.AccountIndex}; " +
             $"HKCAZ=v{retrieval.SegmentVersion}; format={FormatCamtSchema(camtSchema)}; " +
             $"period={FormatStatementPeriod(query.FromDate, query.ToDate)}; " +
@@ -407,9 +407,9 @@ public sealed partial class FinTsKnownAccessProbe
             capabilities,
             pin,
             signatureId,
-            messageNumber: 1,
+            requestsBeforePage: 1,
             context,
-            archiveOffer: false,
+            strongCustomerAuthenticationCompleted: false,
             cancellationToken).ConfigureAwait(false);
     }
 }

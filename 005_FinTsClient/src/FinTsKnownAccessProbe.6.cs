@@ -35,13 +35,13 @@ public sealed partial class FinTsKnownAccessProbe
         using var endRequest = FinTsPinTanEnvelopeBuilder.Build(
             dialogEnd.DialogId, dialogEnd.MessageNumber, endSecurity,
             [FinTsDialogEndCodec.Encode(new FinTsDialogEnd(3, dialogEnd.DialogId))], pin);
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", endRequest.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", endRequest.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         // The session records the dialog end before the request goes out, so a send that fails or
         // is cancelled still leaves the session marked as ending. Nothing after this point reuses
         // the dialog for business orders.
         session.MarkDialogEndSent(dialogEnd);
-        using var endResponse = await br.SendAsync(options.Endpoint, endRequest.Bytes, cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", endResponse.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        using var endResponse = await transport.SendAsync(options.Endpoint, endRequest.Bytes, cancellationToken).ConfigureAwait(false);
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", endResponse.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         var decryptedEnd = FinTsPinTanEnvelopeDecoder.Decode(endResponse.Bytes);
         var decodedEnd = new FinTsDecodedMessage(
             decryptedEnd.Header, decryptedEnd.BusinessSegments, decryptedEnd.Trailer);
@@ -52,17 +52,17 @@ public sealed partial class FinTsKnownAccessProbe
         // ID. Passing null parameters leaves the bank and user parameters from the initialization
         // dialog unchanged.
         var nextProfile = profile.ApplyInitialization(
-            parameters: null, method.SecurityFunction, checked(signatureId + 1), serverDialogIdAssigned: true,
+            parameterUpdate: null, method.SecurityFunction, checked(signatureId + 1), completed: true,
             strongCustomerAuthenticationCompleted, DateTimeOffset.UtcNow);
         // The request count includes the dialog end message, so an exchange with 3 requests before
         // the end reports 4.
         return new FinTsKnownAccessProbeResult(
             initializationStatus, endEvaluation.Status, capabilities, nextProfile, checked(requestsBeforeEnd + 1),
-            TanChallengeRequired: false, TanContinuation: null,
+            StrongCustomerAuthenticationRequired: false, TanContinuation: null,
             StrongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            BalanceEvaluationStatus: null, Balances: null,
-            CamtStatementEvaluationStatus: statementStatus, CamtStatements: statements, CamtStatementPagesFetched: pages,
-            PortfolioEvaluationStatus: null, Portfolios: null, PortfolioPagesFetched: 0);
+            BalanceStatus: null, Balances: null,
+            StatementStatus: statementStatus, Statements: statements, StatementPages: pages,
+            PortfolioStatus: null, Portfolios: null, PortfolioPages: 0);
     }
 
     private async Task<FinTsKnownAccessProbeResult> EndInitializationDialogAsync(
@@ -98,10 +98,10 @@ public sealed partial class FinTsKnownAccessProbe
         using var endRequest = FinTsPinTanEnvelopeBuilder.Build(
             dialogEnd.DialogId, dialogEnd.MessageNumber, endSecurity,
             [FinTsDialogEndCodec.Encode(new FinTsDialogEnd(3, dialogEnd.DialogId))], pin);
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", endRequest.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", endRequest.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         session.MarkDialogEndSent(dialogEnd);
-        using var endResponse = await br.SendAsync(options.Endpoint, endRequest.Bytes, cancellationToken).ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", endResponse.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        using var endResponse = await transport.SendAsync(options.Endpoint, endRequest.Bytes, cancellationToken).ConfigureAwait(false);
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", endResponse.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         var decryptedEnd = FinTsPinTanEnvelopeDecoder.Decode(endResponse.Bytes);
         var decodedEnd = new FinTsDecodedMessage(
             decryptedEnd.Header, decryptedEnd.BusinessSegments, decryptedEnd.Trailer);
@@ -110,17 +110,17 @@ public sealed partial class FinTsKnownAccessProbe
         // Unlike the statement path, this profile always stores strong customer authentication as
         // not completed. The returned result still reports the caller's flag.
         var nextProfile = profile.ApplyInitialization(
-            parameters: null, method.SecurityFunction, checked(signatureId + 1), serverDialogIdAssigned: true,
-            strongCustomerAuthenticationCompleted: false, DateTimeOffset.UtcNow);
+            parameterUpdate: null, method.SecurityFunction, checked(signatureId + 1), completed: true,
+            strongCustomerAuthenticationSucceeded: false, DateTimeOffset.UtcNow);
         // This addition is unchecked, unlike the statement path. requestsBeforeEnd is never close
         // to int.MaxValue for a single dialog.
         return new FinTsKnownAccessProbeResult(
             initializationStatus, endEvaluation.Status, capabilities, nextProfile, requestsBeforeEnd + 1,
-            TanChallengeRequired: false, TanContinuation: null,
+            StrongCustomerAuthenticationRequired: false, TanContinuation: null,
             StrongCustomerAuthenticationCompleted: strongCustomerAuthenticationCompleted,
-            BalanceEvaluationStatus: null, Balances: null,
-            CamtStatementEvaluationStatus: null, CamtStatements: null, CamtStatementPagesFetched: 0,
-            PortfolioEvaluationStatus: null, Portfolios: null, PortfolioPagesFetched: 0);
+            BalanceStatus: null, Balances: null,
+            StatementStatus: null, Statements: null, StatementPages: 0,
+            PortfolioStatus: null, Portfolios: null, PortfolioPages: 0);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed partial class FinTsKnownAccessProbe
     {
         foreach (var message in messages)
         {
-            bt?.Invoke(message);
+            bankFeedback?.Invoke(message);
             // Bank text is added only for error-class messages. Warnings and successes log just
             // code, class and counts.
             var text = message.MessageClass == FinTsReturnMessageClass.Error
@@ -160,12 +160,12 @@ public sealed partial class FinTsKnownAccessProbe
             var phaseText = string.IsNullOrWhiteSpace(phase) ? string.Empty : "; phase=" + SanitizeDiagnosticText(phase);
             // Unassigned messages carry no source or segment numbers. Global messages are
             // attributed to HIRMG and all others to HIRMS.
-            var correlation = message.Scope == FinTsReturnMessageScope.Unassigned
+            var correlation = message.Scope == FinTsReturnMessageScope.Unknown
                 ? string.Empty
                 : $"; source={(message.Scope == FinTsReturnMessageScope.Global ? "HIRMG" : "HIRMS")}; " +
                     $"response-segment={message.ResponseSegmentNumber}" +
                     (message.ReferencedSegmentNumber is { } referencedSegment ? $"; referenced-segment={referencedSegment}" : "");
-            bs(
+            protocolLog(
                 $"BANK code={message.Code}; class={message.MessageClass}{reference}{text}; " +
                 $"parameters={message.Parameters.Count}{correlation}{phaseText}");
         }
@@ -182,7 +182,7 @@ public sealed partial class FinTsKnownAccessProbe
         foreach (var segment in message.Body.Where(IsContinuationDiagnosticSegment))
         {
             var elementCounts = FormatElementCounts(segment);
-            bs($"APP segment={segment.Header.Code}; version={segment.Header.Version}; fields={segment.Fields.Count}; elements={elementCounts}");
+            protocolLog($"APP segment={segment.Header.Code}; version={segment.Header.Version}; fields={segment.Fields.Count}; elements={elementCounts}");
         }
     }
 
@@ -229,11 +229,11 @@ public sealed partial class FinTsKnownAccessProbe
             catch (FinTsSyntaxException exception)
             {
                 var fieldLocation = DescribeSafeFieldLocation(segment, exception.Offset);
-                bs($"APP syntax-failure stage=segment-decode; segment={segment.Header.Code}; version={segment.Header.Version};{fieldLocation} reason=schema-constraint; offset={exception.Offset}");
+                protocolLog($"APP syntax-failure stage=segment-decode; segment={segment.Header.Code}; version={segment.Header.Version};{fieldLocation} reason=schema-constraint; offset={exception.Offset}");
                 return;
             }
         }
-        bs($"APP syntax-failure stage=initialization-evaluation; reason=schema-constraint; offset={originalException.Offset}");
+        protocolLog($"APP syntax-failure stage=initialization-evaluation; reason=schema-constraint; offset={originalException.Offset}");
     }
 
     /// <summary>
@@ -292,15 +292,15 @@ public sealed partial class FinTsKnownAccessProbe
         long signatureId,
         string securityFunction) =>
         new(
-            SecurityProfileCode: "280",
-            BankCode: options.BankCode,
-            UserId: options.UserId,
-            SystemId: systemId,
-            SecurityFunction: securityFunction,
-            SignatureId: signatureId,
-            SecurityReference: CreateSecurityReference(),
-            CurrentDate: DateOnly.FromDateTime(DateTime.Now),
-            CurrentTime: TimeOnly.FromDateTime(DateTime.Now),
+            countryCode: "280",
+            bankCode: options.BankCode,
+            userId: options.UserId,
+            systemId: systemId,
+            securityFunction: securityFunction,
+            signatureId: signatureId,
+            securityControlReference: CreateSecurityReference(),
+            date: DateOnly.FromDateTime(DateTime.Now),
+            time: TimeOnly.FromDateTime(DateTime.Now),
             2);
 
     // CreateSecurityReference generates a fresh 14-digit CSPRNG reference.
@@ -343,8 +343,8 @@ public sealed partial class FinTsKnownAccessProbe
         FinTsReadOnlyProbeOptions options, FinTsBankAccessProfile profile, char[] pin,
         CancellationToken cancellationToken = default)
         => RunCoreAsync(
-            options, profile, pin, accountIndex: null, pages: null, fromDate: null, toDate: null,
-            forceUnallowedProbe: false, balanceEvaluationStatusOverride: null, balancesOverride: null,
+            options, profile, pin, balanceAccountIndex: null, portfolioAccountIndex: null, statementQuery: null, initialVopPayment: null,
+            performSingleVopPolling: false, liveVopAuthorization: null, mismatchAuthorization: null,
             cancellationToken, keepPaymentDialogOpen: true);
 
     /// <summary>Reads a listed account balance on the already-open payment dialog.</summary>
@@ -388,13 +388,13 @@ public sealed partial class FinTsKnownAccessProbe
         }
         cancellationToken.ThrowIfCancellationRequested();
         dialog.Consume();
-        // resubmitAfterVop is false and there is no prior outcome, so this is always a first
+        // No polling and no mismatch confirmation are passed, so this is always a first
         // submission of the order.
         return ExecuteInitialVopAsync(
             dialog.Options, dialog.Result.BankAccessProfile, dialog.Session, dialog.Method,
             dialog.Result.InitializationStatus, dialog.Capabilities, pin,
-            dialog.Result.BankAccessProfile.NextSignatureId, payment, resubmitAfterVop: false,
-            authorization, priorOutcome: null, cancellationToken);
+            dialog.Result.BankAccessProfile.NextSignatureId, payment, performSingleVopPolling: false,
+            authorization, mismatchAuthorization: null, cancellationToken);
     }
 
     /// <summary>Sends the dialog end only after the application says its local work is complete.</summary>
@@ -433,8 +433,8 @@ public sealed partial class FinTsKnownAccessProbe
         // A result can become a continuation only if its session was registered for a payment
         // dialog. It also needs successful initialization, a capability profile and no outstanding
         // strong customer authentication.
-        if (!paymentDialogs.TryGetValue(session, out _) || session.Phase != FinTsDialogPhase.BankingOperationsPossible
-            || result.InitializationStatus != FinTsInitializationEvaluationStatus.Success
+        if (!paymentDialogs.TryGetValue(session, out _) || session.Phase != FinTsDialogPhase.InitializationAccepted
+            || result.InitializationStatus != FinTsInitializationEvaluationStatus.Succeeded
             || result.StrongCustomerAuthenticationRequired || result.CapabilityProfile is null)
         {
             return false;
@@ -452,7 +452,7 @@ public sealed partial class FinTsKnownAccessProbe
     {
         // The dialog stays open for another order only after a payee verification authorization is
         // confirmed and the dialog still qualifies. Every other outcome ends the dialog.
-        if (allowNextOrder && result.VopAuthorizationState == FinTsVopDecoupledAuthorizationState.ConfirmedAfterAuthorization
+        if (allowNextOrder && result.VopAuthorizationState == FinTsVopDecoupledAuthorizationState.Completed
             && TryKeepPaymentDialog(options, session, method, result, out var openDialog))
         {
             return Task.FromResult(openDialog);

@@ -47,7 +47,7 @@ public sealed partial class FinTsKnownAccessProbe
 
         // The outgoing message is logged before it is sent, so it is recorded even when the
         // transport fails.
-        bs(
+        protocolLog(
             FinTsRedactedProtocolInspector.Inspect(
                     "OUT",
                     request.Bytes,
@@ -59,13 +59,13 @@ public sealed partial class FinTsKnownAccessProbe
         session.MarkDialogEndSent(dialogEndPlan);
 
         using var responseBytes =
-            await br.SendAsync(
+            await transport.SendAsync(
                     options.Endpoint,
                     request.Bytes,
                     cancellationToken)
                 .ConfigureAwait(false);
 
-        bs(
+        protocolLog(
             FinTsRedactedProtocolInspector.Inspect(
                     "IN",
                     responseBytes.Bytes,
@@ -98,9 +98,9 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 method.SecurityFunction,
                 checked(signatureId + 1),
-                applyReportedParameters: true,
-                scaCompleted: scaCompleted,
-                observedAt: DateTimeOffset.UtcNow);
+                completed: true,
+                strongCustomerAuthenticationSucceeded: scaCompleted,
+                receivedAt: DateTimeOffset.UtcNow);
 
         // The close-session request counts as one extra transport request. checked throws on
         // overflow rather than wrapping to a negative count.

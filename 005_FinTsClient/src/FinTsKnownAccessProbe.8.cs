@@ -67,10 +67,11 @@ public sealed partial class FinTsKnownAccessProbe
         // instead of wrapping to a negative ID.
         var signatureId = checked(continuation.InitialSignatureId + 1);
         var tanRequest = new FinTsTanRequest(
-            requestVersion: 3,
-            hktanVersion: method.HitansVersion,
-            process: FinTsTanProcess.Process2,
-            orderReference: scaSession.OrderReference);
+            segmentNumber: 3,
+            segmentVersion: method.HitansVersion,
+            process: FinTsTanProcess.Step2,
+            orderReference: scaSession.OrderReference,
+            notLastTan: false);
         // A VoP payment resends the business segments bound when the challenge was raised. Every
         // other purpose sends only a process-2 TAN segment that refers to the order reference. A
         // VoP continuation without bound segments is a broken state and throws.
@@ -109,7 +110,7 @@ public sealed partial class FinTsKnownAccessProbe
         // no longer needed, on every exit path.
         using (envelope)
         {
-            log(FinTsRedactedProtocolInspector
+            protocolLog(FinTsRedactedProtocolInspector
                 .Inspect("OUT", envelope.Bytes, DateTimeOffset.UtcNow)
                 .ToCopyableText());
             FinTsSensitiveBuffer response;
@@ -119,7 +120,7 @@ public sealed partial class FinTsKnownAccessProbe
                 // reached the bank, the session cannot be offered for another attempt. Any
                 // transport failure or cancellation marks it failed.
                 scaSession.MarkTanSubmitted();
-                response = await http
+                response = await transport
                     .SendAsync(options.Endpoint, envelope.Bytes, cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -131,7 +132,7 @@ public sealed partial class FinTsKnownAccessProbe
 
             using (response)
             {
-                log(FinTsRedactedProtocolInspector
+                protocolLog(FinTsRedactedProtocolInspector
                     .Inspect("IN", response.Bytes, DateTimeOffset.UtcNow)
                     .ToCopyableText());
                 // Decoding happens once, before the purpose is checked. Every branch below
@@ -176,9 +177,9 @@ public sealed partial class FinTsKnownAccessProbe
                             null,
                             method.SecurityFunction,
                             checked(signatureId + 1),
-                            systemIdChanged: false,
-                            parametersChanged: false,
-                            lastParameterSyncUtc: DateTimeOffset.UtcNow);
+                            completed: false,
+                            strongCustomerAuthenticationSucceeded: false,
+                            receivedAt: DateTimeOffset.UtcNow);
                     // On rejection the dialog is marked failed and no dialog end is sent. The
                     // statements and page count already collected before the challenge are
                     // returned unchanged.
@@ -186,25 +187,25 @@ public sealed partial class FinTsKnownAccessProbe
                     {
                         scaSession.Reject();
                         session.MarkFailed();
-                        log(
+                        protocolLog(
                             "APP MT940 statement SCA rejected; TAN and challenge data were not retained.");
                         return new FinTsKnownAccessProbeResult(
                             continuation.InitializationStatus,
-                            dialogEndStatus: null,
+                            DialogEndStatus: null,
                             continuation.CapabilityProfile,
                             profile,
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            ordersSent: false,
-                            propertiesSent: false,
-                            balanceStatus: null,
-                            balances: null,
-                            statementStatus: statements.Status,
-                            statements: request.Statements,
-                            statementPagesCompleted: request.PagesCompleted);
+                            StrongCustomerAuthenticationRequired: false,
+                            StrongCustomerAuthenticationCompleted: false,
+                            BalanceStatus: null,
+                            Balances: null,
+                            StatementStatus: statements.Status,
+                            Statements: request.Statements,
+                            StatementPages: request.PagesCompleted);
                     }
                     // Only one TAN round is supported per continuation. A second immediate
                     // challenge ends the dialog as failed instead of prompting again.
-                    if (statements.Status == FinTsCamtStatementEvaluationStatus.ChallengeRequired)
+                    if (statements.Status == FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired)
                     {
                         session.MarkFailed();
                         throw new FinTsSyntaxException(
@@ -218,7 +219,7 @@ public sealed partial class FinTsKnownAccessProbe
                         message.Header.DialogId,
                         message.Header.MessageNumber);
                     scaSession.Complete();
-                    log(
+                    protocolLog(
                         "APP MT940 statement SCA completed; TAN and challenge data were not retained.");
                     // Further pages and the dialog end are signed starting at signatureId + 1,
                     // which matches the ID stored in the profile.
@@ -234,7 +235,7 @@ public sealed partial class FinTsKnownAccessProbe
                             pin,
                             checked(signatureId + 1),
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            systemIdChanged: true,
+                            strongCustomerAuthenticationCompleted: true,
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -254,32 +255,32 @@ public sealed partial class FinTsKnownAccessProbe
                             null,
                             method.SecurityFunction,
                             checked(signatureId + 1),
-                            systemIdChanged: false,
-                            parametersChanged: false,
-                            lastParameterSyncUtc: DateTimeOffset.UtcNow);
+                            completed: false,
+                            strongCustomerAuthenticationSucceeded: false,
+                            receivedAt: DateTimeOffset.UtcNow);
                     // A rejection returns the statements collected before the challenge and sends
                     // no dialog end.
                     if (statements.Status == FinTsCamtStatementEvaluationStatus.Rejected)
                     {
                         scaSession.Reject();
                         session.MarkFailed();
-                        log(
+                        protocolLog(
                             "APP statement SCA rejected; TAN and challenge data were not retained.");
                         return new FinTsKnownAccessProbeResult(
                             continuation.InitializationStatus,
-                            dialogEndStatus: null,
+                            DialogEndStatus: null,
                             continuation.CapabilityProfile,
                             profile,
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            ordersSent: false,
-                            propertiesSent: false,
-                            balanceStatus: null,
-                            balances: null,
-                            statementStatus: statements.Status,
-                            statements: request.Statements,
-                            statementPagesCompleted: request.PagesCompleted);
+                            StrongCustomerAuthenticationRequired: false,
+                            StrongCustomerAuthenticationCompleted: false,
+                            BalanceStatus: null,
+                            Balances: null,
+                            StatementStatus: statements.Status,
+                            Statements: request.Statements,
+                            StatementPages: request.PagesCompleted);
                     }
-                    if (statements.Status == FinTsCamtStatementEvaluationStatus.ChallengeRequired)
+                    if (statements.Status == FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired)
                     {
                         session.MarkFailed();
                         throw new FinTsSyntaxException(
@@ -290,7 +291,7 @@ public sealed partial class FinTsKnownAccessProbe
                         message.Header.DialogId,
                         message.Header.MessageNumber);
                     scaSession.Complete();
-                    log("APP statement SCA completed; TAN and challenge data were not retained.");
+                    protocolLog("APP statement SCA completed; TAN and challenge data were not retained.");
                     return await ProcessStatementEvaluationAsync(
                             options,
                             profile,
@@ -303,7 +304,7 @@ public sealed partial class FinTsKnownAccessProbe
                             pin,
                             checked(signatureId + 1),
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            systemIdChanged: true,
+                            strongCustomerAuthenticationCompleted: true,
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -325,33 +326,33 @@ public sealed partial class FinTsKnownAccessProbe
                             null,
                             method.SecurityFunction,
                             checked(signatureId + 1),
-                            systemIdChanged: false,
-                            parametersChanged: false,
-                            lastParameterSyncUtc: DateTimeOffset.UtcNow);
+                            completed: false,
+                            strongCustomerAuthenticationSucceeded: false,
+                            receivedAt: DateTimeOffset.UtcNow);
                     // A rejection returns the portfolios collected before the challenge and sends
                     // no dialog end.
                     if (portfolios.Status == FinTsPortfolioEvaluationStatus.Rejected)
                     {
                         scaSession.Reject();
                         session.MarkFailed();
-                        log(
+                        protocolLog(
                             "APP portfolio SCA rejected; TAN and challenge data were not retained.");
                         return new FinTsKnownAccessProbeResult(
                             continuation.InitializationStatus,
-                            dialogEndStatus: null,
+                            DialogEndStatus: null,
                             continuation.CapabilityProfile,
                             profile,
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            ordersSent: false,
-                            propertiesSent: false,
-                            balanceStatus: null,
-                            balances: null,
-                            portfolioStatus: portfolios.Status,
-                            portfolios: request.Portfolios,
-                            portfolioPagesCompleted: request.PagesCompleted);
+                            StrongCustomerAuthenticationRequired: false,
+                            StrongCustomerAuthenticationCompleted: false,
+                            BalanceStatus: null,
+                            Balances: null,
+                            PortfolioStatus: portfolios.Status,
+                            Portfolios: request.Portfolios,
+                            PortfolioPages: request.PagesCompleted);
                     }
 
-                    if (portfolios.Status == FinTsPortfolioEvaluationStatus.ChallengeRequired)
+                    if (portfolios.Status == FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired)
                     {
                         session.MarkFailed();
                         throw new FinTsSyntaxException(
@@ -362,7 +363,7 @@ public sealed partial class FinTsKnownAccessProbe
                         message.Header.DialogId,
                         message.Header.MessageNumber);
                     scaSession.Complete();
-                    log(
+                    protocolLog(
                         "APP portfolio SCA completed; TAN and challenge data were not retained.");
                     return await ProcessPortfolioEvaluationAsync(
                             options,
@@ -376,7 +377,7 @@ public sealed partial class FinTsKnownAccessProbe
                             pin,
                             checked(signatureId + 1),
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            systemIdChanged: true,
+                            strongCustomerAuthenticationCompleted: true,
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -392,29 +393,29 @@ public sealed partial class FinTsKnownAccessProbe
                             null,
                             method.SecurityFunction,
                             checked(signatureId + 1),
-                            systemIdChanged: false,
-                            parametersChanged: false,
-                            lastParameterSyncUtc: DateTimeOffset.UtcNow);
+                            completed: false,
+                            strongCustomerAuthenticationSucceeded: false,
+                            receivedAt: DateTimeOffset.UtcNow);
                     // A rejection still passes the evaluated status and balances through to the
                     // result.
                     if (balances.Status == FinTsBalanceEvaluationStatus.Rejected)
                     {
                         scaSession.Reject();
                         session.MarkFailed();
-                        log(
+                        protocolLog(
                             "APP balance SCA rejected; TAN and challenge data were not retained.");
                         return new FinTsKnownAccessProbeResult(
                             continuation.InitializationStatus,
-                            dialogEndStatus: null,
+                            DialogEndStatus: null,
                             continuation.CapabilityProfile,
                             profile,
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            ordersSent: false,
-                            propertiesSent: false,
-                            balanceStatus: balances.Status,
-                            balances: balances.Balances);
+                            StrongCustomerAuthenticationRequired: false,
+                            StrongCustomerAuthenticationCompleted: false,
+                            BalanceStatus: balances.Status,
+                            Balances: balances.Balances);
                     }
-                    if (balances.Status != FinTsBalanceEvaluationStatus.Success)
+                    if (balances.Status != FinTsBalanceEvaluationStatus.Succeeded)
                     {
                         session.MarkFailed();
                         throw new FinTsSyntaxException(
@@ -425,7 +426,7 @@ public sealed partial class FinTsKnownAccessProbe
                         message.Header.DialogId,
                         message.Header.MessageNumber);
                     scaSession.Complete();
-                    log("APP balance SCA completed; TAN and challenge data were not retained.");
+                    protocolLog("APP balance SCA completed; TAN and challenge data were not retained.");
                     return await EndBalanceDialogAsync(
                             options,
                             profile,
@@ -437,7 +438,7 @@ public sealed partial class FinTsKnownAccessProbe
                             pin,
                             checked(signatureId + 1),
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            systemIdChanged: true,
+                            strongCustomerAuthenticationCompleted: true,
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -461,24 +462,24 @@ public sealed partial class FinTsKnownAccessProbe
                     evaluation.Parameters,
                     method.SecurityFunction,
                     checked(signatureId + 1),
-                    systemIdChanged: false,
-                    parametersChanged: false,
-                    lastParameterSyncUtc: DateTimeOffset.UtcNow);
-                if (evaluation.Status == FinTsInitializationEvaluationStatus.BankError)
+                    completed: false,
+                    strongCustomerAuthenticationSucceeded: false,
+                    receivedAt: DateTimeOffset.UtcNow);
+                if (evaluation.Status == FinTsInitializationEvaluationStatus.Rejected)
                 {
                     scaSession.Reject();
                     session.MarkFailed();
-                    log("APP SCA rejected; TAN and challenge data were not retained.");
+                    protocolLog("APP SCA rejected; TAN and challenge data were not retained.");
                     return new FinTsKnownAccessProbeResult(
-                        FinTsInitializationEvaluationStatus.BankError,
-                        dialogEndStatus: null,
+                        FinTsInitializationEvaluationStatus.Rejected,
+                        DialogEndStatus: null,
                         continuation.CapabilityProfile,
                         profileAfterSign,
-                        transportRequestsSent: 2,
-                        ordersSent: false,
-                        propertiesSent: false,
-                        balanceStatus: null,
-                        balances: null);
+                        TransportRequests: 2,
+                        StrongCustomerAuthenticationRequired: false,
+                        StrongCustomerAuthenticationCompleted: false,
+                        BalanceStatus: null,
+                        Balances: null);
                 }
 
                 session.ApplyAuthenticatedMessageResult(
@@ -498,7 +499,7 @@ public sealed partial class FinTsKnownAccessProbe
                 FinTsInitializationEvaluationStatus finalStatus =
                     finalParameters.BankParameters is not null &&
                     finalParameters.UserParameters is not null
-                        ? FinTsInitializationEvaluationStatus.Synchronized
+                        ? FinTsInitializationEvaluationStatus.Succeeded
                         : evaluation.Status;
                 // This profile is built from the original stored profile, not from
                 // profileAfterSign, and records that both the parameters and the system ID
@@ -507,10 +508,10 @@ public sealed partial class FinTsKnownAccessProbe
                     evaluation.Parameters,
                     method.SecurityFunction,
                     checked(signatureId + 1),
-                    systemIdChanged: true,
-                    parametersChanged: true,
-                    lastParameterSyncUtc: DateTimeOffset.UtcNow);
-                log("APP SCA completed; TAN and challenge data were not retained.");
+                    completed: true,
+                    strongCustomerAuthenticationSucceeded: true,
+                    receivedAt: DateTimeOffset.UtcNow);
+                protocolLog("APP SCA completed; TAN and challenge data were not retained.");
                 // When a payment dialog is to stay open, the result is returned without a dialog
                 // end. The session then remains usable for the follow-up order.
                 if (TryKeepPaymentDialog(
@@ -519,12 +520,12 @@ public sealed partial class FinTsKnownAccessProbe
                         method,
                         new FinTsKnownAccessProbeResult(
                             finalStatus,
-                            dialogEndStatus: null,
+                            DialogEndStatus: null,
                             capabilityProfile,
                             finalProfile,
                             continuation.TransportRequestsBeforeContinuation + 1,
-                            ordersSent: false,
-                            propertiesSent: true),
+                            StrongCustomerAuthenticationRequired: false,
+                            StrongCustomerAuthenticationCompleted: true),
                         out FinTsKnownAccessProbeResult keptPaymentDialogResult))
                 {
                     return keptPaymentDialogResult;
@@ -538,7 +539,7 @@ public sealed partial class FinTsKnownAccessProbe
                     checked(signatureId + 1),
                     method.SecurityFunction);
                 var segment = FinTsDialogEndCodec.Encode(
-                    new FinTsDialogEnd(dialogId: endMessage.DialogId));
+                    new FinTsDialogEnd(segmentNumber: 3, dialogId: endMessage.DialogId));
                 // The dialog end is signed with the PIN only. No TAN is needed for this message.
                 using var endEnvelope = FinTsPinTanEnvelopeBuilder.Build(
                     endMessage.DialogId,
@@ -546,16 +547,16 @@ public sealed partial class FinTsKnownAccessProbe
                     endSecurityContext,
                     [segment],
                     pin);
-                log(FinTsRedactedProtocolInspector
+                protocolLog(FinTsRedactedProtocolInspector
                     .Inspect("OUT", endEnvelope.Bytes, DateTimeOffset.UtcNow)
                     .ToCopyableText());
                 // The end message is recorded as sent before the transport call, so the session
                 // does not issue a further end if the send throws.
                 session.MarkDialogEndSent(endMessage);
-                using FinTsSensitiveBuffer endResponse = await http
+                using FinTsSensitiveBuffer endResponse = await transport
                     .SendAsync(options.Endpoint, endEnvelope.Bytes, cancellationToken)
                     .ConfigureAwait(false);
-                log(FinTsRedactedProtocolInspector
+                protocolLog(FinTsRedactedProtocolInspector
                     .Inspect("IN", endResponse.Bytes, DateTimeOffset.UtcNow)
                     .ToCopyableText());
                 var endDecoded = FinTsPinTanEnvelopeDecoder.Decode(endResponse.Bytes);
@@ -574,17 +575,17 @@ public sealed partial class FinTsKnownAccessProbe
                     null,
                     method.SecurityFunction,
                     checked(signatureId + 2),
-                    systemIdChanged: true,
-                    parametersChanged: false,
-                    lastParameterSyncUtc: DateTimeOffset.UtcNow);
+                    completed: true,
+                    strongCustomerAuthenticationSucceeded: false,
+                    receivedAt: DateTimeOffset.UtcNow);
                 return new FinTsKnownAccessProbeResult(
                     finalStatus,
                     endEvaluation.Status,
                     capabilityProfile,
                     finalProfile,
-                    transportRequestsSent: 3,
-                    ordersSent: false,
-                    propertiesSent: true);
+                    TransportRequests: 3,
+                    StrongCustomerAuthenticationRequired: false,
+                    StrongCustomerAuthenticationCompleted: true);
             }
         }
     }

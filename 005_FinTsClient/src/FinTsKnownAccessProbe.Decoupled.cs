@@ -12,7 +12,7 @@ public sealed partial class FinTsKnownAccessProbe
 {
     public async Task<FinTsKnownAccessProbeResult> ContinueAfterDecoupledScaAsync(
         FinTsTanContinuation continuation,
-        string pin,
+        char[] pin,
         DateTimeOffset? now = null,
         bool userConfirmedBankingApp = true,
         CancellationToken cancellationToken = default)
@@ -56,7 +56,7 @@ public sealed partial class FinTsKnownAccessProbe
             [FinTsTanRequestCodec.Encode(request)],
             pin.AsSpan());
 
-        _diagnosticWriter(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "OUT",
             envelope.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
@@ -67,7 +67,7 @@ public sealed partial class FinTsKnownAccessProbe
             // bank's status-request limit even when the send throws. Any failure, cancellation
             // included, marks the SCA session failed and rethrows.
             continuation.ScaSession.MarkStatusRequestSent(request);
-            receivedBuffer = await _transport.SendAsync(
+            receivedBuffer = await transport.SendAsync(
                 continuation.Options.Endpoint,
                 envelope.Bytes,
                 cancellationToken).ConfigureAwait(false);
@@ -79,7 +79,7 @@ public sealed partial class FinTsKnownAccessProbe
         }
 
         using var response = receivedBuffer;
-        _diagnosticWriter(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
             "IN",
             response.Bytes,
             DateTimeOffset.UtcNow).ToCopyableText());
@@ -110,14 +110,14 @@ public sealed partial class FinTsKnownAccessProbe
         {
             continuation.ScaSession.Reject();
             dialog.MarkFailed();
-            _diagnosticWriter("APP decoupled SCA rejected; challenge data were not retained.");
+            protocolLog("APP decoupled SCA rejected; challenge data were not retained.");
             // Only a dialog-end continuation reports the initialization as Denied; every other
             // purpose keeps its earlier initialization status. Statements and portfolio pages
             // gathered before the SCA step are still returned, so partial results survive a
             // rejection.
             return new FinTsKnownAccessProbeResult(
                 continuation.Purpose == FinTsTanContinuationPurpose.DialogEnd
-                    ? FinTsInitializationEvaluationStatus.Denied
+                    ? FinTsInitializationEvaluationStatus.Rejected
                     : continuation.InitializationStatus,
                 null,
                 continuation.CapabilityProfile,
@@ -127,18 +127,18 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 false,
                 continuation.Purpose == FinTsTanContinuationPurpose.Balance
-                    ? FinTsBalanceEvaluationStatus.ScaRejected
+                    ? FinTsBalanceEvaluationStatus.Rejected
                     : null,
                 [],
                 continuation.Purpose is FinTsTanContinuationPurpose.Statement or FinTsTanContinuationPurpose.Mt940Statement
-                    ? FinTsCamtStatementEvaluationStatus.ScaRejected
+                    ? FinTsCamtStatementEvaluationStatus.Rejected
                     : null,
                 continuation.StatementContext?.Statements
                     ?? continuation.Mt940StatementContext?.Statements,
                 continuation.StatementContext?.PagesCompleted
                     ?? continuation.Mt940StatementContext?.PagesCompleted ?? 0,
                 continuation.Purpose == FinTsTanContinuationPurpose.Portfolio
-                    ? FinTsPortfolioEvaluationStatus.ScaRejected
+                    ? FinTsPortfolioEvaluationStatus.Rejected
                     : null,
                 continuation.PortfolioContext?.Portfolios,
                 continuation.PortfolioContext?.PagesCompleted ?? 0);
@@ -157,7 +157,7 @@ public sealed partial class FinTsKnownAccessProbe
             continuation.ScaSession.ApplyDecoupledPending(DateTimeOffset.UtcNow);
             if (continuation.ScaSession.State == FinTsScaState.Expired)
             {
-                _diagnosticWriter("APP decoupled SCA expired; bank maximum status requests reached.");
+                protocolLog("APP decoupled SCA expired; bank maximum status requests reached.");
                 return new FinTsKnownAccessProbeResult(
                     continuation.InitializationStatus,
                     null,
@@ -168,18 +168,18 @@ public sealed partial class FinTsKnownAccessProbe
                     null,
                     false,
                     continuation.Purpose == FinTsTanContinuationPurpose.Balance
-                        ? FinTsBalanceEvaluationStatus.ScaPending
+                        ? FinTsBalanceEvaluationStatus.StrongCustomerAuthenticationRequired
                         : null,
                     [],
                     continuation.Purpose is FinTsTanContinuationPurpose.Statement or FinTsTanContinuationPurpose.Mt940Statement
-                        ? FinTsCamtStatementEvaluationStatus.ScaPending
+                        ? FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired
                         : null,
                     continuation.StatementContext?.Statements
                         ?? continuation.Mt940StatementContext?.Statements,
                     continuation.StatementContext?.PagesCompleted
                         ?? continuation.Mt940StatementContext?.PagesCompleted ?? 0,
                     continuation.Purpose == FinTsTanContinuationPurpose.Portfolio
-                        ? FinTsPortfolioEvaluationStatus.ScaPending
+                        ? FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired
                         : null,
                     continuation.PortfolioContext?.Portfolios,
                     continuation.PortfolioContext?.PagesCompleted ?? 0);
@@ -203,7 +203,7 @@ public sealed partial class FinTsKnownAccessProbe
                 continuation.StatementContext,
                 continuation.Mt940StatementContext,
                 continuation.PortfolioContext);
-            _diagnosticWriter(
+            protocolLog(
                 $"APP decoupled SCA pending; status-requests={continuation.ScaSession.StatusRequestsSent}; next-status-at={continuation.ScaSession.NextStatusRequestAt:O}; continuation=ready");
             return new FinTsKnownAccessProbeResult(
                 continuation.InitializationStatus,
@@ -215,18 +215,18 @@ public sealed partial class FinTsKnownAccessProbe
                 nextContinuation,
                 false,
                 continuation.Purpose == FinTsTanContinuationPurpose.Balance
-                    ? FinTsBalanceEvaluationStatus.ScaPending
+                    ? FinTsBalanceEvaluationStatus.StrongCustomerAuthenticationRequired
                     : null,
                 [],
                 continuation.Purpose is FinTsTanContinuationPurpose.Statement or FinTsTanContinuationPurpose.Mt940Statement
-                    ? FinTsCamtStatementEvaluationStatus.ScaPending
+                    ? FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired
                     : null,
                 continuation.StatementContext?.Statements
                     ?? continuation.Mt940StatementContext?.Statements,
                 continuation.StatementContext?.PagesCompleted
                     ?? continuation.Mt940StatementContext?.PagesCompleted ?? 0,
                 continuation.Purpose == FinTsTanContinuationPurpose.Portfolio
-                    ? FinTsPortfolioEvaluationStatus.ScaPending
+                    ? FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired
                     : null,
                 continuation.PortfolioContext?.Portfolios,
                 continuation.PortfolioContext?.PagesCompleted ?? 0);
@@ -242,8 +242,8 @@ public sealed partial class FinTsKnownAccessProbe
             var mt940StatementEvaluation = ApplyStatementCurrency(
                 FinTsMt940StatementResponseEvaluator.Evaluate(responseMessage),
                 continuation.CapabilityProfile.Accounts[statementContext.AccountIndex - 1].Account.Currency);
-            if (mt940StatementEvaluation.Status is FinTsCamtStatementEvaluationStatus.ScaPending
-                or FinTsCamtStatementEvaluationStatus.ScaRejected)
+            if (mt940StatementEvaluation.Status is FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired
+                or FinTsCamtStatementEvaluationStatus.Rejected)
             {
                 continuation.ScaSession.MarkFailed();
                 continuation.DialogSession.MarkFailed();
@@ -269,7 +269,7 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 true,
                 DateTimeOffset.UtcNow);
-            _diagnosticWriter("APP decoupled MT940 statement SCA completed; challenge data were not retained.");
+            protocolLog("APP decoupled MT940 statement SCA completed; challenge data were not retained.");
 
             return await ProcessMt940StatementEvaluationAsync(
                     continuation.Options,
@@ -293,7 +293,7 @@ public sealed partial class FinTsKnownAccessProbe
             var statementContext = continuation.StatementContext
                 ?? throw new InvalidOperationException("Statement continuation context is missing.");
             var statement = FinTsCamtStatementResponseEvaluator.Evaluate(responseMessage);
-            if (statement.Status is FinTsCamtStatementEvaluationStatus.ScaPending or FinTsCamtStatementEvaluationStatus.ScaRejected)
+            if (statement.Status is FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired or FinTsCamtStatementEvaluationStatus.Rejected)
             {
                 continuation.ScaSession.MarkFailed();
                 continuation.DialogSession.MarkFailed();
@@ -314,7 +314,7 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 true,
                 DateTimeOffset.UtcNow);
-            _diagnosticWriter("APP decoupled statement SCA completed; challenge data were not retained.");
+            protocolLog("APP decoupled statement SCA completed; challenge data were not retained.");
 
             return await ProcessStatementEvaluationAsync(
                     continuation.Options,
@@ -338,7 +338,7 @@ public sealed partial class FinTsKnownAccessProbe
             var portfolioContext = continuation.PortfolioContext
                 ?? throw new InvalidOperationException("Portfolio continuation context is missing.");
             var portfolio = FinTsPortfolioResponseEvaluator.Evaluate(responseMessage);
-            if (portfolio.Status is FinTsPortfolioEvaluationStatus.ScaPending or FinTsPortfolioEvaluationStatus.ScaRejected)
+            if (portfolio.Status is FinTsPortfolioEvaluationStatus.StrongCustomerAuthenticationRequired or FinTsPortfolioEvaluationStatus.Rejected)
             {
                 continuation.ScaSession.MarkFailed();
                 continuation.DialogSession.MarkFailed();
@@ -362,7 +362,7 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 true,
                 DateTimeOffset.UtcNow);
-            _diagnosticWriter("APP decoupled portfolio SCA completed; challenge data were not retained.");
+            protocolLog("APP decoupled portfolio SCA completed; challenge data were not retained.");
 
             return await ProcessPortfolioEvaluationAsync(
                     continuation.Options,
@@ -386,7 +386,7 @@ public sealed partial class FinTsKnownAccessProbe
             var balance = FinTsBalanceResponseEvaluator.Evaluate(responseMessage);
             // Any balance status other than Success is rejected here, and not only pending or
             // rejected. A final answer without a balance segment counts as a protocol error.
-            if (balance.Status != FinTsBalanceEvaluationStatus.Success)
+            if (balance.Status != FinTsBalanceEvaluationStatus.Succeeded)
             {
                 continuation.ScaSession.MarkFailed();
                 continuation.DialogSession.MarkFailed();
@@ -407,7 +407,7 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 true,
                 DateTimeOffset.UtcNow);
-            _diagnosticWriter("APP decoupled balance SCA completed; challenge data were not retained.");
+            protocolLog("APP decoupled balance SCA completed; challenge data were not retained.");
 
             return await EndBalanceDialogAsync(
                     continuation.Options,
@@ -435,9 +435,9 @@ public sealed partial class FinTsKnownAccessProbe
             : FinTsParameterDataMerger.Merge(continuation.BankAccessProfile.Parameters, evaluation.Parameters);
         var capabilities = FinTsCapabilityProfileBuilder.Build(parameters);
         var status = parameters.BankParameters is not null && parameters.UserParameters is not null
-            ? FinTsInitializationEvaluationStatus.Success
+            ? FinTsInitializationEvaluationStatus.Succeeded
             : evaluation.Status;
-        if (status != FinTsInitializationEvaluationStatus.Success)
+        if (status != FinTsInitializationEvaluationStatus.Succeeded)
         {
             continuation.ScaSession.MarkFailed();
             continuation.DialogSession.MarkFailed();
@@ -459,7 +459,7 @@ public sealed partial class FinTsKnownAccessProbe
             true,
             true,
             DateTimeOffset.UtcNow);
-        _diagnosticWriter("APP decoupled SCA completed; challenge data were not retained.");
+        protocolLog("APP decoupled SCA completed; challenge data were not retained.");
 
         return await EndInitializationDialogAsync(
                 continuation.Options,

@@ -40,7 +40,7 @@ public sealed partial class FinTsKnownAccessProbe
             FinTsTanRequestCodec.Encode(new FinTsTanRequest(
                 4,
                 method.HitansVersion,
-                FinTsTanProcess.ProcessValue4,
+                FinTsTanProcess.Step4,
                 new SegmentCode("HKCAZ"))),
         };
         var security = CreateSecurityContext(
@@ -58,14 +58,14 @@ public sealed partial class FinTsKnownAccessProbe
                 pin);
         // Outgoing and incoming messages are logged through the redacting inspector, so the PIN
         // inside the envelope is never logged as plain text.
-        bs(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("OUT", request.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                     options.Endpoint,
                     request.Bytes,
                     cancellationToken)
                 .ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
+        protocolLog(FinTsRedactedProtocolInspector.Inspect("IN", response.Bytes, DateTimeOffset.UtcNow).ToCopyableText());
         var envelope = FinTsPinTanEnvelopeDecoder.Decode(response.Bytes);
         var decoded = new FinTsDecodedMessage(
             envelope.Header,
@@ -87,7 +87,7 @@ public sealed partial class FinTsKnownAccessProbe
         // checked makes an overflow of the request counter throw instead of wrapping to a negative
         // count.
         var requestsCompleted = checked(requestsBeforePage + 1);
-        if (evaluation.Status == FinTsCamtStatementEvaluationStatus.ChallengeIssued)
+        if (evaluation.Status == FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired)
         {
             // The dialog id and message number must be taken from the response before building the
             // continuation, or the next message would reuse a stale message number.
@@ -118,9 +118,9 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 tanContinuation,
                 strongCustomerAuthenticationCompleted,
-                statementStatus: evaluation.Status,
-                statements: requestContext.Statements,
-                statementPagesCompleted: requestContext.PagesCompleted);
+                StatementStatus: evaluation.Status,
+                Statements: requestContext.Statements,
+                StatementPages: requestContext.PagesCompleted);
         }
 
         // Applied on the non-challenge path too, so a follow-up page, fallback request or dialog
@@ -168,18 +168,18 @@ public sealed partial class FinTsKnownAccessProbe
         // A page only counts when the bank answered without a challenge; a challenged response
         // leaves the count unchanged so the page is retried after the one-time code is confirmed.
         var pagesCompleted = checked(requestContext.PagesCompleted +
-            (evaluation.Status == FinTsCamtStatementEvaluationStatus.ChallengeIssued
+            (evaluation.Status == FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired
                 ? 0
                 : 1));
         // Paging stops after 10 completed pages even when the bank still offers a continuation
         // token; together with the recursion through SendStatementPageAsync this bounds the call
         // depth and the number of requests.
         if (evaluation.Status ==
-                FinTsCamtStatementEvaluationStatus.MorePagesAvailable &&
+                FinTsCamtStatementEvaluationStatus.Partial &&
             evaluation.ContinuationToken is not null &&
             pagesCompleted < 10)
         {
-            bs(
+            protocolLog(
                 "APP statement continuation; completed-pages=" +
                 pagesCompleted +
                 "; continuation-token-present=true; local-page-limit=10");
@@ -207,9 +207,9 @@ public sealed partial class FinTsKnownAccessProbe
         // Reached only when the bank offered more pages but the token was missing or the 10-page
         // limit was hit; the statements gathered so far are still returned.
         if (evaluation.Status ==
-            FinTsCamtStatementEvaluationStatus.MorePagesAvailable)
+            FinTsCamtStatementEvaluationStatus.Partial)
         {
-            bs(
+            protocolLog(
                 "APP statement continuation stopped; completed-pages=" +
                 pagesCompleted +
                 "; local-page-limit=10");
@@ -217,7 +217,7 @@ public sealed partial class FinTsKnownAccessProbe
 
         // Falls back to MT940 only for a completed CAMT retrieval with no statements at all across
         // every page, when the caller allows it and the bank advertises a usable HKKAZ version.
-        if (evaluation.Status == FinTsCamtStatementEvaluationStatus.Completed &&
+        if (evaluation.Status == FinTsCamtStatementEvaluationStatus.Succeeded &&
             statements.Length == 0 &&
             requestContext.AllowMt940Fallback &&
             TryCreateMt940FallbackContext(
@@ -225,7 +225,7 @@ public sealed partial class FinTsKnownAccessProbe
                 requestContext,
                 out var fallbackContext))
         {
-            bs(
+            protocolLog(
                 "APP statement fallback; reason=camt-no-entries; from=HKCAZ-v1; " +
                 $"to=HKKAZ-v{fallbackContext.SegmentVersion}; bank-advertised=true");
             return await SendMt940StatementPageAsync(
@@ -270,7 +270,7 @@ public sealed partial class FinTsKnownAccessProbe
         // Picks the highest advertised SWIFT retrieval version between 4 and 7; versions outside
         // that range are never used for the fallback.
         var fallback = capabilities.GetStatementRetrievals(
-                FinTsStatementFormat.Swift)
+                FinTsStatementFormat.Mt940)
             .Where(item => item.SegmentVersion is >= 4 and <= 7)
             .OrderByDescending(item => item.SegmentVersion)
             .FirstOrDefault();
@@ -285,7 +285,7 @@ public sealed partial class FinTsKnownAccessProbe
         // Only an explicit Denied blocks the fallback; any other authorization status lets it go
         // ahead.
         if (accountCapability.GetAuthorization(new SegmentCode("HKKAZ")) ==
-            FinTsAuthorizationStatus.Denied)
+            FinTsAuthorizationStatus.NotAllowed)
         {
             context = null!;
             return false;
@@ -296,7 +296,7 @@ public sealed partial class FinTsKnownAccessProbe
         var account = fallback.SegmentVersion == 7
             ? camtContext.Account
             : new FinTsBalanceAccountReference(
-                accountCapability.Account.LegacyAccount);
+                accountCapability.Account.LegacyAccount, null, null);
         // Without the account form the chosen version requires, no request can be built, so the
         // fallback is skipped and the empty CAMT result stands.
         if ((fallback.SegmentVersion < 7 && account.LegacyAccount is null) ||
@@ -353,10 +353,10 @@ public sealed partial class FinTsKnownAccessProbe
             FinTsTanRequestCodec.Encode(new FinTsTanRequest(
                 4,
                 method.HitansVersion,
-                FinTsTanProcess.ProcessValue4,
+                FinTsTanProcess.Step4,
                 new SegmentCode("HKKAZ"))),
         };
-        bs(
+        protocolLog(
             $"APP MT940 statement request; account-index={requestContext.AccountIndex}; " +
             $"HKKAZ=v{requestContext.SegmentVersion}; period={
                 FormatStatementPeriod(requestContext.FromDate, requestContext.ToDate)}; " +
@@ -375,18 +375,18 @@ public sealed partial class FinTsKnownAccessProbe
                 security,
                 segments,
                 pin);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
                 "OUT",
                 request.Bytes,
                 DateTimeOffset.UtcNow)
             .ToCopyableText());
         using FinTsSensitiveBuffer response =
-            await br.SendAsync(
+            await transport.SendAsync(
                     options.Endpoint,
                     request.Bytes,
                     cancellationToken)
                 .ConfigureAwait(false);
-        bs(FinTsRedactedProtocolInspector.Inspect(
+        protocolLog(FinTsRedactedProtocolInspector.Inspect(
                 "IN",
                 response.Bytes,
                 DateTimeOffset.UtcNow)
@@ -414,7 +414,7 @@ public sealed partial class FinTsKnownAccessProbe
             DateTimeOffset.UtcNow);
         var requestsCompleted = checked(requestsBeforePage + 1);
         if (evaluation.Status ==
-            FinTsCamtStatementEvaluationStatus.ChallengeIssued)
+            FinTsCamtStatementEvaluationStatus.StrongCustomerAuthenticationRequired)
         {
             session.ApplyAuthenticatedMessageResult(
                 decoded.Header.DialogId,
@@ -442,9 +442,9 @@ public sealed partial class FinTsKnownAccessProbe
                 true,
                 tanContinuation,
                 strongCustomerAuthenticationCompleted,
-                statementStatus: evaluation.Status,
-                statements: requestContext.Statements,
-                statementPagesCompleted: requestContext.PagesCompleted);
+                StatementStatus: evaluation.Status,
+                Statements: requestContext.Statements,
+                StatementPages: requestContext.PagesCompleted);
         }
 
         session.ApplyAuthenticatedMessageResult(
@@ -489,11 +489,11 @@ public sealed partial class FinTsKnownAccessProbe
         // responses return earlier in SendMt940StatementPageAsync and never reach this method.
         var pagesCompleted = checked(requestContext.PagesCompleted + 1);
         if (evaluation.Status ==
-                FinTsCamtStatementEvaluationStatus.MorePagesAvailable &&
+                FinTsCamtStatementEvaluationStatus.Partial &&
             evaluation.ContinuationToken is not null &&
             pagesCompleted < 10)
         {
-            bs(
+            protocolLog(
                 "APP MT940 statement continuation; completed-pages=" +
                 pagesCompleted +
                 "; continuation-token-present=true; local-page-limit=10");
@@ -519,9 +519,9 @@ public sealed partial class FinTsKnownAccessProbe
         }
 
         if (evaluation.Status ==
-            FinTsCamtStatementEvaluationStatus.MorePagesAvailable)
+            FinTsCamtStatementEvaluationStatus.Partial)
         {
-            bs(
+            protocolLog(
                 "APP MT940 statement continuation stopped; completed-pages=" +
                 pagesCompleted +
                 "; local-page-limit=10");

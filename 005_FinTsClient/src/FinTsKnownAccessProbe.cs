@@ -237,7 +237,7 @@ public sealed partial class FinTsKnownAccessProbe
         // anything is sent, so a profile can never be used against a different endpoint, bank
         // code, user or customer.
         if (new FinTsBankAccessIdentity(options.Endpoint, options.BankCode, options.UserId, options.CustomerId) != accessProfile.Identity
-            || accessProfile.RegistrationState == FinTsBankAccessRegistrationState.Unknown)
+            || accessProfile.RegistrationState == FinTsBankAccessRegistrationState.Unregistered)
         {
             throw new InvalidOperationException("The stored profile does not belong to this registered bank access.");
         }
@@ -280,10 +280,10 @@ public sealed partial class FinTsKnownAccessProbe
         // identification segment of this initialization. Its segment version follows the HITANS
         // version of the selected method.
         businessSegments.Add(FinTsTanRequestCodec.Encode(new FinTsTanRequest(
-            SegmentNumber: 5,
-            SegmentVersion: selectedMethod.HitansVersion,
-            TanProcess: FinTsTanProcess.ProcessBeforeJob,
-            JobReferenceSegment: new SegmentCode("HKIDN"))));
+            segmentNumber: 5,
+            segmentVersion: selectedMethod.HitansVersion,
+            process: FinTsTanProcess.Step4,
+            orderSegmentCode: new SegmentCode("HKIDN"))));
         // Signature ids advance one per signed message. With a stored NextSignatureId of 7, the
         // initialization is signed with 7 and the profile is updated to 8. A follow-up job or
         // HKEND is then signed with 8, and after HKEND the profile stores 9. The caller must
@@ -339,10 +339,10 @@ public sealed partial class FinTsKnownAccessProbe
         var effectiveCapabilities = FinTsCapabilityProfileBuilder.Build(mergedParameters);
         // RequiresUserIdentification always takes precedence. Otherwise, having both BPD and UPD
         // after the merge counts as verified, even if the bank reported a weaker status.
-        var effectiveStatus = initializationEvaluation.Status == FinTsInitializationEvaluationStatus.RequiresUserIdentification
-            ? FinTsInitializationEvaluationStatus.RequiresUserIdentification
+        var effectiveStatus = initializationEvaluation.Status == FinTsInitializationEvaluationStatus.Rejected
+            ? FinTsInitializationEvaluationStatus.Rejected
             : mergedParameters.BankParameters is not null && mergedParameters.UserParameters is not null
-                ? FinTsInitializationEvaluationStatus.ParametersVerified
+                ? FinTsInitializationEvaluationStatus.Succeeded
                 : initializationEvaluation.Status;
         var continuationRequired = FinTsScaReturnCodeClassifier.RequiresContinuation(initializationEvaluation.ReturnMessages);
         // closeProof is set only when no TAN continuation is pending and the session reached
@@ -352,8 +352,8 @@ public sealed partial class FinTsKnownAccessProbe
             initializationEvaluation.Parameters,
             selectedMethod.SecurityFunction,
             signatureId + 1,
-            closeProof: !continuationRequired && session.Phase == FinTsDialogPhase.InitializationClosed,
-            markAccessRegistered: false,
+            completed: !continuationRequired && session.Phase == FinTsDialogPhase.InitializationAccepted,
+            strongCustomerAuthenticationSucceeded: false,
             DateTimeOffset.UtcNow);
         // The dialogue is left open on purpose. The pending continuation carries the session and
         // the unincremented signatureId, so the TAN step can be completed later. Only one request
@@ -365,9 +365,9 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 effectiveCapabilities,
                 updatedProfile,
-                RequestCount: 1,
-                TanContinuationSent: true,
-                PendingTanContinuation: CreateTanContinuation(
+                TransportRequests: 1,
+                StrongCustomerAuthenticationRequired: true,
+                TanContinuation: CreateTanContinuation(
                     options,
                     updatedProfile,
                     session,
@@ -377,10 +377,10 @@ public sealed partial class FinTsKnownAccessProbe
                     signatureId,
                     decoded,
                     FinTsTanContinuationPurpose.Initialization),
-                PendingTanContinuationIsInitial: false,
-                ReturnedMessages: initializationEvaluation.ReturnMessages.ToArray());
+                StrongCustomerAuthenticationCompleted: false,
+                InitializationReturnMessages: initializationEvaluation.ReturnMessages.ToArray());
         }
-        if (session.Phase != FinTsDialogPhase.InitializationClosed)
+        if (session.Phase != FinTsDialogPhase.InitializationAccepted)
         {
             // A correct PIN can still be rejected by the bank. Do not send HKEND and do not mark the stored
             // profile initialized in that case; the caller can distinguish this from a protocol/security failure.
@@ -389,9 +389,9 @@ public sealed partial class FinTsKnownAccessProbe
                 null,
                 effectiveCapabilities,
                 updatedProfile,
-                RequestCount: 1,
-                TanContinuationSent: false,
-                ReturnedMessages: initializationEvaluation.ReturnMessages.ToArray());
+                TransportRequests: 1,
+                StrongCustomerAuthenticationRequired: false,
+                InitializationReturnMessages: initializationEvaluation.ReturnMessages.ToArray());
         }
 
         // The operations are dispatched in a fixed order: payment, then balance, then portfolio,
@@ -440,8 +440,8 @@ public sealed partial class FinTsKnownAccessProbe
                     null,
                     effectiveCapabilities,
                     updatedProfile,
-                    RequestCount: 1,
-                    TanContinuationSent: false),
+                    TransportRequests: 1,
+                    StrongCustomerAuthenticationRequired: false),
                 out var keptResult))
         {
             return keptResult;
@@ -475,11 +475,11 @@ public sealed partial class FinTsKnownAccessProbe
         // No new parameters are applied here; only the signature id advances, to +2, and
         // closeProof is recorded now that HKEND has been answered.
         updatedProfile = updatedProfile.ApplyInitialization(
-            parameters: null,
+            parameterUpdate: null,
             selectedMethod.SecurityFunction,
             signatureId + 2,
-            closeProof: true,
-            markAccessRegistered: false,
+            completed: true,
+            strongCustomerAuthenticationSucceeded: false,
             DateTimeOffset.UtcNow);
 
         // RequestCount 2 means initialization plus HKEND. The end status comes from the bank's
@@ -489,7 +489,7 @@ public sealed partial class FinTsKnownAccessProbe
             endEvaluation.Status,
             effectiveCapabilities,
             updatedProfile,
-            RequestCount: 2,
-            TanContinuationSent: false);
+            TransportRequests: 2,
+            StrongCustomerAuthenticationRequired: false);
     }
 }

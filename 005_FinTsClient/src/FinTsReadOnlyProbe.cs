@@ -38,7 +38,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
             0,
             0,
             FinTsDialogLanguage.German,
-            FinTsSystemIdStatus.RequestForNewSystemId));
+            FinTsSystemIdStatus.Required));
         const long initialisationSignatureId = 1;
         int responseIndex = 0;
         // No system ID exists before synchronization, so the first message is signed with the
@@ -103,7 +103,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         long nextSignatureId = checked(lastKnownSignatureId + 1);
         // When synchronization fails, no system ID exists to sign a dialog end with. The probe
         // stops without sending one.
-        if (synchronizationEvaluation.Status != FinTsSynchronizationEvaluationStatus.Success)
+        if (synchronizationEvaluation.Status != FinTsSynchronizationEvaluationStatus.Succeeded)
         {
             return new FinTsReadOnlyProbeResult(
                 synchronizationEvaluation.Status,
@@ -134,7 +134,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         LogReturnMessages(secondEnd.ReturnMessages);
         // Without a chosen TAN method, or when the first dialog did not end cleanly, the probe
         // stops after two messages.
-        if (options.InitializationSecurityFunction is null || secondEnd.Status != FinTsDialogEndEvaluationStatus.Success)
+        if (options.InitializationSecurityFunction is null || secondEnd.Status != FinTsDialogEndEvaluationStatus.Succeeded)
             return new FinTsReadOnlyProbeResult(
                 synchronizationEvaluation.Status,
                 evaluation.Status,
@@ -164,8 +164,8 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         initSegments.Add(FinTsTanRequestCodec.Encode(new FinTsTanRequest(
             5,
             selectedMethod.HitansVersion,
-            Tan2StepProcedure: FinTsTanProcess.InitializationWithoutTan,
-            SegmentToSign: new SegmentCode("HKIDN"))));
+            FinTsTanProcess.Step4,
+            new SegmentCode("HKIDN"))));
         // The third dialog continues the signature sequence. Its initialization uses next+1, its
         // dialog end uses next+2, and the stored profile expects next+3 after that.
         var thirdSignatureId = checked(nextSignatureId + 1);
@@ -184,7 +184,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         var thirdDecoded = FinTsPinTanEnvelopeDecoder.Decode(thirdResponse.Bytes);
         var thirdMessage = new FinTsDecodedMessage(thirdDecoded.Header, thirdDecoded.BusinessSegments, thirdDecoded.Trailer);
         LogTypedSegmentShapes(thirdMessage);
-        FinTsDialogInitializationEvaluation thirdEvaluation;
+        FinTsInitializationEvaluation thirdEvaluation;
         try { thirdEvaluation = FinTsDialogInitializationResponseEvaluator.Evaluate(thirdDialog, thirdMessage); }
         catch (FinTsSyntaxException exception) { LogInitializationSyntaxFailure(thirdMessage, exception); throw; }
         LogReturnMessages(thirdEvaluation.ReturnMessages);
@@ -193,9 +193,9 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
             (thirdEvaluation.Parameters is null ? null : FinTsCapabilityProfileBuilder.Build(thirdEvaluation.Parameters));
         // A demand for multiple method selection is reported as is. Otherwise a complete merged
         // parameter state counts as success, even when the raw evaluation status differs.
-        var thirdStatus = thirdEvaluation.Status == FinTsInitializationEvaluationStatus.RequiresMultipleMethodSelection
-            ? FinTsInitializationEvaluationStatus.RequiresMultipleMethodSelection
-            : thirdParameterUpdate.Current is null ? thirdEvaluation.Status : FinTsInitializationEvaluationStatus.Success;
+        var thirdStatus = thirdEvaluation.Status == FinTsInitializationEvaluationStatus.Rejected
+            ? FinTsInitializationEvaluationStatus.Rejected
+            : thirdParameterUpdate.Current is null ? thirdEvaluation.Status : FinTsInitializationEvaluationStatus.Succeeded;
         LogParameterUpdate(thirdParameterUpdate);
         LogParameterProfile(thirdCapabilities);
         // If the bank started an SCA process, the dialog is left open and no dialog end is sent.
@@ -204,7 +204,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
             thirdEvaluation.Parameters,
             selectedMethod.SecurityFunction,
             checked(thirdSignatureId + 1),
-            !scaProcessStarted && thirdDialog.Phase == FinTsDialogPhase.InitializationAcknowledged,
+            !scaProcessStarted && thirdDialog.Phase == FinTsDialogPhase.InitializationAccepted,
             false,
             DateTimeOffset.UtcNow);
         if (scaProcessStarted)
@@ -223,7 +223,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         }
 
         // If the bank did not leave the dialog in the acknowledged phase, no explicit end is sent.
-        bool requiresExplicitDialogEnd = thirdDialog.Phase == FinTsDialogPhase.InitializationAcknowledged;
+        bool requiresExplicitDialogEnd = thirdDialog.Phase == FinTsDialogPhase.InitializationAccepted;
         if (!requiresExplicitDialogEnd)
             return new FinTsReadOnlyProbeResult(
                 synchronizationEvaluation.Status,
@@ -280,7 +280,7 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
                     : string.Empty;
                 // HIRMG carries global messages and HIRMS carries segment-level messages. Messages
                 // with no scope get no source details.
-                string source = message.Scope == FinTsReturnMessageScope.None
+                string source = message.Scope == FinTsReturnMessageScope.Unknown
                     ? string.Empty
                     : $"; source={(message.Scope == FinTsReturnMessageScope.Global ? "HIRMG" : "HIRMS")}; response-segment={message.ResponseSegmentNumber}" +
                       (message.ReferencedSegmentNumber is int referenced ? $"; referenced-segment={referenced}" : string.Empty);
@@ -316,6 +316,20 @@ public sealed partial class FinTsReadOnlyProbe(IFinTsMessageTransport transport,
         {
             var counts = FormatElementCounts(segment);
             _protocolLog($"APP segment={segment.Header.Code}; version={segment.Header.Version}; fields={segment.Fields.Count}; elements={counts}");
+        }
+    }
+
+    /// <summary>
+    /// Reports which challenge fields the bank's HITAN carries, never their content.
+    /// </summary>
+    private void LogChallengeField(FinTsDecodedMessage message, FinTsTanMethodCapability method)
+    {
+        foreach (var challenge in message.Body.Where(segment => segment.Header.Code.Value == "HITAN").Select(FinTsTanResponseCodec.Decode))
+        {
+            _protocolLog($"APP SCA challenge; HITAN=v{challenge.SegmentVersion}; process={challenge.Process}; " +
+                $"security-function={method.SecurityFunction}; decoupled={method.IsDecoupled}; " +
+                $"challenge-text={(challenge.Challenge is null ? "absent" : "present")}; " +
+                $"challenge-image={(challenge.ChallengeHhduc is null ? "absent" : "present")}");
         }
     }
 

@@ -14,5 +14,6 @@ internal enum FinTsTanContinuationPurpose
     /// <summary>
     /// Pairs with the frozen payment and its prepared TAN segments.
     /// </summary>
-    VopPayment = 5
+    VopPayment = 5,
+    DialogEnd = 6
 }

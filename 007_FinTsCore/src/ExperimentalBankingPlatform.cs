@@ -61,7 +61,7 @@ public static class FinTsVopReturnCodeEvaluator
         // A pending or unparsed response, or code 3093, forces waiting even if the user already
         // decided; moving this below the decision checks would allow continuation on an unfinished
         // check.
-        if (processing || response.State is FinTsVopResponseState.None
+        if (processing || response.State is FinTsVopResponseState.PollingRequired
             or FinTsVopResponseState.Pending)
         {
             return Result(

@@ -22,7 +22,7 @@ public sealed class FinTsAccountCapability
             return FinTsAuthorizationStatus.Allowed;
         }
 
-        return _parameterUsage is FinTsUserParameterUsage.None
+        return _parameterUsage is FinTsUserParameterUsage.Conclusive
             ? FinTsAuthorizationStatus.NotAllowed
             : FinTsAuthorizationStatus.Unknown;
     }

@@ -3,7 +3,7 @@ using FinTs.Protocol;
 namespace FinTs.Core;
 
 /// <summary>
-/// Balances are empty unless Status is Authoritative; return messages are always kept.
+/// Balances are empty unless Status is Succeeded; return messages are always kept.
 /// </summary>
 public sealed record FinTsBalanceEvaluation(
     FinTsBalanceEvaluationStatus Status,

@@ -47,11 +47,11 @@ public static class FinTsBalanceResponseEvaluator
             .Select(FinTsBalanceResponseCodec.Decode)
             .ToArray();
 
-        // No error and no HISAL segment means the bank gave no definite answer, so Ambiguous.
+        // No error and no HISAL segment means the bank gave no definite answer, so Incomplete.
         return new(
             balances.Length == 0
-                ? FinTsBalanceEvaluationStatus.Ambiguous
-                : FinTsBalanceEvaluationStatus.Authoritative,
+                ? FinTsBalanceEvaluationStatus.Incomplete
+                : FinTsBalanceEvaluationStatus.Succeeded,
             balances,
             returnMessages);
     }

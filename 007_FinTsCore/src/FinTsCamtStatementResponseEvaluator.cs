@@ -88,11 +88,11 @@ public static class FinTsCamtStatementResponseEvaluator
         }
 
         // Nothing was decoded: codes 3010 or 3020 mark an explicit no-data answer, anything else
-        // is a bare acknowledgement.
+        // is a bare acknowledgement and still counts as Succeeded.
         return new FinTsCamtStatementEvaluation(
             responses.Any(static item => item.Code is "3010" or "3020")
-                ? FinTsCamtStatementEvaluationStatus.NoData
-                : FinTsCamtStatementEvaluationStatus.EmptyAcknowledgement,
+                ? FinTsCamtStatementEvaluationStatus.NoEntries
+                : FinTsCamtStatementEvaluationStatus.Succeeded,
             Array.Empty<FinTsCamtStatementSummary>(),
             responses);
     }

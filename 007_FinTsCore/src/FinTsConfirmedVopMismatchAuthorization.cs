@@ -56,7 +56,7 @@ public sealed class FinTsConfirmedVopMismatchAuthorization
         // confirmed; OverallResultCode is non-null past this check.
         if (displayedEvaluation.State != FinTsVopResponseState.UserDecisionRequired
             || displayedEvaluation.OverallResultCode is not
-                (FinTsVopResultCode.NameMismatch or FinTsVopResultCode.CloseMatch)
+                (FinTsVopResultCode.NoMatch or FinTsVopResultCode.CloseMatch)
             || displayedEvaluation.SingleResult is not { } displayedResult)
         {
             throw new InvalidOperationException(

@@ -17,7 +17,7 @@ public sealed record FinTsDialogInitializationOptions
         ArgumentNullException.ThrowIfNull(bankIdentifier);
 
         // Reuse the segment validators so all identifier constraints have one source.
-        _ = new FinTsIdentification(1, bankIdentifier, customerId, systemId, FinTsSystemIdStatus.DefinitiveSystemId);
+        _ = new FinTsIdentification(1, bankIdentifier, customerId, systemId, FinTsSystemIdStatus.Required);
         _ = new FinTsProcessingPreparation(1, bankParameterVersion, userParameterVersion, language, productId, productVersion);
 
         BankIdentifier = bankIdentifier;
@@ -70,7 +70,7 @@ public sealed class FinTsDialogInitializationPlan
                 Options.BankIdentifier,
                 Options.CustomerId,
                 Options.SystemId,
-                FinTsSystemIdStatus.DefinitiveSystemId)),
+                FinTsSystemIdStatus.Required)),
             FinTsProcessingPreparationCodec.Encode(new(
                 firstSegmentNumber + 1,
                 Options.BankParameterVersion,

@@ -79,9 +79,9 @@ public static partial class FinTsMt940Parser
         // A missing entry date falls back to the value date.
         var bookingDate = match.Groups[2].Success ? ParseEntryDate(valueDate, match.Groups[2].Value) : valueDate;
         var marker = match.Groups[3].Value;
-        // The last letter decides debit or credit. "RD" is a reversed debit and yields Debit with
-        // IsReversal set.
-        var indicator = marker.EndsWith('D') ? FinTsCreditDebitIndicator.Debit : FinTsCreditDebitIndicator.Credit;
+        // "D" is a debit and "C" a credit. A reversal books the opposite way: "RC" (reversal of a
+        // credit) is a debit and "RD" (reversal of a debit) a credit, both with IsReversal set.
+        var indicator = marker is "D" or "RC" ? FinTsCreditDebitIndicator.Debit : FinTsCreditDebitIndicator.Credit;
         // The amount uses a comma as decimal mark. "12,5" becomes 12.5, and "100," becomes 100.
         // The sign comes from the indicator, never from the amount.
         var amount = decimal.Parse(match.Groups[4].Value.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);

@@ -106,7 +106,7 @@ public static class FinTsMt940StatementResponseEvaluator
         // counts as Succeeded.
         var hasNoStatements = returnMessages.Any(static item => item.Code is "3010" or "3020");
         var status = hasNoStatements
-            ? FinTsCamtStatementEvaluationStatus.NoStatementsAvailable
+            ? FinTsCamtStatementEvaluationStatus.NoEntries
             : FinTsCamtStatementEvaluationStatus.Succeeded;
         return new FinTsCamtStatementEvaluation(status, [], returnMessages, null);
     }

@@ -26,7 +26,7 @@ public sealed record FinTsPaymentCapability(
     /// <summary>Gets a value indicating whether local preparation is sufficiently evidenced.</summary>
     public bool CanPrepare =>
         BankAvailability == FinTsBankPaymentAvailability.Available
-        && KernelSupport is FinTsKernelPaymentSupport.DryRunSupported or FinTsKernelPaymentSupport.LiveExecutionSupported;
+        && KernelSupport is FinTsKernelPaymentSupport.PreparationSupported or FinTsKernelPaymentSupport.LiveExecutionSupported;
 
     /// <summary>Gets a value indicating whether real dispatch is currently allowed.</summary>
     public bool CanExecuteLive =>

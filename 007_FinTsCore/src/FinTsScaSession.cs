@@ -118,7 +118,7 @@ public sealed class FinTsScaSession
         _preparedStatusRequest = new FinTsTanRequest(
             segmentNumber,
             7,
-            FinTsTanProcess.StatusRequest,
+            FinTsTanProcess.Status,
             null,
             null,
             OrderReference,

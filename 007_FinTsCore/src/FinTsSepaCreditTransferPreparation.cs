@@ -72,7 +72,7 @@ public static class FinTsSepaCreditTransferPreparer
                 "Die Fähigkeit gehört weder zu einer SEPA-Einzel- noch zu einer Echtzeitüberweisung.");
         }
 
-        if (capability.BankAvailability != FinTsPaymentAvailability.Available)
+        if (capability.BankAvailability != FinTsBankPaymentAvailability.Available)
         {
             AddCapabilityError(
                 issues,

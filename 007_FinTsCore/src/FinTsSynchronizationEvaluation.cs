@@ -11,7 +11,7 @@ public sealed record FinTsSynchronizationEvaluation(
     FinTsSynchronizationEvaluationStatus Status,
     IReadOnlyList<FinTsGlobalResponse> GlobalResponses,
     IReadOnlyList<FinTsSegmentResponse> SegmentResponses,
-    FinTsSynchronizationResponse SynchronizationResponse)
+    FinTsSynchronizationResponse? SynchronizationResponse)
 {
     /// <summary>Gets all return messages in transport order.</summary>
     public IEnumerable<FinTsReturnMessage> ReturnMessages =>

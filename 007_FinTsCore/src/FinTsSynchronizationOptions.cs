@@ -14,7 +14,7 @@ public sealed record FinTsSynchronizationOptions
         int bankParameterVersion = 0,
         int userParameterVersion = 0,
         FinTsDialogLanguage language = FinTsDialogLanguage.Default,
-        FinTsSystemIdStatus systemIdStatus = FinTsSystemIdStatus.SynchronizePeer)
+        FinTsSystemIdStatus systemIdStatus = FinTsSystemIdStatus.Required)
     {
         // Placeholder segments are built only to run their constructor validation, so bad options
         // fail here instead of when encoding.

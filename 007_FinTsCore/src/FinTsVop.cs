@@ -114,24 +114,24 @@ public static class FinTsVopResponseEvaluator
             return reportedGroupCode;
         }
 
-        if (itemCodes.Any(static code => code is FinTsVopResultCode.AccountHolderNameDoesNotMatch))
+        if (itemCodes.Any(static code => code is FinTsVopResultCode.NoMatch))
         {
-            return FinTsVopResultCode.AccountHolderNameDoesNotMatch;
+            return FinTsVopResultCode.NoMatch;
         }
 
-        if (itemCodes.Any(static code => code is FinTsVopResultCode.CloseMatchAccountHolderName))
+        if (itemCodes.Any(static code => code is FinTsVopResultCode.CloseMatch))
         {
-            return FinTsVopResultCode.CloseMatchAccountHolderName;
+            return FinTsVopResultCode.CloseMatch;
         }
 
-        if (itemCodes.Any(static code => code is FinTsVopResultCode.ReceivingPaymentProviderDoesNotReportVerificationResult))
+        if (itemCodes.Any(static code => code is FinTsVopResultCode.NotApplicable))
         {
-            return FinTsVopResultCode.ReceivingPaymentProviderDoesNotReportVerificationResult;
+            return FinTsVopResultCode.NotApplicable;
         }
 
-        return itemCodes.Any(static code => code is FinTsVopResultCode.ServiceNotAvailable)
-            ? FinTsVopResultCode.ServiceNotAvailable
-            : FinTsVopResultCode.MatchAccountHolderName;
+        return itemCodes.Any(static code => code is FinTsVopResultCode.Pending)
+            ? FinTsVopResultCode.Pending
+            : FinTsVopResultCode.Match;
     }
 
     /// <summary>
@@ -142,11 +142,11 @@ public static class FinTsVopResponseEvaluator
     {
         null => FinTsVopResponseState.NoResult,
         _ when itemCount == 0 => FinTsVopResponseState.NoResult,
-        FinTsVopResultCode.MatchAccountHolderName => FinTsVopResponseState.Match,
-        FinTsVopResultCode.CloseMatchAccountHolderName => FinTsVopResponseState.UserDecisionRequired,
-        FinTsVopResultCode.AccountHolderNameDoesNotMatch => FinTsVopResponseState.UserDecisionRequired,
-        FinTsVopResultCode.ReceivingPaymentProviderDoesNotReportVerificationResult => FinTsVopResponseState.NotApplicable,
-        FinTsVopResultCode.ServiceNotAvailable => FinTsVopResponseState.Pending,
+        FinTsVopResultCode.Match => FinTsVopResponseState.Match,
+        FinTsVopResultCode.CloseMatch => FinTsVopResponseState.UserDecisionRequired,
+        FinTsVopResultCode.NoMatch => FinTsVopResponseState.UserDecisionRequired,
+        FinTsVopResultCode.NotApplicable => FinTsVopResponseState.NotApplicable,
+        FinTsVopResultCode.Pending => FinTsVopResponseState.Pending,
         _ => FinTsVopResponseState.InvalidResponse
     };
 
@@ -174,5 +174,5 @@ public static class FinTsVopResponseEvaluator
     /// Copies the bytes so the evaluation does not share a buffer with the response. A null input
     /// stays null, and an empty input becomes an empty copy.
     /// </summary>
-    private static ReadOnlyMemory<byte>? Copy(ReadOnlyMemory<byte>? value) => value is null ? null : new ReadOnlyMemory<byte>(value.Value.ToArray());
+    private static ReadOnlyMemory<byte>? Copy(ReadOnlyMemory<byte>? value) => value is null ? (ReadOnlyMemory<byte>?)null : new ReadOnlyMemory<byte>(value.Value.ToArray());
 }

@@ -72,7 +72,7 @@ public sealed class FinTsVopAuthorizationDecision
         // Only a HIVPP result awaiting a user decision with NameMismatch or CloseMatch can be
         // confirmed; every other state or code blocks.
         if (evaluation.State != FinTsVopResponseState.UserDecisionRequired
-            || evaluation.OverallResultCode is not (FinTsVopResultCode.NameMismatch or FinTsVopResultCode.CloseMatch))
+            || evaluation.OverallResultCode is not (FinTsVopResultCode.NoMatch or FinTsVopResultCode.CloseMatch))
         {
             return Blocked("Die HIVPP-Auswertung enthält keine bestätigbare Namensabweichung.");
         }

@@ -50,7 +50,7 @@ public sealed class FinTsVopDecoupledAuthorizationSession
         FinTsVopReturnCodeEvaluation codeEvaluation = FinTsVopReturnCodeEvaluator.Evaluate(
             response.ReturnMessages,
             response.VopEvaluation!,
-            hasBankTanChallenge: response.TanChallenge is not null,
+            hasTanChallenge: response.TanChallenge is not null,
             userDecision: FinTsVopUserDecision.Confirm);
         // Three conditions must all hold: TAN-only submission, no HKVPA required, and a 3955
         // return code. Any other mix of codes is rejected instead of being guessed at.
@@ -97,7 +97,7 @@ public sealed class FinTsVopDecoupledAuthorizationSession
         }
         if (!finalVopResponse.IsEvaluated ||
             finalVopResponse.VopEvaluation?.State is not
-                (FinTsVopResponseState.Match or FinTsVopResponseState.CloseMatch) ||
+                (FinTsVopResponseState.Match or FinTsVopResponseState.UserDecisionRequired) ||
             finalVopResponse.VopEvaluation.VopId is null)
         {
             throw new InvalidOperationException(
@@ -109,7 +109,7 @@ public sealed class FinTsVopDecoupledAuthorizationSession
         // The challenge must have the same version as the method, use process 4, and carry an
         // order reference, because later status requests refer to that reference.
         if (challenge.SegmentVersion != tanMethod.HitansVersion ||
-            challenge.Process != FinTsTanProcess.DecoupledInitiate ||
+            challenge.Process != FinTsTanProcess.Step4 ||
             string.IsNullOrWhiteSpace(challenge.OrderReference))
         {
             throw new InvalidOperationException(
@@ -141,10 +141,10 @@ public sealed class FinTsVopDecoupledAuthorizationSession
         RequireOneOf(
             FinTsVopDecoupledAuthorizationState.AwaitingEarliestStatusRequest,
             FinTsVopDecoupledAuthorizationState.Pending);
-        // allowDecoupledInitiate lets the status query continue the process-4 challenge. Timing
-        // and count limits are left to the SCA session.
+        // The exact payment was confirmed explicitly before this state, so the status query may
+        // continue the process-4 challenge. Timing and count limits are left to the SCA session.
         _preparedRequest = _scaSession.PrepareStatusRequest(
-            segmentNumber, now, allowDecoupledInitiate: true);
+            segmentNumber, now, userConfirmedBankingApp: true);
         FinTsEncodedSegment encoded = FinTsTanRequestCodec.Encode(_preparedRequest);
         // The exact bytes are copied so MarkStatusRequestSent can confirm that the same segment
         // was sent without any change.

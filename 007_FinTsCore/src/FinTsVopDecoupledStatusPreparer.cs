@@ -51,7 +51,7 @@ public static class FinTsVopDecoupledStatusPreparer
 
         // A missing challenge, or one from any other TAN process, cannot anchor a process-S status
         // query.
-        if (challenge is not { Process: FinTsTanProcess.Process4OrAtc })
+        if (challenge is not { Process: FinTsTanProcess.Step4 })
         {
             return Result(FinTsVopDecoupledStatusPreparationStatus.Blocked, payment, null, null,
                 "Für HKTAN-Prozess S fehlt die zugehörige HITAN-Prozess-4-Challenge.");

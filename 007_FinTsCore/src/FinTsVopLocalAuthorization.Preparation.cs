@@ -64,8 +64,8 @@ public static class FinTsVopContinuationPreparer
         // unusable HKVPP.
         ArgumentOutOfRangeException.ThrowIfLessThan(segmentNumber, 1);
         // Without a polling ID there is nothing to poll with, so any state other than
-        // NeedsClarification is blocked rather than treated as an error.
-        if (evaluation.State != FinTsVopResponseState.NeedsClarification ||
+        // PollingRequired is blocked rather than treated as an error.
+        if (evaluation.State != FinTsVopResponseState.PollingRequired ||
             evaluation.PollingId is null)
         {
             return Blocked(payment, "Die HIVPP-Auswertung fordert kein Polling an.");
@@ -109,7 +109,7 @@ public static class FinTsVopContinuationPreparer
             segmentNumber,
             initialRequest.SupportedPaymentStatusReportDescriptors,
             evaluation.PollingId,
-            pollingRequestRecommendation: clarificationRecommendation);
+            continuationToken: clarificationRecommendation);
         // RetryAfterSeconds is passed on as a delay, for example 5 gives a five-second TimeSpan.
         // When the bank sends none, the delay stays null and the caller chooses the timing.
         return new FinTsVopContinuationPreparation(
@@ -148,12 +148,12 @@ public static class FinTsVopContinuationPreparer
         ArgumentNullException.ThrowIfNull(initialRequest);
         ArgumentNullException.ThrowIfNull(evaluation);
         ArgumentOutOfRangeException.ThrowIfLessThan(segmentNumber, 1);
-        // There are two ways to reach HKVPA: a direct match, or a NotEqual or CloseMatch result
+        // There are two ways to reach HKVPA: a direct match, or a NoMatch or CloseMatch result
         // that needs a decision and that the user has confirmed for this exact payment and
         // evaluation.
-        bool directMatch = evaluation.CanPrepareVopAuthorization;
+        bool directMatch = evaluation.State == FinTsVopResponseState.Match;
         bool confirmedMismatch = evaluation.State == FinTsVopResponseState.UserDecisionRequired &&
-            evaluation.OverallResultCode is FinTsVopResultCode.NotEqual or
+            evaluation.OverallResultCode is FinTsVopResultCode.NoMatch or
                 FinTsVopResultCode.CloseMatch &&
             decision is not null && decision.Matches(payment, evaluation);
         // A missing VoP ID blocks both ways, because HKVPA has to carry it.

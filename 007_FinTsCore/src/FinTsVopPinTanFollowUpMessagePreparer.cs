@@ -113,7 +113,7 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
         // order reference, since process 2 refers back to that reference.
         if (challenge is null ||
             challenge.SegmentVersion != tanMethod.HitansVersion ||
-            challenge.Process != FinTsTanProcess.TwoStepP4 ||
+            challenge.Process != FinTsTanProcess.Step4 ||
             string.IsNullOrWhiteSpace(challenge.OrderReference))
         {
             throw new InvalidOperationException(
@@ -123,11 +123,11 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
         // Segment number 1 is a placeholder; PrepareSegments renumbers the request when it places
         // it in the message.
         return new FinTsTanRequest(
-            SegmentNumber: 1,
-            SegmentVersion: tanMethod.HitansVersion,
-            Process: FinTsTanProcess.TwoStepP2,
-            OrderReference: challenge.OrderReference,
-            NotLastTan: false);
+            segmentNumber: 1,
+            segmentVersion: tanMethod.HitansVersion,
+            process: FinTsTanProcess.Step2,
+            orderReference: challenge.OrderReference,
+            notLastTan: false);
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
     {
         if (challenge is null ||
             challenge.SegmentVersion != tanMethod.HitansVersion ||
-            challenge.Process != FinTsTanProcess.TwoStepP4 ||
+            challenge.Process != FinTsTanProcess.Step4 ||
             string.IsNullOrWhiteSpace(challenge.OrderReference))
         {
             throw new InvalidOperationException(
@@ -187,17 +187,17 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
             // Copies every field of the incoming request and only replaces the segment number, so
             // the order reference from the challenge is kept unchanged.
             preparedTanRequest = new FinTsTanRequest(
-                SegmentNumber: segmentNumber,
-                SegmentVersion: tanRequest.SegmentVersion,
-                Process: tanRequest.Process,
-                OrderSegmentCode: tanRequest.OrderSegmentCode,
-                OrderHash: tanRequest.OrderHash,
-                OrderReference: tanRequest.OrderReference,
-                NotLastTan: tanRequest.NotLastTan,
-                Cancellation: tanRequest.Cancellation,
-                ChallengeClass: tanRequest.ChallengeClass,
-                ChallengeClassParameters: tanRequest.ChallengeClassParameters,
-                TanMediumName: tanRequest.TanMediumName);
+                segmentNumber: segmentNumber,
+                segmentVersion: tanRequest.SegmentVersion,
+                process: tanRequest.Process,
+                orderSegmentCode: tanRequest.OrderSegmentCode,
+                orderHash: tanRequest.OrderHash,
+                orderReference: tanRequest.OrderReference,
+                notLastTan: tanRequest.NotLastTan,
+                cancellation: tanRequest.Cancellation,
+                challengeClass: tanRequest.ChallengeClass,
+                challengeClassParameters: tanRequest.ChallengeClassParameters,
+                tanMediumName: tanRequest.TanMediumName);
             segments.Add(FinTsTanRequestCodec.Encode(preparedTanRequest));
         }
 
@@ -229,10 +229,10 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
         FinTsSepaCreditTransferRequest preparedPayment = payment.CreatePaymentRequest(
             firstLocalDialogSegmentNumber + 1);
         FinTsTanRequest preparedTanRequest = new FinTsTanRequest(
-            SegmentNumber: firstLocalDialogSegmentNumber + 2,
-            SegmentVersion: tanMethod.HitansVersion,
-            Process: FinTsTanProcess.TwoStepP4,
-            OrderSegmentCode: payment.RequestCode);
+            segmentNumber: firstLocalDialogSegmentNumber + 2,
+            segmentVersion: tanMethod.HitansVersion,
+            process: FinTsTanProcess.Step4,
+            orderSegmentCode: payment.RequestCode);
 
         FinTsEncodedSegment[] segments =
         [
@@ -268,10 +268,10 @@ public static class FinTsVopPinTanFollowUpMessagePreparer
         FinTsSepaCreditTransferRequest preparedPayment = payment.CreatePaymentRequest(
             firstLocalDialogSegmentNumber + 1);
         FinTsTanRequest preparedTanRequest = new FinTsTanRequest(
-            SegmentNumber: firstLocalDialogSegmentNumber + 2,
-            SegmentVersion: tanMethod.HitansVersion,
-            Process: FinTsTanProcess.TwoStepP4,
-            OrderSegmentCode: payment.RequestCode);
+            segmentNumber: firstLocalDialogSegmentNumber + 2,
+            segmentVersion: tanMethod.HitansVersion,
+            process: FinTsTanProcess.Step4,
+            orderSegmentCode: payment.RequestCode);
 
         FinTsEncodedSegment[] segments =
         [

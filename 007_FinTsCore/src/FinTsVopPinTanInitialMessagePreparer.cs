@@ -48,8 +48,8 @@ public static class FinTsVopPinTanInitialMessagePreparer
         // The check request lists only the envelope's status report descriptor, so the bank
         // answers for that format alone.
         FinTsVopCheckRequest vopRequest = new(
-            SegmentNumber: firstLocalBusinessSegmentNumber,
-            PainDescriptors: [payment.StatusReportDescriptor]);
+            segmentNumber: firstLocalBusinessSegmentNumber,
+            supportedPaymentStatusReportDescriptors: [payment.StatusReportDescriptor]);
 
         FinTsSepaCreditTransferRequest paymentRequest = payment.CreatePaymentRequest(
             firstLocalBusinessSegmentNumber + 1);
@@ -57,10 +57,10 @@ public static class FinTsVopPinTanInitialMessagePreparer
         // The order segment code is the payment's request code, which ties the TAN challenge to
         // the payment segment in the same message.
         FinTsTanRequest tanRequest = new(
-            SegmentNumber: firstLocalBusinessSegmentNumber + 2,
-            SegmentVersion: hitansVersion,
-            Process: FinTsTanProcess.TwoStepP4,
-            OrderSegmentCode: payment.RequestCode);
+            segmentNumber: firstLocalBusinessSegmentNumber + 2,
+            segmentVersion: hitansVersion,
+            process: FinTsTanProcess.Step4,
+            orderSegmentCode: payment.RequestCode);
 
         FinTsEncodedSegment[] segments =
         [

@@ -115,13 +115,13 @@ public static class FinTsVopStatusReportParser
                     OriginalEndToEndId: null,
                     OriginalUetr: null,
                     status,
-                    AccountIdentifier: null,
-                    PayeeName: null,
-                    InstructedAmount: null,
-                    InstructedCurrency: null,
-                    InstructedPayeeRemittanceInformation: Array.Empty<string>(),
+                    CreditorIban: null,
+                    OriginalCreditorName: null,
+                    Amount: null,
+                    Currency: null,
+                    RemittanceInformation: Array.Empty<string>(),
                     AdditionalInformation: paymentReasons,
-                    PaymentGroupOnly: true));
+                    IsPaymentInformationAggregate: true));
                 // Checked after each Add, so a report holding MaximumTransactions + 1 items fails
                 // as soon as the last one is added.
                 EnsureTransactionLimit(items.Count);
@@ -184,19 +184,19 @@ public static class FinTsVopStatusReportParser
             paymentId,
             OriginalEndToEndId: OptionalValue(transaction, ns + "OrgnlEndToEndId", 35),
             OriginalUetr: OptionalValue(transaction, ns + "OrgnlUETR", 36),
-            Status: status,
-            AccountIdentifier: OptionalValue(account, ns + "IBAN", 34),
-            PayeeName: OptionalValue(party, ns + "Nm", 140),
-            InstructedAmount: amount,
-            InstructedCurrency: currency,
-            InstructedPayeeRemittanceInformation: original?.Element(ns + "RmtInf") is { } remittance
+            ResultCode: status,
+            CreditorIban: OptionalValue(account, ns + "IBAN", 34),
+            OriginalCreditorName: OptionalValue(party, ns + "Nm", 140),
+            Amount: amount,
+            Currency: currency,
+            RemittanceInformation: original?.Element(ns + "RmtInf") is { } remittance
                 ? remittance.Elements(ns + "Ustrd").Select(value => NormalizeValue(value.Value, 140, "RmtInf/Ustrd")).ToArray()
                 : Array.Empty<string>(),
             AdditionalInformation: paymentAdditionalInformation
                 .Concat(ReadAdditionalInformation(transaction, ns))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray(),
-            PaymentGroupOnly: false);
+            IsPaymentInformationAggregate: false);
     }
 
     private static string[] ReadAdditionalInformation(XElement parent, XNamespace ns) =>

@@ -1,17 +1,5 @@
 namespace FinTs.Core;
 
-/// <summary>
-/// Outcome of preparing a decoupled status request.
-/// </summary>
-public enum FinTsVopDecoupledStatusPreparationStatus
-{
-    NotApplicable,
-    AwaitingEarliestRequest,
-    ManualConfirmationRequired,
-    Prepared,
-    Blocked,
-}
-
 public enum FinTsVopPinTanFollowUpStatus
 {
     Prepared,

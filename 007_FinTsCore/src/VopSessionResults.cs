@@ -63,5 +63,6 @@ public enum FinTsVopDecoupledAuthorizationState
     Completed,
     Rejected,
     Cancelled,
+    Expired,
     Blocked,
 }
