@@ -173,7 +173,7 @@ public sealed class PermanentAccountRemovalWindow : Window
         _confirmation = new TextBox
         {
             MaxLength = _expected.Length,
-            PlaceholderText = _expected.Length == 4 ? "Letzte vier Stellen" : "ENTFERNEN"
+            Watermark = _expected.Length == 4 ? "Letzte vier Stellen" : "ENTFERNEN"
         };
         _confirmation.Classes.Add("valtero");
 

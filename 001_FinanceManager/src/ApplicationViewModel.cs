@@ -39,12 +39,12 @@ public static class PaymentOutcomeEvaluator
             mismatchExplicitlyAuthorized == false &&
             vopEvaluation?.OverallResultCode
                 is FinTsVopResultCode.NoMatch
-                or FinTsVopResultCode.PartialMatch;
+                or FinTsVopResultCode.CloseMatch;
 
         // Only a bare protocol rejection with no VOP result and no TAN challenge is treated as
         // final; any error text alone is not enough without that shape.
         if (initialBankResponse is
-            { Status: FinTsVopBankResponseEvaluationStatus.ProtocolRejected, VopResponse: null, TanChallenge: null }
+            { Status: FinTsVopBankResponseEvaluationStatus.MissingVopResponse, VopResponse: null, TanChallenge: null }
             && initialBankResponse.ReturnMessages.Any(message => message.IsError))
         {
             // Takes the first non-blank error text, trimmed; when every error text is blank the
@@ -68,7 +68,7 @@ public static class PaymentOutcomeEvaluator
             // The bank-reported name is appended only when it is non-blank, so an empty value
             // never produces a dangling label.
             var reportedName = vopEvaluation.SingleResult?.DifferentName;
-            var mismatchMessage = vopEvaluation.OverallResultCode == FinTsVopResultCode.PartialMatch
+            var mismatchMessage = vopEvaluation.OverallResultCode == FinTsVopResultCode.CloseMatch
                 ? "Der von der Bank geprüfte Empfängername stimmt nur teilweise mit Ihrer Eingabe überein."
                 : "Der von der Bank geprüfte Empfängername stimmt nicht mit Ihrer Eingabe überein.";
             if (string.IsNullOrWhiteSpace(reportedName) == false)
@@ -89,25 +89,25 @@ public static class PaymentOutcomeEvaluator
         // which warns against resending.
         return bankState switch
         {
-            FinTsVopDecoupledAuthorizationState.AuthorizedCompleted when instant == false
+            FinTsVopDecoupledAuthorizationState.Completed when instant == false
                 => new PaymentOutcomeAssessment(
                     PaymentOrderState.Accepted,
                     "Überweisung beauftragt",
                     "Die Bank hat den Standardauftrag angenommen. Buchung und Wertstellung können noch ausstehen.",
                     IsPositive: true),
-            FinTsVopDecoupledAuthorizationState.AuthorizedCompleted when instantStatusRequestSent
+            FinTsVopDecoupledAuthorizationState.Completed when instantStatusRequestSent
                 => new PaymentOutcomeAssessment(
                     PaymentOrderState.Completed,
                     "Echtzeitüberweisung abgeschlossen",
                     "Die Bank hat die Ausführung der Echtzeitüberweisung über HKIPS/HIIPS bestätigt.",
                     IsPositive: true),
-            FinTsVopDecoupledAuthorizationState.AuthorizedCompleted when instantPaymentOrderId is not null
+            FinTsVopDecoupledAuthorizationState.Completed when instantPaymentOrderId is not null
                 => new PaymentOutcomeAssessment(
                     PaymentOrderState.Completed,
                     "Echtzeitüberweisung ausgeführt",
                     "Die Bank hat den Auftrag als ausgeführt bestätigt und eine bankseitige Auftrags-ID geliefert. Der Betrag wurde zur sofortigen Übertragung an die Empfängerbank angewiesen.",
                     IsPositive: true),
-            FinTsVopDecoupledAuthorizationState.AuthorizedCompleted when instant
+            FinTsVopDecoupledAuthorizationState.Completed when instant
                 => new PaymentOutcomeAssessment(
                     PaymentOrderState.AwaitingBankStatus,
                     "Echtzeitstatus noch offen",

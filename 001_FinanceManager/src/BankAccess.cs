@@ -18,7 +18,8 @@ public sealed record StoredBankAccess(
     string TanMethodName,
     DateTimeOffset? DisconnectedAt,
     IReadOnlyList<StoredAccount> Accounts,
-    BankConnectionKind Kind = BankConnectionKind.FinTs)
+    BankConnectionKind Kind = BankConnectionKind.FinTs,
+    string? PaymentPolicyJson = null)
 {
     /// <summary>
     /// A connection counts as connected exactly while no disconnect time is stored.

@@ -138,7 +138,7 @@ public static class BankFeedbackEvaluator
         (_, FinTsReturnMessageClass.Success) => BankFeedbackMeaning.Success,
         (_, FinTsReturnMessageClass.Information) => BankFeedbackMeaning.Information,
         (_, FinTsReturnMessageClass.Warning) => BankFeedbackMeaning.Warning,
-        (_, FinTsReturnMessageClass.ErrorHandling) => BankFeedbackMeaning.Rejected,
+        (_, FinTsReturnMessageClass.Error) => BankFeedbackMeaning.Rejected,
         _ => BankFeedbackMeaning.Unknown,
     };
 
@@ -151,7 +151,7 @@ public static class BankFeedbackEvaluator
         BankFeedbackMeaning.AuthenticationRejected => 0,
         BankFeedbackMeaning.ServiceUnavailable => 10,
         BankFeedbackMeaning.DialogAborted => 30,
-        BankFeedbackMeaning.Rejected when item.Message.Scope == FinTsReturnMessageScope.Job => 20,
+        BankFeedbackMeaning.Rejected when item.Message.Scope == FinTsReturnMessageScope.Segment => 20,
         BankFeedbackMeaning.Rejected => 40,
         BankFeedbackMeaning.PartialFailure => 80,
         BankFeedbackMeaning.Warning => 100,

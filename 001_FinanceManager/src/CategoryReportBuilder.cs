@@ -71,7 +71,7 @@ public static class CategoryReportBuilder
                 && date >= from
                 && date <= to
                 && transaction.SignedAmount is { } amount
-                && (direction == CategoryReportDirection.Expense ? amount < 0m : amount > 0m)
+                && (direction == CategoryReportDirection.Expenses ? amount < 0m : amount > 0m)
                 && string.Equals(transaction.Currency ?? currency, currency, StringComparison.OrdinalIgnoreCase))
             .Select(transaction => new
             {

@@ -43,7 +43,7 @@ public static class CounterpartyReportBuilder
                 && transaction.Status == FinTs.Core.FinTsCamtBookingStatus.Booked
                 && transaction.EffectiveDate is { } date && date >= from && date <= to
                 && transaction.SignedAmount is decimal amount
-                && (direction == CounterpartyReportDirection.Recipients ? amount < 0m : amount > 0m)
+                && (direction == CounterpartyReportDirection.Expenses ? amount < 0m : amount > 0m)
                 && string.Equals(transaction.Currency ?? currency, currency, StringComparison.OrdinalIgnoreCase))
             .Select(transaction => new
             {
@@ -51,7 +51,7 @@ public static class CounterpartyReportBuilder
                 Date = transaction.EffectiveDate!.Value,
                 Amount = Math.Abs(transaction.SignedAmount!.Value),
                 Partner = string.IsNullOrWhiteSpace(transaction.PartnerName)
-                    ? direction == CounterpartyReportDirection.Recipients ? "Ohne Empfängerangabe" : "Ohne Auftraggeberangabe"
+                    ? direction == CounterpartyReportDirection.Expenses ? "Ohne Empfängerangabe" : "Ohne Auftraggeberangabe"
                     : transaction.PartnerName.Trim(),
                 Category = ResolveMainCategory(transaction, byId, byName)
             })

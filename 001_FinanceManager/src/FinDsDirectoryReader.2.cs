@@ -20,11 +20,11 @@ public static class FinDsDirectoryReader
             throw new DirectoryNotFoundException("Der FinDS-Ordner des Workspace wurde nicht gefunden.");
         }
 
-        // Picks the newest file by comparing file names without extension in descending
-        // ordinal-ignore-case order, so names must sort lexically by age. Manifest sidecars match
-        // the pattern and are filtered out first.
-        return Directory.EnumerateFiles(directoryPath, "finds-directory-*.json", SearchOption.TopDirectoryOnly)
-            .Where(path => !path.EndsWith(".manifest.json", StringComparison.OrdinalIgnoreCase))
+        // Picks the newest package BundledFinDsInstaller wrote by comparing file names without
+        // extension in descending ordinal-ignore-case order, so names must sort lexically by age.
+        // Temporary files of interrupted installs match the pattern and are filtered out first.
+        return Directory.EnumerateFiles(directoryPath, "finds-directory-*.zip", SearchOption.TopDirectoryOnly)
+            .Where(path => !path.EndsWith(".tmp.zip", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(path => Path.GetFileNameWithoutExtension(path), StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault()
             ?? throw new FileNotFoundException("Im FinDS-Ordner wurde kein FinDS-Verzeichnis gefunden.");

@@ -25,7 +25,7 @@ public sealed record BankProtocolCase(BankProtocolRun Run, IReadOnlyList<BankPro
     /// </summary>
     public string BankFeedbackText => (Feedback ?? []).Count == 0
         ? IsSimulation ? "Für eine lokale Simulation wird erwartungsgemäß keine FinTS-Bankrückmeldung erzeugt." : "Für diesen Vorgang wurde keine strukturierte FinTS-Bankrückmeldung gespeichert."
-        : string.Join(Environment.NewLine, (Feedback ?? []).Select(item => $"{item.OccurredAt.ToLocalTime():dd.MM.yyyy HH:mm:ss.fff} · {(item.Scope == FinTs.Protocol.FinTsReturnMessageScope.GlobalFeedback ? "HIRMG" : item.Scope == FinTs.Protocol.FinTsReturnMessageScope.SegmentFeedback ? "HIRMS" : "FinTS")}{(item.ReferencedSegmentNumber is { } segment ? $" · Bezug Segment {segment}" : string.Empty)} · {item.Code} [{item.MessageClass}] · {item.Text}"));
+        : string.Join(Environment.NewLine, (Feedback ?? []).Select(item => $"{item.OccurredAt.ToLocalTime():dd.MM.yyyy HH:mm:ss.fff} · {(item.Scope == FinTs.Protocol.FinTsReturnMessageScope.Global ? "HIRMG" : item.Scope == FinTs.Protocol.FinTsReturnMessageScope.Segment ? "HIRMS" : "FinTS")}{(item.ReferencedSegmentNumber is { } segment ? $" · Bezug Segment {segment}" : string.Empty)} · {item.Code} [{item.MessageClass}] · {item.Text}"));
 }
 
 /// <summary>Erstellt ein bewusst anonymisiertes ZIP-Supportpaket.</summary>

@@ -50,7 +50,7 @@ public sealed partial class FinanceDataStore
                 DELETE FROM transactions WHERE account_id = $accountId AND booking_status = $status;
                 """;
             Add(deletePending, "$accountId", accountId);
-            Add(deletePending, "$status", (int)FinTsBookingStatus.Pending);
+            Add(deletePending, "$status", (int)FinTsCamtBookingStatus.Pending);
             await deletePending.ExecuteNonQueryAsync(cancellationToken);
         }
 

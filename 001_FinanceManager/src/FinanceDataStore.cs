@@ -69,6 +69,10 @@ FROM bank_access_state WHERE storage_key = $key;
             DateTimeOffset.Parse(reader.GetString(10), CultureInfo.InvariantCulture));
     }
 
+#if LEGACY_CAMT_TRANSACTION_COLUMNS
+    // Left out of the build: it writes an older transactions schema from FinTsCamtTransaction
+    // fields that no longer exist (Description1, CreditorName, ...). SaveTransactionsAsync is the
+    // transaction writer.
     /// <summary>
     /// Returns the sum of the rows reported by each insert or update. Rows removed by the pending
     /// cleanup are not counted.
@@ -232,5 +236,6 @@ ON CONFLICT(id) DO UPDATE SET
         await transaction.CommitAsync(cancellationToken);
         return changed;
     }
+#endif
 
 }

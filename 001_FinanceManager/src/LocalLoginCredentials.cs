@@ -18,10 +18,9 @@ internal sealed class LocalLoginCredentials
 
     internal static LocalLoginCredentials? ForCurrentPlatform(WorkspaceInfo workspace, LocalUser user)
     {
-        // Off macOS no store exists, and callers get null.
-        if (!OperatingSystem.IsMacOS()) return null;
-        return new LocalLoginCredentials(workspace, user,
-            new SystemCredentialSecretStore("com.ixban.desktop.local-login", "Das lokale IXBAN-Passwort"));
+        // Without the system's keychain tool no store exists, and callers get null.
+        var store = new SystemCredentialSecretStore("com.ixban.desktop.local-login", "Das lokale IXBAN-Passwort");
+        return store.IsAvailable ? new LocalLoginCredentials(workspace, user, store) : null;
     }
 
     internal bool HasSavedPassword => _store.Contains(_key);

@@ -319,18 +319,18 @@ public partial class MainWindow
                 source.Access.BankCode,
                 source.Access.UserId,
                 source.Access.CustomerId);
-            var profile = await _dataStore.LoadProfileAsync(identity)
+            var profile = await _dataStore.TryLoadBankAccessProfileAsync(identity)
                           ?? throw new InvalidOperationException("Für das Absenderkonto fehlt der gespeicherte FinTS-Zustand.");
             if (profile.Parameters is null)
                 throw new InvalidOperationException("Für das Absenderkonto fehlen aktuelle Bankparameter.");
             var report = FinTsPaymentCapabilityEvaluator.Evaluate(profile.Parameters);
             var accountCapabilities = ResolvePaymentAccountCapabilities(report, source.Account);
             var operation = SepaInstantPaymentBox.IsChecked == true
-                ? FinTsPaymentOperationType.SepaInstantCreditTransfer
-                : FinTsPaymentOperationType.SepaTransfer;
+                ? FinTsPaymentOperationType.InstantPayment
+                : FinTsPaymentOperationType.CreditTransfer;
             var capability = accountCapabilities.Get(operation);
             if (!capability.CanPrepare)
-                throw new InvalidOperationException(operation == FinTsPaymentOperationType.SepaInstantCreditTransfer
+                throw new InvalidOperationException(operation == FinTsPaymentOperationType.InstantPayment
                     ? "Die Bank gibt für dieses Konto keine unterstützte Echtzeitüberweisung frei."
                     : "Die Bank gibt für dieses Konto keine unterstützte SEPA-Überweisung frei.");
 
@@ -459,12 +459,9 @@ public partial class MainWindow
 
     private static bool IsPaymentTanMethodReleased(FinTsTanMethodCapability method) =>
         // M114 benutzerfreie TAN-Zahlungsläufe brauchen einen server-verifizierbaren Bezug zur einzelnen Zahlung.
-        method.Kind is FinTsTanMethodKind.MobileTanUsb
-            or FinTsTanMethodKind.MobileTanIos
-            or FinTsTanMethodKind.MobileTanAndroid
-            or FinTsTanMethodKind.MobileTanPhotoCode
-            or FinTsTanMethodKind.FlickerTan
-            or FinTsTanMethodKind.SphTan
+        method.Kind is FinTsTanMethodKind.SmsTan
+            or FinTsTanMethodKind.PhotoTan
+            or FinTsTanMethodKind.Decoupled
             or FinTsTanMethodKind.ChipTan;
 
     private static string NormalizePaymentIban(string? value) =>

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using ReflectionBinding = Avalonia.Data.Binding;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 

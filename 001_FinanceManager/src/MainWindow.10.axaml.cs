@@ -6,8 +6,10 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FinTs.Core;
+#if IXBAN_ACCESS_HIERARCHY
 using static Finance.Manager.UiTheme;
 using Space = Finance.Manager.AppSpacing;
+#endif
 
 namespace Finance.Manager;
 
@@ -30,14 +32,14 @@ public partial class MainWindow : Window
         try
         {
             var identity = new FinTsBankAccessIdentity(access.Endpoint, access.BankCode, access.UserId, access.CustomerId);
-            var profile = await _dataStore.LoadProfileAsync(identity);
+            var profile = await _dataStore.TryLoadBankAccessProfileAsync(identity);
             // A missing profile or one without parameters leaves capabilities null, and the stored
             // name is kept below.
             var capabilities = profile?.Parameters is null ? null : FinTsCapabilityProfileBuilder.Build(profile.Parameters);
             // Matching is by security function; if several methods share one, the first listed
             // wins.
             var method = capabilities?.TanMethods.FirstOrDefault(
-                capability => capability.SecurityFunction == access.SecurityFunction);
+                capability => capability.SecurityFunction == access.TanMethod);
             // A matched method whose option yields no title also falls back to the stored name, so
             // the result is never null when the stored name is not.
             string name = method is not null
@@ -57,6 +59,10 @@ public partial class MainWindow : Window
         }
     }
 
+#if IXBAN_ACCESS_HIERARCHY
+    // Left out of the build: it is written against another variant's basket model (per-access PIN
+    // cache preferences, ConnectionDisplay, account rows with BankAccessId/BankName/Number, nullable
+    // draft amounts) that this app does not hold. The basket card built here is BuildBasketBankCard.
     /// <summary>
     /// Builds one collapsible card for a bank access: head with selector, avatar, summary, amount,
     /// PIN cache mode and delete button, and below it one basket editor per account of that access.
@@ -302,4 +308,5 @@ public partial class MainWindow : Window
             Child = panel
         };
     }
+#endif
 }

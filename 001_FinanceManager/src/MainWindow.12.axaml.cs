@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using ReflectionBinding = Avalonia.Data.Binding;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FinTs.Core;

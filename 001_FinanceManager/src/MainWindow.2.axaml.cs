@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     }
 
     private string _appliedTransactionSearch = "";
-    private readonly List<(CheckBox CheckBox, TransactionAccountChoice Account)> _bankFetchChecks = [];
+    private readonly List<(CheckBox Check, TransactionAccountChoice Choice)> _bankFetchChecks = [];
     private readonly SystemCredentialSecretStore _secretStore = new();
     private readonly ObservableCollection<FinDsBankRecord> _bankSearchResults = [];
     private readonly List<TransactionAccountChoice> _transactionAccountChoices = [];
@@ -182,6 +182,12 @@ public partial class MainWindow : Window
         IncomeExpenseDateRange.ValueChanged += IncomeExpenseDateRange_OnValueChanged;
         CategoryReportDateRange.ValueChanged += CategoryReportDateRange_OnValueChanged;
         CounterpartyReportDateRange.ValueChanged += CounterpartyReportDateRange_OnValueChanged;
+        // Re-applies the filter after the drop-down closes, posted at background priority so it
+        // runs after the selection has settled; this covers reselecting the current item, which
+        // raises no SelectionChanged.
+        TransactionAccountComboBox.DropDownClosed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(
+            ApplyTransactionFilter,
+            Avalonia.Threading.DispatcherPriority.Background);
 
         // Data loading is deferred to Opened; InitializeUpdateSettings runs last, once all
         // controls are set up.
@@ -259,16 +265,16 @@ public partial class MainWindow : Window
             // rest and only the first exception reaches the catch.
             await Task.WhenAll(
                 LoadStoredBanksAsync(),
-                LoadStoredAccountsAsync(),
-                LoadSepaPaymentContactsAsync(),
+                RenderSepaTransferPageAsync(),
+                LoadContactsPageAsync(),
                 RenderTransactionsPageAsync(),
                 RenderTransactionsView2PageAsync(),
                 RenderAccountsOverviewAsync(),
                 RenderIncomeExpenseReportAsync(),
                 RenderCategoryReportAsync(),
                 RenderCounterpartyReportAsync(),
-                LoadPaymentOrdersAsync(),
-                RenderProtocolArchiveAsync());
+                TryRenderPaymentOrdersAsync(),
+                TryRenderProtocolArchiveAsync());
         }
         catch (Exception ex)
         {
@@ -286,9 +292,9 @@ public partial class MainWindow : Window
         // handler turns into a message.
         await using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream("Finance.Manager.DefaultCategories.csv")
             ?? throw new InvalidDataException("Der mitgelieferte Kategorienkatalog wurde nicht gefunden.");
-        await _dataStore.SeedCategoriesIfEmptyAsync(stream);
+        await _dataStore.ImportDefaultCategoriesAsync(stream);
         _categories = await _dataStore.LoadCategoriesAsync(false);
-        TransactionView2DetailCategoryPicker.SetCategories(_categories);
+        TransactionView2DetailCategoryPicker.SetCategories(_categories, null);
     }
 
     /// <summary>

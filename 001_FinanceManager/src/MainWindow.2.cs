@@ -280,7 +280,7 @@ public partial class MainWindow
             PendingBalancesPanel,
             onlineAccounts
                 .Where(account => !account.IsPortfolio)
-                .Select(account => CreatePendingAmountSummary(account, transactions))
+                .Select(account => account.ResolvePendingAmount(transactions))
                 .Where(pending => pending is not null)
                 .Select(pending => (pending!.Amount, pending.Currency)),
             "Keine Vormerkungen");

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
                 (search.Length == 0 || TransactionMatchesSearch(t, search)))
             .OrderByDescending(t => t.EffectiveDate)
             .ThenByDescending(t => t.RetrievedAt)
-            .Select(t => TransactionListRow.From(t, showAccountColumn: true, runningBalance: runningBalances.GetValueOrDefault(t.Id, string.Empty)))
+            .Select(t => TransactionListRow.From(t, showAccount: true, runningBalanceDisplay: runningBalances.GetValueOrDefault(t.Id, string.Empty)))
             .ToArray();
         TransactionsView2Grid.ItemsSource = rows;
         // Clears the selection and hides details, since the selected row may no longer be in the

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
 
         // Only connected FinTS accesses are listed, and institutions with no unarchived accounts
         // are skipped without a heading.
-        foreach (var access in accesses.Where(static access => access.Kind == StoredBankAccessKind.FinTs && access.IsConnected))
+        foreach (var access in accesses.Where(static access => access.Kind == BankConnectionKind.FinTs && access.IsConnected))
         {
             var accounts = access.Accounts.Where(static account => !account.IsArchived).ToArray();
             if (accounts.Length == 0)
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         {
             var identity = new FinTsBankAccessIdentity(
                 access.Endpoint, access.BankCode, access.UserId, access.CustomerId);
-            var profile = await _dataStore.LoadProfileAsync(identity)
+            var profile = await _dataStore.TryLoadBankAccessProfileAsync(identity)
                 ?? throw new InvalidOperationException("Der gespeicherte FinTS-Zustand wurde nicht gefunden.");
             var parameters = profile.Parameters
                 ?? throw new InvalidOperationException("Der Bankzugang enthält keine Bankparameter.");
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
                     .SelectMany(static statement => statement.Transactions ?? [])
                     .ToArray();
                 transactionCount += await _dataStore.SaveTransactionsAsync(
-                    account.Id, transactions, DateTimeOffset.Now, preserveExistingPendingState: false);
+                    account.Id, transactions, DateTimeOffset.Now, replacePending: true);
                 LogProtocol(
                     $"APP historical-statements-complete; account-index={accountIndex}; pages={result.StatementPages}; " +
                     $"transactions={transactions.Length}; success=true");
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
                 // replaces it, so booked entries from the first request are not overwritten by the
                 // pending pass.
                 transactionCount += await _dataStore.SaveTransactionsAsync(
-                    account.Id, currentTransactions, DateTimeOffset.Now, preserveExistingPendingState: true);
+                    account.Id, currentTransactions, DateTimeOffset.Now, replacePending: false);
                 completedAccounts++;
                 LogProtocol(
                     $"APP statements-complete; account-index={accountIndex}; historical-pages={result.StatementPages}; " +
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
                 continuation.ChallengeText,
                 continuation.ChallengeImage);
             LogProtocol(
-                $"APP SCA challenge-image; provided={continuation.HasChallengeImage.ToString().ToLowerInvariant()}; " +
+                $"APP SCA challenge-image; provided={(continuation.ChallengeImage is not null).ToString().ToLowerInvariant()}; " +
                 $"displayed={dialog.ChallengeImageDisplayed.ToString().ToLowerInvariant()}; persisted=false");
             var answer = await dialog.ShowDialog<string?>(this);
             if (answer is null)
@@ -445,8 +445,8 @@ public partial class MainWindow : Window
                 }
 
                 statusRequests++;
-                result = await probe.ContinueDecoupledAsync(
-                    continuation, pin, true, DateTimeOffset.UtcNow);
+                result = await probe.ContinueAfterDecoupledScaAsync(
+                    continuation, pin, DateTimeOffset.UtcNow, true);
             }
             else
             {
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                 var tan = answer.ToCharArray();
                 try
                 {
-                    result = await probe.ContinueWithTanAsync(continuation, pin, tan);
+                    result = await probe.CompleteTanContinuationAsync(continuation, pin, tan, CancellationToken.None);
                 }
                 finally
                 {

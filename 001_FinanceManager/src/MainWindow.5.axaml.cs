@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                 connection.BankCode,
                 connection.UserId,
                 connection.CustomerId);
-            var saved = await _dataStore.LoadProfileAsync(identity);
+            var saved = await _dataStore.TryLoadBankAccessProfileAsync(identity);
             if (saved?.Parameters is null)
             {
                 continue;
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SetAccountsOverviewStatus(string message, bool isError)
+    private void SetAccountsOverviewStatus(string message, bool isError = false)
     {
         AccountsOverviewStatusText.Text = message;
         AccountsOverviewStatusText.Foreground = new SolidColorBrush(Color.Parse(isError ? "#B42318" : "#22324A"));
@@ -619,7 +619,7 @@ public partial class MainWindow : Window
         CustomerIdLabelText.Text = profile.CustomerId.Label;
         CustomerIdHelpText.Text = profile.CustomerId.HelpText;
         CustomerIdHelpText.IsVisible = !string.IsNullOrWhiteSpace(profile.CustomerId.HelpText);
-        CustomerIdBox.PlaceholderText = profile.CustomerId.Mode == FinDsCustomerIdMode.Required
+        CustomerIdBox.Watermark = profile.CustomerId.Mode == FinDsCustomerIdMode.Required
             ? "Pflichtangabe"
             : "Leer lassen, wenn identisch";
         // Clears any customer ID left from a previously chosen bank.

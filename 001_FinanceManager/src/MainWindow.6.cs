@@ -595,7 +595,7 @@ public partial class MainWindow : Window
         var accesses = await _dataStore.LoadBankAccessesAsync();
         // Only connected bank accesses that have at least one account are refreshed.
         var eligibleAccesses = accesses
-            .Where(item => item.Kind == StoredBankAccessKind.Bank
+            .Where(item => item.Kind == BankConnectionKind.FinTs
                 && item.IsConnected
                 && item.Accounts.Count > 0)
             .ToArray();

@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SetBankOperationBusy(bool busy, string? message)
+    private void SetBankOperationBusy(bool busy, string? message = null)
     {
         _bankOperationRunning = busy;
         DiscoverMethodsButton.IsEnabled = !busy;
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
     /// </summary>
     private string GetSecretKey(string bankAccessId)
     {
-        var input = $"{Path.GetFullPath(_workspace.RootPath)}\n{bankAccessId}";
+        var input = $"{System.IO.Path.GetFullPath(_workspace.RootPath)}\n{bankAccessId}";
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input)));
     }
 

@@ -289,8 +289,8 @@ public partial class MainWindow : Window
 
         FinTsBankAccessProfile reserved = FinTsPaymentAccessGuard.Reserve(profile);
         string requestText = drafts.Length == 1 ? "eine Zahlung" : drafts.Length + " Zahlungen";
-        PinPromptWindow pinPrompt = new(access.InstitutionName, requestText + " bei " + access.InstitutionName + " einreichen", PinPromptPurpose.PaymentSubmission);
-        char[]? pin = await pinPrompt.ShowDialogAsync(this);
+        PinEntryWindow pinPrompt = new(access.InstitutionName, access.TanMethodName, access.TanMethod, false, requestText + " bei " + access.InstitutionName + " einreichen");
+        char[]? pin = (await pinPrompt.ShowDialog<PinEntryResult?>(this))?.Pin;
         if (pin is null)
         {
             // The PIN was declined, so the reserved profile is written back against the stored
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
                 && NormalizePaymentIban(item.Iban) == NormalizePaymentIban(draft.DebtorIban))
             ?? throw new InvalidOperationException("Ein Absenderkonto hat sich geändert. Öffne den Auftrag zur Prüfung.");
         FinTsAccountPaymentCapabilities accountCapabilities = ResolvePaymentAccountCapabilities(report, account);
-        FinTsPaymentOperationType operation = draft.IsInstant ? FinTsPaymentOperationType.InstantCreditTransfer : FinTsPaymentOperationType.SepaCreditTransfer;
+        FinTsPaymentOperationType operation = draft.IsInstant ? FinTsPaymentOperationType.InstantPayment : FinTsPaymentOperationType.CreditTransfer;
         FinTsPaymentCapability capability = accountCapabilities.Get(operation);
         if (!capability.CanPrepare)
         {

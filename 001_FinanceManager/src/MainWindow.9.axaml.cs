@@ -13,7 +13,7 @@ namespace Finance.Manager;
 public partial class MainWindow : Window
 {
     /// <summary>Buchungen eines Tages mit datumsbezogenem Kontostand am Tagesende.</summary>
-    private sealed record TransactionDayGroup(
+    private sealed partial record TransactionDayGroup(
         string DateDisplay,
         string CountDisplay,
         string ChangeDisplay,

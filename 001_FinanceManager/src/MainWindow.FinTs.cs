@@ -294,7 +294,7 @@ public partial class MainWindow
             // completed registration. Anything else is reported as an incomplete login.
             if (result.TanContinuation is not null ||
                 result.InitializationStatus != FinTsInitializationEvaluationStatus.Succeeded ||
-                result.BankAccessProfile.RegistrationState != FinTsBankAccessRegistrationState.Completed)
+                result.BankAccessProfile.RegistrationState != FinTsBankAccessRegistrationState.Registered)
             {
                 throw new InvalidOperationException("Die Anmeldung wurde von der Bank nicht vollständig abgeschlossen.");
             }
@@ -384,7 +384,7 @@ public partial class MainWindow
                 false,
                 null);
             LogProtocol(
-                $"APP SCA challenge-image; provided={continuation.HasChallengeImage.ToString().ToLowerInvariant()}; " +
+                $"APP SCA challenge-image; provided={(continuation.ChallengeImage is not null).ToString().ToLowerInvariant()}; " +
                 $"displayed={challengeView.ChallengeImageDisplayed.ToString().ToLowerInvariant()}; persisted=false");
             var answer = await challengeView.ShowDialog<string?>(this);
             // Closing the dialog without an answer cancels the whole connection.
@@ -404,7 +404,7 @@ public partial class MainWindow
                 var tan = answer.ToCharArray();
                 try
                 {
-                    result = await probe.ContinueWithTanAsync(continuation, pin, tan);
+                    result = await probe.CompleteTanContinuationAsync(continuation, pin, tan, CancellationToken.None);
                 }
                 finally
                 {
@@ -423,11 +423,11 @@ public partial class MainWindow
                 }
 
                 statusRequests++;
-                result = await probe.ContinueDecoupledAsync(
+                result = await probe.ContinueAfterDecoupledScaAsync(
                     continuation,
                     pin,
-                    true,
-                    DateTimeOffset.UtcNow);
+                    DateTimeOffset.UtcNow,
+                    true);
             }
 
             // Each intermediate profile is persisted so the stored state follows every exchange

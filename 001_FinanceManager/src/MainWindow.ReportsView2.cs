@@ -362,13 +362,13 @@ public partial class MainWindow
             .GroupBy(pending => pending.Currency, StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // The pending amount is shown only when every resolved pending amount has the same
-        // currency. It counts as complete only if every part is complete. With mixed currencies or
+        // currency. It counts as bank-reported only if every part is. With mixed currencies or
         // none, the pending line is hidden.
         SetTransactionView2PendingBalance(pendingByCurrency.Length == 1
             ? new PendingAmountSummary(
                 pendingByCurrency[0].Sum(pending => pending.Amount),
                 pendingByCurrency[0].Key,
-                pendingByCurrency[0].All(pending => pending.IsComplete))
+                pendingByCurrency[0].All(pending => pending.IsBankReported))
             : null);
         // The combined view has no single update time, so the hint explains how to see it.
         SetTransactionView2BalanceHint("Aktualisierungsdatum des Saldos je Konto. Wähle ein Konto, um das Datum zu sehen.");

@@ -151,7 +151,7 @@ public partial class MainWindow
         SepaReviewPanel.IsVisible = true;
         SetSepaWorkflowStage(2);
 
-        SepaReviewTypeText.Text = payment.Capability.Operation == FinTsPaymentOperationType.SepaShCt
+        SepaReviewTypeText.Text = payment.Capability.Operation == FinTsPaymentOperationType.InstantPayment
             ? "SEPA-Echtzeitüberweisung"
             : "SEPA-Überweisung";
         SepaReviewSourceText.Text = FormatPaymentAccountOption(payment.Source.Account) +
@@ -182,7 +182,7 @@ public partial class MainWindow
         SepaReviewPurposeText.Text = string.IsNullOrWhiteSpace(transfer.RemittanceInformation)
             ? "Kein Verwendungszweck"
             : transfer.RemittanceInformation;
-        SepaReviewExecutionText.Text = payment.Capability.Operation == FinTsPaymentOperationType.SepaShCt
+        SepaReviewExecutionText.Text = payment.Capability.Operation == FinTsPaymentOperationType.InstantPayment
             ? "Sofort als Echtzeitüberweisung"
             : "Sofort als Standardüberweisung";
         SepaReviewVopText.Text = payment.Capability.Vop.IsApplicable
@@ -343,7 +343,7 @@ public partial class MainWindow
             return assessment.CustomerExplanation;
 
         var technicalMessages = assessment.AllMessages.Select(item =>
-            $"{FormatBankFeedbackRole(item.Role)}: {item.Message.Code}  {item.Message.Text}");
+            $"{FormatRole(item.Role)}: {item.Message.Code}  {item.Message.Text}");
         return
             $"{assessment.CustomerTitle}\n{assessment.CustomerExplanation}\n\n{string.Join("\n", technicalMessages)}";
     }
@@ -372,7 +372,7 @@ public partial class MainWindow
             $"Empfänger-IBAN: {FormatFullIban(transfer.CreditorIban)}\n" +
             $"Betrag: {transfer.Amount:N2} {transfer.Currency}\n" +
             $"Verwendungszweck: {transfer.RemittanceInformation ?? "nicht angegeben"}\n" +
-            $"Ausführung: {(payment.Capability.Operation == FinTsPaymentOperationType.SepaShCt
+            $"Ausführung: {(payment.Capability.Operation == FinTsPaymentOperationType.InstantPayment
                 ? "Sofort als Echtzeitüberweisung"
                 : "Sofort als Standardüberweisung")}\n\n" +
             "Die technischen Versanddaten werden geschützt im Sendeprotokoll dokumentiert.";

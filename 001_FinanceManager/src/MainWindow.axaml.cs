@@ -37,20 +37,10 @@ namespace Finance.Manager;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Choice in the transaction account filter; a null Position stands for all accounts rather
-    /// than one account.
-    /// </summary>
-    private sealed class TransactionAccountChoice
-    {
-        public int? Position { get; init; }
-        public required string DisplayName { get; init; }
-    }
-
-    /// <summary>
     /// The applied filter starts as the all-accounts choice, so transactions are unfiltered until
     /// the user picks an account.
     /// </summary>
-    private TransactionAccountChoice _appliedTransactionChoice = new() { DisplayName = WorkspaceText("AllAccounts") };
+    private TransactionAccountChoice? _appliedTransactionChoice = new(null!, null!, "Alle Konten");
     private int _appliedTransactionStatus = 0;
     private DateOnly? _appliedTransactionFrom;
     private DateOnly? _appliedTransactionTo;
@@ -65,7 +55,7 @@ public partial class MainWindow : Window
     private readonly WorkspaceManager _workspaceManager;
     private readonly WorkspaceInfo _workspace;
     private readonly FinanceDataStore _dataStore;
-    private readonly FinDsBankLoginProfileCatalog _loginProfileCatalog = new();
+    private readonly FinDsBankLoginProfileCatalog _loginProfileCatalog;
     private IReadOnlyList<TransactionView2ColumnPreference> _transactionView2ColumnPreferences;
     private readonly string _transactionView2ColumnSettingsPath;
     private AccountInformationRequest? _accountInformationRequest;
@@ -114,100 +104,4 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _updateCheck;
     private Version? _availableUpdate;
     private bool _updateInstalling;
-
-    public MainWindow()
-    {
-        _workspaceManager = new WorkspaceManager();
-        _workspace = _workspaceManager.Current;
-        _dataStore = _workspace.DataStore;
-        _localAuthentication = LocalAuthenticationService.Load();
-        _transactionView2ColumnSettingsPath = Path.Combine(
-            AppDataDirectories.GetDataRootDirectory(),
-            "transaction-view2-columns.json");
-        _transactionView2ColumnPreferences = TransactionView2ColumnPreference
-            .LoadFrom(_transactionView2ColumnSettingsPath);
-        InitializeComponent();
-        // Clears any placeholder children from the designer before either startup path runs.
-        PendingBalancesPanel.Children.Clear();
-        ApplyWindowSizeForInitialBankState();
-        // Without a usable data store the window only offers account creation and skips all event
-        // wiring below, so none of the handlers that read the store can fire.
-        if (!_dataStore.IsAvailable)
-        {
-            ShowPage(AccountCreationPage);
-            // Posted so the message box opens after the constructor returns and the window exists;
-            // it is skipped if an update install has already started.
-            Dispatcher.UIThread.Post(() =>
-            {
-                if (!_updateInstalling)
-                {
-                    WindowState = WindowState.Normal;
-                    Show();
-                    WindowMessageBox.ShowInformation(
-                        WorkspaceText("DataStoreFallbackTitle"),
-                        _dataStore.StatusMessage,
-                        this);
-                    // Passes false here, while the normal path passes true at idle priority.
-                    BeginUpdateCheck(false);
-                }
-            });
-            return;
-        }
-
-        PendingBalancesPanel.Children.Clear();
-        // Tunnel routing lets the IBAN check run on key-up before child handlers can mark the
-        // event handled; TextChanged also covers pasted or programmatic edits.
-        IbanBox.AddHandler(
-            InputElement.KeyUpEvent,
-            (_, _) => EvaluateIban(),
-            RoutingStrategies.Tunnel);
-        IbanBox.TextChanged += (_, _) => EvaluateIban();
-        TransactionsDateRange.SelectedDatesChanged += (_, _) => RefreshTransactions();
-        CategoryReportDateRange.SelectedDatesChanged += (_, _) => RenderCategoryReport();
-        ForceLabeledPickerPopupsOpen(TransactionsDateRange, CategoryReportDateRange);
-        // Category choices depend on the selected account, so they are refreshed before the report
-        // is rendered.
-        CategoryReportAccountComboBox.SelectionChanged += (_, _) => { RefreshCategoryReportCategoryChoices(); RenderCategoryReport(); };
-        // Account lists are rebuilt on drop-down open so accounts added since startup appear.
-        CategoryReportAccountComboBox.DropDownOpened += (_, _) => RefreshCategoryReportAccountChoices();
-        CategoryReportDirectionComboBox.SelectionChanged += (_, _) => RenderCategoryReport();
-        CounterpartyReportAccountComboBox.SelectionChanged += (_, _) => RenderCounterpartyReport();
-        CounterpartyReportAccountComboBox.DropDownOpened += (_, _) => RefreshCounterpartyReportAccountChoices();
-        CounterpartyReportDirectionComboBox.SelectionChanged += (_, _) => RenderCounterpartyReport();
-        CounterpartyReportDateRange.SelectedDatesChanged += (_, _) => RenderCounterpartyReport();
-        IncomeExpenseAccountComboBox.SelectionChanged += (_, _) => RenderIncomeExpenseReport();
-        IncomeExpenseAccountComboBox.DropDownOpened += (_, _) => RefreshIncomeExpenseAccountChoices();
-        IncomeExpensePeriodComboBox.SelectionChanged += (_, _) =>
-        {
-            UpdateIncomeExpenseCustomRangeVisibility();
-            RenderIncomeExpenseReport();
-        };
-        IncomeExpenseDateRange.SelectedDatesChanged += (_, _) => RenderIncomeExpenseReport();
-        // One handler on the panel catches text changes from every account label box, including
-        // boxes added later.
-        AccountSelectionListPanel.AddHandler(TextBox.TextChangedEvent, AccountLabelTextBoxChanged);
-        TransactionSearchBox.TextChanged += (_, _) => RenderTransactions();
-        TransactionAccountComboBox.SelectionChanged += (_, _) => ApplyTransactionFilters();
-        // Re-applies the filter after the drop-down closes, posted at background priority so it
-        // runs after the selection has settled; this covers reselecting the current item, which
-        // raises no SelectionChanged.
-        TransactionAccountComboBox.DropDownClosed += (_, _) => Dispatcher.UIThread.Post(
-            ApplyTransactionFilters,
-            DispatcherPriority.Background);
-        TransactionStatusComboBox.SelectionChanged += (_, _) => ApplyTransactionFilters();
-        // Simulation state is applied before balances are loaded.
-        UpdateSimulationUi();
-        RefreshAllBalances();
-        ApplyLocalization();
-        RefreshSettingsPage();
-        RefreshWorkspaceUi();
-        // Posted so the FinDS check starts only after the constructor and the first layout have
-        // finished.
-        Dispatcher.UIThread.Post(() => StartWorkspaceFinDsEnsure());
-        // Runs at application-idle priority so the startup update check does not delay the first
-        // render.
-        Dispatcher.UIThread.Post(
-            () => BeginUpdateCheck(true),
-            DispatcherPriority.ApplicationIdle);
-    }
 }

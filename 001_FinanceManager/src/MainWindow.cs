@@ -67,10 +67,11 @@ public partial class MainWindow : Window
                 SetSepaPaymentBusy(true, "Die gebundene TAN wird einmalig übermittelt …");
             // The bound TAN is sent exactly once. There is no retry here, so a failure propagates
             // without resubmitting the payment.
-            var localResult = await probe.ContinueWithTanAsync(
+            var localResult = await probe.CompleteTanContinuationAsync(
                 continuation,
                 pin,
-                chars);
+                chars,
+                CancellationToken.None);
             await PersistReservedPaymentProfileAsync(
                 localResult.BankAccessProfile,
                 reservedProfile,
@@ -163,8 +164,8 @@ public partial class MainWindow : Window
             currentResult = await probe.ContinueDecoupledVopAuthorizationAsync(
                 current,
                 pin,
-                requestStatusNow: true,
-                statusRequestedAt: DateTimeOffset.UtcNow);
+                userConfirmedStatusRequest: true,
+                now: DateTimeOffset.UtcNow);
             await PersistReservedPaymentProfileAsync(
                 currentResult.BankAccessProfile,
                 reservedProfile,
@@ -207,7 +208,7 @@ public partial class MainWindow : Window
             access.BankCode,
             access.UserId,
             access.CustomerId);
-        var baseProfile = await _dataStore.LoadProfileAsync(storageIdentity)
+        var baseProfile = await _dataStore.TryLoadBankAccessProfileAsync(storageIdentity)
             ?? throw new InvalidOperationException("Der gespeicherte FinTS-Zustand wurde nicht gefunden.");
         var capability = FinTsCapabilityProfileBuilder.Build(
             baseProfile.Parameters
@@ -263,13 +264,13 @@ public partial class MainWindow : Window
         var transactions = (result.Statements ?? [])
             .SelectMany(statement => statement.Transactions ?? [])
             .ToArray();
-        // replaceQueryRange swaps out the stored turnover for the queried range. An empty result
-        // from a NoData status therefore clears that range.
+        // replacePending drops the stored pending entries first, so a pending entry the bank no
+        // longer reports disappears.
         await _dataStore.SaveTransactionsAsync(
             payment.Source.Account.Id,
             transactions,
             DateTimeOffset.Now,
-            replaceQueryRange: true);
+            replacePending: true);
     }
 
     private static PaymentOutcomeAssessment AssessInstantPaymentTurnover(
@@ -287,11 +288,11 @@ public partial class MainWindow : Window
                 PaymentOrderState.AwaitingBankStatus,
                 "Echtzeitüberweisung beauftragt – Geldausgang noch in Prüfung",
                 $"Die FinTS-Schnittstelle von {institutionName} hat innerhalb einer Minute weder einen abschließenden Ausführungsstatus noch eine gebuchte Belastung geliefert. Eine Vormerkung kann bereits vorliegen. Der Auftrag bleibt geschützt gespeichert; bitte nicht erneut senden.",
-                ConfirmationReceived: true);
+                IsPositive: true);
         }
 
         // The default arm covers statuses not listed, such as no match found. It reports the order
-        // as accepted without a visible debit. Ambiguous and Unavailable set ConfirmationReceived
+        // as accepted without a visible debit. Ambiguous and Unavailable set IsPositive
         // to false.
         return match.Status switch
         {
@@ -300,30 +301,30 @@ public partial class MainWindow : Window
                     PaymentOrderState.DebitPending,
                     "Echtzeitüberweisung beauftragt",
                     "Die Bank hat den Auftrag angenommen und die Belastung auf Ihrem Konto vorgemerkt. Die endgültige Buchung kann noch ausstehen. Bitte nicht erneut senden.",
-                    ConfirmationReceived: true),
+                    IsPositive: true),
             InstantPaymentTurnoverMatchStatus.BookedDebit =>
                 new PaymentOutcomeAssessment(
                     PaymentOrderState.Debited,
                     "Betrag vom Konto abgebucht",
                     "Der Betrag wurde von Ihrem Konto abgebucht. Bei erfolgreicher Ausführung der Echtzeitüberweisung wird er dem Empfänger in der Regel innerhalb weniger Sekunden gutgeschrieben.",
-                    ConfirmationReceived: true),
+                    IsPositive: true),
             InstantPaymentTurnoverMatchStatus.Ambiguous =>
                 new PaymentOutcomeAssessment(
                     PaymentOrderState.AwaitingBankStatus,
                     "Umsatz nicht eindeutig zugeordnet",
                     "Es wurden mehrere passende Umsätze gefunden. Der Echtzeitstatus bleibt offen. Bitte nicht erneut senden.",
-                    ConfirmationReceived: false),
+                    IsPositive: false),
             InstantPaymentTurnoverMatchStatus.Unavailable =>
                 new PaymentOutcomeAssessment(
                     PaymentOrderState.AwaitingBankStatus,
                     "Umsatzprüfung nicht abgeschlossen",
                     "Die automatische Umsatzprüfung konnte nicht abgeschlossen werden. Bitte die Umsätze später erneut prüfen und den Auftrag nicht erneut senden.",
-                    ConfirmationReceived: false),
+                    IsPositive: false),
             _ => new PaymentOutcomeAssessment(
                     PaymentOrderState.AwaitingBankStatus,
                     "Echtzeitüberweisung beauftragt",
                     "Die Bank hat den Auftrag angenommen. Es ist noch kein eindeutig passender Geldausgang sichtbar. Bitte nicht erneut senden.",
-                    ConfirmationReceived: true),
+                    IsPositive: true),
         };
     }
 
@@ -577,7 +578,7 @@ public partial class MainWindow : Window
                 PaymentOrderState.OutcomeUnknown,
                 "Ausgang der Überweisung unklar",
                 message,
-                ConfirmationReceived: false),
+                IsPositive: false),
             endToEndId,
             bankReference: null,
             bankStatusDetails: _sepaBankStatusDetails);

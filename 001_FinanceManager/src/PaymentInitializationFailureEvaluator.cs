@@ -11,7 +11,7 @@ public static class PaymentInitializationFailureEvaluator
         ArgumentNullException.ThrowIfNull(result);
         // Returns null unless the bank rejected initialization and no payee-verification request
         // went out, since only then is the order surely not sent.
-        if (result.InitializationStatus != FinTsInitializationEvaluationStatus.RejectedByBank
+        if (result.InitializationStatus != FinTsInitializationEvaluationStatus.Rejected
             || result.VopInitialRequestSent
             || result.VopAuthorizationRequestSent)
         {

@@ -56,6 +56,11 @@ public sealed record StoredAccount(
     public string Identifier => MaskIdentifier(Iban ?? AccountNumber);
 
     /// <summary>
+    /// Name supplied by the bank, otherwise the masked identifier.
+    /// </summary>
+    public string DisplayName => string.IsNullOrWhiteSpace(this.Name) ? this.Identifier : this.Name;
+
+    /// <summary>
     /// Display value for the most recently stored balance.
     /// </summary>
     public string BalanceDisplay
@@ -201,7 +206,7 @@ public sealed record StoredAccount(
             return new PendingAmountSummary(
                 this.PendingBalance.Value,
                 this.PendingBalanceCurrency ?? this.BalanceCurrency ?? this.Currency ?? string.Empty,
-                IsBankSupplied: true);
+                IsBankReported: true);
         }
 
         // Only this account's pending transactions with a signed amount are used. A transaction
@@ -228,7 +233,7 @@ public sealed record StoredAccount(
         return new PendingAmountSummary(
             currencyGroups[0].Sum(transaction => transaction.SignedAmount!.Value),
             currencyGroups[0].Key,
-            IsBankSupplied: false);
+            IsBankReported: false);
     }
 
     /// <summary>
@@ -247,7 +252,7 @@ public sealed record StoredAccount(
             return new AvailableAmountSummary(
                 this.AvailableAmount.Value,
                 this.AvailableCurrency ?? accountCurrency,
-                IsBankSupplied: true);
+                IsBankReported: true);
         }
 
         if (this.Balance is null)
@@ -268,7 +273,7 @@ public sealed record StoredAccount(
         return new AvailableAmountSummary(
             this.Balance.Value + pendingAmount.Amount,
             accountCurrency,
-            IsBankSupplied: false);
+            IsBankReported: false);
     }
 
     private static string MaskIdentifier(string? value)

@@ -21,16 +21,16 @@ public sealed record TanMethodOption(
         // is never offered.
         var (title, description) = capability.Kind switch
         {
-            FinTsTanMethodKind.Sms =>
+            FinTsTanMethodKind.SmsTan =>
                 ("SMS-TAN", "TAN per SMS empfangen und in IXBAN eingeben."),
             FinTsTanMethodKind.PhotoTan =>
                 ("photoTAN", "Challenge mit der photoTAN-App scannen und TAN eingeben."),
-            FinTsTanMethodKind.ChipTanOptical =>
+            FinTsTanMethodKind.ChipTan =>
                 ("TAN-Generator",
                  "TAN mit dem bereits eingerichteten Generator erzeugen und eingeben."),
-            FinTsTanMethodKind.AppTanManual =>
+            FinTsTanMethodKind.AppTan =>
                 ("appTAN", "Auftrag in der Banking-App öffnen und die dort angezeigte TAN eingeben."),
-            FinTsTanMethodKind.AppTanAutomatic or FinTsTanMethodKind.DecoupledPush =>
+            FinTsTanMethodKind.PushTan or FinTsTanMethodKind.Decoupled =>
                 ("pushTAN", "Anmeldung in der Banking-App bestätigen."),
             _ => (string.Empty, string.Empty)
         };
