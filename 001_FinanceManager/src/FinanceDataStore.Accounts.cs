@@ -543,4 +543,68 @@ public sealed partial class FinanceDataStore
             ("$supportsPortfolio", supportsPortfolioRetrieval ? 1 : 0),
             ("$id", accountId));
     }
+
+    /// <summary>
+    /// Stores the booked, available and pending amounts of a HISAL answer for the account; values
+    /// the bank did not send are cleared.
+    /// </summary>
+    public async Task SaveAccountBalanceAsync(
+        long accountId,
+        FinTs.Protocol.FinTsBalanceResponse balance,
+        DateTimeOffset retrievedAt,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(balance);
+        await using var connection = await OpenAsync(cancellationToken);
+        await ExecuteAsync(
+            connection, null,
+            """
+            UPDATE accounts SET balance = $balance, balance_currency = $currency, balance_date = $date,
+                last_balance_at = $retrievedAt, available_amount = $available, available_currency = $availableCurrency,
+                pending_balance = $pending, pending_balance_currency = $pendingCurrency,
+                pending_balance_date = $pendingDate, pending_balance_time = $pendingTime
+            WHERE id = $id;
+            """,
+            cancellationToken,
+            ("$balance", Money(balance.BookedBalance?.Amount.Value)),
+            ("$currency", balance.BookedBalance?.Amount.Currency ?? balance.AccountCurrency),
+            ("$date", Day(balance.BookedBalance?.Date)),
+            ("$retrievedAt", Stamp(retrievedAt)),
+            ("$available", Money(balance.AvailableAmount?.Value)),
+            ("$availableCurrency", balance.AvailableAmount?.Currency),
+            ("$pending", Money(balance.PendingBalance?.Amount.Value)),
+            ("$pendingCurrency", balance.PendingBalance?.Amount.Currency),
+            ("$pendingDate", Day(balance.PendingBalance?.Date)),
+            ("$pendingTime", balance.PendingBalance?.Time?.ToString("HH:mm:ss", CultureInfo.InvariantCulture)),
+            ("$id", accountId));
+    }
+
+    /// <summary>
+    /// Stores the total value of a HIWPD depot statement for the account.
+    /// </summary>
+    public async Task SaveAccountPortfolioAsync(
+        long accountId,
+        FinTsPortfolioSummary portfolio,
+        DateTimeOffset retrievedAt,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(portfolio);
+        await using var connection = await OpenAsync(cancellationToken);
+        await ExecuteAsync(
+            connection, null,
+            """
+            UPDATE accounts SET portfolio_value = $value, portfolio_currency = $currency, portfolio_date = $date,
+                last_portfolio_at = $retrievedAt, portfolio_has_holdings = $hasHoldings,
+                portfolio_position_count = $positions
+            WHERE id = $id;
+            """,
+            cancellationToken,
+            ("$value", Money(portfolio.TotalValue.Value)),
+            ("$currency", portfolio.TotalValue.Currency),
+            ("$date", Day(portfolio.StatementDate ?? DateOnly.FromDateTime(retrievedAt.LocalDateTime))),
+            ("$retrievedAt", Stamp(retrievedAt)),
+            ("$hasHoldings", portfolio.HasHoldings is { } holdings ? (holdings ? 1 : 0) : null),
+            ("$positions", portfolio.Positions.Count),
+            ("$id", accountId));
+    }
 }

@@ -293,8 +293,7 @@ public partial class MainWindow : Window
                 await _dataStore.SaveProfileAsync(
                     ReserveSignature(profile, access.TanMethod));
                 LogProtocol("APP persistence-checkpoint; state=signature-reserved; committed=true");
-                // The historical request runs first for the full period; its status may be
-                // NotFound, which the pending request below does not accept.
+                // The historical request runs first for the full period.
                 var result = await probe.RunStatementsAsync(
                     options, profile, pin, accountIndex, fromDate, toDate);
                 // Each response profile is saved before and after SCA continuation; a later
@@ -306,9 +305,8 @@ public partial class MainWindow : Window
                 // profile would replay outdated dialog state.
                 profile = result.BankAccessProfile;
                 capabilities = result.CapabilityProfile ?? capabilities;
-                if (result.StatementStatus is not (FinTsCamtStatementEvaluationStatus.Complete
-                    or FinTsCamtStatementEvaluationStatus.Empty
-                    or FinTsCamtStatementEvaluationStatus.NotFound))
+                if (result.StatementStatus is not (FinTsCamtStatementEvaluationStatus.Succeeded
+                    or FinTsCamtStatementEvaluationStatus.NoEntries))
                 {
                     throw new InvalidOperationException(
                         $"Die Bank hat den Umsatzabruf für „{account.Name}“ nicht abgeschlossen.");
@@ -336,8 +334,8 @@ public partial class MainWindow : Window
                 await _dataStore.SaveProfileAsync(currentResult.BankAccessProfile);
                 profile = currentResult.BankAccessProfile;
                 capabilities = currentResult.CapabilityProfile ?? capabilities;
-                if (currentResult.StatementStatus is not (FinTsCamtStatementEvaluationStatus.Complete
-                    or FinTsCamtStatementEvaluationStatus.Empty))
+                if (currentResult.StatementStatus is not (FinTsCamtStatementEvaluationStatus.Succeeded
+                    or FinTsCamtStatementEvaluationStatus.NoEntries))
                 {
                     throw new InvalidOperationException(
                         $"Die Bank hat den Abruf aktueller Vormerkungen für „{account.Name}“ nicht abgeschlossen.");

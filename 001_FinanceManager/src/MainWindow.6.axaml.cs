@@ -330,6 +330,128 @@ public partial class MainWindow : Window
         });
     }
 
+    private BankProtocolRun? _activeProtocolRun;
+    private Task _protocolWrites = Task.CompletedTask;
+
+    /// <summary>
+    /// Archives one redacted entry in the run it belongs to. "APP session-start" opens a run; an
+    /// entry that TryGetProtocolCompletion recognises as final closes it. Entries outside a run
+    /// stay in the live views only. Writes are queued in call order, and a failed write never
+    /// interrupts the bank dialogue.
+    /// </summary>
+    private void PersistProtocolEntry(
+        string redacted,
+        DateTimeOffset occurredAt,
+        DiagnosticProtocolChannel channel,
+        BankProtocolSeverity severity,
+        string customerText,
+        (long? Id, string? Text)? payment)
+    {
+        lock (_protocolArchiveGate)
+        {
+            if (redacted.StartsWith("APP session-start", StringComparison.Ordinal))
+            {
+                var bankCode = DiagnosticProtocolRouter.Value(redacted, "bank-code");
+                _activeBankFeedback.Clear();
+                _activeProtocolRunId = Guid.NewGuid().ToString("N");
+                _activeProtocolSequence = 0;
+                _activeProtocolRun = new BankProtocolRun(
+                    _activeProtocolRunId,
+                    $"{occurredAt.ToLocalTime():yyyyMMdd-HHmmss}-{_activeProtocolRunId[..6].ToUpperInvariant()}",
+                    occurredAt,
+                    null,
+                    DiagnosticProtocolRouter.Value(redacted, "operation") ?? string.Empty,
+                    bankCode!,
+                    payment?.Text ?? FmSimulationBank.MergeWith(_finDsDirectory?.Records ?? Array.Empty<FinDsBankRecord>())
+                        .FirstOrDefault(record => record.BankCode == bankCode)?.InstitutionName!,
+                    BankProtocolRunState.Running,
+                    customerText,
+                    payment?.Id,
+                    null!,
+                    0,
+                    0);
+            }
+
+            if (_activeProtocolRun is not { } run)
+            {
+                return;
+            }
+
+            var completed = TryGetProtocolCompletion(redacted, customerText, out var state, out var summary);
+            run = run with
+            {
+                CompletedAt = completed ? occurredAt : null,
+                State = state,
+                Summary = summary,
+                PaymentOrderId = payment?.Id ?? run.PaymentOrderId,
+                InstitutionName = run.InstitutionName ?? payment?.Text!
+            };
+            _activeProtocolRun = completed ? null : run;
+            if (completed)
+            {
+                _activeProtocolRunId = null;
+            }
+
+            var entry = new BankProtocolEntry(0, run.Id, ++_activeProtocolSequence, occurredAt, channel, severity, customerText, redacted);
+            QueueProtocolWrite(() => _dataStore.SaveBankProtocolEntryAsync(run, entry));
+        }
+    }
+
+    /// <summary>
+    /// Receives every return message the bank sends. The messages are kept for the failure text
+    /// of the running operation and archived, redacted, with the active run.
+    /// </summary>
+    private void CaptureBankFeedback(FinTsReturnMessage message)
+    {
+        lock (_protocolArchiveGate)
+        {
+            _activeBankFeedback.Add(message);
+            if (_activeProtocolRun is not { } run)
+            {
+                return;
+            }
+
+            var text = RedactDiagnostic(message.Text);
+            var feedback = new StoredBankFeedback(
+                0,
+                run.Id,
+                DateTimeOffset.UtcNow,
+                message.Scope,
+                message.ResponseSegmentNumber,
+                message.ReferencedSegmentNumber,
+                message.Code,
+                message.MessageClass,
+                message.Reference,
+                text,
+                message.Parameters.Count,
+                BankFeedbackFingerprint.Normalize(text),
+                BankFeedbackFingerprint.Create(run.BankCode ?? string.Empty, run.Operation, message));
+            QueueProtocolWrite(() => _dataStore.SaveBankFeedbackAsync(feedback));
+        }
+    }
+
+    private void QueueProtocolWrite(Func<Task> write)
+    {
+        // Chained so the archive keeps the order of the calls even when they come from transport
+        // callbacks on other threads.
+        _protocolWrites = _protocolWrites.ContinueWith(
+            async _ =>
+            {
+                try
+                {
+                    await write().ConfigureAwait(false);
+                }
+                catch (Exception exception) when (
+                    exception is IOException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+                {
+                    // The live views keep the entry; the archive misses it.
+                }
+            },
+            CancellationToken.None,
+            TaskContinuationOptions.None,
+            TaskScheduler.Default).Unwrap();
+    }
+
     private FinTsKnownAccessProbe CreateKnownAccessProbe(IFinTsMessageTransport transport)
         => new(transport, LogProtocol, CaptureBankFeedback);
 

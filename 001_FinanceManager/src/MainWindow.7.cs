@@ -75,8 +75,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Each reservation advances NextSignatureId and resets dialogInitializationProcessed, so the
-    /// next dialog must initialise again. checked turns an int overflow into an OverflowException
+    /// Each reservation advances NextSignatureId and keeps the registration state and the last
+    /// SCA time. checked turns an int overflow into an OverflowException
     /// rather than a wrapped, reused id.
     /// </summary>
     private static FinTsBankAccessProfile ReserveSignature(
@@ -84,12 +84,12 @@ public partial class MainWindow : Window
         string method)
     {
         return profile.ApplyInitialization(
-            parameters: null,
-            initializationMethod: method,
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method,
             nextSignatureId: checked(profile.NextSignatureId + 1),
-            dialogInitializationProcessed: false,
-            parametersChanged: false,
-            updatedAt: DateTimeOffset.UtcNow);
+            completed: false,
+            strongCustomerAuthenticationSucceeded: false,
+            receivedAt: DateTimeOffset.UtcNow);
     }
 
     private static FinTsBankAccessProfile ReserveSignatures(
@@ -101,12 +101,12 @@ public partial class MainWindow : Window
         // before the profile changes. For example, NextSignatureId 7 with count 3 gives 10.
         ArgumentOutOfRangeException.ThrowIfLessThan(count, 1);
         return profile.ApplyInitialization(
-            parameters: null,
-            initializationMethod: method,
+            parameterUpdate: null,
+            selectedTanSecurityFunction: method,
             nextSignatureId: checked(profile.NextSignatureId + count),
-            dialogInitializationProcessed: false,
-            parametersChanged: false,
-            updatedAt: DateTimeOffset.UtcNow);
+            completed: false,
+            strongCustomerAuthenticationSucceeded: false,
+            receivedAt: DateTimeOffset.UtcNow);
     }
 
     private void ShowSetupStage(SetupStage stage)

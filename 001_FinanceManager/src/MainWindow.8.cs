@@ -246,6 +246,95 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// The first click reviews the selection, the second sends exactly the reviewed drafts: drafts
+    /// of the simulation bank are booked locally, FinTS drafts go to their bank in one group per
+    /// access.
+    /// </summary>
+    private async void BasketSend_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (_basketBusy || _sepaPaymentRunning)
+        {
+            return;
+        }
+
+        var selection = _basketDrafts
+            .Where(draft => draft.IsEditable && _selectedBasketDrafts.Contains(draft.Id))
+            .ToArray();
+        if (selection.Length == 0)
+        {
+            return;
+        }
+
+        if (_basketReview is null
+            || !_basketReview.Select(draft => draft.Id).Order().SequenceEqual(selection.Select(draft => draft.Id).Order()))
+        {
+            _basketReview = selection;
+            BasketStatusText.Text = $"{BasketCount(selection.Length)} · {selection.Sum(draft => draft.Amount):N2} € geprüft. Starte den Versand, um sie zu übermitteln.";
+            UpdateBasketTotals();
+            return;
+        }
+
+        var review = _basketReview;
+        _basketBusy = true;
+        UpdateBasketTotals();
+        try
+        {
+            var accesses = (await _dataStore.LoadBankAccessesAsync()).ToDictionary(access => access.Id);
+            if (review.FirstOrDefault(draft => !accesses.ContainsKey(draft.ConnectionId)) is { } orphan)
+            {
+                BasketStatusText.Text = $"Der Bankzugang für die Zahlung an {orphan.CreditorName} ist nicht mehr verfügbar.";
+                return;
+            }
+
+            var simulated = review.Where(draft => accesses[draft.ConnectionId].IsSimulation).ToArray();
+            var spent = new Dictionary<long, decimal>();
+            foreach (var draft in simulated)
+            {
+                var access = accesses[draft.ConnectionId];
+                var account = access.Accounts.FirstOrDefault(item => item.Id == draft.AccountId && !item.IsArchived)
+                    ?? throw new InvalidOperationException("Ein Absenderkonto hat sich geändert. Öffne den Auftrag zur Prüfung.");
+                spent[account.Id] = spent.GetValueOrDefault(account.Id) + draft.Amount;
+                if (account.Balance is { } simulatedBalance && spent[account.Id] > simulatedBalance)
+                {
+                    throw new InvalidOperationException("Der Betrag überschreitet den verfügbaren Simulationssaldo.");
+                }
+
+                var validation = FinTsSepaCreditTransferValidator.Validate(new FinTsSepaCreditTransferDraft(
+                    account.Iban,
+                    access.Bic,
+                    account.OwnerName ?? account.FinTsInformation?.PrimaryName ?? account.Name,
+                    draft.CreditorName,
+                    draft.CreditorIban,
+                    draft.Amount,
+                    "EUR",
+                    draft.Purpose), DateOnly.FromDateTime(DateTime.Today));
+                var transfer = validation.Transfer
+                    ?? throw new InvalidOperationException(string.Join(" ", validation.Issues.Select(issue => issue.Message)));
+                var payment = PrepareBasketSimulation(new SepaSourceAccountOption(access, account), transfer, draft, accesses.Values.ToArray())!;
+                await BookSimulatedSepaPaymentAsync(payment, draft);
+                BasketStatusText.Text = BasketCount(Array.IndexOf(simulated, draft) + 1) + " in der Simulation gebucht.";
+            }
+
+            var bankDrafts = review.Except(simulated).ToArray();
+            if (bankDrafts.Length > 0)
+            {
+                await SendFinTsBasketAsync(bankDrafts, accesses);
+            }
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or SqliteException)
+        {
+            BasketStatusText.Text = exception.Message;
+        }
+        finally
+        {
+            _basketBusy = false;
+            _basketReview = null;
+        }
+
+        await RenderPaymentBasketAsync();
+    }
+
     private async Task SendFinTsBasketAsync(IReadOnlyList<PaymentBasketDraft> selection, Dictionary<string, StoredBankAccess> accesses)
     {
         int sent = 0;
@@ -280,14 +369,8 @@ public partial class MainWindow : Window
 
     private async Task SendFinTsBasketAccessAsync(StoredBankAccess access, PaymentBasketDraft[] drafts, Action onAccepted)
     {
-        FinTsBankAccessProfile profile = FinTsBankAccessProfile.Load(access.TanMethod) ?? throw new InvalidOperationException("Das gespeicherte FinTS-Profil fehlt. Trage das Zugangsprofil für „" + access.InstitutionName + "“ erneut ein.");
-        var credentialsService = LocalWorkspaceCredentialsService();
-        if (credentialsService is null)
-        {
-            throw new InvalidOperationException("Der FinTS-Zugang ist nur im lokalen Arbeitsbereich verfügbar. Ohne PIN kann „" + access.InstitutionName + "“ nicht bei der Bank abgefragt werden.");
-        }
-
-        FinTsBankAccessProfile reserved = FinTsPaymentAccessGuard.Reserve(profile);
+        var (profile, _, method) = await LoadFinTsAccessAsync(access);
+        FinTsBankAccessProfile reserved = ReserveSignature(profile, access.TanMethod);
         string requestText = drafts.Length == 1 ? "eine Zahlung" : drafts.Length + " Zahlungen";
         PinEntryWindow pinPrompt = new(access.InstitutionName, access.TanMethodName, access.TanMethod, false, requestText + " bei " + access.InstitutionName + " einreichen");
         char[]? pin = (await pinPrompt.ShowDialog<PinEntryResult?>(this))?.Pin;
@@ -301,148 +384,186 @@ public partial class MainWindow : Window
             {
                 throw new InvalidOperationException("STORED_ACCESS_TAMPERED");
             }
-            LogProtocol("APP pin-cancel; checkpoint=before-server-response; payment-submission=unknown-do-not-resend", new(access.Id, access.InstitutionName));
+            LogProtocol("APP pin-cancel; checkpoint=before-server-response; payment-submission=unknown-do-not-resend", (null, access.InstitutionName));
             throw new OperationCanceledException("PIN-Eingabe abgebrochen. Das Profil bleibt wiederherstellbar, und der bestehende Auftrag wird nicht von IXBAN erneut abgesendet.");
         }
 
-        LogProtocol("APP basket-preflight; client=FinTs4Net direct client; operation=BalanceMatching; reservedProfile=same; acceptedOnly=Successful; orders=" + drafts.Length, new(access.Id, access.InstitutionName));
-        using var transport = _workspace.CreateFinTsMediatedHttpMessageHandler(new(access.Id, access.InstitutionName), CreateOldbanksConformanceHttpHandler());
-        var probe = FinTsClientFactory.CreateMatchingBalanceProbe(transport, reserved, AccountMatchingMode.Any);
-        // A single order is probed in VopOnly mode; a basket of two or more uses None.
-        FinTsKnownAccessProbeResult initial = await probe.ProbeAsync(pin, drafts.Length == 1 ? FinTsMatchingBalanceProbeMode.VopOnly : FinTsMatchingBalanceProbeMode.None);
-        if (!string.IsNullOrWhiteSpace(access.Bic))
-        {
-            initial = initial with { BankIdentifier = access.Bic };
-        }
-
-        // When the access has a BIC, it replaces the identifier from the probe, so this check can
-        // only fail when the stored BIC is blank and the dialog reported a different identifier.
-        if (!string.Equals(initial.BankIdentifier, access.Bic, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException("Die Bankkennung des Zugangs stimmt nicht mit dem FinTS-Dialog überein.");
-        }
-
-        await PersistReservedPaymentProfileAsync(initial.BankAccessProfile, reserved, access.TanMethod);
-        // Each draft's instant or standard capability is ANDed into the running value, so one
-        // draft whose type the bank cannot submit blocks the whole group. The error message below
-        // names only the first draft's type.
-        var paymentAvailability = drafts.Aggregate(FinTsBankPaymentAvailability.Unknown, (aggregate, draft) =>
-        {
-            FinTsBankPaymentAvailability availability = draft.IsInstant
-                ? initial.BankPaymentCapabilities.Instant
-                : initial.BankPaymentCapabilities.StandardSepaCreditTransfer;
-            return new FinTsBankPaymentAvailability(
-                aggregate.CanSubmit && availability.CanSubmit,
-                aggregate.CanPrepare && availability.CanPrepare,
-                MergeBasketAvailabilityConfidence(aggregate.Confidence, availability.Confidence));
-        });
-        if (!paymentAvailability.CanSubmit)
-        {
-            throw new InvalidOperationException(
-                $"Die Bank bestätigt für diesen Auftragsversand nicht genau die {BasketPaymentType(drafts[0])}. Der Auftrag wurde nicht gesendet.");
-        }
-
-        FinTsKnownAccessProbeResult current = initial;
+        _protocolRedactions = [access.UserId, access.CustomerId];
+        LogProtocol(
+            $"APP session-start; operation=payment; bank-code={access.BankCode}; source=basket; orders={drafts.Length}; " +
+            "raw-messages=false; secrets=false",
+            (null, access.InstitutionName));
+        using var httpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        var probe = CreateKnownAccessProbe(CreateTransport(httpClient));
+        var options = CreateOptions(access, access.TanMethod);
+        FinTsKnownAccessProbeResult? current = null;
         try
         {
+            current = await OpenFinTsPaymentDialogAsync(probe, options, profile, pin, method, access.TanMethod);
+            var report = FinTsPaymentCapabilityEvaluator.Evaluate(current.CapabilityProfile);
+            // Each draft's instant or standard availability is merged into the running value, so
+            // one draft whose type the bank does not offer blocks the whole group. The error
+            // message below names only the first draft's type.
+            var paymentAvailability = drafts.Aggregate(FinTsBankPaymentAvailability.Available, (aggregate, draft) =>
+            {
+                var accountCapabilities = report.Accounts.FirstOrDefault(item =>
+                    NormalizePaymentIban(item.Account.Iban) == NormalizePaymentIban(draft.DebtorIban));
+                FinTsBankPaymentAvailability availability = accountCapabilities?.Get(draft.IsInstant
+                        ? FinTsPaymentOperationType.InstantPayment
+                        : FinTsPaymentOperationType.CreditTransfer).BankAvailability
+                    ?? FinTsBankPaymentAvailability.NotAuthorized;
+                return MergeBasketAvailabilityConfidence(aggregate, availability);
+            });
+            if (paymentAvailability != FinTsBankPaymentAvailability.Available)
+            {
+                throw new InvalidOperationException(
+                    $"Die Bank bestätigt für diesen Auftragsversand nicht genau die {BasketPaymentType(drafts[0])}. Der Auftrag wurde nicht gesendet.");
+            }
+
             for (int index = 0; index < drafts.Length; index++)
             {
                 PaymentBasketDraft draft = drafts[index];
-                // A submission state row is created and attached before the dialog is persisted.
-                // If either step throws, the row is disposed and the exception is rethrown, so no
-                // orphaned state remains for this access.
-                if (current.PaymentDialog is not null)
+                // An order that ended its dialog (for example an instant payment whose status was
+                // still open) leaves the next one without a dialog, so a new one is opened.
+                if (current.PaymentDialog is null)
                 {
-                    long state = await _dataStore.CreateFinTsPaymentSubmissionStateAsync(access.Id, current.PaymentDialog);
-                    try
-                    {
-                        current.PaymentDialog.AttachState(new(async (_, content, cancellationToken) =>
-                        {
-                            try
-                            {
-                                return await _dataStore.TryUpdateFinTsPaymentSubmissionStateAsync(
-                                    state,
-                                    access.Id,
-                                    content,
-                                    cancellationToken).ConfigureAwait(false);
-                            }
-                            catch (InvalidOperationException)
-                            {
-                                // Returning false reports a failed state update to the dialog
-                                // instead of letting the exception escape from inside the FinTS
-                                // client callback.
-                                return false;
-                            }
-                        }));
-                        await PersistFinTsPaymentDialogAsync(current.PaymentDialog);
-                    }
-                    catch
-                    {
-                        await _dataStore.DisposeFinTsPaymentSubmissionStateAsync(state, access.Id);
-                        throw;
-                    }
+                    var stored = await _dataStore.TryLoadBankAccessProfileAsync(current.BankAccessProfile.Identity)
+                        ?? current.BankAccessProfile;
+                    current = await OpenFinTsPaymentDialogAsync(probe, options, stored, pin, method, access.TanMethod);
                 }
 
-                var currentDialog = current.PaymentDialog;
-                var sender = FinTsClientFactory.CreatePaymentSender(transport, current.BankAccessProfile);
-                var preparation = PrepareFinTsBasketPayment(access, draft, current.BankAccessProfile, current.BankPaymentCapabilities, current.TanMethod);
-                FinTsPaymentSubmissionResult submission = await sender.SubmitPreparedAsync(preparation.Preparation, pin, new(new Uri(access.Bic.Trim() + ":test")), currentDialog);
-                // Both Rejected and NotAttempted end the group. Earlier drafts in this group stay
-                // recorded in the order book, and later drafts are not sent.
-                if (submission.Status == FinTsPaymentSubmissionStatus.Rejected)
-                {
-                    throw new InvalidOperationException(FinTsProtocolRecords.BasketDispatchOutcome(access.InstitutionName, submission));
-                }
-                if (submission.Status == FinTsPaymentSubmissionStatus.NotAttempted)
-                {
-                    throw new InvalidOperationException(FinTsProtocolRecords.BasketDispatchOutcome(access.InstitutionName, submission));
-                }
-
-                // The order is recorded before the balance is checked. If the balance check below
-                // throws, the order is already in the book, but onAccepted has not run, so the
-                // count reported to the user leaves it out.
-                OutboundPayment stored = await _dataStore.TryRecordPaymentSubmissionByConnectionIdAsync(preparation.Preparation, submission, access.Id)
-                    ?? throw new InvalidOperationException("Der gesendete Auftrag konnte nicht eindeutig ins Auftragsbuch übernommen werden.");
-                await _dataStore.SetPaymentSubmissionTransferReferenceAsync(stored.Id, preparation.TransferReference);
-                FinTsMatchingBalanceResponse balance = submission.MatchingBalance
-                    ?? throw new InvalidOperationException("Die Bank hat keinen Saldo zur freigegebenen SEPA-Einreichung gemeldet.");
+                var preparation = PrepareFinTsBasketPayment(access, draft, current.BankAccessProfile, report, method.Capability);
+                // The balance is read in the same dialog before the order is sent, and an amount
+                // the account does not cover stops the group before anything is submitted.
+                var accountIndex = ResolveKernelAccountIndex(current.CapabilityProfile, preparation.Source.Account);
+                var balanceReserved = ReserveSignature(current.BankAccessProfile, access.TanMethod);
+                await _dataStore.SaveProfileAsync(balanceReserved);
+                current = await probe.ReadPaymentDialogBalanceAsync(current.PaymentDialog!, pin, accountIndex);
+                await PersistReservedPaymentProfileAsync(current.BankAccessProfile, balanceReserved, access.TanMethod);
+                FinTsBalanceResponse balance = current.Balances?.FirstOrDefault()
+                    ?? throw new InvalidOperationException("Die Bank hat keinen Saldo zur SEPA-Einreichung gemeldet.");
                 string remainingBalanceReview = BuildFinTsBasketBalanceReview(
-                    preparation.Account.DisplayName,
+                    preparation.Source.Account.DisplayName,
                     draft.Amount,
                     balance);
-                string dispatchMessage = submission.Status == FinTsPaymentSubmissionStatus.DELVORAutomaticallyConfirmed
-                    ? $"„{preparation.Account.DisplayName}“: {FinTsClient.CurrentPaymentSubmissionBoundaryMessage} FinTS4Net hat den bankeigenen DELVOR-Kontext erstmals bestätigt und den autorisierten finalen Einreichungsnachweis erhalten."
-                    : $"„{preparation.Account.DisplayName}“: {FinTsClient.CurrentPaymentSubmissionBoundaryMessage} Der bankbestätigte SEPA-Auftrag bleibt im Auftragsbuch.";
+                if (current.PaymentDialog is null)
+                {
+                    throw new InvalidOperationException("Die Bank hat den Zahlungsdialog nach der Saldoabfrage beendet. Der Auftrag wurde nicht gesendet.");
+                }
+
+                // The order is recorded before it is sent, so an answer that never arrives still
+                // leaves it in the order book and locks the draft against a second dispatch.
+                var registration = await RegisterSepaPaymentAsync(
+                    PaymentOrderRecord.Create(access.Id, preparation.Payment, preparation.Transfer, preparation.ProcessingDate, DateTimeOffset.UtcNow, draft.CreditorName),
+                    draft);
+                if (!registration.Created)
+                {
+                    throw new InvalidOperationException($"Für die Zahlung an {draft.CreditorName} steht bereits ein Auftrag im Auftragsbuch ({registration.Order.OrderNumber}). Der Auftrag wurde nicht erneut gesendet.");
+                }
+
+                long orderId = registration.Order.Id;
+                try
+                {
+                    var outcome = await ExecuteFinTsPaymentAsync(probe, options, current, pin, preparation, method, orderId, orderId);
+                    current = outcome.Result;
+                    if (outcome.Decision is { } decision)
+                    {
+                        // Any decision other than proceeding leaves the order unsent; the draft
+                        // becomes editable again for the correction.
+                        await _dataStore.UpdatePaymentOrderVopAsync(
+                            orderId,
+                            outcome.Evaluation?.OverallResultCode?.ToString() ?? FinTsVopResultCode.NoMatch.ToString(),
+                            decision.SuggestedName ?? outcome.Evaluation?.SingleResult?.DifferentName,
+                            decision.Action.ToString(),
+                            DateTimeOffset.UtcNow);
+                        await _dataStore.UpdatePaymentOrderAsync(
+                            orderId,
+                            PaymentOrderState.NotSubmitted,
+                            "Der Auftrag wurde nach der Empfängerprüfung nicht freigegeben.",
+                            null);
+                        LogProtocol($"APP payment-not-submitted; reason=vop-mismatch; decision={decision.Action}", (orderId, access.InstitutionName));
+                        throw new InvalidOperationException(
+                            $"Empfängerprüfung für „{draft.CreditorName}“: Der Auftrag wurde nicht freigegeben. Öffne ihn zur Korrektur.");
+                    }
+
+                    var assessment = AssessFinTsPayment(preparation, current, outcome.Evaluation, outcome.MismatchAuthorized);
+                    await _dataStore.UpdatePaymentOrderAsync(orderId, assessment.State, "Bankausgang: " + assessment.Message, current.InstantPaymentOrderId);
+                    LogPaymentOutcome(current, preparation.Payment.RequestCode, assessment, (orderId, access.InstitutionName));
+                    // A rejected or unclear order ends the group. Earlier drafts in this group
+                    // stay recorded in the order book, and later drafts are not sent.
+                    if (!assessment.IsPositive)
+                    {
+                        throw new InvalidOperationException($"„{draft.CreditorName}“ bei {access.InstitutionName}: {assessment.Title}. {assessment.Message}");
+                    }
+                }
+                catch (Exception exception) when (exception is HttpRequestException or IOException or FormatException)
+                {
+                    // The order may have reached the bank, so it is never sent again automatically.
+                    await MarkSepaOrderUnknownAsync(orderId, "Der Bankauftrag ist nach einem Verbindungsfehler nicht sicher abgeschlossen; es erfolgt keine automatische erneute Übertragung.", null);
+                    throw;
+                }
+
+                string dispatchMessage = $"„{preparation.Source.Account.DisplayName}“: Der bankbestätigte SEPA-Auftrag bleibt im Auftragsbuch.";
                 BasketStatusText.Text = index + 1 == drafts.Length
                     ? $"{dispatchMessage} {remainingBalanceReview}"
                     : $"{index + 1} von {drafts.Length} bankbestätigt und ins Auftragsbuch übernommen. {dispatchMessage} {remainingBalanceReview}";
-                // This runs only after recording and the balance review succeed, so the caller's
+                // This runs only after recording and the assessment succeed, so the caller's
                 // count covers only orders that got this far.
                 onAccepted();
             }
         }
         finally
         {
-            // The dialog is disposed and then persisted once more so the stored state reflects the
-            // closed dialog. An InvalidOperationException from that persist is swallowed, so any
-            // exception already thrown from the loop is the one that propagates.
-            if (current.PaymentDialog is not null)
+            // A dialog the bank keeps open for a further order is ended here, and the profile is
+            // persisted once more. A failure of that close is swallowed, so any exception already
+            // thrown from the loop is the one that propagates.
+            if (current is not null)
             {
-                current.PaymentDialog.Dispose();
-                try
-                {
-                    await PersistFinTsPaymentDialogAsync(current.PaymentDialog);
-                }
-                catch (InvalidOperationException)
-                {
-                }
+                await CloseFinTsPaymentDialogAsync(probe, current, pin, access);
             }
+
+            ClearSecret(pin);
         }
     }
+
+    /// <summary>
+    /// Ends a payment dialog the bank kept open for a further order and persists the profile. A
+    /// failure of that close is only logged, so an exception already on its way is the one that
+    /// propagates.
+    /// </summary>
+    private async Task CloseFinTsPaymentDialogAsync(FinTsKnownAccessProbe probe, FinTsKnownAccessProbeResult result, char[] pin, StoredBankAccess access)
+    {
+        if (result.PaymentDialog is not { } openDialog)
+        {
+            return;
+        }
+
+        try
+        {
+            var closeReserved = ReserveSignature(result.BankAccessProfile, access.TanMethod);
+            await _dataStore.SaveProfileAsync(closeReserved);
+            var closed = await probe.ClosePaymentDialogAsync(openDialog, pin);
+            await PersistReservedPaymentProfileAsync(closed.BankAccessProfile, closeReserved, access.TanMethod);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or IOException or FormatException)
+        {
+            LogProtocol("APP basket-dialog-close-failed; type=" + exception.GetType().Name, (null, access.InstitutionName));
+        }
+    }
+
+    /// <summary>
+    /// The weaker availability wins: anything but Available in either value stays in the result.
+    /// </summary>
+    private static FinTsBankPaymentAvailability MergeBasketAvailabilityConfidence(
+        FinTsBankPaymentAvailability aggregate,
+        FinTsBankPaymentAvailability availability) =>
+        aggregate == FinTsBankPaymentAvailability.Available ? availability : aggregate;
 
     private async Task<FinTsKnownAccessProbeResult> VerifyBasketInstantPaymentAsync(FinTsKnownAccessProbe probe, FinTsKnownAccessProbeResult initial, char[] pin, FinTsBankAccessProfile reserved, StoredBankAccess access, long orderId)
     {
         FinTsInstantPaymentVerificationContinuation? continuation = initial.InstantPaymentVerificationContinuation;
+        FinTsVopDecoupledAuthorizationState state = FinTsVopDecoupledAuthorizationState.Pending;
+        bool statusRequestSent = initial.InstantPaymentStatusRequestSent;
         try
         {
             // If the initial probe already sent a status request, counting starts at 2. There are
@@ -468,9 +589,11 @@ public partial class MainWindow : Window
                 }
 
                 await PersistReservedPaymentProfileAsync(result.BankAccessProfile, reserved, access.TanMethod);
-                // Any state other than ApprovalPending stops polling. The method then falls
-                // through and returns `initial` marked as ApprovalPending.
-                if (result.VopAuthorizationState is not FinTsVopDecoupledAuthorizationState.ApprovalPending)
+                statusRequestSent = true;
+                state = result.VopAuthorizationState ?? state;
+                // Any state other than Pending stops polling. The method then falls through and
+                // returns `initial` marked with the last state the bank reported.
+                if (result.VopAuthorizationState is not FinTsVopDecoupledAuthorizationState.Pending)
                 {
                     break;
                 }
@@ -499,11 +622,12 @@ public partial class MainWindow : Window
             }
         }
 
-        // Every path except an early dialog return ends here, and the result always reports
-        // ApprovalPending with no continuation.
+        // Every path except an early dialog return ends here, and the result reports the last
+        // state the bank gave (Pending when none arrived) with no continuation.
         return initial with
         {
-            VopAuthorizationState = FinTsVopDecoupledAuthorizationState.ApprovalPending,
+            VopAuthorizationState = state,
+            InstantPaymentStatusRequestSent = statusRequestSent,
             InstantPaymentVerificationContinuation = null
         };
     }
@@ -534,7 +658,8 @@ public partial class MainWindow : Window
             return $"{accountName}: {available.Value:N2} € verfügbar · {selectedAmount:N2} € ausgewählt · {available.Value - selectedAmount:N2} € verbleiben";
         }
 
-        FinTsMoney booked = balance.BookedBalance.Amount;
+        FinTsMoney booked = balance.BookedBalance?.Amount
+            ?? throw new InvalidOperationException("Die Bank hat für „" + accountName + "“ keinen Buchsaldo gemeldet.");
         if (booked.Currency != "EUR")
         {
             throw new InvalidOperationException("Die Bank hat für „" + accountName + "“ keinen Buchsaldo in EUR gemeldet.");
@@ -590,7 +715,8 @@ public partial class MainWindow : Window
                 draft.CreditorName,
                 draft.CreditorIban,
                 draft.Amount,
-                Purpose: draft.Purpose),
+                "EUR",
+                draft.Purpose),
             capability,
             requestedExecutionDate,
             documentContext);

@@ -248,6 +248,38 @@ public partial class MainWindow : Window
     }
 
 
+    /// <summary>
+    /// Asks once and then takes the entries out of the basket: drafts are deleted, started orders
+    /// only leave the basket and stay in the order book.
+    /// </summary>
+    private async Task RemoveBasketEntriesAsync(IReadOnlyList<PaymentBasketDraft> entries, string title, string message, string action)
+    {
+        if (_basketBusy || _sepaPaymentRunning || !await ConfirmBasketActionAsync(title, message, action))
+        {
+            return;
+        }
+
+        _basketBusy = true;
+        try
+        {
+            var removed = await _dataStore.RemovePaymentBasketDraftsAsync(
+                entries.Where(draft => draft.CanRemoveFromBasket).Select(draft => draft.Id));
+            _selectedBasketDrafts.RemoveAll(id => entries.Any(draft => draft.Id == id));
+            _basketReview = null;
+            BasketStatusText.Text = BasketCount(removed) + " aus dem Auftragskorb entfernt.";
+        }
+        catch (Microsoft.Data.Sqlite.SqliteException)
+        {
+            BasketStatusText.Text = "Der Auftragskorb konnte nicht geändert werden.";
+        }
+        finally
+        {
+            _basketBusy = false;
+        }
+
+        await RenderPaymentBasketAsync();
+    }
+
     private async Task<PaymentOrderRegistrationResult> RegisterSepaPaymentAsync(PaymentOrderRecord order, PaymentBasketDraft? draft)
     {
         return draft is null

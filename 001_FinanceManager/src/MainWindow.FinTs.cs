@@ -704,4 +704,178 @@ public partial class MainWindow
 
         return true;
     }
+
+    /// <summary>
+    /// Loads the stored FinTS state of an access together with its bank parameters and the TAN
+    /// method chosen at setup.
+    /// </summary>
+    private async Task<(FinTsBankAccessProfile Profile, FinTsCapabilityProfile Capabilities, TanMethodOption Method)> LoadFinTsAccessAsync(
+        StoredBankAccess access)
+    {
+        var identity = new FinTsBankAccessIdentity(
+            access.Endpoint, access.BankCode, access.UserId, access.CustomerId);
+        var profile = await _dataStore.TryLoadBankAccessProfileAsync(identity)
+            ?? throw new InvalidOperationException("Der gespeicherte FinTS-Zustand wurde nicht gefunden.");
+        var capabilities = FinTsCapabilityProfileBuilder.Build(profile.Parameters
+            ?? throw new InvalidOperationException("Der Bankzugang enthält keine Bankparameter."));
+        var method = capabilities.TanMethods.FirstOrDefault(item => string.Equals(
+                item.SecurityFunction, access.TanMethod, StringComparison.Ordinal))
+            ?? throw new InvalidOperationException("Das gespeicherte TAN-Verfahren wird von der Bank nicht mehr angeboten.");
+        return (profile, capabilities, TanMethodOption.FromCapability(method)
+            ?? throw new InvalidOperationException("Das gespeicherte TAN-Verfahren wird von dieser Version nicht unterstützt."));
+    }
+
+    /// <summary>
+    /// Takes the PIN from the system secret store or asks for it in the PIN dialog. Null means the
+    /// dialog was closed. SaveEnteredPin tells the caller to store an entered PIN once the bank has
+    /// accepted it.
+    /// </summary>
+    private async Task<(char[] Pin, bool SaveEnteredPin)?> RequestFinTsPinAsync(
+        StoredBankAccess access,
+        TanMethodOption method,
+        string operation,
+        string purpose)
+    {
+        var pin = _secretStore.IsAvailable
+            ? _secretStore.Load(GetSecretKey(access.Id)) ?? []
+            : [];
+        if (pin.Length > 0)
+        {
+            LogProtocol($"APP credential-resolved; operation={operation}; source=system-secret-store; bank-request-sent=false");
+            return (pin, false);
+        }
+
+        LogProtocol($"APP credential-required; operation={operation}; source=user-entry; bank-request-sent=false");
+        var result = await new PinEntryWindow(
+                access.InstitutionName,
+                method.Title,
+                method.SecurityFunction,
+                _secretStore.IsAvailable,
+                purpose)
+            .ShowDialog<PinEntryResult?>(this);
+        return result is null
+            ? null
+            : (result.Pin, result.SaveSecurely && _secretStore.IsAvailable);
+    }
+
+    /// <summary>
+    /// Fetches the balance (HKSAL) or, for a depot, the portfolio value (HKWPD) of each given
+    /// account of one FinTS access and stores it. Returns false when the refresh failed or was
+    /// cancelled, so a refresh of all accesses stops there. Interactive refreshes show the result
+    /// in the overview at once.
+    /// </summary>
+    private async Task<bool> RefreshBalancesAsync(
+        StoredBankAccess access,
+        IReadOnlyList<StoredAccount> accounts,
+        bool interactive = false)
+    {
+        if (_balanceRefreshRunning || _transactionRefreshRunning || _basketBusy || _sepaPaymentRunning)
+        {
+            return false;
+        }
+
+        var targets = accounts
+            .Where(static account => !account.IsArchived && account.SupportsAccountValueRetrieval)
+            .ToArray();
+        if (access.IsSimulation || !access.IsConnected || targets.Length == 0)
+        {
+            return true;
+        }
+
+        _balanceRefreshRunning = true;
+        RefreshAllBalancesButton.IsEnabled = false;
+        var pin = Array.Empty<char>();
+        var success = false;
+        try
+        {
+            var (profile, capabilities, method) = await LoadFinTsAccessAsync(access);
+            _protocolRedactions = [access.UserId, access.CustomerId];
+            SetAccountsOverviewStatus($"Kontostände werden bei {access.InstitutionName} abgerufen …");
+            var credentials = await RequestFinTsPinAsync(access, method, "balance", "Kontostände bei der Bank abrufen")
+                ?? throw new OperationCanceledException();
+            pin = credentials.Pin;
+            LogProtocol(
+                $"APP session-start; operation=balance; bank-code={access.BankCode}; " +
+                $"security-function={method.SecurityFunction}; accounts={targets.Length}; raw-messages=false; secrets=false",
+                (null, access.InstitutionName));
+            var options = CreateOptions(access, access.TanMethod);
+            using var httpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+            var probe = CreateKnownAccessProbe(CreateTransport(httpClient));
+            foreach (var account in targets)
+            {
+                var accountIndex = ResolveKernelAccountIndex(capabilities, account);
+                LogProtocol($"APP balance-start; account-index={accountIndex}; portfolio={account.IsPortfolio.ToString().ToLowerInvariant()}");
+                await _dataStore.SaveProfileAsync(ReserveSignature(profile, access.TanMethod));
+                var result = account.IsPortfolio
+                    ? await probe.RunPortfolioAsync(options, profile, pin, accountIndex)
+                    : await probe.RunBalanceAsync(options, profile, pin, accountIndex);
+                await _dataStore.SaveProfileAsync(result.BankAccessProfile);
+                result = await ContinueKnownAccessScaAsync(probe, result, pin, method);
+                await _dataStore.SaveProfileAsync(result.BankAccessProfile);
+                profile = result.BankAccessProfile;
+                capabilities = result.CapabilityProfile ?? capabilities;
+                if (account.IsPortfolio)
+                {
+                    if (result.PortfolioStatus is not (FinTsPortfolioEvaluationStatus.Succeeded or FinTsPortfolioEvaluationStatus.Empty))
+                    {
+                        throw new InvalidOperationException($"Die Bank hat den Depotabruf für „{account.DisplayName}“ nicht abgeschlossen.");
+                    }
+
+                    if (result.Portfolios?.FirstOrDefault() is { } portfolio)
+                    {
+                        await _dataStore.SaveAccountPortfolioAsync(account.Id, portfolio, DateTimeOffset.Now);
+                    }
+
+                    LogProtocol($"APP portfolio-complete; account-index={accountIndex}; pages={result.PortfolioPages}; success=true");
+                    continue;
+                }
+
+                var balance = result.BalanceStatus == FinTsBalanceEvaluationStatus.Succeeded
+                    ? result.Balances?.FirstOrDefault()
+                    : null;
+                if (balance is null)
+                {
+                    throw new InvalidOperationException($"Die Bank hat keinen Kontostand für „{account.DisplayName}“ geliefert.");
+                }
+
+                await _dataStore.SaveAccountBalanceAsync(account.Id, balance, DateTimeOffset.Now);
+                LogProtocol($"APP balance-complete; account-index={accountIndex}; success=true");
+            }
+
+            // An entered PIN is stored only after every account succeeded.
+            if (credentials.SaveEnteredPin)
+            {
+                _secretStore.Save(GetSecretKey(access.Id), pin);
+            }
+
+            LogProtocol($"APP session-complete; operation=balance; success=true; accounts={targets.Length}");
+            SetAccountsOverviewStatus($"Kontostände von {access.InstitutionName} wurden aktualisiert.");
+            success = true;
+        }
+        catch (OperationCanceledException)
+        {
+            LogProtocol("APP session-complete; operation=balance; success=false; reason=cancelled");
+            SetAccountsOverviewStatus($"Der Kontostandabruf bei {access.InstitutionName} wurde abgebrochen.", true);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidOperationException
+                                               or ArgumentException or FormatException or Win32Exception or SqliteException)
+        {
+            var failureText = BuildCurrentBankFailureText(exception, access.InstitutionName);
+            LogProtocol("APP session-complete; operation=balance; success=false; exception=" + exception.GetType().Name);
+            SetAccountsOverviewStatus(failureText, true);
+        }
+        finally
+        {
+            ClearSecret(pin);
+            _balanceRefreshRunning = false;
+            RefreshAllBalancesButton.IsEnabled = true;
+        }
+
+        if (interactive)
+        {
+            await RenderAccountsOverviewAsync();
+        }
+
+        return success;
+    }
 }

@@ -599,9 +599,9 @@ public partial class MainWindow
 
     private async void SepaLiveRelease_OnClick(object? sender, RoutedEventArgs e)
     {
-        // Whether this is a simulation is decided by the policy flag, not by which prepared
-        // payment is set. With the flag set, a prepared live payment is never sent.
-        if (_simulatedSepaPaymentPolicySet)
+        // Whether this is a simulation is decided by the prepared simulated payment; preparing
+        // either kind clears the other, so a prepared live payment is never sent here.
+        if (_preparedSimulatedSepaPayment is not null)
         {
             var simulatedPayment = _preparedSimulatedSepaPayment;
             if (simulatedPayment is null)
@@ -609,10 +609,10 @@ public partial class MainWindow
 
             await ExecuteSimulatedSepaPaymentAsync(
                 simulatedPayment,
-                _activeSimulatedSepaDraft);
+                _editingBasketDraft);
             // The draft is cleared after both success and failure, so a retry from the review
             // screen is no longer linked to the basket draft.
-            _activeSimulatedSepaDraft = null;
+            _editingBasketDraft = null;
             return;
         }
 
@@ -625,6 +625,7 @@ public partial class MainWindow
         var paymentCapability = preparedPayment.Capability;
         var access = preparedPayment.Source.Access;
         var institutionName = access.InstitutionName;
+        var activeDraft = _editingBasketDraft;
 
         // Set before the first await so that a second click arriving while the bank dialog runs
         // returns at the guard above instead of starting a second submission.
@@ -633,169 +634,167 @@ public partial class MainWindow
         // actually registered one; a leftover id from an earlier payment would otherwise be marked
         // instead.
         _activeSepaPaymentOrderId = 0;
+        var pin = Array.Empty<char>();
         try
         {
             ShowSepaProcessing(
                 "Der Auftrag wird an die Bank übertragen. Bitte diesen Dialog nicht wiederholt starten.");
-            var (_, guard) = _sepaBankMembershipGuard.Enter(institutionName, access.BankCode);
-            await using (guard)
+            var (profile, _, method) = await LoadFinTsAccessAsync(access);
+            _protocolRedactions = [access.UserId, access.CustomerId];
+            var credentials = await RequestFinTsPinAsync(access, method, "payment", "Überweisung bei der Bank freigeben")
+                ?? throw new OperationCanceledException("Die PIN-Eingabe wurde abgebrochen. Es wurde nichts an die Bank gesendet.");
+            pin = credentials.Pin;
+            LogProtocol(
+                "APP session-start; operation=payment; " +
+                $"bank-code={access.BankCode}; usage=bank-allowed; raw-messages=false; " +
+                "secrets=false",
+                (null, institutionName));
+            LogProtocol(
+                $"APP payment-policy-applied; {DescribePaymentPolicy(paymentCapability)}; " +
+                "client-instance=new",
+                (null, institutionName));
+            // Registration happens once the PIN is at hand and right before the first bank
+            // contact, so a cancelled PIN entry leaves no journal entry behind. Once it succeeds,
+            // any later exception marks this order as unknown instead of leaving it pending.
+            var registration = await RegisterSepaPaymentAsync(
+                PaymentOrderRecord.Create(
+                    access.Id,
+                    preparedPayment.Payment,
+                    preparedPayment.Transfer,
+                    preparedPayment.ProcessingDate,
+                    DateTimeOffset.UtcNow,
+                    SepaCreditorNameBox.Text),
+                activeDraft);
+            _activeSepaPaymentOrderId = registration.Order.Id;
+            // An identical order already exists in the journal, so nothing is sent to the bank.
+            // The existing entry is marked unknown and the completion view shows its current state.
+            if (!registration.Created)
+            {
+                await MarkSepaOrderUnknownAsync(
+                    registration.Order.Id,
+                    "Duplikatschutz: ein gleicher Bankauftrag ist bereits im Journal vorhanden.",
+                    null);
+                LogProtocol(
+                    "APP payment-not-submitted; reason=duplicate; live-submission-suppressed=true; " +
+                    $"state={registration.Order.State}; reference-length={registration.Order.RemittanceInformation.Length}",
+                    (registration.Order.Id, institutionName));
+                ShowSepaCompletion(
+                    new PaymentOutcomeAssessment(
+                        registration.Order.State,
+                        "Auftrag nicht erneut übertragen",
+                        "Die identischen Auftragsdaten sind im Journal bereits vorhanden; das App-Protokoll bleibt nach einem App-Neustart oder kurz nach der Einreichung aktiv.",
+                        true),
+                    registration.Order.EndToEndId,
+                    registration.Order.BankReference);
+                return;
+            }
+            LogProtocol(
+                $"APP payment-prepared; state={registration.Order.State}; " +
+                $"reference-length={registration.Order.RemittanceInformation.Length}; " +
+                $"remittance={(string.IsNullOrWhiteSpace(preparedPayment.Transfer.RemittanceInformation) ? "none" : "present")}",
+                (registration.Order.Id, institutionName));
+
+            SetSepaProcessingStage(1, "Die Verbindung zur Bank wird aufgebaut …");
+            using var httpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+            var probe = CreateKnownAccessProbe(CreateTransport(httpClient));
+            var options = CreateOptions(access, access.TanMethod);
+            var dialog = await OpenFinTsPaymentDialogAsync(probe, options, profile, pin, method, access.TanMethod);
+            SetSepaProcessingStage(2, "Empfängerprüfung und Auftrag werden an die Bank übermittelt …");
+            var outcome = await ExecuteFinTsPaymentAsync(
+                probe, options, dialog, pin, preparedPayment, method, registration.Order.Id, null);
+            var result = outcome.Result;
+            await CloseFinTsPaymentDialogAsync(probe, result, pin, access);
+            if (credentials.SaveEnteredPin && result.InitializationStatus == FinTsInitializationEvaluationStatus.Succeeded)
+            {
+                _secretStore.Save(GetSecretKey(access.Id), pin);
+            }
+
+            // A close match or no match that the user did not release goes back to the form; the
+            // order was not authorized at the bank.
+            if (outcome.Decision is { } decision)
             {
                 LogProtocol(
-                    "APP session-start; operation=payment; " +
-                    $"bank-code={access.BankCode}; usage=bank-allowed; raw-messages=false; " +
-                    "secrets=false",
-                    (null, institutionName));
-
-                await using var store = CreateStore();
-                var basePolicy = PaymentPolicyCodec.TryReadPolicy(
-                    access.PaymentPolicyJson,
-                    out var storedPolicy)
-                    ? storedPolicy
-                    : PaymentPolicyCodec.CreateConservativePolicy();
-                var policy = PaymentPolicyCodec.WithPainProfile(
-                    basePolicy,
-                    paymentCapability.PainProfile);
-
-                var client = CreateClient(store, institutionName);
-                await using var session = await client.ConnectAsync(
-                    _activeConnectionSettings ?? CreateConnectionSettings(
-                        store,
-                        allowBankAccess: true),
-                    CancellationToken.None);
-                session.ApplyPaymentPolicy(policy);
-                PrepareSessionForAccess(session, access);
-                LogProtocol(
-                    $"APP payment-policy-applied; {DescribePaymentPolicy(policy)}; " +
-                    "client-instance=new",
-                    (null, institutionName));
-                // Registration happens after the session is connected and the policy applied, so a
-                // connection failure leaves no journal entry behind. Once it succeeds, any later
-                // exception marks this order as unknown instead of leaving it pending.
-                var registration = await RegisterSepaPaymentAsync(
-                    preparedPayment.Order,
-                    _activeSepaPaymentDraft);
-                _activeSepaPaymentOrderId = registration.Order.Id;
-                // An identical order already exists in the journal, so nothing is sent to the
-                // bank. The existing entry is marked unknown and the journal modal shows its
-                // current state.
-                if (!registration.Created)
-                {
-                    await MarkSepaOrderUnknownAsync(
-                        registration.Order.Id,
-                        "Duplikatschutz: ein gleicher Bankauftrag ist bereits im Journal vorhanden.",
-                        null);
-                    LogProtocol(
-                        "APP payment-duplicate; live-submission-suppressed=true; " +
-                        $"state={registration.Order.State}; reference-length={registration.Order.ReferenceField.Length}",
-                        (registration.Order.Id, institutionName));
-                    ShowPaymentJournalModal(
-                        new PaymentOutcomeAssessment(
-                            registration.Order.State,
-                            "Auftrag nicht erneut übertragen",
-                            "Die identischen Auftragsdaten sind im Journal bereits vorhanden; das App-Protokoll bleibt nach einem App-Neustart oder kurz nach der Einreichung aktiv.",
-                            true),
-                        paymentCapability.Operation,
-                        preparedPayment.Source.Account.DisplayName,
-                        preparedPayment.Source.Account.Iban,
-                        preparedPayment.Transfer.Amount,
-                        preparedPayment.Transfer.Currency,
-                        result: null,
-                        _sepaAuthorizationDisplay,
-                        null,
-                        preparedPayment.Transfer.RemittanceInformation,
-                        bankStatusDetails: null,
-                        draft: _activeSepaPaymentDraft);
-                    return;
-                }
-                LogProtocol(
-                    $"APP payment-prepared; state={registration.Order.State}; " +
-                    $"reference-length={registration.Order.ReferenceField.Length}; " +
-                    $"remittance={(string.IsNullOrWhiteSpace(preparedPayment.Transfer.RemittanceInformation) ? "none" : "present")}",
+                    $"APP payment-not-submitted; reason=vop-mismatch; decision={decision.Action}",
                     (registration.Order.Id, institutionName));
-                var result = await session.SubmitSepaCreditTransferAsync(
-                    preparedPayment.Account,
-                    preparedPayment.Transfer,
-                    CancellationToken.None);
-                LogProtocol(
-                    "APP payment-post-submit; " +
-                    $"outcome={result.Kind}; requirement={result.AuthenticationRequirement}; " +
-                    $"response-rejected={result.RejectedAutoResponseReference is not null}",
-                    (registration.Order.Id, institutionName));
-                // The bank may have received the order even though its outcome could not be
-                // confirmed. The order is only flagged here, never resubmitted, and processing
-                // continues so the user still sees the completion view.
-                if (result.OutcomeUnknown)
-                {
-                    await MarkSepaOrderUnknownAsync(
-                        registration.Order.Id,
-                        "Die Payment-Initiation kann nach der Übertragung nicht bestätigt werden; es erfolgt kein automatischer Resubmission-Versuch.",
-                        result);
-                }
-                // This check is independent of the OutcomeUnknown check above. Both can apply to
-                // the same result, in which case MarkSepaOrderUnknownAsync runs twice for the same
-                // order.
-                if (IsBankResponseRejection(result))
-                {
-                    await MarkSepaOrderUnknownAsync(
-                        registration.Order.Id,
-                        "Die Bankrückmeldung wurde vom Bankverbindungsmanager als fehlerhaft erkannt; BELTAFEN protokolliert sie bankseitig, anstatt die Zahlung an diesem Arbeitsplatz zu bestätigen.",
-                        result);
-                }
-
-                // Each return message becomes one line. DefaultIfEmpty guarantees at least one
-                // element, so Aggregate never throws on an empty sequence. Two messages "A" and
-                // "B" produce "A\nB".
-                var authorizationDisplay = result.ReturnMessages
-                    .Select(FormatPaymentReturnMessage)
-                    .DefaultIfEmpty(
-                        result.Kind == FinTsPaymentSubmissionResultKind.RequiresDecoupledConfirmation
-                            ? "Bitte SecureGo plus in der Banking-App bestätigen."
-                            : "Eingabe kann erforderlich sein oder die Bank meldet einen Fehler.")
-                    .Aggregate((left, right) => $"{left}\n{right}");
-                var bankStatusDetails = BuildPaymentBankStatusDetails(result);
-                var bankStatus = RenderPaymentBankStatus(bankStatusDetails);
-                // The protocol records only a hash, the length and the line count of the bank
-                // status, never its text.
-                LogProtocol(
-                    "APP payment-bank-status; " +
-                    $"outcome={result.Kind}; status-hash={ComputeSensitiveHash(bankStatusDetails)}; " +
-                    $"status-length={bankStatusDetails.Length}; detail-lines={CountTextLines(bankStatusDetails)}; raw-included=false",
-                    (registration.Order.Id, institutionName));
-                // The stored order state comes from the result kind alone. The earlier unknown
-                // markings are overwritten by this update.
-                var persistedState = ToPaymentOrderState(result.Kind);
-                var statusGuidance = string.IsNullOrWhiteSpace(bankStatus)
-                    ? "Die Bankrückmeldung liegt in der Diagnossesektion; bitte den aktuellen Kontostand prüfen."
-                    : $"{bankStatus}\nBitte den aktuellen Kontostand prüfen, bevor Sie den Auftrag erneut prüfen.";
-
-                var assessment = PaymentOutcomeEvaluator.Assess(
-                    persistedState,
-                    "Die Bank-Rückmeldung wurde gelesen. Lokale Umsätze und Kontostand werden aus der Bank-Rückmeldung aktualisiert.");
-                await _dataStore.UpdatePaymentOrderAsync(
-                    registration.Order.Id,
-                    persistedState,
-                    "Bankausgang: " + assessment.UserMessage,
-                    null);
-                _sepaAuthorizationDisplay = authorizationDisplay;
-                string paymentDiagnostics = BuildPaymentTransmissionDiagnostics(result);
-                // A fixed explanatory text is shown when the transmission diagnostics are empty;
-                // otherwise the diagnostics are shown as they are.
-                _sepaBankStatusDetails = paymentDiagnostics.Length == 0
-                    ? $"{institutionName}\nBankverbindungsmanager aktiv. Die Bank-Rückmeldung wurde gelesen. Lokale Umsätze und Kontostand werden aus der Bank-Rückmeldung aktualisiert. Bankausgang: {statusGuidance} Kein automatischer Erneut-Versuch; der Kontostand wird im Rahmen der Auftragsabwicklung aufgefrischt, falls die Bank ihn eindeutig nach der Buchung liefert; Details sind im fugenlosen Bankverbindungsmanager-Protokoll und in der lokalen Umsatzbestätigung vorhanden."
-                    : paymentDiagnostics;
-
-                ShowSepaCompletion(
-                    assessment,
-                    preparedPayment.Transfer.EndToEndId ?? preparedPayment.Order.EndToEndId,
-                    result,
-                    _sepaBankStatusDetails);
+                await ReturnSepaMismatchToFormAsync(
+                    decision.Action == VopMismatchAction.UseBankSuggestion ? decision.SuggestedName : null,
+                    decision.Action switch
+                    {
+                        VopMismatchAction.UseBankSuggestion =>
+                            "Der Namensvorschlag der Bank wurde übernommen. Bitte den Auftrag erneut prüfen und freigeben.",
+                        VopMismatchAction.Correct =>
+                            "Bitte Empfängername und IBAN prüfen und korrigieren. Der Auftrag wurde nicht freigegeben.",
+                        _ => "Der Auftrag wurde nach der Empfängerprüfung zurückgestellt und nicht freigegeben."
+                    },
+                    decision.Action.ToString(),
+                    outcome.Evaluation?.OverallResultCode?.ToString() ?? FinTsVopResultCode.NoMatch.ToString());
+                return;
             }
+
+            SetSepaProcessingStage(4, "Die Bankrückmeldung wird ausgewertet …");
+            // The bank may have received the order even though its outcome could not be
+            // confirmed. The order is only flagged here, never resubmitted, and processing
+            // continues so the user still sees the completion view.
+            if (result.VopAuthorizationState == FinTsVopDecoupledAuthorizationState.Blocked)
+            {
+                await MarkSepaOrderUnknownAsync(
+                    registration.Order.Id,
+                    "Die Payment-Initiation kann nach der Übertragung nicht bestätigt werden; es erfolgt kein automatischer Resubmission-Versuch.",
+                    result);
+            }
+            // This check is independent of the check above. Both can apply to the same result, in
+            // which case MarkSepaOrderUnknownAsync runs twice for the same order.
+            if (IsBankResponseRejection(result))
+            {
+                await MarkSepaOrderUnknownAsync(
+                    registration.Order.Id,
+                    "Die Bankrückmeldung wurde vom Bankverbindungsmanager als fehlerhaft erkannt; IXBAN protokolliert sie bankseitig, anstatt die Zahlung an diesem Arbeitsplatz zu bestätigen.",
+                    result);
+            }
+
+            // Each return message becomes one line. DefaultIfEmpty guarantees at least one
+            // element, so Aggregate never throws on an empty sequence. Two messages "A" and
+            // "B" produce "A\nB".
+            var authorizationDisplay = (result.VopAuthorizationReturnMessages ?? [])
+                .Select(FormatPaymentReturnMessage)
+                .DefaultIfEmpty(
+                    method.Capability.IsDecoupled
+                        ? "Freigabe in der Banking-App angefordert."
+                        : "Eingabe kann erforderlich sein oder die Bank meldet einen Fehler.")
+                .Aggregate((left, right) => $"{left}\n{right}");
+            var bankStatusDetails = BuildBankStatusDetails(result);
+            // The protocol records only a hash, the length and the line count of the bank
+            // status, never its text.
+            LogProtocol(
+                "APP payment-bank-status; " +
+                $"outcome={result.VopAuthorizationState}; status-hash={ComputeSensitiveHash(bankStatusDetails)}; " +
+                $"status-length={bankStatusDetails.Length}; detail-lines={CountTextLines(bankStatusDetails)}; raw-included=false",
+                (registration.Order.Id, institutionName));
+            // The stored order state comes from the assessment of the bank's answer. The earlier
+            // unknown markings are overwritten by this update.
+            var assessment = AssessFinTsPayment(preparedPayment, result, outcome.Evaluation, outcome.MismatchAuthorized);
+            await _dataStore.UpdatePaymentOrderAsync(
+                registration.Order.Id,
+                assessment.State,
+                "Bankausgang: " + assessment.Message,
+                result.InstantPaymentOrderId);
+            LogPaymentOutcome(result, preparedPayment.Payment.RequestCode, assessment, (registration.Order.Id, institutionName));
+            _sepaAuthorizationDisplay = authorizationDisplay;
+            _sepaBankStatusDetails = $"{institutionName}\n{bankStatusDetails}";
+
+            ShowSepaCompletion(
+                assessment,
+                preparedPayment.Payment.EndToEndId,
+                result.InstantPaymentOrderId,
+                _sepaBankStatusDetails);
         }
         catch (Exception exception) when (
-            exception is InvalidOperationException or System.Security.SecurityException or FinTsClientException)
+            exception is InvalidOperationException or System.Security.SecurityException or HttpRequestException
+                or IOException or FormatException or ArgumentException or SqliteException
+                or System.ComponentModel.Win32Exception)
         {
             // Only an order that has already been registered is marked unknown. A failure before
-            // registration, for example while connecting, leaves no journal entry to update.
+            // registration, for example while loading the access, leaves no journal entry to update.
             if (_activeSepaPaymentOrderId > 0)
             {
                 await MarkSepaOrderUnknownAsync(
@@ -812,7 +811,7 @@ public partial class MainWindow
                 (_activeSepaPaymentOrderId > 0 ? _activeSepaPaymentOrderId : null, institutionName));
             ShowSepaReview(preparedPayment);
             SepaReviewStatusText.Foreground = Brushes.Firebrick;
-            SepaReviewStatusText.Text = exception.Message;
+            SepaReviewStatusText.Text = BuildCurrentBankFailureText(exception, institutionName);
         }
         catch (OperationCanceledException exception)
         {
@@ -826,7 +825,7 @@ public partial class MainWindow
                     null);
             }
             LogProtocol(
-                "APP payment-cancelled; sender-visible=true; reference-included=false",
+                "APP payment-failed; reason=cancelled; sender-visible=true; reference-included=false",
                 (_activeSepaPaymentOrderId > 0 ? _activeSepaPaymentOrderId : null, institutionName));
             ShowSepaReview(preparedPayment);
             SepaReviewStatusText.Foreground = Brushes.Firebrick;
@@ -834,9 +833,10 @@ public partial class MainWindow
         }
         finally
         {
+            ClearSecret(pin);
             // Runs even on the duplicate path's early return, so basket activity and the release
             // flag are always restored.
-            if (_activeSepaPaymentDraft is not null)
+            if (activeDraft is not null)
                 await RefreshBasketActivityAsync();
             _sepaPaymentRunning = false;
             // The release button is re-enabled only when the review panel is showing again and the
@@ -846,6 +846,165 @@ public partial class MainWindow
                 SepaReviewPanel.IsVisible && SepaPaymentConfirmationBox.IsChecked == true;
         }
     }
+
+    /// <summary>
+    /// Reserves a signature, opens a payment dialog at the bank and completes a strong
+    /// authentication the login may ask for. The returned result carries the open dialog.
+    /// </summary>
+    private async Task<FinTsKnownAccessProbeResult> OpenFinTsPaymentDialogAsync(
+        FinTsKnownAccessProbe probe,
+        FinTsReadOnlyProbeOptions options,
+        FinTsBankAccessProfile profile,
+        char[] pin,
+        TanMethodOption method,
+        string tanMethod)
+    {
+        var reserved = ReserveSignature(profile, tanMethod);
+        await _dataStore.SaveProfileAsync(reserved);
+        var result = await probe.OpenPaymentDialogAsync(options, profile, pin);
+        await PersistReservedPaymentProfileAsync(result.BankAccessProfile, reserved, tanMethod);
+        result = await ContinueKnownAccessScaAsync(probe, result, pin, method, reserved);
+        return result.PaymentDialog is not null
+            ? result
+            : throw new InvalidOperationException("Die Bank hat den Zahlungsdialog nicht geöffnet. Es wurde kein Auftrag gesendet.");
+    }
+
+    /// <summary>
+    /// Sends one confirmed payment in the open dialog: payee verification, then TAN or app
+    /// approval, then the status of an instant payment. A close match or no match opens the
+    /// mismatch window; only the decision to proceed sends the order once more, bound to exactly
+    /// the result the user saw. Any other decision is returned for the caller to carry out.
+    /// </summary>
+    private async Task<(FinTsKnownAccessProbeResult Result, VopMismatchDecision? Decision, FinTsVopResponseEvaluation? Evaluation, bool MismatchAuthorized)> ExecuteFinTsPaymentAsync(
+        FinTsKnownAccessProbe probe,
+        FinTsReadOnlyProbeOptions options,
+        FinTsKnownAccessProbeResult dialog,
+        char[] pin,
+        SepaPreparedPayment payment,
+        TanMethodOption method,
+        long orderId,
+        long? basketOrderId)
+    {
+        var access = payment.Source.Access;
+        var authorization = FinTsConfirmedPaymentAuthorization.Confirm(payment.Payment, payment.Payment.Fingerprint);
+        var reserved = ReserveSignature(dialog.BankAccessProfile, access.TanMethod);
+        await _dataStore.SaveProfileAsync(reserved);
+        var result = await probe.SubmitPaymentInDialogAsync(dialog.PaymentDialog!, pin, payment.Payment, authorization);
+        await PersistReservedPaymentProfileAsync(result.BankAccessProfile, reserved, access.TanMethod);
+        var mismatchAuthorized = false;
+        if (TryGetUnconfirmedVopMismatch(result, out var evaluation))
+        {
+            var decision = await new VopMismatchDecisionWindow(
+                        evaluation!,
+                        payment.Transfer.CreditorName,
+                        payment.Transfer.CreditorIban,
+                        payment.Payment.SupportsAuthorizationAfterMismatch)
+                    .ShowDialog<VopMismatchDecision?>(this)
+                ?? new VopMismatchDecision(VopMismatchAction.Defer);
+            LogProtocol(
+                $"APP vop-mismatch-decision; result={evaluation!.OverallResultCode}; decision={decision.Action}",
+                (orderId, access.InstitutionName));
+            if (decision.Action != VopMismatchAction.ProceedDespiteMismatch)
+            {
+                return (result, decision, evaluation, false);
+            }
+
+            await _dataStore.UpdatePaymentOrderVopAsync(
+                orderId,
+                evaluation.OverallResultCode?.ToString() ?? FinTsVopResultCode.NoMatch.ToString(),
+                evaluation.SingleResult?.DifferentName,
+                decision.Action.ToString(),
+                DateTimeOffset.UtcNow);
+            // The first dialog ended before any authorization, so the order goes out once more in
+            // a new dialog together with the confirmation of exactly this result.
+            var mismatch = FinTsConfirmedVopMismatchAuthorization.Confirm(payment.Payment, evaluation, payment.Payment.Fingerprint);
+            var profile = await _dataStore.TryLoadBankAccessProfileAsync(result.BankAccessProfile.Identity)
+                ?? result.BankAccessProfile;
+            reserved = ReserveSignature(profile, access.TanMethod);
+            await _dataStore.SaveProfileAsync(reserved);
+            result = await probe.BeginVopPaymentAuthorizationAfterMismatchAsync(
+                options, profile, pin, payment.Payment, authorization, mismatch);
+            await PersistReservedPaymentProfileAsync(result.BankAccessProfile, reserved, access.TanMethod);
+            mismatchAuthorized = true;
+        }
+
+        if (result.TanContinuation is { } continuation)
+        {
+            result = await ContinueSepaPhotoTanAsync(probe, result, continuation, pin, payment, method, reserved, basketOrderId);
+        }
+        else if (result.VopDecoupledContinuation is { } decoupled)
+        {
+            result = await ContinueSepaPushTanAsync(probe, result, decoupled, pin, payment, method, reserved, basketOrderId);
+        }
+
+        if (result.InstantPaymentVerificationContinuation is not null)
+        {
+            result = await VerifyBasketInstantPaymentAsync(probe, result, pin, reserved, access, orderId);
+        }
+
+        return (result, null, (result.VopPollingResponse ?? result.VopBankResponse)?.VopEvaluation ?? evaluation, mismatchAuthorized);
+    }
+
+    private static PaymentOutcomeAssessment AssessFinTsPayment(
+        SepaPreparedPayment payment,
+        FinTsKnownAccessProbeResult result,
+        FinTsVopResponseEvaluation? evaluation,
+        bool mismatchAuthorized)
+    {
+        var assessment = PaymentOutcomeEvaluator.Evaluate(
+            payment.Payment.RequestCode,
+            evaluation!,
+            result.VopAuthorizationState,
+            result.InstantPaymentStatusRequestSent,
+            result.InstantPaymentOrderId,
+            mismatchAuthorized,
+            result.VopBankResponse);
+        // A dialog the bank ended before any authorization never carried the order out.
+        return assessment.State == PaymentOrderState.OutcomeUnknown && result.VopStoppedBeforeAuthorization
+            ? new PaymentOutcomeAssessment(
+                PaymentOrderState.NotSubmitted,
+                "Auftrag nicht freigegeben",
+                "Die Empfängerprüfung der Bank ließ keine Freigabe zu. Der Auftrag wurde nicht ausgeführt und kann nach Prüfung neu erstellt werden.",
+                false)
+            : assessment;
+    }
+
+    private async Task MarkSepaOrderUnknownAsync(long orderId, string summary, FinTsKnownAccessProbeResult? result)
+    {
+        await _dataStore.UpdatePaymentOrderAsync(
+            orderId,
+            PaymentOrderState.OutcomeUnknown,
+            summary,
+            result?.InstantPaymentOrderId);
+        LogLocalSepaTest("Auftragsjournal: " + FormatPaymentOrderState(PaymentOrderState.OutcomeUnknown));
+    }
+
+    /// <summary>
+    /// True when the client could not accept the bank's answer to the payment message: no, several
+    /// or unreadable payee-verification results, or a result bound to another payment.
+    /// </summary>
+    private static bool IsBankResponseRejection(FinTsKnownAccessProbeResult result) =>
+        result.VopBankResponse?.Status is FinTsVopBankResponseEvaluationStatus.AmbiguousVopResponse
+            or FinTsVopBankResponseEvaluationStatus.AmbiguousTanChallenge
+            or FinTsVopBankResponseEvaluationStatus.BindingMismatch
+            or FinTsVopBankResponseEvaluationStatus.InvalidResponse;
+
+    private static string DescribePaymentPolicy(FinTsPaymentCapability capability) =>
+        $"request={capability.RequestCode.Value}; version={capability.SelectedSegmentVersion?.ToString(CultureInfo.InvariantCulture) ?? "none"}; " +
+        $"pain={capability.PreferredPainFormat ?? "none"}; pin-tan={capability.PinTanRequirement}; vop={capability.Vop.IsApplicable.ToString().ToLowerInvariant()}";
+
+    private static string FormatPaymentReturnMessage(FinTsReturnMessage message) =>
+        $"{message.Code}  {message.Text}";
+
+    /// <summary>
+    /// The first 16 hex characters of the SHA-256 of the text, enough to tell two protocol
+    /// entries apart without revealing their content.
+    /// </summary>
+    private static string ComputeSensitiveHash(string value) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)))[..16];
+
+    private static int CountTextLines(string value) =>
+        value.Length == 0 ? 0 : value.Split('\n').Length;
 
     private System.Threading.Tasks.Task UpdateSepaAuthorizationOrderAsync(
         long? basketOrderId,

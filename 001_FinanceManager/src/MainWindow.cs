@@ -253,12 +253,12 @@ public partial class MainWindow : Window
             pin,
             methodOption);
         await _dataStore.SaveProfileAsync(result.BankAccessProfile);
-        // Only Available and NoData count as a completed check. Any other status throws, and the
+        // Only Succeeded and NoEntries count as a completed check. Any other status throws, and the
         // stored transactions are left as they were rather than being replaced by a partial
         // result.
         if (result.StatementStatus is not (
-            FinTsCamtStatementEvaluationStatus.Available
-            or FinTsCamtStatementEvaluationStatus.NoData))
+            FinTsCamtStatementEvaluationStatus.Succeeded
+            or FinTsCamtStatementEvaluationStatus.NoEntries))
             throw new InvalidOperationException("Die Bank hat die Umsatzprüfung nicht abgeschlossen.");
 
         var transactions = (result.Statements ?? [])
@@ -393,14 +393,14 @@ public partial class MainWindow : Window
         evaluation = result.VopPollingResponse?.VopEvaluation
             ?? result.VopBankResponse?.VopEvaluation;
 
-        // This is true only for a Close or NotPossible mismatch where nothing has been authorized
-        // yet. That means no authorization request was sent and no TAN or decoupled continuation
-        // is pending. Only then is it possible to return to the form.
+        // This is true only for a close match or no match awaiting the user's decision where
+        // nothing has been authorized yet. That means no authorization request was sent and no TAN
+        // or decoupled continuation is pending. Only then is it possible to return to the form.
         return evaluation is
         {
-            State: FinTsVopResponseState.Mismatch,
+            State: FinTsVopResponseState.UserDecisionRequired,
             OverallResultCode:
-                FinTsVopResultCode.Close or FinTsVopResultCode.NotPossible,
+                FinTsVopResultCode.CloseMatch or FinTsVopResultCode.NoMatch,
         } &&
             !result.VopAuthorizationRequestSent &&
             result.TanContinuation is null &&
@@ -475,12 +475,12 @@ public partial class MainWindow : Window
         // saved unchanged.
         var advancedProfile = profile.NextSignatureId < reservedProfile.NextSignatureId
             ? profile.ApplyInitialization(
-                parameters: null,
+                parameterUpdate: null,
                 selectedTanSecurityFunction: profile.SelectedTanSecurityFunction ?? tanMethod,
                 nextSignatureId: reservedProfile.NextSignatureId,
-                isRegistered: profile.RegistrationState == FinTsBankAccessRegistrationState.Registered,
-                changedSinceLastResponse: false,
-                observedAt: DateTimeOffset.UtcNow)
+                completed: profile.RegistrationState == FinTsBankAccessRegistrationState.Registered,
+                strongCustomerAuthenticationSucceeded: false,
+                receivedAt: DateTimeOffset.UtcNow)
             : profile;
         await _dataStore.SaveProfileAsync(advancedProfile);
     }

@@ -124,9 +124,10 @@ public sealed partial class FinTsKnownAccessProbe
 
         if (followUp.Status == FinTsVopPinTanFollowUpStatus.NoBusinessSegmentsRequired)
         {
-            // 3091 with 3076: the bank completes the order without HKVPA and without a TAN.
-            var completion = EvaluateScaExemptExecutionResponse(currentMessage, initial.VopRequest.SegmentNumber, initial.PaymentRequest.SegmentNumber, payment.RequestCode);
-            return await FinishVopPaymentAsync(options, session, method, pin, payment, result, completion, currentMessage,
+            // 3091 with 3076: the bank completes the order without HKVPA and without a TAN; the
+            // order itself was answered in the reply to the first message.
+            var completion = EvaluateScaExemptExecutionResponse(response, initial.VopRequest.SegmentNumber, initial.PaymentRequest.SegmentNumber, payment.RequestCode);
+            return await FinishVopPaymentAsync(options, session, method, pin, payment, result, completion, response,
                 initial.PaymentRequest.SegmentNumber, nextSignatureId, cancellationToken).ConfigureAwait(false);
         }
 
