@@ -1,19 +1,13 @@
 using Avalonia;
 using Avalonia.Headless;
-using Valtero.Theme;
 
 [assembly: AvaloniaTestApplication(typeof(IXBAN.Tests.HeadlessSetup))]
 
 namespace IXBAN.Tests;
 
-/// <summary>Headless Avalonia for [AvaloniaFact] tests, with the Valtero theme loaded.</summary>
+/// <summary>Headless Avalonia for [AvaloniaFact] tests, running the program's own App (its theme, styles and resources).</summary>
 public static class HeadlessSetup
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApplication>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    private sealed class TestApplication : Application
-    {
-        public override void Initialize() => Styles.Add(new ValteroTheme());
-    }
+        AppBuilder.Configure<Finance.Manager.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
