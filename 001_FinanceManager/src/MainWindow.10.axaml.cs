@@ -6,10 +6,8 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FinTs.Core;
-#if IXBAN_ACCESS_HIERARCHY
 using static Finance.Manager.UiTheme;
 using Space = Finance.Manager.AppSpacing;
-#endif
 
 namespace Finance.Manager;
 
@@ -59,10 +57,6 @@ public partial class MainWindow : Window
         }
     }
 
-#if IXBAN_ACCESS_HIERARCHY
-    // Left out of the build: it is written against another variant's basket model (per-access PIN
-    // cache preferences, ConnectionDisplay, account rows with BankAccessId/BankName/Number, nullable
-    // draft amounts) that this app does not hold. The basket card built here is BuildBasketBankCard.
     /// <summary>
     /// Builds one collapsible card for a bank access: head with selector, avatar, summary, amount,
     /// PIN cache mode and delete button, and below it one basket editor per account of that access.
@@ -119,18 +113,18 @@ public partial class MainWindow : Window
             syncing = false;
         }
 
-        var accounts = _accounts.Where(item => item.BankAccessId == group.Key).ToArray();
-        long[] accountIds = accounts.Select(item => item.Id).ToArray();
+        var accounts = _sepaSourceAccounts.Where(item => item.Access.Id == group.Key).ToArray();
+        long[] accountIds = accounts.Select(item => item.Account.Id).ToArray();
         // The first account of this access supplies the bank name, code and number shown in the
         // title and subtitle; with no accounts the fallbacks apply.
-        var primaryAccount = accountIds.Length == 0 ? null : _accounts.FirstOrDefault(item => item.Id == accountIds[0]);
-        int accessOrderCount = group.SelectMany(item => item.FinDsOrders).Count();
-        int accessWorkCount = group.SelectMany(item => item.FinDsOrders.SelectMany(order => order.Tasks)).Count();
-        string title = FirstNonBlank(primaryAccount?.BankName, AppText.UnknownBank);
+        var primaryAccount = accountIds.Length == 0 ? null : _sepaSourceAccounts.FirstOrDefault(item => item.Account.Id == accountIds[0]);
+        // Each basket draft is one payment order of its own.
+        int accessOrderCount = group.Count();
+        string title = primaryAccount?.Access.InstitutionName ?? "Bankzugang nicht verfügbar";
         // Shows the user id of the access when known, otherwise the group key itself.
-        string subtitle = $"{FirstNonBlank(primaryAccount?.BankCode, "–")} · {FirstNonBlank(primaryAccount?.Number, "–")} · {_bankAccesses.FirstOrDefault(item => item.Id == group.Key)?.UserId ?? group.Key}";
-        string workPackages = $"{accessOrderCount} {(accessOrderCount == 1 ? AppText.ImportRunSourceSingle : AppText.WorkPackages)}";
-        string tasks = $"{accessWorkCount} {(accessWorkCount == 1 ? AppText.TaskSummaryOne : AppText.TaskSummaryMany)}";
+        string subtitle = $"{Display(primaryAccount?.Access.BankCode)} · {Display(primaryAccount?.Account.AccountNumber)} · {primaryAccount?.Access.UserId ?? group.Key}";
+        string workPackages = BasketCount(accessOrderCount);
+        string tasks = BasketGroupCount([.. group]);
         // Expansion state lives in a set outside the control, so it survives rebuilding the card.
         bool expanded = _expandedBasketAccesses.Contains(group.Key);
 
@@ -170,10 +164,9 @@ public partial class MainWindow : Window
         AvatarRenderer.SetGroupIdentity(accessImage, title, group.Key);
         Grid.SetColumn(accessImage, accessColumn++);
         accessColumns.Children.Add(accessImage);
-        // A draft that is itself a payment counts as one; otherwise its payment orders are
-        // counted. E.g. one payment draft plus a draft with 2 payment orders gives 3.
-        string paymentsSummary = $"{group.Sum(item => item.IsPayment ? 1 : item.FinDsOrders.Count(order => order.IsPayment))} {AppText.MetricPayments}";
-        string serverOrders = $"{group.Sum(item => item.FinDsOrders.Count(order => order.IsAccessKeyFunction))} {AppText.MetricServerOrders}";
+        // Every draft is one payment; those with an order record have reached the bank side.
+        string paymentsSummary = $"{accessOrderCount} Zahlungen";
+        string serverOrders = $"{group.Count(item => item.OrderId is not null)} Bankaufträge";
         var accessChevron = new TextBlock
         {
             Text = "›",
@@ -195,8 +188,7 @@ public partial class MainWindow : Window
             CreateText(tasks, Palette.MutedText, 13));
         Grid.SetColumn(accessInfo, accessColumn++);
         accessColumns.Children.Add(accessInfo);
-        // Throws if any draft in the group has no amount, since Value is read unconditionally.
-        var accessAmount = CreateText(FormatOptionalBasketAmount(group.Sum(item => item.Amount!.Value)), compact: true);
+        var accessAmount = BasketAmount(group.Sum(item => item.Amount));
         Grid.SetColumn(accessAmount, accessColumn++);
         accessColumns.Children.Add(accessAmount);
 
@@ -229,15 +221,11 @@ public partial class MainWindow : Window
                 _expandedBasketAccesses.Remove(group.Key);
             SetAccessExpanded();
         };
-        // Preferences are keyed by the primary account's access id, falling back to the group key
-        // when there is no account or it has none.
-        string credentialCacheMode = _credentialPreferences.GetAccessOption(
-                primaryAccount?.BankAccessId ?? group.Key)
-            .BasketCredentialCacheMode;
-        var pinCacheControl = new PinCacheModeControl(
-            _dataStore,
-            primaryAccount?.BankAccessId ?? group.Key,
-            credentialCacheMode)
+        // The stored PIN is keyed by the primary account's access id, falling back to the group key
+        // when there is no account.
+        bool pinStored = _secretStore.IsAvailable && _secretStore.Contains(
+            GetSecretKey(primaryAccount?.Access.Id ?? group.Key));
+        var pinCacheControl = new PinCacheModeControl(pinStored)
         {
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0)
@@ -259,7 +247,7 @@ public partial class MainWindow : Window
         accessHead.Children.Add(toggle);
         Grid.SetColumn(pinCacheControl, 1);
         accessHead.Children.Add(pinCacheControl);
-        var accessDelete = CreateIconButton("trash.png", AppText.RemoveAccessPermanently);
+        var accessDelete = CreateIconButton("trash.png", "Zugang endgültig entfernen");
         ApplyDestructiveGlyphButton(accessDelete);
         accessDelete.Margin = new Thickness(0, 0, 8, 0);
         Grid.SetColumn(accessDelete, 2);
@@ -285,19 +273,17 @@ public partial class MainWindow : Window
 
         foreach (long accountId in accountIds)
         {
-            var account = _accounts.First(item => item.Id == accountId);
-            // Accounts without an access id get a per-account key so their editors do not share
-            // state.
-            string workingKey = account.BankAccessId ?? $"account:{account.Id}";
-            orders.Children.Add(BuildBasketEditor(
-                workingKey,
-                new ConnectionDisplay(account.BankId, account.Bank, account.IsActive ? 2 : 1),
-                [ConnectionDisplay.CreateAccount(account)],
-                account.BankAccessId,
-                account.Id,
-                [.. group.Where(item => item.AccountId == account.Id)],
-                !showSelector));
+            var account = _sepaSourceAccounts.First(item => item.Account.Id == accountId);
+            // One order row per draft of the account; its selector is hidden when the card shows
+            // none.
+            foreach (var draft in group.Where(item => item.AccountId == account.Account.Id))
+            {
+                var draftCheck = CreateSelector($"{draft.CreditorName} auswählen", [draft]);
+                draftCheck.IsVisible = showSelector;
+                orders.Children.Add(BuildBasketOrderRow(draft, account.Access, draftCheck));
+            }
         }
+        SyncSelectors();
         return new Border
         {
             Background = BrushOf(Palette.BackgroundControl),
@@ -308,5 +294,4 @@ public partial class MainWindow : Window
             Child = panel
         };
     }
-#endif
 }
