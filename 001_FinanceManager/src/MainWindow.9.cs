@@ -343,7 +343,7 @@ public partial class MainWindow : Window
     internal Task OpenUpdateSettingsAsync()
     {
         CloseUserMenu();
-        OpenSettings(1);
+        OpenSettings(0);
         return RefreshUpdateAsync();
     }
 

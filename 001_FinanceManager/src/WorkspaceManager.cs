@@ -18,7 +18,7 @@ namespace Finance.Manager
         {
             // The bundle directory is passed only on macOS; on other systems the workspace always
             // defaults to the documents folder.
-            DefaultWorkspacePath = ResolveDefaultWorkspacePath(OperatingSystem.IsMacOS() ? AppContext.BaseDirectory : null, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+            DefaultWorkspacePath = ResolveDefaultWorkspacePath(OperatingSystem.IsMacOS() ? AppContext.BaseDirectory : null, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify));
             // The static constructor runs once before first use, so the native SQLite provider is
             // registered before any connection is opened.
             Batteries_V2.Init();
@@ -26,7 +26,7 @@ namespace Finance.Manager
 
         public WorkspaceManager(string settingsPath = null)
         {
-            _settingsPath = settingsPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IXBAN", "settings.json");
+            _settingsPath = settingsPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "IXBAN", "settings.json");
         }
 
         public bool TryLoadActive(out WorkspaceInfo workspace, out string error)
