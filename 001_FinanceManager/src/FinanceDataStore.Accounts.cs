@@ -332,9 +332,11 @@ public sealed partial class FinanceDataStore
         command.CommandText = """
             INSERT INTO accounts
                 (bank_access_id, iban, account_number, name, currency, owner_name, kind,
+                 supports_balance, supports_portfolio,
                  balance, balance_currency, balance_date, last_balance_at,
                  portfolio_value, portfolio_currency, portfolio_date, last_portfolio_at)
             VALUES ($access, $iban, $number, $name, 'EUR', $owner, $kind,
+                    $supportsBalance, $supportsPortfolio,
                     $balance, $balanceCurrency, $balanceDate, $balanceAt,
                     $portfolioValue, $portfolioCurrency, $portfolioDate, $portfolioAt)
             RETURNING id;
@@ -345,6 +347,10 @@ public sealed partial class FinanceDataStore
         Add(command, "$name", definition.AccountName);
         Add(command, "$owner", definition.OwnerName);
         Add(command, "$kind", (int)definition.Kind);
+        // The simulation keeps its balance or depot value locally, so the account counts in the
+        // overview's totals like one with a bank retrieval.
+        Add(command, "$supportsBalance", portfolio ? 0 : 1);
+        Add(command, "$supportsPortfolio", portfolio ? 1 : 0);
         Add(command, "$balance", portfolio ? null : Money(definition.InitialValue));
         Add(command, "$balanceCurrency", portfolio ? null : "EUR");
         Add(command, "$balanceDate", portfolio ? null : Day(today));

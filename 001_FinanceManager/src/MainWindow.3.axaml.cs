@@ -406,6 +406,9 @@ public partial class MainWindow : Window
         var previousConnectionId = (SepaSourceAccountBox.SelectedItem as SepaSourceAccountOption)?.Access.Id;
         var previousAccountId = (SepaSourceAccountBox.SelectedItem as SepaSourceAccountOption)?.Account.Id;
         var visibleAccesses = VisibleBankAccesses(await _dataStore.LoadBankAccessesAsync());
+        // Setting ItemsSource to null first makes the box pick up the reused list instance again;
+        // it is detached before the list shrinks, so the box never reads a selection past its end.
+        SepaSourceAccountBox.ItemsSource = null;
         _sepaSourceAccounts.Clear();
         // Only connected accesses with an IBAN qualify; savings accounts are allowed only on
         // simulated accesses, giro accounts everywhere.
@@ -424,8 +427,6 @@ public partial class MainWindow : Window
                                   (account.Kind is StoredAccountKind.Giro ||
                                    access.IsSimulation && account.Kind is StoredAccountKind.Savings))
                 .Select(account => new SepaDestinationAccountOption(access, account))));
-        // Setting ItemsSource to null first makes the box pick up the reused list instance again.
-        SepaSourceAccountBox.ItemsSource = null;
         SepaSourceAccountBox.ItemsSource = _sepaSourceAccounts;
         // When the earlier account is gone, the first account is chosen; with none, the selection
         // is null and the box is disabled.
