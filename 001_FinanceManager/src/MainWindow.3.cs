@@ -45,6 +45,7 @@ public partial class MainWindow : Window
                 (search.Length == 0 || TransactionMatchesSearch(t, search)))
             .OrderByDescending(t => t.EffectiveDate)
             .ThenByDescending(t => t.RetrievedAt)
+            .ThenByDescending(t => t.Id, StringComparer.Ordinal)
             .Select(t => TransactionListRow.From(t, showAccount: true, runningBalanceDisplay: runningBalances.GetValueOrDefault(t.Id, string.Empty)))
             .ToArray();
         TransactionsView2Grid.ItemsSource = rows;

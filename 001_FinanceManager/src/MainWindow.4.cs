@@ -329,6 +329,9 @@ namespace Finance.Manager
                 ApplyTransactionView2Filter();
                 if (TransactionsView2Grid.ItemsSource is IEnumerable<TransactionListRow> rows)
                     TransactionsView2Grid.SelectedItem = rows.FirstOrDefault(item => item.Transaction.Id == row.Transaction.Id);
+                // The grid raises the re-selection with its next layout; that pass runs now, so the
+                // details it fills are not followed by a hidden status below.
+                TransactionsView2Grid.UpdateLayout();
                 TransactionView2DetailCategoryStatusText.Text = "Kategorie gespeichert";
                 TransactionView2DetailCategoryStatusText.Foreground = new SolidColorBrush(Color.Parse("#078774"));
                 TransactionView2DetailCategoryStatusText.IsVisible = true;
