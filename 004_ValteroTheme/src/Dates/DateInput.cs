@@ -106,6 +106,14 @@ public sealed class DateInput : DateInputBase
         {
             string text = _box.Text ?? "";
             if (text == _evaluated) return;
+            // A dot typed right behind one that was put in for the user counts as that dot.
+            if (text.Length == _evaluated.Length + 1 && text.Replace("..", ".") == _evaluated)
+            {
+                int caret = Math.Min(_box.SelectionStart, _evaluated.Length);
+                _box.Text = _evaluated;
+                _box.SelectionStart = _box.SelectionEnd = caret;
+                return;
+            }
             // Dots are added only while the text grows, so a deleted dot is not put back at once.
             if (text.Length > _evaluated.Length)
             {

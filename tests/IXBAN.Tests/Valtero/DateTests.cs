@@ -60,7 +60,8 @@ public class DateTests
         window.Show();
 
         text.GetVisualDescendants().OfType<TextBox>().Single().Focus();
-        window.KeyTextInput("01032024");
+        // The first dot is typed behind the one put in automatically, the second one is put in.
+        window.KeyTextInput("01.032024");
         Dispatcher.UIThread.RunJobs();
         // The app restyles the dividers through this nesting.
         var button = Assert.IsType<Button>(Assert.IsType<StackPanel>(segmented.Content).Children.OfType<Button>().First());
