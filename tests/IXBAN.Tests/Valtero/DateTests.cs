@@ -61,8 +61,11 @@ public class DateTests
 
         text.GetVisualDescendants().OfType<TextBox>().Single().Focus();
         // The first dot is typed behind the one put in automatically, the second one is put in.
-        window.KeyTextInput("01.032024");
-        Dispatcher.UIThread.RunJobs();
+        foreach (var key in "01.032024")
+        {
+            window.KeyTextInput(key.ToString());
+            Dispatcher.UIThread.RunJobs();
+        }
         // The app restyles the dividers through this nesting.
         var button = Assert.IsType<Button>(Assert.IsType<StackPanel>(segmented.Content).Children.OfType<Button>().First());
         Assert.Equal(2, Assert.IsType<Grid>(button.Content).Children.OfType<Border>().Count());
