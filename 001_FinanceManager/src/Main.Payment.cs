@@ -32,6 +32,9 @@ public partial class MainWindow
     {
         var selectedSource = SepaSourceAccountBox.SelectedItem as SepaSourceAccountOption;
         var previousDestination = SepaDestinationAccountBox.SelectedItem as SepaDestinationAccountOption;
+        // Unbound before the list changes, so the box never looks up its old selection in a
+        // shorter list.
+        SepaDestinationAccountBox.ItemsSource = null;
         _sepaDestinationAccounts.Clear();
         // Savings accounts get no external option, so they can only send to own accounts.
         if (selectedSource?.Account.Kind != StoredAccountKind.Savings)
@@ -44,7 +47,6 @@ public partial class MainWindow
         _sepaDestinationAccounts.AddRange(_sepaInternalDestinationAccounts.Where(option =>
             selectedSource is null || option.Access?.Id != selectedSource.Access.Id || option.Account?.Id != selectedSource.Account.Id));
         // Reassigning ItemsSource forces the dropdown and its selected item to be realized, so the first assignment cannot leave it blank.
-        SepaDestinationAccountBox.ItemsSource = null;
         SepaDestinationAccountBox.ItemsSource = _sepaDestinationAccounts;
         // The previous selection is looked up again by access and account ID because the list
         // holds new option objects; if it is gone, the first entry is used.
@@ -212,10 +214,12 @@ public partial class MainWindow
     private bool TryParseSepaAmount(out decimal amount)
     {
         var text = SepaAmountBox?.Text?.Trim() ?? string.Empty;
-        // The current culture is tried first; if it fails, commas become dots under the invariant
-        // culture, so "12,50" parses as 12.50 even in an English locale.
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-               || decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        // The current culture is tried first without group separators; if it fails, commas become
+        // dots under the invariant culture, so "12,50" parses as 12.50 even in an English locale.
+        // Only then are group separators of the current culture accepted, as in "1.234,56".
+        return decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+               || decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+               || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
     }
 
     private void SetSepaFormStatus(string? message, Avalonia.Media.IBrush? foreground = null)
@@ -348,7 +352,7 @@ public partial class MainWindow
             var draft = new FinTsSepaCreditTransferDraft(
                 source.Account.Iban,
                 source.Access.Bic,
-                source.Account.FinTsInformation?.PrimaryName,
+                source.Account.FinTsInformation?.PrimaryName ?? source.Account.OwnerName,
                 SepaCreditorNameBox.Text,
                 SepaCreditorIbanBox.Text,
                 amount,

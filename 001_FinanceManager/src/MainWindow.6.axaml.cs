@@ -152,7 +152,11 @@ public partial class MainWindow : Window
                 run.Summary,
                 run.SupportId))
             .ToArray();
+        // A selected run that still passes the filters stays selected; the search box reports its
+        // change after the caller may already have selected a run.
+        var selectedRunId = (ProtocolRunsGrid.SelectedItem as BankProtocolListRow)?.Run.Id;
         ProtocolRunsGrid.ItemsSource = rows;
+        ProtocolRunsGrid.SelectedItem = rows.FirstOrDefault(row => row.Run.Id == selectedRunId);
         ProtocolArchiveSummaryText.Text = _storedProtocolRuns.Count == 0
             ? "Noch keine Protokolle vorhanden."
             : rows.Length == 0
@@ -199,6 +203,34 @@ public partial class MainWindow : Window
     {
         ProtocolRunsGrid.SelectedItem = null;
         SetProtocolDetailsVisibility(false);
+    }
+
+    /// <summary>
+    /// Loads the selected run with its entries and bank feedback; the copy and backup buttons of
+    /// the details panel work on this case.
+    /// </summary>
+    private async void ProtocolRunsGrid_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (ProtocolRunsGrid.SelectedItem is not BankProtocolListRow row)
+        {
+            SetProtocolDetailsVisibility(false);
+            return;
+        }
+
+        try
+        {
+            var protocolCase = (await _dataStore.LoadAllBankProtocolCasesAsync()).FirstOrDefault(item => item.Run.Id == row.Run.Id);
+            // A newer selection made while loading wins.
+            if (protocolCase is null || !ReferenceEquals(ProtocolRunsGrid.SelectedItem, row)) return;
+            _selectedProtocolCase = protocolCase;
+            ProtocolDetailsText.Text = $"{row.StatusDisplay} · {row.OperationDisplay} · Support-ID {row.SupportId}\n{protocolCase.StatusText}";
+            SetProtocolDetailsVisibility(true);
+            BackupSelectedProtocolButton.IsEnabled = true;
+        }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            ProtocolArchiveSummaryText.Text = "Das Protokoll konnte nicht geladen werden: " + exception.Message;
+        }
     }
 
     private async void CopySelectedStatusProtocol_OnClick(object? sender, RoutedEventArgs e) => await CopyTextAsync(_selectedProtocolCase?.StatusText);

@@ -196,7 +196,7 @@ public partial class MainWindow
         SepaReviewStatusText.Foreground = Brushes.SeaGreen;
         SepaReviewStatusText.Text =
             "Alle Angaben wurden lokal geprüft. Es wurde noch nichts an die Bank gesendet.";
-        SepaPaymentBusyPanel.IsVisible = false;
+        SetSepaPaymentBusy(false, null);
         SepaLiveReleaseButton.Content = "Prüfen und freigeben  ›";
         SepaLiveReleaseButton.IsEnabled = false;
         ApplySepaResponsiveLayout(SepaWorkflowLayout.Bounds.Width);
@@ -460,6 +460,8 @@ public partial class MainWindow
             // message.
             var (orderId, reference) = await BookSimulatedSepaPaymentAsync(payment, draft);
             _activeSepaPaymentOrderId = orderId;
+            // The accounts are read again so the form shows the sender's balance after the booking.
+            await RenderSepaTransferPageAsync();
             SetSepaProcessingStage(4, "Simulierter Umsatz und Kontostand wurden lokal gespeichert …");
             _sepaAuthorizationDisplay = "Simulation – ohne PIN/TAN";
             _sepaBankStatusDetails = payment.Destination is null
