@@ -23,10 +23,10 @@ public partial class MainWindow : Window
         BankFetchPeriodText.Text = $"Zeitraum: {from:dd.MM.yyyy}–{to:dd.MM.yyyy}";
 
         // Only connected FinTS accesses are listed, and institutions with no unarchived accounts
-        // are skipped without a heading.
+        // are skipped without a heading. A depot has no statements of bookings, so it is not offered.
         foreach (var access in accesses.Where(static access => access.Kind == BankConnectionKind.FinTs && access.IsConnected))
         {
-            var accounts = access.Accounts.Where(static account => !account.IsArchived).ToArray();
+            var accounts = access.Accounts.Where(static account => !account.IsArchived && !account.IsPortfolio).ToArray();
             if (accounts.Length == 0)
             {
                 continue;
@@ -437,9 +437,11 @@ public partial class MainWindow : Window
                 // With no next status time from the bank, the delay is zero and the status request
                 // is sent at once.
                 var delay = continuation.NextStatusRequestAt.GetValueOrDefault(now) - now;
-                if (delay > TimeSpan.Zero)
+                // Task.Delay counts whole milliseconds and can end just before the bank's time.
+                while (delay > TimeSpan.Zero)
                 {
-                    await Task.Delay(delay);
+                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Ceiling(delay.TotalMilliseconds)));
+                    delay = continuation.NextStatusRequestAt!.Value - DateTimeOffset.UtcNow;
                 }
 
                 statusRequests++;

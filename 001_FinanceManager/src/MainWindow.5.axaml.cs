@@ -26,8 +26,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static int ResolveKernelAccountIndex(FinTsCapabilityProfile capabilities, StoredAccount account)
     {
-        var normalizedIban = account.Iban.Trim();
-        var normalizedAccountNumber = account.AccountNumber.Trim();
+        var normalizedIban = account.Iban?.Trim() ?? string.Empty;
+        var normalizedAccountNumber = account.AccountNumber?.Trim() ?? string.Empty;
 
         for (var index = 0; index < capabilities.Accounts.Count; index++)
         {
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             // An empty stored IBAN must not match a bank account whose IBAN is also empty, so
             // blank IBANs skip this pass.
             if (normalizedIban.Length > 0 &&
-                string.Equals(kernelAccount.Iban.Trim(), normalizedIban, StringComparison.OrdinalIgnoreCase))
+                string.Equals(kernelAccount.Iban?.Trim(), normalizedIban, StringComparison.OrdinalIgnoreCase))
             {
                 // The result is 1-based; callers subtract one before indexing the capability list.
                 return index + 1;

@@ -711,7 +711,7 @@ public partial class MainWindow : Window
             new FinTsSepaCreditTransferDraft(
                 account.Iban,
                 access.Bic,
-                account.FinTsInformation?.PrimaryName,
+                account.FinTsInformation?.PrimaryName ?? account.OwnerName,
                 draft.CreditorName,
                 draft.CreditorIban,
                 draft.Amount,

@@ -211,6 +211,7 @@ public partial class MainWindow
             }
 
             ShowSetupStage(SetupStage.TanMethod);
+            ConnectionStatusBorder.IsVisible = false;
             LogProtocol("APP session-complete; operation=discover-tan-methods; success=true");
         }
         catch (Exception ex)
@@ -417,9 +418,11 @@ public partial class MainWindow
                 // Without a bank-given time the delay is zero and the poll runs immediately; a
                 // time in the past also skips the wait.
                 var delay = (continuation.NextStatusRequestAt ?? now) - now;
-                if (delay > TimeSpan.Zero)
+                // Task.Delay counts whole milliseconds and can end just before the bank's time.
+                while (delay > TimeSpan.Zero)
                 {
-                    await Task.Delay(delay);
+                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Ceiling(delay.TotalMilliseconds)));
+                    delay = continuation.NextStatusRequestAt!.Value - DateTimeOffset.UtcNow;
                 }
 
                 statusRequests++;

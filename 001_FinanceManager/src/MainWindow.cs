@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             bankInstruction: continuation.ChallengeText,
             challengeImage: continuation.ChallengeImage,
             interactionTimeout: TimeSpan.FromMinutes(3),
-            heading: "Zahlung mit photoTAN freigeben",
+            heading: $"Zahlung mit {method.Title} freigeben",
             automaticDecoupledCheck: false,
             decoupledPollInterval: null);
         var tan = await dialog.ShowDialog<string?>(this);
@@ -146,7 +146,9 @@ public partial class MainWindow : Window
             // once. A time already in the past also skips the delay. Querying before this time
             // would go against the pacing the bank asked for.
             var wait = (current.NextStatusRequestAt ?? DateTimeOffset.UtcNow) - DateTimeOffset.UtcNow;
-            if (wait > TimeSpan.Zero)
+            // Task.Delay counts whole milliseconds and can end just before the bank's time, so it
+            // waits again until that time has really passed.
+            while (wait > TimeSpan.Zero)
             {
                 if (!basketOrderId.HasValue)
                     SetSepaPaymentBusy(
@@ -154,7 +156,8 @@ public partial class MainWindow : Window
                         $"Warte bis zur erlaubten Statusabfrage ({current.NextStatusRequestAt?.ToLocalTime():HH:mm:ss}) …");
                 // Task.Delay is not given a cancellation token, so closing the window does not cut
                 // this wait short.
-                await Task.Delay(wait);
+                await Task.Delay(TimeSpan.FromMilliseconds(Math.Ceiling(wait.TotalMilliseconds)));
+                wait = current.NextStatusRequestAt!.Value - DateTimeOffset.UtcNow;
             }
 
             if (!basketOrderId.HasValue)
@@ -458,6 +461,7 @@ public partial class MainWindow : Window
         SepaProcessingPanel.IsVisible = false;
         SepaCompletionPanel.IsVisible = false;
         SepaEntryPanel.IsVisible = true;
+        SetSepaPaymentBusy(false, null);
         SetSepaWorkflowStage(1);
         SetSepaFormStatus(message, Brushes.DarkGoldenrod);
         LogLocalSepaTest("Empfängerabweichung angezeigt – Zahlungsdaten zur Korrektur erhalten");
@@ -512,6 +516,7 @@ public partial class MainWindow : Window
         SepaReviewPanel.IsVisible = false;
         SepaProcessingPanel.IsVisible = false;
         SepaCompletionPanel.IsVisible = true;
+        SetSepaPaymentBusy(false, null);
         SetSepaWorkflowStage(4);
 
         SepaCompletionIconText.Text = assessment.IsPositive

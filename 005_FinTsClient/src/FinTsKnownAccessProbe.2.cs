@@ -119,10 +119,10 @@ public sealed partial class FinTsKnownAccessProbe
             return new FinTsKnownAccessProbeResult(continuation.InitializationStatus, null, continuation.CapabilityProfile, statusContinuationBankAccessProfile, continuation.TransportRequests + 1, true, StrongCustomerAuthenticationCompleted: false, VopAuthorizationState: state, VopDecoupledContinuation: waitingContinuation, VopAuthorizationReturnMessages: returnMessages);
         }
 
-        // This path applies only to an instant payment (HKIPZ) whose dialog is registered in
-        // paymentDialogs. A confirmed approval there is not final until the bank's verification
-        // step finishes.
-        var isScaExemptExecution = continuation.Payment.RequestCode.Value == "HKIPZ" && paymentDialogs.TryGetValue(continuation.DialogSession, out _);
+        // This path applies to an instant payment (HKIPZ), in a payment dialog or in the dialog
+        // opened for an order confirmed after a payee mismatch. A confirmed approval there is not
+        // final until the bank's verification step finishes.
+        var isScaExemptExecution = continuation.Payment.RequestCode.Value == "HKIPZ";
         if (isScaExemptExecution && state == FinTsVopDecoupledAuthorizationState.Completed)
         {
             // The confirmed state is downgraded first. If no order id can be decoded, the code

@@ -23,11 +23,12 @@ public class FinTsHttpTransportTests
         {
             try
             {
-                var context = await listener.GetContextAsync();
+                // A request cut off by the client's timeout may never arrive; the listener then gives up.
+                var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
                 await handler(context);
                 context.Response.Close();
             }
-            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or IOException) { }
+            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or IOException or TimeoutException) { }
             finally { listener.Close(); }
         });
         return (new Uri($"http://127.0.0.1:{port}/fints"), served);
