@@ -266,8 +266,9 @@ public sealed class PaymentsAndProtocolTests : IDisposable
         var window = await OpenProtocolAfterTransferAsync();
         var status = Find<TextBox>(window, "StatusProtocolText");
         var send = Find<TextBox>(window, "SendProtocolText");
-        Assert.Contains("Die lokale Zahlungssimulation wurde erfolgreich abgeschlossen.", status.Text);
-        Assert.Contains("simulation=true", send.Text);
+        // The live views are filled on the UI thread after the run.
+        await WaitUntil(() => status.Text?.Contains("Die lokale Zahlungssimulation wurde erfolgreich abgeschlossen.") == true);
+        await WaitUntil(() => send.Text?.Contains("simulation=true") == true);
         Assert.DoesNotMatch(@"DE\d\d ?\d{4}", status.Text + send.Text);
 
         Click(ButtonWith(send.Parent!, "Kopieren"));
