@@ -322,12 +322,18 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         tans.Add(await EnterTanAsync(window));
         await WaitUntil(() => Find<Control>(window, "SepaCompletionPanel").IsVisible, 30);
 
+        var store = (FinanceDataStore)typeof(Finance.Manager.MainWindow).GetField("_dataStore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
+        // The archive is written in the background; the page shows what is stored when it opens.
+        for (var tries = 0; (await store.LoadBankProtocolRunsAsync(10)).Count < 3; tries++)
+        {
+            Assert.True(tries < 500);
+            await Task.Delay(20);
+        }
         Click(Find<Button>(window, "ProtocolNavigationButton"));
         var grid = Find<DataGrid>(window, "ProtocolRunsGrid");
         await WaitUntil(() => grid.ItemsSource?.Cast<object>().Count() >= 3);
         var runs = grid.ItemsSource!.Cast<object>().Select(row => (BankProtocolRun)row.GetType().GetProperty("Run")!.GetValue(row)!).ToArray();
         Assert.Equal(["connect-bank", "discover-tan-methods", "payment"], runs.Select(run => run.Operation).Order());
-        var store = (FinanceDataStore)typeof(Finance.Manager.MainWindow).GetField("_dataStore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
         var archive = string.Join("\n", (await store.LoadAllBankProtocolCasesAsync()).Select(item => item.StatusText + item.SendText + item.BankFeedbackText));
         Assert.Contains("HKCCS", archive);
         Assert.DoesNotContain(pin, archive);
