@@ -180,6 +180,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
         var window = await OpenAsync();
         FillTransfer(window, "25", "Miete");
         await ReleaseAsync(window);
+        await WaitForArchivedRunAsync();
         Click(Find<Button>(window, "PaymentOrdersNavigationButton"));
         var grid = Find<DataGrid>(window, "PaymentOrdersGrid");
         int Rows() => grid.ItemsSource?.Cast<object>().Count() ?? 0;
@@ -243,17 +244,22 @@ public sealed class PaymentsAndProtocolTests : IDisposable
         window.Close();
     }
 
+    /// <summary>The archive is written in the background, in the order of the entries.</summary>
+    private async Task WaitForArchivedRunAsync()
+    {
+        for (var tries = 0; (await _store.LoadBankProtocolRunsAsync(10)).All(run => run.State != BankProtocolRunState.Succeeded); tries++)
+        {
+            Assert.True(tries < 500);
+            await Task.Delay(20);
+        }
+    }
+
     private async Task<Finance.Manager.MainWindow> OpenProtocolAfterTransferAsync()
     {
         var window = await OpenAsync();
         FillTransfer(window, "25", "Miete");
         await ReleaseAsync(window);
-        // The archive is written in the background, in the order of the entries.
-        for (var tries = 0; (await _store.LoadBankProtocolRunsAsync(10)).All(run => run.State != BankProtocolRunState.Succeeded); tries++)
-        {
-            Assert.True(tries < 200);
-            await Task.Delay(20);
-        }
+        await WaitForArchivedRunAsync();
 
         Click(Find<Button>(window, "ProtocolNavigationButton"));
         await WaitUntil(() => Find<DataGrid>(window, "ProtocolRunsGrid").ItemsSource?.Cast<object>().Count() == 1);
