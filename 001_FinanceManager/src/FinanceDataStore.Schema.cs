@@ -264,12 +264,22 @@ public sealed partial class FinanceDataStore
         CancellationToken cancellationToken,
         params (string Name, object? Value)[] parameters)
     {
-        await using var command = connection.CreateCommand();
+        await using var command = CreateCommand(connection, transaction, sql, parameters);
+        return await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private static SqliteCommand CreateCommand(
+        SqliteConnection connection,
+        SqliteTransaction? transaction,
+        string sql,
+        (string Name, object? Value)[] parameters)
+    {
+        var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
         foreach (var (name, value) in parameters)
             Add(command, name, value);
-        return await command.ExecuteNonQueryAsync(cancellationToken);
+        return command;
     }
 
     /// <summary>
