@@ -403,6 +403,18 @@ public sealed partial class FinanceDataStore
                 var own = accounts.Where(item => item.AccessId == id).Select(item => item.Account).ToArray();
                 if (archived && own.Length == 0)
                     continue;
+                // An online account carries the bank's account data (HIUPD) from the access's stored
+                // parameters, which a later parameter update replaces; it is matched as the setup
+                // matches it, by IBAN, else by account number.
+                var bankAccounts = (BankConnectionKind)reader.GetInt32(10) == BankConnectionKind.FinTs
+                    ? (await TryLoadBankAccessProfileAsync(new FinTsBankAccessIdentity(new Uri(reader.GetString(2), UriKind.Absolute),
+                        reader.GetString(3), reader.GetString(5), reader.GetString(6)), cancellationToken))?.Parameters?.Accounts
+                    : null;
+                own = own.Select(account => account with
+                {
+                    FinTsInformation = bankAccounts?.FirstOrDefault(information => information.IsAccountBound
+                        && (information.Iban ?? information.LegacyAccount?.AccountNumber) == (account.Iban ?? account.AccountNumber))
+                }).ToArray();
                 accesses.Add(new StoredBankAccess(
                     id,
                     reader.GetString(1),

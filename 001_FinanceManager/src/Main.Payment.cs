@@ -211,9 +211,11 @@ public partial class MainWindow
             SaveBasketDraftButton.IsEnabled = SepaContinueButton.IsEnabled && SepaScheduledPaymentBox?.IsChecked != true;
     }
 
-    private bool TryParseSepaAmount(out decimal amount)
+    private bool TryParseSepaAmount(out decimal amount) => TryParseAmountText(SepaAmountBox?.Text, out amount);
+
+    private static bool TryParseAmountText(string? input, out decimal amount)
     {
-        var text = SepaAmountBox?.Text?.Trim() ?? string.Empty;
+        var text = input?.Trim() ?? string.Empty;
         // The current culture is tried first without group separators; if it fails, commas become
         // dots under the invariant culture, so "12,50" parses as 12.50 even in an English locale.
         // Only then are group separators of the current culture accepted, as in "1.234,56".

@@ -121,20 +121,9 @@ public partial class MainWindow
 
     private bool TryParseSimulationInitialValue(out decimal value)
     {
-        var text = (SimulationInitialValueBox.Text ?? string.Empty).Trim();
-        // Tries the user's culture first, then retries with commas turned into dots under the
-        // invariant culture, so "1234,56" parses as 1234.56 either way. Thousand separators are
-        // allowed by NumberStyles.Number.
-        return decimal.TryParse(
-                   text,
-                   NumberStyles.Number,
-                   CultureInfo.CurrentCulture,
-                   out value)
-               || decimal.TryParse(
-                   text.Replace(',', '.'),
-                   NumberStyles.Number,
-                   CultureInfo.InvariantCulture,
-                   out value);
+        // Parsed like the transfer form's amount, so "1234,56" is 1234.56 in any culture and
+        // "1.234,56" still works in a German one.
+        return TryParseAmountText(SimulationInitialValueBox.Text, out value);
     }
 
     private void ManualSetup_OnClick(object? sender, RoutedEventArgs e)

@@ -345,10 +345,11 @@ public partial class MainWindow
             .Select(choice => choice.Account!)
             .ToArray();
         var currencies = accounts
+            .Where(account => account.Balance is not null)
             .GroupBy(account => account.Currency ?? account.BalanceCurrency ?? "EUR", StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        // A sum is shown only when all bank accounts share one currency. Zero groups means there
-        // are no bank accounts.
+        // A sum is shown only when all bank accounts with a fetched balance share one currency. Zero
+        // groups means no bank account has a fetched balance yet.
         TransactionView2BalanceText.Text = currencies.Length switch
         {
             1 => $"{currencies[0].Sum(account => account.Balance!.Value):N2} {currencies[0].Key}",

@@ -76,7 +76,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     /// <summary>Sets up an FM Testbank account of the given kind through the setup page.</summary>
-    private static async Task SetUpSimulationAccountAsync(Window window, int kind, decimal initialValue)
+    private static async Task SetUpSimulationAccountAsync(Window window, int kind, decimal initialValue, string? typed = null)
     {
         Click(Find<Button>(window, "AccountCreationNavigationButton"));
         Click(ButtonIn(Find<Control>(window, "SimulationBankOptionPanel"), "Testbank verwenden"));
@@ -84,7 +84,7 @@ public sealed class AccountsTests : IDisposable
         Click(Find<Button>(window, "OnlineSetupButton"));
         await WaitUntil(() => Find<Control>(window, "SimulationSetupPanel").IsVisible);
         Find<ComboBox>(window, "SimulationAccountTypeBox").SelectedIndex = kind;
-        Type(window, "SimulationInitialValueBox", initialValue.ToString("N2"));
+        Type(window, "SimulationInitialValueBox", typed ?? initialValue.ToString("N2"));
         Click(Find<Button>(window, "CreateSimulationAccountButton"));
         await WaitUntil(() => Find<Control>(window, "SetupCompletedPanel").IsVisible);
     }
@@ -104,7 +104,11 @@ public sealed class AccountsTests : IDisposable
         var window = await OpenAsync();
         await SetUpSimulationAccountAsync(window, 0, 1000m);
         Assert.Contains("Demobuchungen", Find<TextBlock>(window, "SetupCompletedText").Text);
-        await SetUpSimulationAccountAsync(window, 2, 2500.50m);
+        // A decimal comma is the decimal mark also where the culture takes it for a group separator.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        try { await SetUpSimulationAccountAsync(window, 2, 2500.50m, "2500,50"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         await ShowOverviewAsync(window);
 
         var overview = Texts(Find<Control>(window, "StoredBankAccessesPanel"));

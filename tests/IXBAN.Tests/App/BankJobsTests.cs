@@ -189,6 +189,10 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Assert.Contains("DE87 1234 5678 1234 5678 90", overview);
         Assert.Contains("DE60 1234 5678 1234 5678 91", overview);
         Assert.Contains("FinTS PIN/TAN · SMS-TAN · Verfahren 942", overview);
+
+        // The accounts have no balance before the first refresh; the grid page says so.
+        Click(Find<Button>(window, "TransactionsView2NavigationButton"));
+        await WaitUntil(() => Find<TextBlock>(window, "TransactionView2BalanceText").Text == "Noch nicht abgerufen");
         window.Close();
     }
 

@@ -91,6 +91,33 @@ public class DataStoreTests
     }
 
     [Fact]
+    public async Task OnlineSetup_AccountsLoadWithTheBanksAccountData_UntilAParameterUpdateReplacesIt()
+    {
+        using var temp = new TempWorkspace();
+        await using var bank = await IXBAN.Tests.Bank.StandInBank.StartAsync();
+        var profile = await bank.RegisterAsync();
+        var capabilities = FinTsCapabilityProfileBuilder.Build(profile.Parameters!);
+        await temp.Store.SaveCompletedSetupAsync(new CompletedBankSetup(
+            new FinDsBankRecord(bank.State.BankCode, bank.State.Bic, "Stand-in Bank", "", "", bank.Host.Endpoint.AbsoluteUri),
+            "erika", "erika", new TanMethodOption(capabilities.TanMethods[0], "SMS-TAN", ""), profile,
+            capabilities.Accounts.Select((account, index) => new SelectableBankAccount(index + 1, account)).ToArray()));
+
+        var accounts = Assert.Single(await temp.Store.LoadBankAccessesAsync()).Accounts;
+        Assert.Equal(
+            capabilities.Accounts.Select(item => (item.Account.CustomerId, item.Account.AccountType, item.Account.PrimaryName, item.Account.AllowedTransactions.Count)),
+            accounts.Select(account => account.FinTsInformation!).Select(item => (item.CustomerId, item.AccountType, item.PrimaryName, item.AllowedTransactions.Count)));
+
+        // The bank's next parameters no longer list the Tagesgeld account.
+        var update = new FinTsBankAccessProfile(profile.Identity, profile.SystemId, profile.NextSignatureId + 1, profile.RegistrationState,
+            profile.ParameterSegments.Where(segment => !Encoding.ASCII.GetString(segment.Span).Contains("DE60123456781234567891")),
+            profile.SelectedTanSecurityFunction, profile.LastSuccessfulScaAt, profile.UpdatedAt.AddSeconds(1));
+        Assert.NotNull(await temp.Store.TryUpdateFinTsBankAccessProfileAsync(profile.Identity.StorageKey, profile, update));
+        accounts = Assert.Single(await temp.Store.LoadBankAccessesAsync()).Accounts;
+        Assert.Null(accounts.Single(account => account.Iban == "DE60123456781234567891").FinTsInformation);
+        Assert.NotNull(accounts.Single(account => account.Iban == "DE87123456781234567890").FinTsInformation);
+    }
+
+    [Fact]
     public async Task Accounts_AreArchivedRestoredAndDeletedWithTheirImpact()
     {
         using var temp = new TempWorkspace();
