@@ -231,7 +231,11 @@ public partial class MainWindow : Window
         }.Any(value => value?.Contains(search, StringComparison.CurrentCultureIgnoreCase) == true);
 
     private static bool IsPaymentOrderInProgress(PaymentOrderState state) =>
-        state is PaymentOrderState.Queued or
+        state is PaymentOrderState.Prepared or
+            PaymentOrderState.AwaitingAuthorization or
+            PaymentOrderState.AwaitingBankStatus or
+            PaymentOrderState.DebitPending or
+            PaymentOrderState.Queued or
             PaymentOrderState.Preparing or
             PaymentOrderState.VopChecking or
             PaymentOrderState.AuthenticationRequired or
@@ -240,17 +244,28 @@ public partial class MainWindow : Window
             PaymentOrderState.NeedsStatusCheck;
 
     /// <summary>
-    /// A bank rejection counts as completed because no further processing follows.
+    /// A bank rejection, a cancelled or an expired order counts as completed because no further
+    /// processing follows.
     /// </summary>
     private static bool IsPaymentOrderCompleted(PaymentOrderState state) =>
-        state is PaymentOrderState.Completed or PaymentOrderState.RejectedByBank;
+        state is PaymentOrderState.Completed or PaymentOrderState.RejectedByBank or
+            PaymentOrderState.Accepted or
+            PaymentOrderState.Debited or
+            PaymentOrderState.Rejected or
+            PaymentOrderState.Cancelled or
+            PaymentOrderState.Expired;
 
     private static bool IsPaymentOrderActionRequired(PaymentOrderState state) =>
         state is PaymentOrderState.OrderCorrectionRequired or
             PaymentOrderState.ChangeApprovalNeeded or
             PaymentOrderState.BankDecisionRequired or
             PaymentOrderState.AuthenticationRejected or
-            PaymentOrderState.PreparationFailed;
+            PaymentOrderState.PreparationFailed or
+            PaymentOrderState.OutcomeUnknown or
+            PaymentOrderState.Deferred or
+            PaymentOrderState.RecipientVerificationFailed or
+            PaymentOrderState.NotSubmitted or
+            PaymentOrderState.Failed;
 
     private void PaymentOrdersGrid_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {

@@ -559,7 +559,7 @@ public partial class MainWindow : Window
         FinTsBankPaymentAvailability availability) =>
         aggregate == FinTsBankPaymentAvailability.Available ? availability : aggregate;
 
-    private async Task<FinTsKnownAccessProbeResult> VerifyBasketInstantPaymentAsync(FinTsKnownAccessProbe probe, FinTsKnownAccessProbeResult initial, char[] pin, FinTsBankAccessProfile reserved, StoredBankAccess access, long orderId)
+    private async Task<FinTsKnownAccessProbeResult> VerifyBasketInstantPaymentAsync(FinTsKnownAccessProbe probe, FinTsKnownAccessProbeResult initial, char[] pin, FinTsBankAccessProfile reserved, StoredBankAccess access, long orderId, bool basket)
     {
         FinTsInstantPaymentVerificationContinuation? continuation = initial.InstantPaymentVerificationContinuation;
         FinTsVopDecoupledAuthorizationState state = FinTsVopDecoupledAuthorizationState.Pending;
@@ -572,7 +572,12 @@ public partial class MainWindow : Window
             int attempt = initial.InstantPaymentStatusRequestSent ? 2 : 1;
             while (attempt <= 13 && continuation is not null)
             {
-                BasketStatusText.Text = $"IXBAN prüft den Status der Echtzeitüberweisung bei {access.InstitutionName} (Abfrage {attempt}) …";
+                // A single transfer shows the check on its own busy panel, not on the basket page.
+                var status = $"IXBAN prüft den Status der Echtzeitüberweisung bei {access.InstitutionName} (Abfrage {attempt}) …";
+                if (basket)
+                    BasketStatusText.Text = status;
+                else
+                    SetSepaPaymentBusy(true, status);
                 if (attempt > 1)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5));

@@ -636,6 +636,8 @@ public partial class MainWindow
         // actually registered one; a leftover id from an earlier payment would otherwise be marked
         // instead.
         _activeSepaPaymentOrderId = 0;
+        _sepaAuthorizationDisplay = "Noch nicht ermittelt";
+        var paymentDialogOpened = false;
         var pin = Array.Empty<char>();
         try
         {
@@ -701,6 +703,7 @@ public partial class MainWindow
             var probe = CreateKnownAccessProbe(CreateTransport(httpClient));
             var options = CreateOptions(access, access.TanMethod);
             var dialog = await OpenFinTsPaymentDialogAsync(probe, options, profile, pin, method, access.TanMethod);
+            paymentDialogOpened = true;
             SetSepaProcessingStage(2, "Empfängerprüfung und Auftrag werden an die Bank übermittelt …");
             var outcome = await ExecuteFinTsPaymentAsync(
                 probe, options, dialog, pin, preparedPayment, method, registration.Order.Id, null);
@@ -732,6 +735,11 @@ public partial class MainWindow
                     outcome.Evaluation?.OverallResultCode?.ToString() ?? FinTsVopResultCode.NoMatch.ToString());
                 return;
             }
+
+            // A payee check that needed no decision is kept with the order as released; a
+            // mismatch released despite the check was stored with that decision.
+            if (!outcome.MismatchAuthorized)
+                await PersistActiveVopEvaluationAsync(outcome.Evaluation, "Released");
 
             SetSepaProcessingStage(4, "Die Bankrückmeldung wird ausgewertet …");
             // The bank may have received the order even though its outcome could not be
@@ -795,14 +803,13 @@ public partial class MainWindow
                 or IOException or FormatException or ArgumentException or SqliteException
                 or System.ComponentModel.Win32Exception)
         {
-            // Only an order that has already been registered is marked unknown. A failure before
+            // Only an order that has already been registered is marked. A failure before
             // registration, for example while loading the access, leaves no journal entry to update.
             if (_activeSepaPaymentOrderId > 0)
             {
-                await MarkSepaOrderUnknownAsync(
-                    _activeSepaPaymentOrderId,
-                    "Der Bankauftrag ist nach einem Verarbeitungsfehler nicht sicher abgeschlossen; es erfolgt keine automatische erneute Übertragung.",
-                    null);
+                await MarkFailedSepaOrderAsync(
+                    paymentDialogOpened,
+                    "Der Bankauftrag ist nach einem Verarbeitungsfehler nicht sicher abgeschlossen; es erfolgt keine automatische erneute Übertragung.");
             }
             LogProtocol(
                 "APP payment-failed; " +
@@ -821,10 +828,9 @@ public partial class MainWindow
             // its listed types. It gets the same "no automatic resubmission" treatment.
             if (_activeSepaPaymentOrderId > 0)
             {
-                await MarkSepaOrderUnknownAsync(
-                    _activeSepaPaymentOrderId,
-                    "Die Ausführung wurde abgebrochen; es erfolgt keine automatische erneute Übertragung.",
-                    null);
+                await MarkFailedSepaOrderAsync(
+                    paymentDialogOpened,
+                    "Die Ausführung wurde abgebrochen; es erfolgt keine automatische erneute Übertragung.");
             }
             LogProtocol(
                 "APP payment-failed; reason=cancelled; sender-visible=true; reference-included=false",
@@ -941,7 +947,7 @@ public partial class MainWindow
 
         if (result.InstantPaymentVerificationContinuation is not null)
         {
-            result = await VerifyBasketInstantPaymentAsync(probe, result, pin, reserved, access, orderId);
+            result = await VerifyBasketInstantPaymentAsync(probe, result, pin, reserved, access, orderId, basketOrderId.HasValue);
         }
 
         return (result, null, (result.VopPollingResponse ?? result.VopBankResponse)?.VopEvaluation ?? evaluation, mismatchAuthorized);
@@ -970,6 +976,19 @@ public partial class MainWindow
                 false)
             : assessment;
     }
+
+    /// <summary>
+    /// Before the payment dialog is open no part of the order has gone to the bank, so it is marked
+    /// not submitted and may be sent again; after that its outcome is unknown.
+    /// </summary>
+    private Task MarkFailedSepaOrderAsync(bool paymentDialogOpened, string unknownSummary) =>
+        paymentDialogOpened
+            ? MarkSepaOrderUnknownAsync(_activeSepaPaymentOrderId, unknownSummary, null)
+            : _dataStore.UpdatePaymentOrderAsync(
+                _activeSepaPaymentOrderId,
+                PaymentOrderState.NotSubmitted,
+                "Der Zahlungsdialog der Bank wurde nicht geöffnet; der Auftrag wurde nicht gesendet.",
+                null);
 
     private async Task MarkSepaOrderUnknownAsync(long orderId, string summary, FinTsKnownAccessProbeResult? result)
     {

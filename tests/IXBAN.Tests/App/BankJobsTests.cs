@@ -150,18 +150,21 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Find<CheckBox>(window, "SepaInstantPaymentBox").IsChecked = instant;
     }
 
-    private static async Task ReviewTransferAsync(Finance.Manager.MainWindow window, string creditor, string iban, string amount, bool instant = false, string source = GiroIban)
+    private static async Task ReviewTransferAsync(Finance.Manager.MainWindow window, string creditor, string iban, string amount, bool instant = false, string source = GiroIban, bool repeated = false)
     {
         await FillTransferAsync(window, creditor, iban, amount, instant, source);
         Click(Find<Button>(window, "SepaContinueButton"));
+        // The journal holds the same order of today; the warning is confirmed.
+        if (repeated)
+            Click(ButtonWith(await DialogAsync<Window>(window), "Trotzdem weiter"));
         await WaitUntil(() => Find<Control>(window, "SepaReviewPanel").IsVisible || Find<Control>(window, "SepaFormStatusPanel").IsVisible);
         Assert.True(Find<Control>(window, "SepaReviewPanel").IsVisible, Find<TextBlock>(window, "SepaFormStatusText").Text);
     }
 
     /// <summary>J27 up to the bank: form, review, confirmation, release, PIN.</summary>
-    private static async Task ReleaseTransferAsync(Finance.Manager.MainWindow window, string creditor, string iban, string amount, bool instant = false, string source = GiroIban, string pin = StandInBank.Pin)
+    private static async Task ReleaseTransferAsync(Finance.Manager.MainWindow window, string creditor, string iban, string amount, bool instant = false, string source = GiroIban, string pin = StandInBank.Pin, bool repeated = false)
     {
-        await ReviewTransferAsync(window, creditor, iban, amount, instant, source);
+        await ReviewTransferAsync(window, creditor, iban, amount, instant, source, repeated);
         Assert.True(Find<CheckBox>(window, "SepaPaymentConfirmationBox").IsEnabled);
         Find<CheckBox>(window, "SepaPaymentConfirmationBox").IsChecked = true;
         Click(Find<Button>(window, "SepaLiveReleaseButton"));
@@ -284,6 +287,29 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Assert.Equal("Bitte Empfängername und IBAN prüfen und korrigieren. Der Auftrag wurde nicht freigegeben.", Find<TextBlock>(window, "SepaFormStatusText").Text);
         Assert.Equal(bookings, giro.Bookings.Count);
         Assert.Equal(PaymentOrderState.Deferred, Assert.Single((await OrdersAsync(window))).State);
+
+        // The deferred order may be sent again; a wrong PIN keeps the bank from opening the
+        // dialog, so that order never left and the same transfer goes out with the right PIN.
+        await ReleaseTransferAsync(window, "Moritz Beispiel", MaxIban, "30", pin: "99999", repeated: true);
+        await WaitUntil(() => Find<TextBlock>(window, "SepaReviewStatusText").Text?.Contains("PIN") == true, 30);
+        Assert.Equal(bookings, giro.Bookings.Count);
+        await ReleaseTransferAsync(window, "Moritz Beispiel", MaxIban, "30", repeated: true);
+        mismatch = await DialogAsync<VopMismatchDecisionWindow>(window);
+        mismatch.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        Click(ButtonWith(mismatch, "Trotz Abweichung fortfahren"));
+        await EnterTanAsync(window);
+        await WaitUntil(() => Find<Control>(window, "SepaCompletionPanel").IsVisible, 30);
+        Assert.Equal(bookings + 1, giro.Bookings.Count);
+
+        // Every listed order falls into the status group its state means.
+        var orders = await OrdersAsync(window);
+        Assert.Equal([PaymentOrderState.Deferred, PaymentOrderState.NotSubmitted, PaymentOrderState.Accepted], orders.OrderBy(order => order.Id).Select(order => order.State));
+        var groups = Enumerable.Range(1, 3).Select(index =>
+        {
+            Find<ComboBox>(window, "PaymentOrdersStatusComboBox").SelectedIndex = index;
+            return Find<DataGrid>(window, "PaymentOrdersGrid").ItemsSource!.Cast<object>().Count();
+        }).ToArray();
+        Assert.Equal([0, 1, 2], groups);
         window.Close();
     }
 
@@ -325,6 +351,9 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         await ReleaseTransferAsync(window, "Erika Mustermann", GiroIban, "5", source: MaxIban, pin: pin);
         tans.Add(await EnterTanAsync(window));
         await WaitUntil(() => Find<Control>(window, "SepaCompletionPanel").IsVisible, 30);
+        // The matched payee check is kept with the order.
+        var order = Assert.Single(await OrdersAsync(window));
+        Assert.Equal(("Match", "Released"), (order.VopResult, order.VopDecision));
 
         var store = (FinanceDataStore)typeof(Finance.Manager.MainWindow).GetField("_dataStore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
         // The archive is written in the background; the page shows what is stored when it opens.
