@@ -984,11 +984,9 @@ public partial class MainWindow
     private Task MarkFailedSepaOrderAsync(bool paymentDialogOpened, string unknownSummary) =>
         paymentDialogOpened
             ? MarkSepaOrderUnknownAsync(_activeSepaPaymentOrderId, unknownSummary, null)
-            : _dataStore.UpdatePaymentOrderAsync(
-                _activeSepaPaymentOrderId,
+            : UpdateActivePaymentOrderAsync(
                 PaymentOrderState.NotSubmitted,
-                "Der Zahlungsdialog der Bank wurde nicht geöffnet; der Auftrag wurde nicht gesendet.",
-                null);
+                "Der Zahlungsdialog der Bank wurde nicht geöffnet; der Auftrag wurde nicht gesendet.");
 
     private async Task MarkSepaOrderUnknownAsync(long orderId, string summary, FinTsKnownAccessProbeResult? result)
     {
