@@ -304,6 +304,7 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         // Every listed order falls into the status group its state means.
         var orders = await OrdersAsync(window);
         Assert.Equal([PaymentOrderState.Deferred, PaymentOrderState.NotSubmitted, PaymentOrderState.Accepted], orders.OrderBy(order => order.Id).Select(order => order.State));
+        Assert.Null(orders.Single(order => order.State == PaymentOrderState.NotSubmitted).SubmittedAt);
         var groups = Enumerable.Range(1, 3).Select(index =>
         {
             Find<ComboBox>(window, "PaymentOrdersStatusComboBox").SelectedIndex = index;

@@ -243,7 +243,6 @@ public class DataStoreTests
         Assert.True((await temp.Store.TryRegisterPaymentOrderAsync(Order("KEY", "F3"))).Created);
         var orders = await temp.Store.LoadRecentPaymentOrdersAsync(10);
         Assert.Equal([PaymentOrderState.Prepared, PaymentOrderState.NotSubmitted], orders.Select(order => order.State));
-        Assert.NotNull(orders[1].SubmittedAt);
     }
 
     [Fact]
