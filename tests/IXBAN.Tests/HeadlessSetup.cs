@@ -2,6 +2,10 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(IXBAN.Tests.HeadlessSetup))]
+// One application and dispatcher for all tests: the charts post their throttled updates from
+// pool threads, and one arriving between two isolated tests would leave the next without a
+// working dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace IXBAN.Tests;
 
