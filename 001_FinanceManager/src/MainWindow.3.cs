@@ -251,7 +251,7 @@ public partial class MainWindow : Window
                 // Example: balance 1,000.00 and newest amount -50.00 gives this row 1,000.00 and
                 // the next row 1,050.00.
                 balances[transaction.Id] = $"{balance:N2} {currency}".TrimEnd();
-                balance -= transaction.SignedAmount!.Value;
+                balance -= transaction.SignedAmount ?? 0m;
             }
         }
         return balances;

@@ -165,6 +165,16 @@ public sealed class TransactionsAndReportsTests : IDisposable
         Click(Named<Button>(window, button => Equals(button.Tag, "iban")));
         await WaitUntil(() => window.Clipboard!.GetTextAsync().Result == transaction.PartnerIban);
         window.Close();
+
+        // A booking the bank sent without an amount is listed and leaves the balance as it is.
+        await _store.SaveTransactionsAsync(transaction.AccountId, [new FinTsCamtTransaction(FinTsCamtBookingStatus.Booked, Today, Today, null, "EUR",
+            FinTsCreditDebitIndicator.Debit, false, "Ohne Betrag", null, null, null, null, null)], DateTimeOffset.Now, replacePending: false);
+        window = OpenAgain();
+        Click(Find<Button>(window, "TransactionsView2NavigationButton"));
+        grid = Find<DataGrid>(window, "TransactionsView2Grid");
+        await WaitUntil(() => Rows(grid).Length == last90.Length + 1);
+        Assert.Equal(Money(2500m), P(Rows(grid)[1], "RunningBalanceDisplay"));
+        window.Close();
     }
 
     [AvaloniaFact]
