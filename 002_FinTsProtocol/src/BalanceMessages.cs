@@ -153,7 +153,7 @@ public static class FinTsBalanceResponseCodec
             legacy = new FinTsLegacyAccountIdentifier(elements[2].DecodeText(), elements[3].IsEmpty ? null : elements[3].DecodeText(),
                 new FinTsBankIdentifier(elements[4].IsEmpty ? "280" : elements[4].DecodeText(), elements[5].IsEmpty ? null : elements[5].DecodeText()));
         }
-        return new FinTsBalanceAccountReference(legacy, elements[0].DecodeText(), elements[1].IsEmpty ? null : elements[1].DecodeText());
+        return new FinTsBalanceAccountReference(legacy, elements[0].IsEmpty ? null : elements[0].DecodeText(), elements[1].IsEmpty ? null : elements[1].DecodeText());
     }
 
     private static FinTsSignedBalance DecodeSignedBalance(FinTsDataElementGroup field, string name)
