@@ -98,7 +98,7 @@ public static partial class FinTsMt940Parser
         if (fields.Count == 0) return new TransactionDetails(null, FindIban(text), text, null);
         var purpose = Join(fields, "32", "33");
         var party = Join(fields, "20", "21", "22", "23", "24", "25", "26", "27", "28", "29", "60", "61", "62", "63");
-        return new TransactionDetails(string.IsNullOrWhiteSpace(purpose) ? null : purpose, FindIban(text), string.IsNullOrWhiteSpace(party) ? text : party, FindEndToEndId(text));
+        return new TransactionDetails(string.IsNullOrWhiteSpace(purpose) ? null : purpose, FindIban(Join(fields, "31")), string.IsNullOrWhiteSpace(party) ? text : party, FindEndToEndId(text));
     }
     /// <summary>
     /// Spaces are removed first so that grouped IBANs match. The first match wins.

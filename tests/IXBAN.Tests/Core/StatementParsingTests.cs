@@ -11,7 +11,7 @@ public class StatementParsingTests
         ":20:STARTUMS\r\n:25:10020030/1234567\r\n:28C:00001/001\r\n:60F:C231231EUR1000,00\r\n" +
         ":61:2401020102D50,00NMSCNONREF//BANK1\r\n" +
         ":86:177?00SEPA-UEBERWEISUNG?20EREF+E2E-1 ?21Miete Januar?30COBADEFF?31DE02120300000000202051\r\n?32Max Mustermann\r\n" +
-        ":61:2401030103C1200,NTRFNONREF\r\n:86:166?00GUTSCHRIFT?20Lohn?32Arbeitgeber GmbH\r\n" +
+        ":61:2401030103C1200,NTRFNONREF\r\n:86:166?00GUTSCHRIFT?20Lohn PN 12 3456 7890 1234?32Arbeitgeber GmbH\r\n" +
         ":62F:C240103EUR2150,00\r\n-\r\n" +
         ":20:STARTUMS\r\n:25:10020030/1234567\r\n:28C:00002/001\r\n:60F:C240103EUR2150,00\r\n" +
         ":61:2401050105RD12,5NMSCNONREF\r\n:62F:C240105EUR2162,50\r\n-";
@@ -31,6 +31,8 @@ public class StatementParsingTests
         Assert.Equal("E2E-1", rent.EndToEndId);
         Assert.Equal("BANK1", rent.AccountServicerReference);
         Assert.Equal(1200m, summary.Transactions[1].SignedAmount);
+        // Only the account subfield names the partner's IBAN, not a number in the purpose.
+        Assert.Null(summary.Transactions[1].PartnerIban);
         // A reversal of a debit gives the money back.
         Assert.True(summary.Transactions[2].IsReversal);
         Assert.Equal(12.5m, summary.Transactions[2].SignedAmount);
