@@ -8,7 +8,7 @@ using static IXBAN.Tests.AppHarness;
 namespace IXBAN.Tests.App;
 
 /// <summary>
-/// Bank access setup and the accounts overview (J7-J9, J11, J12, J14-J17), driven through the main
+/// Bank access setup and the accounts overview, driven through the main
 /// window's own buttons on a fresh workspace.
 /// </summary>
 public sealed class AccountsTests : IDisposable
@@ -35,7 +35,7 @@ public sealed class AccountsTests : IDisposable
         => root.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, content));
 
     [AvaloniaFact]
-    public async Task J7_iban_finds_the_bank_and_search_finds_it_by_name()
+    public async Task Iban_finds_the_bank_and_search_finds_it_by_name()
     {
         var window = await OpenAsync();
         Assert.Contains("5 Institute", Find<TextBlock>(window, "FinDsMetadataText").Text);
@@ -55,7 +55,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J8_edited_bank_record_is_accepted_with_an_https_url_only()
+    public async Task Edited_bank_record_is_accepted_with_an_https_url_only()
     {
         var window = await OpenAsync();
         Type(window, "IbanBox", "DE02120300000000202051");
@@ -99,7 +99,7 @@ public sealed class AccountsTests : IDisposable
         => root.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text ?? "").ToArray();
 
     [AvaloniaFact]
-    public async Task J9_simulation_giro_and_depot_are_set_up_with_their_initial_values()
+    public async Task Simulation_giro_and_depot_are_set_up_with_their_initial_values()
     {
         var window = await OpenAsync();
         await SetUpSimulationAccountAsync(window, 0, 1000m);
@@ -119,7 +119,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J11_manual_account_is_saved_without_online_access()
+    public async Task Manual_account_is_saved_without_online_access()
     {
         var window = await OpenAsync();
         Type(window, "IbanBox", "DE02120300000000202051");
@@ -171,7 +171,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J12_overview_totals_per_currency_with_pending_and_archived_accounts()
+    public async Task Overview_totals_per_currency_with_pending_and_archived_accounts()
     {
         var window = await OpenWithFinTsAccessAsync();
         await SetUpSimulationAccountAsync(window, 1, 99.50m);
@@ -199,7 +199,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J14_J15_information_overlay_and_archive_restore_delete_with_impact()
+    public async Task J15_information_overlay_and_archive_restore_delete_with_impact()
     {
         var window = await OpenAsync();
         await SetUpSimulationAccountAsync(window, 0, 1000m);
@@ -231,7 +231,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J16_forgetting_the_pin_and_disconnecting_remove_the_stored_pin()
+    public async Task Forgetting_the_pin_and_disconnecting_remove_the_stored_pin()
     {
         var stubs = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(stubs, "stubs", "keychain", "security")))
@@ -268,7 +268,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J17_demo_data_is_generated_for_the_simulation_accounts()
+    public async Task Demo_data_is_generated_for_the_simulation_accounts()
     {
         var window = await OpenAsync();
         await SetUpSimulationAccountAsync(window, 1, 5000m);

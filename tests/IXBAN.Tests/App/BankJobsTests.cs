@@ -8,7 +8,7 @@ using static IXBAN.Tests.AppHarness;
 namespace IXBAN.Tests.App;
 
 /// <summary>
-/// The bank jobs (J10, J13, J21, J27, J29) run headless from the main window's own handlers
+/// The bank jobs run headless from the main window's own handlers
 /// against the stand-in bank (stubs/FinTsBank), started by the class on a free port.
 /// </summary>
 public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposable, IClassFixture<BankJobsTests.TrustedBank>
@@ -100,7 +100,7 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
     }
 
     /// <summary>
-    /// J10: the bundled directory entry, its PIN/TAN URL set with the edit form, TAN methods, login
+    /// The bundled directory entry, its PIN/TAN URL set with the edit form, TAN methods, login
     /// with the SMS TAN (942) or app approval (946), all accounts taken. Returns the TAN used.
     /// </summary>
     private async Task<string?> SetUpAccessAsync(Finance.Manager.MainWindow window, string user = "erika", string pin = StandInBank.Pin, string method = "942")
@@ -161,7 +161,7 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Assert.True(Find<Control>(window, "SepaReviewPanel").IsVisible, Find<TextBlock>(window, "SepaFormStatusText").Text);
     }
 
-    /// <summary>J27 up to the bank: form, review, confirmation, release, PIN.</summary>
+    /// <summary>A transfer up to the bank: form, review, confirmation, release, PIN.</summary>
     private static async Task ReleaseTransferAsync(Finance.Manager.MainWindow window, string creditor, string iban, string amount, bool instant = false, string source = GiroIban, string pin = StandInBank.Pin, bool repeated = false)
     {
         await ReviewTransferAsync(window, creditor, iban, amount, instant, source, repeated);

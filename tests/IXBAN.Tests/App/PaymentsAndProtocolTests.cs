@@ -10,7 +10,7 @@ using static IXBAN.Tests.AppHarness;
 namespace IXBAN.Tests.App;
 
 /// <summary>
-/// Payments with the simulation bank "FM Testbank" and the protocol pages (J26, J28-J34), driven
+/// Payments with the simulation bank "FM Testbank" and the protocol pages, driven
 /// through the main window's own buttons on a workspace with two simulation giro accounts.
 /// </summary>
 public sealed class PaymentsAndProtocolTests : IDisposable
@@ -84,7 +84,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J26_transfer_to_own_simulation_account_books_on_both_accounts()
+    public async Task Transfer_to_own_simulation_account_books_on_both_accounts()
     {
         var window = await OpenAsync();
         FillTransfer(window, "25", "Miete");
@@ -114,7 +114,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J28_payee_saved_as_contact_is_picked_as_template()
+    public async Task Payee_saved_as_contact_is_picked_as_template()
     {
         var window = await OpenAsync();
         FillTransfer(window, "10", "Abo");
@@ -135,7 +135,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J29_basket_drafts_open_remove_send_and_clear()
+    public async Task Basket_drafts_open_remove_send_and_clear()
     {
         var window = await OpenAsync();
         foreach (var (amount, purpose) in new[] { ("10", "A"), ("20", "B"), ("5", "C") })
@@ -175,7 +175,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J30_journal_lists_filters_details_copies_and_opens_the_protocol()
+    public async Task Journal_lists_filters_details_copies_and_opens_the_protocol()
     {
         var window = await OpenAsync();
         FillTransfer(window, "25", "Miete");
@@ -214,7 +214,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J31_contacts_are_added_edited_and_listed()
+    public async Task Contacts_are_added_edited_and_listed()
     {
         var window = await OpenAsync();
         Click(Find<Button>(window, "ContactsNavigationButton"));
@@ -267,7 +267,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J32_live_protocol_is_redacted_copied_and_cleared()
+    public async Task Live_protocol_is_redacted_copied_and_cleared()
     {
         var window = await OpenProtocolAfterTransferAsync();
         var status = Find<TextBox>(window, "StatusProtocolText");
@@ -286,7 +286,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J33_archive_filters_runs_opens_details_and_shows_feedback_patterns()
+    public async Task Archive_filters_runs_opens_details_and_shows_feedback_patterns()
     {
         var window = await OpenProtocolAfterTransferAsync();
         var now = DateTimeOffset.UtcNow;
@@ -324,7 +324,7 @@ public sealed class PaymentsAndProtocolTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J34_support_package_holds_the_redacted_files_of_each_run()
+    public async Task Support_package_holds_the_redacted_files_of_each_run()
     {
         var window = await OpenProtocolAfterTransferAsync();
         var cases = await _store.LoadAllBankProtocolCasesAsync();

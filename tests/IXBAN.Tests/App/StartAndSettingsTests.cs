@@ -19,7 +19,7 @@ namespace IXBAN.Tests.App;
 public sealed class StartAndSettingsCollection;
 
 /// <summary>
-/// Start, login, workspaces and settings (J1-J6, J35-J38), driven through the program's own App with its
+/// Start, login, workspaces and settings, driven through the program's own App with its
 /// settings pointed at a temporary folder, its windows and their buttons; folder pickers answer with a set folder.
 /// </summary>
 [Collection(nameof(StartAndSettingsTests))]
@@ -117,7 +117,7 @@ public sealed class StartAndSettingsTests : IDisposable
             .SetValue(window, FolderPicker.Create<IStorageProvider>(path));
 
     [AvaloniaFact]
-    public async Task J1_first_start_registers_a_user_creates_a_workspace_and_opens_the_main_window()
+    public async Task First_start_registers_a_user_creates_a_workspace_and_opens_the_main_window()
     {
         var registration = Assert.IsType<LoginWindow>(Start());
         Type(registration, "UserNameBox", "Erika Muster");
@@ -144,7 +144,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J2_later_start_refuses_a_wrong_password_and_signs_in_with_the_right_one()
+    public void Later_start_refuses_a_wrong_password_and_signs_in_with_the_right_one()
     {
         WorkspaceWithUser("ws");
         var login = Assert.IsType<LoginWindow>(Start());
@@ -158,7 +158,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J3_login_window_opens_an_existing_workspace_and_sets_up_a_new_one()
+    public async Task Login_window_opens_an_existing_workspace_and_sets_up_a_new_one()
     {
         var other = WorkspaceWithUser("andere", "Max Muster");
         WorkspaceWithUser("ws");
@@ -192,7 +192,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J4_saved_login_through_the_keychain_stand_in()
+    public void Saved_login_through_the_keychain_stand_in()
     {
         UseKeychainStandIn();
         WorkspaceWithUser("ws");
@@ -209,7 +209,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J5_lock_and_logout_return_to_the_login_window()
+    public void Lock_and_logout_return_to_the_login_window()
     {
         WorkspaceWithUser("ws");
         var main = LogIn(Start());
@@ -227,7 +227,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J6_changes_the_password_and_removes_the_saved_one()
+    public void Changes_the_password_and_removes_the_saved_one()
     {
         UseKeychainStandIn();
         var workspace = WorkspaceWithUser("ws");
@@ -264,7 +264,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J35_general_settings_remember_simulation_and_update_check_and_say_there_is_no_update_channel()
+    public void General_settings_remember_simulation_and_update_check_and_say_there_is_no_update_channel()
     {
         WorkspaceWithUser("ws");
         var login = Start();
@@ -290,7 +290,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J36_workspace_settings_show_the_workspace_and_new_open_copy_take_effect_after_restart()
+    public async Task Workspace_settings_show_the_workspace_and_new_open_copy_take_effect_after_restart()
     {
         var main = _harness.OpenMainWindow();
         var current = Find<TextBlock>(main, "CurrentWorkspaceText").Text!;
@@ -320,7 +320,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J37_profile_appearance_and_user_management_pages_show_the_user()
+    public void Profile_appearance_and_user_management_pages_show_the_user()
     {
         WorkspaceWithUser("ws");
         var main = LogIn(Start());
@@ -341,7 +341,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void J38_about_from_the_native_menu_and_help_in_the_app()
+    public void About_from_the_native_menu_and_help_in_the_app()
     {
         WorkspaceWithUser("ws");
         var main = LogIn(Start());
@@ -380,7 +380,7 @@ public sealed class StartAndSettingsTests : IDisposable
     }
 }
 
-/// <summary>The update catalogs' check against an update server on 127.0.0.1 (J35).</summary>
+/// <summary>The update catalogs' check against an update server on 127.0.0.1.</summary>
 public sealed class UpdateCatalogTests
 {
     [Theory]

@@ -18,9 +18,9 @@ using static IXBAN.Tests.AppHarness;
 namespace IXBAN.Tests.App;
 
 /// <summary>
-/// J18-J20 and J22-J25 from the app's buttons on a workspace with an FM Testbank giro account and its
-/// demo bookings (set up after the first open, as the setup page does); sums are checked against the
-/// demo bookings themselves.
+/// Transactions, categories, contacts from bookings and reports from the app's buttons on a workspace
+/// with an FM Testbank giro account and its demo bookings (set up after the first open, as the setup
+/// page does); sums are checked against the demo bookings themselves.
 /// </summary>
 public sealed class TransactionsAndReportsTests : IDisposable
 {
@@ -107,7 +107,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J18_transactions_by_day_and_in_the_grid_with_filters_search_details_and_copy()
+    public async Task Transactions_by_day_and_in_the_grid_with_filters_search_details_and_copy()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "TransactionsNavigationButton"));
@@ -178,7 +178,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J19_a_category_picked_in_the_details_is_stored_and_shown()
+    public async Task A_category_picked_in_the_details_is_stored_and_shown()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "TransactionsView2NavigationButton"));
@@ -205,7 +205,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J20_balance_chart_and_column_settings_are_remembered_for_the_workspace()
+    public async Task Balance_chart_and_column_settings_are_remembered_for_the_workspace()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "TransactionsView2NavigationButton"));
@@ -241,7 +241,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J22_a_contact_is_created_from_a_transaction()
+    public async Task A_contact_is_created_from_a_transaction()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "TransactionsView2NavigationButton"));
@@ -262,7 +262,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J23_income_and_expenses_by_month_match_the_bookings()
+    public async Task Income_and_expenses_by_month_match_the_bookings()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "IncomeExpenseReportNavigationButton"));
@@ -290,7 +290,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J24_category_report_sums_each_main_category_with_its_partners()
+    public async Task Category_report_sums_each_main_category_with_its_partners()
     {
         var window = await OpenWithDemoAccountAsync();
         var parents = (await _store.LoadCategoriesAsync()).ToDictionary(category => category.Name, category => category.ParentName ?? category.Name);
@@ -323,7 +323,7 @@ public sealed class TransactionsAndReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J25_counterparty_report_ranks_partners_with_trend_and_bookings()
+    public async Task Counterparty_report_ranks_partners_with_trend_and_bookings()
     {
         var window = await OpenWithDemoAccountAsync();
         Click(Find<Button>(window, "IncomeExpenseReportNavigationButton"));
