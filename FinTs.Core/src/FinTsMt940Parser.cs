@@ -96,9 +96,9 @@ public static partial class FinTsMt940Parser
         // ToDictionary throws if the same ?NN subfield key appears twice.
         var fields = StructuredField().Matches(text).ToDictionary(static match => match.Groups[1].Value, static match => match.Groups[2].Value.Trim(), StringComparer.Ordinal);
         if (fields.Count == 0) return new TransactionDetails(null, FindIban(text), text, null);
-        var purpose = Join(fields, "32", "33");
-        var party = Join(fields, "20", "21", "22", "23", "24", "25", "26", "27", "28", "29", "60", "61", "62", "63");
-        return new TransactionDetails(string.IsNullOrWhiteSpace(purpose) ? null : purpose, FindIban(Join(fields, "31")), string.IsNullOrWhiteSpace(party) ? text : party, FindEndToEndId(text));
+        var partnerName = Join(fields, "32", "33");
+        var purpose = Join(fields, "20", "21", "22", "23", "24", "25", "26", "27", "28", "29", "60", "61", "62", "63");
+        return new TransactionDetails(string.IsNullOrWhiteSpace(partnerName) ? null : partnerName, FindIban(Join(fields, "31")), string.IsNullOrWhiteSpace(purpose) ? text : purpose, FindEndToEndId(text));
     }
     /// <summary>
     /// Spaces are removed first so that grouped IBANs match. The first match wins.
