@@ -14,24 +14,24 @@ public static class FinTsCapabilityProfileBuilder
 
         // SortedSet keeps each operation's versions ascending and drops a version the bank
         // advertises twice.
-        var adverted = new Dictionary<SegmentCode, SortedSet<int>>();
+        var advertisedVersions = new Dictionary<SegmentCode, SortedSet<int>>();
         foreach (var segment in parameters.AllSegments)
         {
             // Only parameter segments that map to a request code count as advertised operations;
             // all others are skipped.
             if (TryMapParameterCode(segment.Header.Code, out var requestCode))
             {
-                if (!adverted.TryGetValue(requestCode, out var versions))
+                if (!advertisedVersions.TryGetValue(requestCode, out var versions))
                 {
                     versions = [];
-                    adverted.Add(requestCode, versions);
+                    advertisedVersions.Add(requestCode, versions);
                 }
 
                 versions.Add(segment.Header.Version);
             }
         }
 
-        var operations = adverted.ToDictionary(
+        var operations = advertisedVersions.ToDictionary(
             item => item.Key,
             item => new FinTsAdvertisedOperation(item.Key, item.Value.ToArray()));
         // Account-bound accounts get a capability with the user-parameter usage, which may be

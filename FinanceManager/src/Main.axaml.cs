@@ -14,15 +14,15 @@ namespace Finance.Manager;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private partial class TransactionTemplates
     {
         /// <summary>
         /// Resolves the window that owns the template, so row events go to its handler; the cast
         /// assumes the root object is always a MainWindow.
         /// </summary>
-        private static MainWindow GetRoot(IServiceProvider c)
+        private static MainWindow GetRoot(IServiceProvider serviceProvider)
         {
-            IRootObjectProvider provider = (IRootObjectProvider)c.GetService(typeof(IRootObjectProvider))!;
+            IRootObjectProvider provider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             return (MainWindow)provider.RootObject;
         }
 
@@ -31,9 +31,9 @@ public partial class MainWindow : Window
         /// holding a padded clickable row with five columns for date, counterparty, purpose,
         /// category and amount.
         /// </summary>
-        public static object Build_3(IServiceProvider c)
+        public static object BuildTransactionRow(IServiceProvider serviceProvider)
         {
-            MainWindow root = GetRoot(c);
+            MainWindow root = GetRoot(serviceProvider);
 
             Border outer = new Border
             {
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
             return outer;
         }
 
-        public static object Build_4(IServiceProvider c)
+        public static object BuildDisplayNameCell(IServiceProvider serviceProvider)
         {
             TextBlock textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new ReflectionBinding("DisplayName"));
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         /// Amount cell for a table column: same text and brush as the row's amount, right-aligned,
         /// with styling from the table-money class.
         /// </summary>
-        public static object Build_5(IServiceProvider c)
+        public static object BuildAmountCell(IServiceProvider serviceProvider)
         {
             TextBlock textBlock = new TextBlock();
             textBlock.Classes.Add("table-money");
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         /// Running balance cell: uses the table-money class like the amount cell but has no brush
         /// binding, so it keeps the inherited or styled foreground.
         /// </summary>
-        public static object Build_6(IServiceProvider c)
+        public static object BuildRunningBalanceCell(IServiceProvider serviceProvider)
         {
             TextBlock textBlock = new TextBlock();
             textBlock.Classes.Add("table-money");

@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         // The currency comes from the first source that has one. It becomes empty when none is
         // set, and TrimEnd then removes the trailing space, e.g. "1.234,50 " becomes "1.234,50".
         var displayedCurrency = availableAmount?.Currency ?? account.BalanceCurrency ?? account.Currency ?? string.Empty;
-        var balance = new TextBlock
+        var availableText = new TextBlock
         {
             Text = displayedAmount is { } value
                 ? $"{value:N2} {displayedCurrency}".TrimEnd()
@@ -312,10 +312,10 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = new SolidColorBrush(Color.Parse("#52647D"))
         };
-        Grid.SetColumn(balance, 2);
-        grid.Children.Add(balance);
+        Grid.SetColumn(availableText, 2);
+        grid.Children.Add(availableText);
 
-        var amount = new TextBlock
+        var balanceText = new TextBlock
         {
             Text = account.IsPortfolio ? account.PortfolioValueDisplay : account.BalanceDisplay,
             FontSize = 16,
@@ -324,8 +324,8 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(amount, 3);
-        grid.Children.Add(amount);
+        Grid.SetColumn(balanceText, 3);
+        grid.Children.Add(balanceText);
 
         // The timestamp is converted to local time for display only. A null value means the
         // account was never fetched.

@@ -570,13 +570,13 @@ public partial class MainWindow : Window
         }
         if (entry.StartsWith("APP payment-post-submit", StringComparison.Ordinal))
         {
-            var state2 = DiagnosticProtocolRouter.Value(entry, "journal-state") ?? string.Empty;
+            var journalState = DiagnosticProtocolRouter.Value(entry, "journal-state") ?? string.Empty;
             // An instant payment still awaiting its bank status is not treated as finished, so the
             // run stays Running until a later instant-payment status or turnover entry closes it.
-            if (entry.Contains("type=instant", StringComparison.OrdinalIgnoreCase) && state2 == "AwaitingBankStatus") return false;
+            if (entry.Contains("type=instant", StringComparison.OrdinalIgnoreCase) && journalState == "AwaitingBankStatus") return false;
             // Known journal states take precedence. Only an unknown state combined with
             // "state=Blocked" in the entry is a failure, and everything else stays a Warning.
-            state = state2 switch
+            state = journalState switch
             {
                 "Completed" or "Debited" or "Accepted" => BankProtocolRunState.Succeeded,
                 "AwaitingBankStatus" or "DebitPending" or "OutcomeUnknown" => BankProtocolRunState.Warning,

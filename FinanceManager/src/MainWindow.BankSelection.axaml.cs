@@ -112,11 +112,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ReconcileStoredAccountCapabilitiesAsync()
     {
-        var access = await _dataStore.LoadBankAccessesAsync();
+        var accesses = await _dataStore.LoadBankAccessesAsync();
         // The try covers one connection, so a failure there is logged and the loop moves on to the
         // next connection. Accounts of that connection processed before the failure keep their
         // updates.
-        foreach (var connection in access.Where(access => access.Kind == BankConnectionKind.FinTs))
+        foreach (var connection in accesses.Where(access => access.Kind == BankConnectionKind.FinTs))
         try
         {
             var identity = new FinTsBankAccessIdentity(
@@ -633,8 +633,8 @@ public partial class MainWindow : Window
         SimulationAccountTypeBox.SelectedIndex = 0;
         SimulationInitialValueBox.Text = 10000M.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
 
-        var access = await _dataStore.LoadBankAccessesAsync();
-        var usedNumbers = access
+        var accesses = await _dataStore.LoadBankAccessesAsync();
+        var usedNumbers = accesses
             .Where(access => access.IsSimulation)
             .SelectMany(access => access.Accounts)
             .Select(account => account.AccountNumber)

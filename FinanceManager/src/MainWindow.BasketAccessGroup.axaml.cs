@@ -230,8 +230,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0)
         };
-        bool hideSelector =!showSelector;
-        if (hideSelector)
+        if (!showSelector)
             pinCacheControl.Margin = new Thickness(0, 0, 8, 0);
         var accessHead = new Grid
         {
@@ -267,8 +266,7 @@ public partial class MainWindow : Window
             }
         };
 
-        bool showAccessSummary = !showSelector;
-        if (showAccessSummary)
+        if (!showSelector)
             orders.Children.Add(CreateText(serverOrders, Palette.MutedText, 13));
 
         foreach (long accountId in accountIds)

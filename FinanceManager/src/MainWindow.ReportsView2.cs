@@ -140,10 +140,8 @@ public partial class MainWindow
         try
         {
             var previousKey = (CounterpartyReportAccountComboBox.SelectedItem as IncomeExpenseAccountChoice)?.Key;
-            var activeAccesses = await _dataStore.LoadBankAccessesAsync();
-            var accesses = VisibleBankAccesses(activeAccesses);
-            var archivedAccesses = await _dataStore.LoadArchivedBankAccessesAsync();
-            var archivedVisibleAccesses = VisibleBankAccesses(archivedAccesses);
+            var accesses = VisibleBankAccesses(await _dataStore.LoadBankAccessesAsync());
+            var archivedVisibleAccesses = VisibleBankAccesses(await _dataStore.LoadArchivedBankAccessesAsync());
             // Active accesses come before archived ones, so DistinctBy keeps the active entry when
             // an account Id appears in both. Portfolio accounts are left out of the report
             // choices.

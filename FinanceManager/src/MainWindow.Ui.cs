@@ -37,8 +37,7 @@ public partial class MainWindow
             // Selection only ever holds editable drafts; ids of drafts that were removed or now
             // carry a bank status are dropped here, so totals and sending never count them.
             _selectedBasketDrafts.RemoveAll(id => !editableIds.Contains(id));
-            var banks = await _dataStore.LoadBankAccessesAsync();
-            var accesses = VisibleBankAccesses(banks).ToDictionary(access => access.Id);
+            var accesses = VisibleBankAccesses(await _dataStore.LoadBankAccessesAsync()).ToDictionary(access => access.Id);
             // Drafts whose access is hidden or deleted still get a group, keyed by their
             // connection id, so they stay visible and removable instead of vanishing from the
             // basket.

@@ -199,7 +199,7 @@ public sealed class AccountsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J15_information_overlay_and_archive_restore_delete_with_impact()
+    public async Task Information_overlay_and_archive_restore_delete_with_impact()
     {
         var window = await OpenAsync();
         await SetUpSimulationAccountAsync(window, 0, 1000m);
