@@ -39,7 +39,6 @@ public partial class MainWindow
         // Savings accounts get no external option, so they can only send to own accounts.
         if (selectedSource?.Account.Kind != StoredAccountKind.Savings)
         {
-            // FM-SEPA-003 FM-SEPA-004
             _sepaDestinationAccounts.Add(SepaDestinationAccountOption.External);
         }
         // The sender's own account is removed from the targets by matching both access and account
@@ -60,7 +59,7 @@ public partial class MainWindow
 
     private void SepaDestinationAccount_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        // C3 selecting a FinTS-supported destination account resolves its own name and IBAN without log polling.
+        // Selecting a FinTS-supported destination account resolves its own name and IBAN without log polling.
         var destinationAccount = (SepaDestinationAccountBox.SelectedItem as SepaDestinationAccountOption)?.Account;
         if (destinationAccount is null)
         {
@@ -137,7 +136,7 @@ public partial class MainWindow
         var scheduled = SepaScheduledPaymentBox.IsChecked == true;
         _updatingSepaExecutionMode = true;
         if (scheduled) SepaInstantPaymentBox.IsChecked = false;
-        // FM-SEPA-010 shows the date row only while a future-dated standard SEPA transfer is active.
+        // Shows the date row only while a future-dated standard SEPA transfer is active.
         SepaExecutionDatePicker.IsVisible = scheduled;
         // A date already picked is kept when the box is checked again; otherwise tomorrow is
         // suggested.
@@ -200,7 +199,6 @@ public partial class MainWindow
     private void UpdateSepaContinueState()
     {
         if (SepaContinueButton is null) return;
-        // FM-SEPA-005 FM-SEPA-006 FM-SEPA-010
         var scheduledDateValid = SepaScheduledPaymentBox?.IsChecked != true || SepaExecutionDatePicker?.SelectedDate is DateTime executionDate && executionDate.Date >= DateTimeOffset.Now.Date;
         SepaContinueButton.IsEnabled = SepaSourceAccountBox?.SelectedItem is SepaSourceAccountOption
             && !string.IsNullOrWhiteSpace(SepaCreditorNameBox?.Text)
@@ -291,7 +289,7 @@ public partial class MainWindow
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
         {
-            // FM-SEPA-024 FM-GRID-007 keeps the open operation form when the local basket draft cannot be stored safely.
+            // Keeps the open operation form when the local basket draft cannot be stored safely.
             SetSepaFormStatus(exception.Message);
             return;
         }
@@ -316,7 +314,7 @@ public partial class MainWindow
             // below and reach the status line.
             if (source.Access.IsSimulation)
             {
-                // M12-B12 simulated FinTS exposes no supported payment uploads, so FM persists a local order document only.
+                // Simulated FinTS exposes no supported payment uploads, so FM persists a local order document only.
                 PrepareSimulatedSepaPayment(source, amount, templateSaved);
                 return;
             }
@@ -416,7 +414,7 @@ public partial class MainWindow
         if (source.Account.Balance is { } simulatedBalance && amount > simulatedBalance)
             throw new InvalidOperationException("Der Betrag überschreitet den verfügbaren Simulationssaldo.");
 
-        // M12-B12 keeps simulated destinations local even when their IBAN differs from the sender's bank.
+        // Keeps simulated destinations local even when their IBAN differs from the sender's bank.
         var createdAt = DateTimeOffset.Now;
         var today = DateOnly.FromDateTime(createdAt.LocalDateTime);
         var validation = FinTsSepaCreditTransferValidator.Validate(new FinTsSepaCreditTransferDraft(
@@ -436,7 +434,7 @@ public partial class MainWindow
             today,
             createdAt,
             SepaCreditorNameBox.Text);
-        // B13-03 keeps exact-IBAN internal targets available without a FinTS endpoint. External beneficiaries remain legitimately unresolved.
+        // Keeps exact-IBAN internal targets available without a FinTS endpoint. External beneficiaries remain legitimately unresolved.
         var destination = _sepaInternalDestinationAccounts
             .FirstOrDefault(option => option.Access?.IsSimulation == true
                 && string.Equals(NormalizePaymentIban(option.Account?.Iban), NormalizePaymentIban(transfer.CreditorIban), StringComparison.Ordinal));
@@ -464,7 +462,7 @@ public partial class MainWindow
     }
 
     private static bool IsPaymentTanMethodReleased(FinTsTanMethodCapability method) =>
-        // M114 benutzerfreie TAN-Zahlungsläufe brauchen einen server-verifizierbaren Bezug zur einzelnen Zahlung.
+        // Benutzerfreie TAN-Zahlungsläufe brauchen einen server-verifizierbaren Bezug zur einzelnen Zahlung.
         method.Kind is FinTsTanMethodKind.SmsTan
             or FinTsTanMethodKind.PhotoTan
             or FinTsTanMethodKind.Decoupled
