@@ -15,7 +15,7 @@ public static class FinTsBankParametersCodec
     public static FinTsBankParameters Decode(FinTsParsedSegment segment)
     {
         ArgumentNullException.ThrowIfNull(segment);
-        if (segment.Header.Code != Code || segment.Header.Version != 3)
+        if (segment.Header.Code != Code || segment.Header.Version != FinTsBankParameters.SegmentVersion)
             throw new FinTsSyntaxException(
                 $"Expected HIBPA v3, received {segment.Header.Code} v{segment.Header.Version}",
                 segment.Offset);

@@ -12,7 +12,7 @@ public static class FinTsCamtStatementParametersCodec
     {
         ArgumentNullException.ThrowIfNull(value);
         var builder = new FinTsSegmentBuilder(
-                new SegmentHeader(Code, value.SegmentNumber, 1))
+                new SegmentHeader(Code, value.SegmentNumber, FinTsCamtStatementParameters.SegmentVersion))
             .AddField(FinTsWireValue.Number(value.MaximumOrdersPerMessage))
             .AddField(FinTsWireValue.Number(value.MinimumSignatures))
             .AddField(FinTsWireValue.Number(value.SecurityClass));
@@ -33,7 +33,7 @@ public static class FinTsCamtStatementParametersCodec
     {
         ArgumentNullException.ThrowIfNull(segment);
         // Requires HICAZS version 1 with four fields, so Fields[3] is present below.
-        FinTsCodecReader.RequireSegment(segment, Code, 1, 4);
+        FinTsCodecReader.RequireSegment(segment, Code, FinTsCamtStatementParameters.SegmentVersion, 4);
         FinTsDataElementGroup claim = segment.Fields[3];
         // Three fixed properties plus 1 to 99 formats gives 4 to 102 elements; for example, 3
         // formats means 6 elements.

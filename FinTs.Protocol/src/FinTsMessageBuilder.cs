@@ -56,9 +56,9 @@ public sealed class FinTsMessageBuilder
         // part of the total it reports.
         var headerWithZeroSize = EncodeHeader(0);
         var totalLongValue = (long)headerWithZeroSize.Bytes.Length + trailer.Bytes.Length + _body.Sum(segment => (long)segment.Bytes.Length);
-        // The total must fit in an int for the array allocation. It is also capped at
-        // 999,999,999,999.
-        if (totalLongValue > 999_999_999_999 || totalLongValue > int.MaxValue)
+        // The total must fit in an int for the array allocation. It is also capped at the largest
+        // size the header can state.
+        if (totalLongValue > FinTsMessageHeader.MaximumMessageSize || totalLongValue > int.MaxValue)
         {
             throw new InvalidOperationException("The encoded FinTS message is too large.");
         }

@@ -22,7 +22,7 @@ public static class FinTsProcessingPreparationCodec
     public static FinTsProcessingPreparation Decode(FinTsParsedSegment segment)
     {
         // Requires version 3 with exactly five fields before the fields are read by position.
-        FinTsCodecReader.RequireSegment(segment, Code, 3, 5);
+        FinTsCodecReader.RequireSegment(segment, Code, FinTsProcessingPreparation.SegmentVersion, 5);
         // The 0 to 3 range check comes before the cast, and the constructor still rejects values
         // in that range that have no named language.
         var language = (FinTsDialogLanguage)FinTsCodecReader.ReadInteger(segment.Fields[2], "HKVVB dialog language", 0, 3);

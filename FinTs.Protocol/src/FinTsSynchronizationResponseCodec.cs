@@ -78,7 +78,7 @@ public static class FinTsSynchronizationResponseCodec
                 segment.Header.Number,
                 segment.Header.Version,
                 ReadOptionalText(segment, 0, "HISYN system ID"),
-                ReadOptionalInt(segment, 1, "HISYN last message number", 9999),
+                ReadOptionalInt(segment, 1, "HISYN last message number", FinTsMessageHeader.MaximumMessageNumber),
                 ReadOptionalLong(segment, 2, "HISYN signature ID"),
                 ReadOptionalLong(segment, 3, "HISYN second signature ID"));
         }

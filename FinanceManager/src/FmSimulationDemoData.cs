@@ -431,7 +431,7 @@ public static class FmSimulationDemoData
     {
         // Deterministic non-real German IBAN.
         var accountNumber = 1_000_000_000L + StableHash(partnerName) % 8_000_000_000L;
-        var bankAndAccount = $"{"99999999"}{accountNumber:0000000000}";
+        var bankAndAccount = $"{FmSimulationBank.BankCode}{accountNumber:0000000000}";
         int mod = 0;
         // This is the ISO 7064 mod-97 check. "131400" is "DE" mapped to 13 and 14 plus the
         // placeholder check digits "00", appended after the BBAN. Reducing digit by digit keeps

@@ -47,12 +47,12 @@ public partial class MainWindow : Window
             // archive view; with simulation enabled everything is shown.
             _storedProtocolRuns = _simulationEnabled
                 ? storedRuns
-                : storedRuns.Where(run => !string.Equals(run.BankCode, "99999999", StringComparison.Ordinal)).ToArray();
+                : storedRuns.Where(run => !string.Equals(run.BankCode, FmSimulationBank.BankCode, StringComparison.Ordinal)).ToArray();
             // The argument 2 is passed on to the pattern query unchanged.
             var storedPatterns = await _dataStore.LoadBankFeedbackPatternsAsync(2);
             _storedBankFeedbackPatterns = _simulationEnabled
                 ? storedPatterns
-                : storedPatterns.Where(pattern => !string.Equals(pattern.BankCode, "99999999", StringComparison.Ordinal)).ToArray();
+                : storedPatterns.Where(pattern => !string.Equals(pattern.BankCode, FmSimulationBank.BankCode, StringComparison.Ordinal)).ToArray();
             var feedbackRows = _storedBankFeedbackPatterns
                 .Select(pattern =>
                 {

@@ -190,11 +190,11 @@ public partial class MainWindow : Window
             _formattingIban = false;
         }
 
-        IbanCharacterCountText.Text = $"{compact.Length} / {22} Zeichen";
+        IbanCharacterCountText.Text = $"{compact.Length} / {GermanIban.CompactLength} Zeichen";
 
         // 22 characters is the full length of a German IBAN; a shorter value clears the last
         // evaluation so that completing the same IBAN again is looked up once more.
-        if (compact.Length == 22)
+        if (compact.Length == GermanIban.CompactLength)
         {
             EvaluateCompleteIban();
         }
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         var compactIban = GermanIban.Compact(IbanBox.Text);
         // Repeated change events for the same complete IBAN are ignored, so the lookup runs once
         // for each distinct value. Pressing Enter bypasses this check and always looks up again.
-        if (_finDsDirectory is null || compactIban.Length != 22 ||
+        if (_finDsDirectory is null || compactIban.Length != GermanIban.CompactLength ||
             string.Equals(compactIban, _lastEvaluatedIban, StringComparison.Ordinal))
         {
             return;
@@ -631,7 +631,7 @@ public partial class MainWindow : Window
         SimulationAccountNameBox.Text = "FM Girokonto";
         SimulationOwnerNameBox.Text = UserNameText.Text;
         SimulationAccountTypeBox.SelectedIndex = 0;
-        SimulationInitialValueBox.Text = 10000M.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
+        SimulationInitialValueBox.Text = FmSimulationBank.InitialBalance.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
 
         var accesses = await _dataStore.LoadBankAccessesAsync();
         var usedNumbers = accesses
@@ -701,7 +701,7 @@ public partial class MainWindow : Window
         // An IBAN is built only from a complete ten-digit number under the fixed bank code
         // 99999999; any other length clears the field.
         SimulationIbanBox.Text = number.Length == 10
-            ? GermanIban.FormatInput(GermanIban.Create("99999999", number))
+            ? GermanIban.FormatInput(GermanIban.Create(FmSimulationBank.BankCode, number))
             : string.Empty;
     }
 

@@ -135,7 +135,7 @@ public partial class MainWindow
         var iban = GermanIban.Compact(IbanBox.Text);
         // Only a complete 22-character German IBAN is carried over; anything else leaves the field
         // empty.
-        ManualIbanBox.Text = iban.Length == 22 ? GermanIban.FormatInput(iban) : string.Empty;
+        ManualIbanBox.Text = iban.Length == GermanIban.CompactLength ? GermanIban.FormatInput(iban) : string.Empty;
         ShowSetupStage(SetupStage.Manual);
     }
 
@@ -491,7 +491,7 @@ public partial class MainWindow
             await _dataStore.SaveManualAccountAsync(
                 _confirmedBank,
                 name,
-                iban.Length == 22 ? iban : null);
+                iban.Length == GermanIban.CompactLength ? iban : null);
             SetupCompletedText.Text =
                 $"Das Konto „{name}“ bei {_confirmedBank.InstitutionName} wurde ohne Online-Bankverbindung gespeichert.";
             ShowSetupStage(SetupStage.Completed);

@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         // All whitespace is removed, so a grouped IBAN such as "DE12 3456 …" is accepted. A German
         // IBAN has exactly 22 characters, and the bank code check runs only at that length.
         string iban = new((ContactIbanBox.Text ?? string.Empty).Where(character => !char.IsWhiteSpace(character)).ToArray());
-        if (iban.Length != 22)
+        if (iban.Length != GermanIban.CompactLength)
         {
             ContactsStatusText.Text = "Bitte gib eine vollständige deutsche IBAN mit 22 Stellen ein.";
             return;

@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         // The bank's allowed number of status requests is clamped to the range 1..12. A missing
         // value counts as 12, and a value of 0 or below still allows one request. For example, a
         // bank limit of 30 gives 12 rounds and a limit of 5 gives 5.
-        var localStatusLimit = Math.Min(Math.Max(1, continuation.MaximumStatusRequests ?? 12), LocalStatusLimit);
+        var localStatusLimit = Math.Min(Math.Max(1, continuation.MaximumStatusRequests ?? LocalStatusLimit), LocalStatusLimit);
         var startedAt = DateTimeOffset.UtcNow;
         FinTsKnownAccessProbeResult currentResult = initialResult;
         var current = continuation;
