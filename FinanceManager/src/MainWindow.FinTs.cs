@@ -318,7 +318,7 @@ public partial class MainWindow
             TanMethodMessageText.Foreground = new SolidColorBrush(Color.Parse("#B42318"));
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException
-                                        or ArgumentException or Win32Exception)
+                                        or ArgumentException or FormatException or Win32Exception or SqliteException)
         {
             var failureText = BuildCurrentBankFailureText(ex);
             LogProtocol($"APP session-complete; operation=connect-bank; success=false; exception={ex.GetType().Name}");

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
                     // skip the current one.
                     break;
                 }
-                catch (Exception error) when (error is HttpRequestException or IOException or InvalidOperationException or ArgumentException or System.ComponentModel.Win32Exception)
+                catch (Exception error) when (error is HttpRequestException or IOException or InvalidOperationException or ArgumentException or FormatException or System.ComponentModel.Win32Exception or Microsoft.Data.Sqlite.SqliteException)
                 {
                     var failureText = BuildCurrentBankFailureText(error, target.Access.InstitutionName);
                     LogProtocol("APP session-complete; operation=statements; success=false; exception=" + error.GetType().Name);

@@ -99,11 +99,8 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         }
     }
 
-    /// <summary>
-    /// The bundled directory entry, its PIN/TAN URL set with the edit form, TAN methods, login
-    /// with the SMS TAN (942) or app approval (946), all accounts taken. Returns the TAN used.
-    /// </summary>
-    private async Task<string?> SetUpAccessAsync(Finance.Manager.MainWindow window, string user = "erika", string pin = StandInBank.Pin, string method = "942")
+    /// <summary>The bundled directory entry, its PIN/TAN URL set with the edit form, TAN methods, one of them chosen.</summary>
+    private async Task ChooseTanMethodAsync(Finance.Manager.MainWindow window, string user, string pin, string method)
     {
         Click(Find<Button>(window, "AccountCreationNavigationButton"));
         await WaitUntil(() => Find<TextBlock>(window, "FinDsStatusText").Text == "Bankverzeichnis geladen");
@@ -124,6 +121,15 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Assert.True(Find<Control>(window, "TanMethodsPanel").IsVisible, Find<TextBlock>(window, "ConnectionStatusText").Text);
         Find<StackPanel>(window, "TanMethodListPanel").GetLogicalDescendants().OfType<RadioButton>()
             .Single(radio => ((TanMethodOption)radio.Tag!).SecurityFunction == method).IsChecked = true;
+    }
+
+    /// <summary>
+    /// The TAN method chosen, login with the SMS TAN (942) or app approval (946), all accounts
+    /// taken. Returns the TAN used.
+    /// </summary>
+    private async Task<string?> SetUpAccessAsync(Finance.Manager.MainWindow window, string user = "erika", string pin = StandInBank.Pin, string method = "942")
+    {
+        await ChooseTanMethodAsync(window, user, pin, method);
         Click(Find<Button>(window, "ConnectBankButton"));
         string? tan = null;
         if (method == "942")
@@ -200,6 +206,22 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
     }
 
     [AvaloniaFact]
+    public async Task A_login_whose_workspace_cannot_be_written_reports_the_failure()
+    {
+        var window = _harness.OpenMainWindow();
+        await ChooseTanMethodAsync(window, "erika", StandInBank.Pin, "942");
+
+        // The workspace database is gone when the login stores its profile.
+        var database = Directory.GetFiles(_harness.Root, "finance-manager.db", SearchOption.AllDirectories).Single();
+        File.Move(database, database + ".moved");
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Click(Find<Button>(window, "ConnectBankButton"));
+        await WaitUntil(() => Find<Button>(window, "ConnectBankButton").IsEnabled);
+        Assert.StartsWith("Vorgang fehlgeschlagen: SQLite Error", Find<TextBlock>(window, "TanMethodMessageText").Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Refreshing_all_balances_stores_balances_and_depot_value()
     {
         var window = _harness.OpenMainWindow();
@@ -241,6 +263,20 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         window.UpdateLayout();
         var list = Texts(Find<Control>(window, "TransactionGroupsItemsControl"));
         Assert.All(bookings, booking => Assert.Contains(booking.Counterparty, list));
+
+        // Another program holds the workspace database: the fetch of the account is listed as not done.
+        await using (var other = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Directory.GetFiles(_harness.Root, "finance-manager.db", SearchOption.AllDirectories).Single()))
+        {
+            await other.OpenAsync();
+            using var transaction = other.BeginTransaction(deferred: false);
+            Click(Find<Button>(window, "RefreshTransactionsButton"));
+            await WaitUntil(() => Find<Control>(window, "BankFetchOverlay").IsVisible);
+            Find<StackPanel>(window, "BankFetchAccountsPanel").Children.OfType<CheckBox>().Last().IsChecked = false;
+            Click(Find<Button>(window, "BankFetchConfirmButton"));
+            await EnterPinAsync(window);
+            await WaitUntil(() => Find<Button>(window, "RefreshTransactionsButton").IsEnabled && Find<TextBlock>(window, "TransactionContextText").Text?.StartsWith("Bankabruf: 0") == true, 60);
+        }
+        Assert.Contains("Nicht abgeschlossen: Girokonto: Vorgang fehlgeschlagen: SQLite Error 5", Find<TextBlock>(window, "TransactionContextText").Text);
         window.Close();
     }
 
