@@ -25,15 +25,7 @@ using HttpClient = System.Net.Http.HttpClient;
 namespace Finance.Manager {
 public partial class MainWindow : Window {
 
-    private sealed partial record BankFeedbackPatternRow(
-        string BankDisplay,
-        string OperationDisplay,
-        string Code,
-        string NormalizedText,
-        int OccurrenceCount,
-        string PatternStateDisplay,
-        string LastSeenDisplay,
-        int SuccessfulRunsAfterPattern);
+    private sealed partial record BankFeedbackPatternRow;
 
 }
 }
