@@ -241,7 +241,7 @@ public sealed partial class FinTsKnownAccessProbe
         CancellationToken cancellationToken)
     {
         // A technical-TAN status may keep the dialogue open for a payment instead of ending it; in
-        // that case no end message is sent and dialogEndAttempted stays false.
+        // that case no end message is sent and DialogEndStatus stays null.
         if (balanceEvaluation.Status == FinTsBalanceEvaluationStatus.Succeeded
             && TryKeepPaymentDialog(
                 options,
