@@ -56,6 +56,9 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
 
     private StandInBank Bank => trusted.Bank;
 
+    /// <summary>The database of the workspace the harness opened.</summary>
+    private string DatabasePath => Directory.GetFiles(_harness.Root, "finance-manager.db", SearchOption.AllDirectories).Single();
+
     private static Button ButtonWith(Control root, string content) =>
         root.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, content));
 
@@ -212,8 +215,7 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         await ChooseTanMethodAsync(window, "erika", StandInBank.Pin, "942");
 
         // The workspace database is gone when the login stores its profile.
-        var database = Directory.GetFiles(_harness.Root, "finance-manager.db", SearchOption.AllDirectories).Single();
-        File.Move(database, database + ".moved");
+        File.Move(DatabasePath, DatabasePath + ".moved");
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Click(Find<Button>(window, "ConnectBankButton"));
         await WaitUntil(() => Find<Button>(window, "ConnectBankButton").IsEnabled);
@@ -265,7 +267,7 @@ public sealed class BankJobsTests(BankJobsTests.TrustedBank trusted) : IDisposab
         Assert.All(bookings, booking => Assert.Contains(booking.Counterparty, list));
 
         // Another program holds the workspace database: the fetch of the account is listed as not done.
-        await using (var other = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Directory.GetFiles(_harness.Root, "finance-manager.db", SearchOption.AllDirectories).Single()))
+        await using (var other = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DatabasePath))
         {
             await other.OpenAsync();
             using var transaction = other.BeginTransaction(deferred: false);
